@@ -1,0 +1,14 @@
+namespace Alrovio.Core.Pose;
+
+public enum SegmentStart
+{
+    Given,
+    Carry
+}
+
+public enum Movement
+{
+    Straight,
+    Eased,
+    Smooth
+}

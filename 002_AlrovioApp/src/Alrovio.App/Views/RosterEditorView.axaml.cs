@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Alrovio.App.Views;
+
+public partial class RosterEditorView : UserControl
+{
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Alrovio.App.Views;
+
+public partial class WrestlersView : UserControl
+{
+    public WrestlersView()
+    {
+        InitializeComponent();
+    }
+}

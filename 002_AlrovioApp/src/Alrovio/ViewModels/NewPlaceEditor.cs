@@ -1,0 +1,3 @@
+namespace Alrovio.App.ViewModels;
+
+public sealed record NewPlaceRow(int Number, string Name, string Note, bool IsThis);

@@ -1,0 +1,10 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace Alrovio.App.Views;
+
+public partial class UsedByView : UserControl
+{
+    public UsedByView() => InitializeComponent();
+    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
+}

@@ -1,0 +1,8 @@
+namespace Alrovio.App.ViewModels
+{
+    public sealed record StartChoice(
+        int Record,
+        string Label,
+        string Name,
+        int Attire);
+}

@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace VendettaSettings.Views;
+
+public partial class UpdateView : UserControl
+{
+    public UpdateView() => InitializeComponent();
+}

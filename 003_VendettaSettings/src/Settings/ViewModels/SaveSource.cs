@@ -1,0 +1,3 @@
+namespace VendettaSettings.ViewModels;
+
+public sealed record SaveSource(string Label, string Key);

@@ -1,0 +1,8 @@
+using System;
+
+namespace VendettaSettings.ViewModels;
+
+public sealed record NoteLine(String Text, Boolean IsHeading, Boolean IsBullet)
+{
+    public Boolean IsText => !IsHeading && !IsBullet;
+}

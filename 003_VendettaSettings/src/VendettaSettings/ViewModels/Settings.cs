@@ -1,0 +1,12 @@
+using System.IO.Compression;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Media.Imaging;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using VendettaSettings.Models;
+namespace VendettaSettings.ViewModels;
+public sealed record Choice(string Label, int Value, int Value2 = 0);
