@@ -54,7 +54,7 @@ public sealed class ArenaMarks {
                     continue;
                 }
                 ArenaBlend blend = Yes("glow") ? ArenaBlend.Glow :
-                    Yes("see-through") ? ArenaBlend.SeeThrough : ArenaBlend.Sticky;
+                    Yes("see-through") ? ArenaBlend.SeeThrough : ArenaBlend.Solid;
                 (double, double)? scroll = null;
                 if (value.TryGetProperty("scroll", out var scrollValue) &&
                     scrollValue.ValueKind == JsonValueKind.Array &&

@@ -513,7 +513,7 @@ public static class Updater
     /// nothing to say: the game can't be updated, has no exe, or is built from the installed
     /// release.
     /// </summary>
-    public static (string Available, string? Built)? StaleGame(GameFolder folder)
+    public static (string FilesAre, string? BuiltFrom)? StaleGame(GameFolder folder)
     {
         if (!CanUpdate(folder) || folder.GameExe is null)
             return null;

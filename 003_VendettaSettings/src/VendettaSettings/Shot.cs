@@ -32,7 +32,7 @@ internal static class Shot
             .SetupWithoutStarting();
 
         var folder = GameFolder.Find();
-        var vm = new MainViewModel(folder, settingsMissing: true);
+        var vm = new MainViewModel(folder, readOnly: true);
         vm.ShowPage(page);
 
         var window = new MainWindow { DataContext = vm, Width = width, Height = height };
@@ -64,7 +64,7 @@ internal static class Shot
         }
 
         var folder = GameFolder.Find();
-        var projects = new ProjectsViewModel(folder, checking: false, () => false, text => Console.WriteLine($"  says: {text}"));
+        var projects = new ProjectsViewModel(folder, readOnly: false, () => false, text => Console.WriteLine($"  says: {text}"));
 
         void Show(string what)
         {
@@ -200,7 +200,7 @@ internal static class Shot
 
         Console.OutputEncoding = System.Text.Encoding.UTF8;
         var folder = GameFolder.Find();
-        var projects = new ProjectsViewModel(folder, checking: false, () => false, text => Console.WriteLine($"  says: {text}"));
+        var projects = new ProjectsViewModel(folder, readOnly: false, () => false, text => Console.WriteLine($"  says: {text}"));
         string outDir = Path.Combine(folder.Data, "shared");
         Directory.CreateDirectory(outDir);
 
@@ -290,7 +290,7 @@ internal static class Shot
         System.IO.Compression.ZipFile.CreateFromDirectory(ProjectMods.List(folder, name).First().Folder, modZip);
         Console.Write("  a mod's zip on Import:");
         projects.PickImport(modZip);
-        Console.WriteLine($"  the shared project's zip on Install a mod: {ProjectMods.Open(folder, name, zip).problem}");
+        Console.WriteLine($"  the shared project's zip on Install a mod: {ProjectMods.Open(folder, name, zip).Error}");
         string bare = Path.Combine(outDir, "not a project.zip");
         using (var plain = System.IO.Compression.ZipFile.Open(bare, System.IO.Compression.ZipArchiveMode.Create))
             plain.CreateEntry("readme.txt");
@@ -339,7 +339,7 @@ internal static class Shot
         }
 
         var settings = File.Exists(folder.SettingsPath) ? GameSettings.Load(folder.SettingsPath) : null;
-        var vm = new MainViewModel(folder, settingsMissing: false);
+        var vm = new MainViewModel(folder, readOnly: false);
         var page = vm.Settings;
         Console.WriteLine($"loaded: mode {page.ModeIndex}, screen {page.Screen?.Label}, refresh {page.Refresh?.Label}, scale {page.ScaleIndex}");
 
@@ -417,7 +417,7 @@ internal static class Shot
             if (release is not null && release.Version > Updater.Current)
             {
                 string zip = Updater.ZipPath(folder);
-                await Updater.DownloadAsync(release, zip, (_, _) => { });
+                await Updater.DownloadAsync(release, zip, (_, _) => { }, CancellationToken.None);
                 Console.WriteLine("downloaded and checked");
 
                 bool replaced = Updater.Apply(folder, zip, release, _ => { });

@@ -30,7 +30,7 @@ public partial class PlayView : UserControl
     private async void OnImport(object? sender, RoutedEventArgs e)
     {
         if (
-            GetTopLevel(this)?.StorageProvider is not { } storage
+            TopLevel.GetTopLevel(this)?.StorageProvider is not { } storage
             || Model is not { } model
         )
             return;

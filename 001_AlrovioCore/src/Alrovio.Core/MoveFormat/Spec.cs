@@ -218,7 +218,7 @@ public static class Spec
         IEnumerable<int> slots,
         MoveRole[] roles,
         IReadOnlySet<int> fields,
-        IReadOnlyDictionary<uint, string> switches,
+        OrderedDictionary<uint, string> switches,
         int? f21,
         bool sw2000 = true,
         Dictionary<string, int> fill = null)

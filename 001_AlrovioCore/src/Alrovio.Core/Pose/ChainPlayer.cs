@@ -13,7 +13,7 @@ public sealed record Segment(
     bool Blend,
     /// <summary>Where each frame of it is set down.</summary>
     SegmentStart StartMode,
-    /// <summary>Where it is started from, for SegmentStart.FromProject only.</summary>
+    /// <summary>Where it is started from, for SegmentStart.Fresh only.</summary>
     Start? Start = null,
     bool IsMove = false,
     int MoveRole = -1,
@@ -75,9 +75,9 @@ public static class ChainPlayer
             var from = where;
             // A given start stands for this segment and those opened with it, until a later one
             // carries on from its own ground instead.
-            if (segment.StartMode == SegmentStart.FromProject && segment.Start is { } set)
+            if (segment.StartMode == SegmentStart.Fresh && segment.Start is { } set)
                 where = set;
-            else if (segment.StartMode == SegmentStart.Carry && held is not null)
+            else if (segment.StartMode == SegmentStart.Continue && held is not null)
                 where = Carry(sk, held, where);
 
             // The height each frame of it is set down at, when its own root's does not fit.

@@ -154,7 +154,7 @@ public static class Filler
                     Movement.Smooth => Curve(sk, source, keys, g, at, u),
                     _ => PoseEngine.Sample(sk, source, f),
                 };
-                kept |= mode != Movement.Linear;
+                kept |= mode != Movement.Straight;
 
                 var ep = new EditPose(sk, guide);
                 PullPlants(ep, u);

@@ -12,7 +12,7 @@ public static class PoseKeys
     public static PoseCopy Take(Clip c, Skeleton sk, int t)
     {
         t = Math.Clamp(t, 0, c.LastFrame);
-        var bake = ClipWriter.SetPose(c, sk, t, new());
+        var bake = ClipWriter.SetPose(c, sk, t, new Dictionary<int, BonePose>());
         var r = new Key?[sk.Count];
         var p = new Key?[sk.Count];
         for (int b = 0; b < sk.Template.Length && b < sk.Count; b++)
@@ -36,7 +36,7 @@ public static class PoseKeys
     public static Clip Put(Clip c, Skeleton sk, int t, PoseCopy p)
     {
         t = Math.Clamp(t, 0, c.LastFrame);
-        var bake = ClipWriter.SetPose(c, sk, t, new());
+        var bake = ClipWriter.SetPose(c, sk, t, new Dictionary<int, BonePose>());
         var rots = (Key[][])bake.Rotations.Clone();
         var poss = (Key[][])bake.Positions.Clone();
         for (int b = 0; b < sk.Template.Length && b < sk.Count; b++)
@@ -137,7 +137,7 @@ public static class PoseKeys
         return a.Append(k).OrderBy(x => x.Frame).ToArray();
     }
 
-    static Key RestRot(TemplateBone tb, int t) => GameAngles.ToKey(t, tb.RestRotation);
+    static Key RestRot(TemplateBone tb, int t) => GameAngles.ToKey(t, tb.RestRotation, null);
 
     /// <summary>-v, kept inside the range of a short.</summary>
     static short Neg(short v) => Turn(-v);

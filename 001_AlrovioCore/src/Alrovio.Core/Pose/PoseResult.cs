@@ -2,8 +2,8 @@ namespace Alrovio.Core.Pose;
 
 public enum SegmentStart
 {
-    Given,
-    Carry
+    Fresh,
+    Continue
 }
 
 public enum Movement

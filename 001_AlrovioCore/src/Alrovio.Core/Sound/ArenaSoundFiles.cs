@@ -243,7 +243,7 @@ public static class EaXa
     /// <summary>Decodes whole 15-byte packets and returns the last two samples so a
     /// stream can be decoded segment by segment.</summary>
     public static (int H1, int H2) Decode(ReadOnlySpan<byte> frames, int count,
-        int h1, int h2, short[] output, int at)
+        int h1, int h2, short[] output, int at = 0)
     {
         for (int o = 0, f = 0; f + 15 <= frames.Length && o < count; f += 15)
         {

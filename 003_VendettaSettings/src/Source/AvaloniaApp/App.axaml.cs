@@ -11,7 +11,7 @@ public partial class App : Avalonia.Application
     public override void OnFrameworkInitializationCompleted()
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
-            desktop.MainWindow = new Views.MainWindow { DataContext = new MainWindowViewModel() };
+            desktop.MainWindow = new Views.MainWindow { DataContext = new MainViewModel(Services.GameFolder.Find(), readOnly: false) };
         base.OnFrameworkInitializationCompleted();
     }
 }

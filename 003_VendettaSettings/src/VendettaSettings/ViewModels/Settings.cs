@@ -7,6 +7,5 @@ using Avalonia.Controls;
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using VendettaSettings.Models;
 namespace VendettaSettings.ViewModels;
 public sealed record Choice(string Label, int Value, int Value2 = 0);

@@ -900,7 +900,7 @@ public partial class UpdateViewModel : ObservableObject
     }
 
     /// <summary>Show the rebuild notice against made-up data.</summary>
-    public void ShowRebuildSample(string built)
+    public void ShowRebuildSample(string? built)
     {
         _sample = true;
         _staleBuilt = built;

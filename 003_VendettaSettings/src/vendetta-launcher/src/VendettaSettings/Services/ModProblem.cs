@@ -1,8 +1,5 @@
 namespace VendettaSettings.Services;
 
-/// <summary>What a mod needs that is missing (a conflict the Play page and Update All warn about).</summary>
-public enum ProblemKind { NeedsMod, NeedsProject }
-
 public sealed class ModProblem
 {
     public required ProblemKind Kind { get; init; }

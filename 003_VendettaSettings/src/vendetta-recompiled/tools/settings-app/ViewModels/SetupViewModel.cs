@@ -245,7 +245,7 @@ public partial class SetupViewModel : ObservableObject
         Percent = Math.Clamp(before + now, 0, 1);
         if (Percent < 1)
         {
-            TimeLine = SetupTime.Line(_clock.Elapsed, onBuild: _step == 4, _stepProgress, _stepClock.Elapsed);
+            TimeLine = SetupTime.Line(_clock.Elapsed, building: _step == 4, _stepProgress, _stepClock.Elapsed);
         }
     }
 
