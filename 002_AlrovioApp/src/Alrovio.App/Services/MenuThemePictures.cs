@@ -13,8 +13,8 @@ namespace Alrovio.App.Services;
 /// under it is drawn at all, and the wording itself where the theme
 /// supplies one.
 /// </summary>
-public sealed record MenuWordsChange(string? Text, (int R, int G, int B)? Normal,
-    (int R, int G, int B)? Highlighted, bool? Shadow, bool NormalIsHighlight = false,
+public sealed record MenuWordsChange(string? Text = null, (int R, int G, int B)? Normal = null,
+    (int R, int G, int B)? Highlighted = null, bool? Shadow = null, bool NormalIsHighlight = false,
     bool? ShadowHigh = null);
 
 /// <summary>

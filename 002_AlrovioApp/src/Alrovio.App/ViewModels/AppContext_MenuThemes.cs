@@ -3,8 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.Collections.ObjectModel;
 using Alrovio.App.Services;
-using Alrovio.App.Services.Announce;
-using Alrovio.App.ViewModels.MatchUi;
 using Alrovio.App.Views;
 
 namespace Alrovio.App.ViewModels;
@@ -45,7 +43,7 @@ public partial class MenuScreenPageViewModel : ObservableObject
     public bool IsGeneralAuto => IsGeneral && Screen.Key != "song-box" && Views.Count <= 1;
 
     // ---- the chips: the screens, or the views, the page can be seen on ---------------------
-    public ObservableCollection<MenuChipGroup> ChipGroups { get; }
+    public ObservableCollection<MenuChipGroup> ChipGroups { get; } = [];
     public bool HasChips => ChipGroups.Sum(g => g.Chips.Count) > 1;
 
     private void BuildChips()
@@ -66,7 +64,7 @@ public partial class MenuScreenPageViewModel : ObservableObject
 
         void Add(string name, bool isShown, Action pick)
         {
-            var chip = new MenuShownChip { Name = name, IsShown = isShown, PickCommand = new RelayCommand(pick) };
+            var chip = new MenuShownChip { Name = name, IsOn = isShown, Choose = pick };
             if (groups.Count == 0) groups.Add(("", new List<MenuShownChip>()));
             groups[^1].Chips.Add(chip);
         }
@@ -99,7 +97,7 @@ public partial class MenuScreenPageViewModel : ObservableObject
     // ---- the tabs: the screens of the page's group -----------------------------------------
 
     public string PageTitle => Screen.Group;
-    public ObservableCollection<MenuPageTab> Tabs { get; }
+    public ObservableCollection<MenuPageTab> Tabs { get; } = [];
     public bool HasTabs => Tabs.Count > 1;
 
     private void BuildTabs()
@@ -138,7 +136,7 @@ public partial class MenuScreenPageViewModel : ObservableObject
         });
     }
 
-    public ObservableCollection<MenuScreen> SeenOnScreens { get; }
+    public ObservableCollection<MenuScreen> SeenOnScreens { get; } = [];
     public bool HasSeenOn => IsGeneral && SeenOnScreens.Count > 0;
 
     /// The screens that show the font the row sets.
@@ -359,5 +357,5 @@ public partial class MenuScreenPageViewModel : ObservableObject
 
     // ---- the moments the match view shows -------------------------------------------------
 
-    public ObservableCollection<MenuMoment> Moments { get; }
+    public ObservableCollection<MenuMoment> Moments { get; } = [];
 }

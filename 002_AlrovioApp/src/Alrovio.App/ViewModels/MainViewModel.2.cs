@@ -22,7 +22,7 @@ public partial class MainViewModel
         if (_menuPieces.TryGetValue(piece.Name, out var cached)) return cached;
         var texels = await MenuPieceTexelsAsync(piece);
         Bitmap? bitmap = texels is null ? null
-            : ToBitmap(texels.Value.Texels, texels.Value.Width, texels.Value.Height);
+            : ToBitmap(texels.Value.pixels, texels.Value.w, texels.Value.h);
         _menuPieces[piece.Name] = bitmap;
         return bitmap;
     }
@@ -302,33 +302,4 @@ public partial class MainViewModel
         }
         catch { }
     }
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(NeedsAuthor))]
-    private string _author;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(AuthorProblem))]
-    [NotifyPropertyChangedFor(nameof(AuthorOk))]
-    [NotifyCanExecuteChangedFor(nameof(ConfirmAuthorCommand))]
-    private string _authorDraft;
-
-    [ObservableProperty]
-    private string _settingsAuthor;
-
-    [ObservableProperty]
-    private string _settingsAuthorProblem;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsLinked))]
-    [NotifyPropertyChangedFor(nameof(LinkStatus))]
-    [NotifyPropertyChangedFor(nameof(LinkWarn))]
-    private RecompLink? _link;
-
-    [ObservableProperty]
-    private string? _linkProblem;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ProjectTip))]
-    private string? _project;
 }

@@ -3,7 +3,6 @@ using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Alrovio.App.Services;
-using Alrovio.Core.Projects;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -11,42 +10,6 @@ namespace Alrovio.App.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsAnimations), nameof(IsLinkedGames), nameof(IsSettings), nameof(IsEditor), nameof(IsAnimationsNav),
-        nameof(IsWrestlers), nameof(IsWrestlerEditor), nameof(IsWrestlersNav), nameof(IsRoster), nameof(IsRosterEditor), nameof(IsRosterNav),
-        nameof(IsModels), nameof(IsPictures), nameof(IsArenas), nameof(IsArenaEditor), nameof(IsArenasNav), nameof(IsStagePictures),
-        nameof(IsFlyIns), nameof(IsFlyInEditor), nameof(IsFlyInsNav), nameof(IsSounds), nameof(IsSoundSetEditor), nameof(IsSoundsNav),
-        nameof(IsArenaModels), nameof(IsBlenderPlugin), nameof(IsMenus), nameof(IsMenuTheme), nameof(IsMenusNav), nameof(IsVideos),
-        nameof(IsVideoTheme), nameof(IsVideosNav), nameof(IsVideoFiles), nameof(IsMusic), nameof(IsMusicTheme), nameof(IsMusicNav),
-        nameof(IsMusicFiles), nameof(IsMusicSong), nameof(IsMusicFilesPage), nameof(IsProjectsSide), nameof(IsBuildSide))]
-    public partial int PageIndex { get; set; } = 1;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsWide), nameof(ShowImportButton))]
-    public partial bool IsNarrow { get; set; }
-
-    [ObservableProperty] public partial MenuThemeViewModel MenuTheme { get; set; }
-    [ObservableProperty] public partial VideoThemeViewModel VideoTheme { get; set; }
-    [ObservableProperty] public partial MusicThemeViewModel MusicTheme { get; set; }
-    [ObservableProperty] public partial MusicSongViewModel MusicSong { get; set; }
-    [ObservableProperty] public partial ArenaEditorViewModel ArenaEditor { get; set; }
-    [ObservableProperty] public partial SoundSetEditorViewModel SoundSetEditor { get; set; }
-    [ObservableProperty] public partial FlyInEditorViewModel FlyInEditor { get; set; }
-    [ObservableProperty] public partial RosterEditorViewModel RosterEditor { get; set; }
-    [ObservableProperty] public partial WrestlerEditorViewModel WrestlerEditor { get; set; }
-    [ObservableProperty] public partial EditorViewModel Editor { get; set; }
-    /// <summary>
-    /// Holds a message for the user, if there is one.
-    /// </summary>
-    [ObservableProperty] public partial string Message { get; set; }
-    [ObservableProperty] public partial IReadOnlyList<AttireChoice> AttireList { get; set; }
-    [RelayCommand(CanExecute = nameof(AuthorOk))]
-    private void ConfirmAuthor()
-    {
-        OnSettingsAuthorChanged(SettingsAuthorName);
-        ShowProjectsSide();
-    }
-
     partial void OnSettingsAuthorChanged(string value)
     {
         if (value.Trim() == Author)
@@ -78,16 +41,6 @@ public partial class MainViewModel : ObservableObject
         JsonObject settings = Home.LoadSettings();
         settings["project"] = value;
         Home.SaveSettings(settings);
-    }
-
-
-    /// <summary>
-    /// The two sides of the window take turns: reaching for one puts the other away.
-    /// </summary>
-    [RelayCommand]
-    private void ShowBuildSide()
-    {
-        ProjectsSide = false;
     }
 
     partial void OnPageIndexChanging(int value)
@@ -195,12 +148,5 @@ public partial class MainViewModel : ObservableObject
         {
             _soundPlayback.Stop();
         }
-    }
-
-    [RelayCommand]
-    private async Task ShowProjectsSide()
-    {
-        ProjectsSide = true;
-        await LoadProjectsAsync();
     }
 }

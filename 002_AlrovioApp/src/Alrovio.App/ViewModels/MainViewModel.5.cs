@@ -1,5 +1,4 @@
 using Alrovio.App.Services;
-using Alrovio.Core.Arenas;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -343,8 +342,7 @@ public partial class MainViewModel : ObservableObject
                 var shotOpen = Environment.GetEnvironmentVariable("ALROVIO_SHOT_OPEN");
                 if (shotOpen != null && shotOpen.Length > 0)
                 {
-                    var row = Projects.PickRows.FirstOrDefault(r => r.Game != null
-                        && (Enum.TryParse<RoleType>(shotOpen, true, out var role) ? (RoleType?)role == r.RoleKind : r.Game == shotOpen));
+                    var row = Projects.PickRows.FirstOrDefault(r => r.Game != null && r.Text == shotOpen);
                     if (row != null)
                     {
                         Projects.PickCommand.Execute(row);
@@ -365,7 +363,7 @@ public partial class MainViewModel : ObservableObject
                 var shotStagePick = Environment.GetEnvironmentVariable("ALROVIO_SHOT_STAGEPICK");
                 if (shotStagePick != null && shotStagePick.Length > 0)
                 {
-                    var row = Projects.StagePickRows.FirstOrDefault(r => r.Name == shotStagePick);
+                    var row = Projects.StagePickRows.FirstOrDefault(r => r.Text == shotStagePick);
                     if (row != null)
                     {
                         Projects.SelectStagePickCommand.Execute(row);
@@ -808,7 +806,7 @@ public partial class MainViewModel : ObservableObject
                             }
                             else
                             {
-                                var tile = AddArena.Tiles.FirstOrDefault(t => t.Place == where);
+                                var tile = AddArena.Tiles.FirstOrDefault(t => t.Name == where);
                                 if (tile != null)
                                 {
                                     tile.Pick.Execute(null);
@@ -848,7 +846,7 @@ public partial class MainViewModel : ObservableObject
                     default:
                         break;
                 }
-                IVideoPreview? ownPreview = null;
+                VideoPlayback? ownPreview = null;
                 if (page == "createvideos")
                 {
                     Videos.CreateNewCommand.Execute(null);

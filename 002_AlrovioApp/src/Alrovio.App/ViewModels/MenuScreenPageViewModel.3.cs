@@ -225,9 +225,9 @@ public partial class MenuScreenPageViewModel : ObservableObject
                 LookChecks.Add(new ArenaCheck(
                     $"{name}: {named} is {w} × {h}, not 16:9, so it is cut to fill the wide screen.", false));
 
-            if (PlaceSize(piece) is { } place && (w < place.Width / 2 || h < place.Height / 2))
+            if (PlaceSize(piece) is { } place && (w < place.W / 2 || h < place.H / 2))
                 LookChecks.Add(new ArenaCheck(
-                    $"{name}: {named} is {w} × {h}, much smaller than its place on the screen ({place.Width:0} × {place.Height:0}), so it looks soft.", false));
+                    $"{name}: {named} is {w} × {h}, much smaller than its place on the screen ({place.W:0} × {place.H:0}), so it looks soft.", false));
         }
 
         WordsChecks();

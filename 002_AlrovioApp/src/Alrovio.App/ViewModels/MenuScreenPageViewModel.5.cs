@@ -12,71 +12,6 @@ namespace Alrovio.App.ViewModels;
 
 public partial class MenuScreenPageViewModel : ObservableObject
 {
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowFit))]
-    private bool _replacingFrame;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowFit))]
-    [NotifyPropertyChangedFor(nameof(ShowShape))]
-    private bool _replacingHeader;
-
-    [ObservableProperty]
-    private string _replaceOn;
-
-    [ObservableProperty]
-    private string _yoursHeading;
-
-    [ObservableProperty]
-    private bool _askingUnsaved;
-
-    [ObservableProperty]
-    private MenuScreen? _seenOn;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowsHud))]
-    [NotifyPropertyChangedFor(nameof(ShowsIntro))]
-    [NotifyPropertyChangedFor(nameof(ShowsPopups))]
-    [NotifyPropertyChangedFor(nameof(FighterShown))]
-    private int _matchShow;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(FighterOne))]
-    [NotifyPropertyChangedFor(nameof(FighterTwo))]
-    [NotifyPropertyChangedFor(nameof(FighterThree))]
-    [NotifyPropertyChangedFor(nameof(FighterFour))]
-    private int _fighter;
-
-    [ObservableProperty]
-    private bool _pickingFont;
-
-    [ObservableProperty]
-    private string _wordsText;
-
-    [ObservableProperty]
-    private string _wordsWarning;
-
-    [ObservableProperty]
-    private bool _pickingColour;
-
-    [ObservableProperty]
-    private string _colourTitle;
-
-    [ObservableProperty]
-    private double _colourHue;
-
-    [ObservableProperty]
-    private double _colourSaturation;
-
-    [ObservableProperty]
-    private double _colourValue;
-
-    [ObservableProperty]
-    private string _colourHex;
-
-    [ObservableProperty]
-    private bool _colourWheelDragging;
-
     partial void OnViewChanged(MenuView value)
     {
         _pickedPlace = null;
@@ -159,43 +94,4 @@ public partial class MenuScreenPageViewModel : ObservableObject
         if (ParseHex(value) is { } rgb)
             SetColour(rgb, true);
     }
-
-    private RelayCommand? _showWordsAsShownCommand;
-    public IRelayCommand ShowWordsAsShownCommand => _showWordsAsShownCommand ??= new RelayCommand(ShowWordsAsShown);
-
-    private RelayCommand? _showWordsNormalCommand;
-    public IRelayCommand ShowWordsNormalCommand => _showWordsNormalCommand ??= new RelayCommand(ShowWordsNormal);
-
-    private RelayCommand? _showWordsHighlightedCommand;
-    public IRelayCommand ShowWordsHighlightedCommand => _showWordsHighlightedCommand ??= new RelayCommand(ShowWordsHighlighted);
-
-    private RelayCommand? _seeAsWideCommand;
-    public IRelayCommand SeeAsWideCommand => _seeAsWideCommand ??= new RelayCommand(SeeAsWide);
-
-    private RelayCommand? _seeAsFourThreeCommand;
-    public IRelayCommand SeeAsFourThreeCommand => _seeAsFourThreeCommand ??= new RelayCommand(SeeAsFourThree);
-
-    private RelayCommand? _undoCommand;
-    public IRelayCommand UndoCommand => _undoCommand ??= new RelayCommand(Undo, () => CanUndo);
-
-    private RelayCommand? _redoCommand;
-    public IRelayCommand RedoCommand => _redoCommand ??= new RelayCommand(Redo, () => CanRedo);
-
-    private RelayCommand? _saveCommand;
-    public IRelayCommand SaveCommand => _saveCommand ??= new RelayCommand(Save, () => CanSave);
-
-    private RelayCommand? _fitAsInsideCommand;
-    public IRelayCommand FitAsInsideCommand => _fitAsInsideCommand ??= new RelayCommand(FitAsInside);
-
-    private RelayCommand? _fitAsFillCommand;
-    public IRelayCommand FitAsFillCommand => _fitAsFillCommand ??= new RelayCommand(FitAsFill);
-
-    private RelayCommand? _fitAsStretchCommand;
-    public IRelayCommand FitAsStretchCommand => _fitAsStretchCommand ??= new RelayCommand(FitAsStretch);
-
-    private RelayCommand? _colourAsNoneCommand;
-    public IRelayCommand ColourAsNoneCommand => _colourAsNoneCommand ??= new RelayCommand(ColourAsNone);
-
-    private RelayCommand? _colourAsGameCommand;
-    public IRelayCommand ColourAsGameCommand => _colourAsGameCommand ??= new RelayCommand(ColourAsGame);
 }

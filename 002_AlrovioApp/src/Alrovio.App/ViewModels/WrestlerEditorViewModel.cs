@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Alrovio.App.Models;
 using Alrovio.App.Services;
 using Alrovio.Core.Model;
 using Alrovio.Core.Pose;

@@ -22,6 +22,114 @@ namespace Alrovio.App.ViewModels;
 /// </summary>
 public partial class MenuScreenPageViewModel : ObservableObject
 {
+    /// <summary>One undo step: the shared file, each screen's file and the pictures taken in but not saved.</summary>
+    private sealed record Snap(string Shared, IReadOnlyDictionary<string, string> Files, IReadOnlyDictionary<string, string> Added)
+    {
+        /// <summary>The whole state as one string, to tell whether anything differs from the saved theme.</summary>
+        public string Key => Shared + "\n" + string.Join("\n", Files.OrderBy(f => f.Key, StringComparer.Ordinal).Select(f => f.Key + "=" + f.Value))
+            + "\n" + string.Join("\n", Added.OrderBy(f => f.Key, StringComparer.Ordinal).Select(f => f.Key + "=" + f.Value));
+    }
+
+    /// <summary>The step with the pictures it uses that were taken out of the folder found at their held copies.</summary>
+    private static Snap Remake(Snap snap, Dictionary<string, string> held)
+    {
+        var uses = Refs(System.Text.Json.Nodes.JsonNode.Parse(snap.Shared)!.AsObject(),
+            snap.Files.Select(f => (f.Key, System.Text.Json.Nodes.JsonNode.Parse(f.Value)!.AsObject())));
+        var added = new Dictionary<string, string>(snap.Added);
+        foreach (var (inMenus, copy) in held)
+            if (uses.Contains(inMenus) && !added.ContainsKey(inMenus)) added[inMenus] = copy;
+        return snap with { Added = added };
+    }
+
+    /// <summary>The files under menus/ a theme state names: its pictures and its fonts.</summary>
+    private static HashSet<string> Refs(System.Text.Json.Nodes.JsonObject shared,
+        IEnumerable<(string Key, System.Text.Json.Nodes.JsonObject Value)> files)
+    {
+        var refs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        void Scan(System.Text.Json.Nodes.JsonObject file, string folder)
+        {
+            if (file["pieces"] is System.Text.Json.Nodes.JsonObject pieces)
+                foreach (var (_, entry) in pieces)
+                    if (MenuThemePictures.Text(entry as System.Text.Json.Nodes.JsonObject, "picture") is { Length: > 0 } picture)
+                        refs.Add(folder + picture);
+        }
+        Scan(shared, "");
+        if (shared["fonts"] is System.Text.Json.Nodes.JsonObject fonts)
+            foreach (var (slot, _) in fonts) refs.Add(MenuThemePictures.Text(fonts, slot));
+        foreach (var (key, value) in files) Scan(value, key + "/");
+        return refs;
+    }
+
+    private static readonly System.Text.Json.JsonSerializerOptions Indented = new() { WriteIndented = true };
+
+    /// <summary>The song box's three lines as the page shows them until other words are typed.</summary>
+    internal static readonly Dictionary<int, string> StartingSamples = new()
+    {
+        [1] = "THE ARTIST", [2] = "THE SONG", [3] = "THE ALBUM",
+    };
+
+    private static readonly Dictionary<int, string> SongLineNames = new()
+    {
+        [1] = "ARTIST", [2] = "SONG", [3] = "ALBUM",
+    };
+
+    /// <summary>The groups of pictures every screen shares, by the names of their GENERAL screens.</summary>
+    private static readonly Dictionary<string, string> GroupNames =
+        MenuCatalogue.Screens.Where(s => s.Group == MenuCatalogue.EveryScreen).ToDictionary(s => s.Key, s => s.Name);
+
+    /// <summary>The headings of the shared groups' words.</summary>
+    private static readonly Dictionary<string, string> WordsRowNames = new()
+    {
+        ["shared-words"] = "SHARED WORDS",
+        ["popups"] = "POPUP WINDOW WORDS",
+        ["buttons"] = "BUTTON WORDS",
+        ["panels"] = "FIGHTER PANEL WORDS",
+    };
+
+    /// <summary>The match's pop-ups: their view, name, the group they are listed under and whether each fighter has
+    /// their own.</summary>
+    private static readonly (string Key, string Name, string Group, bool PerFighter)[] Popups =
+    [
+        ("match-scene-intro", "THE INTRO", "BIG WORDS", false),
+        ("match-scene-fight", "FIGHT!", "BIG WORDS", false),
+        ("match-scene-ko", "K.O.", "BIG WORDS", false),
+        ("match-scene-move", "A MOVE", "FIGHT WORDS", true),
+        ("match-scene-p8-1", "ROPEBREAK", "FIGHT WORDS", false),
+        ("match-scene-pin-count", "PIN COUNT", "FIGHT WORDS", false),
+        ("match-scene-pin", "PIN", "FIGHT WORDS", false),
+        ("match-scene-submit", "SUBMIT", "FIGHT WORDS", false),
+        ("match-prompts", "PROMPTS", "PROMPTS", true),
+        ("match-scene-warning", "WARNING", "WARNINGS", true),
+        ("match-scene-blazin", "BLAZIN'", "BLAZIN'", true),
+        ("match-victory", "VICTORY", "THE END", false),
+        ("match-scene-game-over", "GAME OVER", "THE END", false),
+        ("match-scene-paused", "PAUSED", "PAUSE", false),
+    ];
+
+    /// <summary>The game's own word colours: highlighted, normal and combo lines.</summary>
+    private static readonly (int R, int G, int B) GameYellow = (255, 204, 0);
+    private static readonly (int R, int G, int B) GameWhite = (255, 255, 255);
+    private static readonly (int R, int G, int B) GameCombo = (128, 200, 255);
+
+    /// <summary>Where a piece is drawn: in the view shown, else on the screen given, else wherever the layout shows it;
+    /// the screen it was found on is handed back for the next piece.</summary>
+    private MenuPlace? InScreen(string piece, ref string screenKey)
+    {
+        var key = screenKey;
+        var place = MenuScreenDraw.Places(ViewKey, Screen.Key == "song-box").FirstOrDefault(p => p.Piece == piece)
+            ?? MenuLayout.On(key).FirstOrDefault(p => p.Piece == piece)
+            ?? MenuLayout.Places.FirstOrDefault(p => p.Piece == piece && p.Shown);
+        if (place is not null) screenKey = place.Screen;
+        return place;
+    }
+
+    /// <summary>A place in the view of a piece of the picked row that the view draws, for the picked piece to be
+    /// shown in; null when the view draws none of them.</summary>
+    private MenuPlace? InPlaceOf(string viewKey)
+    {
+        var names = Row?.Pieces.SelectMany(MenuCatalogue.DrawnAs).ToHashSet() ?? [];
+        return MenuScreenDraw.Places(viewKey, Screen.Key == "song-box").FirstOrDefault(p => !p.IsWord && names.Contains(p.Piece));
+    }
 }
 /// <summary>
 /// One menu screen's tab: the name, whether the menu screen is on, whether it

@@ -1,12 +1,7 @@
 using System.Text.Json.Nodes;
 using Alrovio.App.Services;
-using Alrovio.Core.Data;
-using Alrovio.Core.Deathmatch;
-using Alrovio.Core.Dsn;
 using Alrovio.Core.Model;
 using Alrovio.Core.Pose;
-using Alrovio.Core.Scripting;
-using Alrovio.Core.Spec;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -15,62 +10,6 @@ namespace Alrovio.App.ViewModels;
 
 public sealed partial class WrestlerEditorViewModel : ObservableObject
 {
-    [ObservableProperty] private bool _showChecks;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsProfileTab))]
-    [NotifyPropertyChangedFor(nameof(IsFightTab))]
-    [NotifyPropertyChangedFor(nameof(IsMovesetTab))]
-    [NotifyPropertyChangedFor(nameof(IsCombosTab))]
-    private int _tab;
-
-    [ObservableProperty] private bool _showUnused;
-    [ObservableProperty] private bool _askingUnsaved;
-    [ObservableProperty] private string _slotSearch;
-    [ObservableProperty] private string? _copySource;
-    [ObservableProperty] private string _copyText;
-    [ObservableProperty] private ArenaRing _previewArena;
-    [ObservableProperty] private double _previewShake;
-    [ObservableProperty] private CameraShot? _previewShot;
-    [ObservableProperty] private string _previewView;
-    [ObservableProperty] private IReadOnlyList<DrawnWrestler>? _previewDrawn;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowPreviewModels))]
-    private IReadOnlyList<PosedModel>? _previewModels;
-
-    [ObservableProperty] private ViewBox _previewBox;
-    [ObservableProperty] private double _previewFloor;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(PreviewPlayIcon))]
-    private bool _previewPlaying;
-
-    [ObservableProperty] private bool _previewLoop;
-    [ObservableProperty] private bool _previewSound;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowPreviewCard))]
-    private string _previewTitle;
-
-    [ObservableProperty] private string _previewText;
-    [ObservableProperty] private string _previewNote;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(PreviewLengthText))]
-    [NotifyPropertyChangedFor(nameof(PreviewLast))]
-    private int _previewLength;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(PreviewPictureText))]
-    private double _previewPicture;
-
-    [ObservableProperty] private string _groupText;
-    [ObservableProperty] private bool _hasLineStrip;
-    [ObservableProperty] private double _stripScene;
-    [ObservableProperty] private double _stripCue;
-    [ObservableProperty] private double _stripLine;
-
     /// The Moveset tab: the slot sections, then the running-grab pool and the corner attack.
     private List<FieldSection> MovesetSections()
     {

@@ -7,10 +7,8 @@ using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Alrovio.Core;
-using Alrovio.Core.Edit;
 using Alrovio.Core.MoveFormat;
 using Alrovio.Core.Pose;
-using Alrovio.Core.Render;
 using Alrovio.App.Services;
 using Game = Alrovio.Core.MoveFormat.Game;
 namespace Alrovio.App.ViewModels
@@ -342,12 +340,12 @@ namespace Alrovio.App.ViewModels
         /// <summary>Sample pages for screenshots only: selects the saved theme or file the named sample describes before the page is drawn.</summary>
         private async Task ShowMusicSampleAsync(string page)
         {
-            var mode = Han("");
+            var mode = EnvironmentValue("ALROVIO_SHOT_DIALOG");
             if (page is "musicfiles" or "musicsong" or "exportsong")
             {
                 PageIndex = MusicFilesPage;
-                if (Han() is { } file && MusicFiles.Rows.FirstOrDefault(r => r.Name.Equals(file, StringComparison.OrdinalIgnoreCase)) is { } row) MusicFiles.Selected = row;
-                if (Han() is { } batch) MusicFiles.AddFiles(batch.Split(';'));
+                if (EnvironmentValue("ALROVIO_SHOT_MUSICFILE") is { } file && MusicFiles.Rows.FirstOrDefault(r => r.Name.Equals(file, StringComparison.OrdinalIgnoreCase)) is { } row) MusicFiles.Selected = row;
+                if (EnvironmentValue("ALROVIO_SHOT_ADD") is { } batch) MusicFiles.AddFiles(batch.Split(';'));
                 switch (mode)
                 {
                     case "rename": MusicFiles.AskRenameCommand.Execute(null); break;
@@ -359,15 +357,15 @@ namespace Alrovio.App.ViewModels
                 {
                     OpenMusicSong(open.Item, MusicFilesPage);
                     await Task.Delay(1200);
-                    if (Han() is { } seek) MusicSong.SeekTo(double.Parse(seek, System.Globalization.CultureInfo.InvariantCulture));
-                    if (Han() is { } zoom) MusicSong.Zoom = double.Parse(zoom, System.Globalization.CultureInfo.InvariantCulture);
+                    if (EnvironmentValue("ALROVIO_SHOT_SEEK") is { } seek) MusicSong.SeekTo(double.Parse(seek, System.Globalization.CultureInfo.InvariantCulture));
+                    if (EnvironmentValue("ALROVIO_SHOT_ZOOM") is { } zoom) MusicSong.Zoom = double.Parse(zoom, System.Globalization.CultureInfo.InvariantCulture);
                     for (int i = 0; i < 300 && MusicSong.HasNames && MusicSong.BoxMatch == null; i++) await Task.Delay(100);
                 }
                 await Task.Delay(1200);
                 return;
             }
             PageIndex = MusicPage;
-            if (Han() is { } theme && Music.Rows.FirstOrDefault(r => r.Name.Equals(theme, StringComparison.OrdinalIgnoreCase)) is { } row2) Music.Selected = row2;
+            if (EnvironmentValue("ALROVIO_SHOT_MUSIC") is { } theme && Music.Rows.FirstOrDefault(r => r.Name.Equals(theme, StringComparison.OrdinalIgnoreCase)) is { } row2) Music.Selected = row2;
             switch (mode)
             {
                 case "rename": Music.AskRenameCommand.Execute(null); break;
@@ -378,15 +376,15 @@ namespace Alrovio.App.ViewModels
             else if (page == "musictheme" && Music.Selected is { } selected)
             {
                 OpenMusicTheme(selected.Item);
-                if (Han() is { } key) MusicTheme.PickKey(key);
-                if (Han() == "changed") MusicTheme.OnlyChanged = true;
+                if (EnvironmentValue("ALROVIO_SHOT_KEY") is { } key) MusicTheme.PickKey(key);
+                if (EnvironmentValue("ALROVIO_SHOT_FILTER") == "changed") MusicTheme.OnlyChanged = true;
                 if (mode == "choose") MusicTheme.ChooseCommand.Execute(null);
-                if (Han() == "box")
+                if (EnvironmentValue("ALROVIO_SHOT_BOX") == "box")
                     for (int i = 0; i < 300 && MusicTheme.BoxMatch == null; i++) await Task.Delay(100);
             }
             else if (page == "addmusic" && Music.Selected is { } themed)
             {
-                if (Han() is { } pick) Project = pick;
+                if (EnvironmentValue("ALROVIO_SHOT_PROJECT") is { } pick) Project = pick;
                 AddMenuTheme.Open(themed.Item);
             }
             else if (page == "exportmusic" && Music.Selected is { } shared) Share.OpenExport(shared.Item);

@@ -319,11 +319,11 @@ public partial class MenuScreenPageViewModel : ObservableObject
 				var text = what + ": " + w;
 				if (w.StartsWith("Too wide") || w.StartsWith("Runs off"))
 				{
-					LookChecks.Add(new ArenaCheck($"{what}: {w.ToLowerInvariant()[..1]}{w[1..]}, so part of it isn't seen.", fix: false));
+					LookChecks.Add(new ArenaCheck($"{what}: {w.ToLowerInvariant()[..1]}{w[1..]}, so part of it isn't seen.", Fix: false));
 				}
 				else
 				{
-					FixChecks.Add(new ArenaCheck(text, fix: true));
+					FixChecks.Add(new ArenaCheck(text, Fix: true));
 				}
 			}
 		}

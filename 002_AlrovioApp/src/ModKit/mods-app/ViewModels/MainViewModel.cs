@@ -32,6 +32,17 @@ public partial class MainViewModel : ObservableObject
     public const int MusicThemePage = 26;
     public const int MusicFilesPage = 27;
     public const int MusicSongPage = 28;
+    public const int AnimationsPage = 0;
+    public const int LinkedPage = 1;
+    public const int SettingsPage = 2;
+    public const int EditorPage = 4;
+    public const int WrestlersPage = 5;
+    public const int WrestlerEditorPage = 6;
+    public const int RosterPage = 7;
+    public const int RosterEditorPage = 8;
+    public const int ModelsPage = 9;
+    public const int PicturesPage = 10;
+    public const int ImportMusicPage = MusicFilesPage;
     public const int DefaultAttacker = 0;
     public const int DefaultReceiver = 9;
     public const double MinVolume = 0.05;
@@ -48,9 +59,9 @@ public partial class MainViewModel : ObservableObject
         Wrestlers = new WrestlersViewModel(this);
         Roster = new RosterViewModel(this);
         Models = new ModelsViewModel(this);
-        Pictures = new PicturesViewModel(this, standStagePictures: false);
+        Pictures = new PicturesViewModel(this, stages: false);
         Arenas = new ArenasViewModel(this);
-        StagePictures = new PicturesViewModel(this, standStagePictures: true);
+        StagePictures = new PicturesViewModel(this, stages: true);
         FlyIns = new FlyInsViewModel(this);
         ArenaModels = new ArenaModelsViewModel(this);
         Sounds = new SoundsViewModel(this);
@@ -139,18 +150,12 @@ public partial class MainViewModel : ObservableObject
 
     private Skeleton? _skeleton;
     private GameRanges? _ranges;
-    private Task<IReadOnlyList<GameAttire>>? _gameAttires;
     private Task<MenuGamePictures>? _menuPictures;
     private MenuThemeDrawings? _themeDrawings;
     private int _pageDraws;
     private Task? _matchPicture;
     private string? _standardBackdropFrom;
-    private Task<IReadOnlyList<AttireChoice>>? _attires;
-    private (int, int)? _standingFor;
-    private Task<IReadOnlyList<PosedModel>>? _standing;
-    private Task<SoundLibrary>? _sounds;
 
-    private readonly Dictionary<(SelectPictureKind, int), Bitmap> _gamePictures = new();
     private readonly Dictionary<(SelectPictureKind, int), Task<int[]>> _gamePixels = new();
     private readonly Dictionary<(SelectPictureKind, int), (int, int)> _gameSizes = new();
     private readonly Dictionary<string, Task<int[]>> _menuPixels = new();
@@ -340,6 +345,9 @@ public partial class MainViewModel : ObservableObject
     private string? _project;
 
     private bool _fillingProjects;
+
+    /// <summary>The folder of the picked project where that kind's artwork goes.</summary>
+    public string ArtworkFolder(string kind) => Path.Combine(ProjectSaver.RootOf(Link!), Project!, kind);
 
     /// <summary>Reads the recomp's projects again and keeps the picked one, or the one kept in
     /// the settings, when it is still there.</summary>

@@ -15,6 +15,9 @@ public static class MenuThemeLibrary
     public const string Category = "Menus";
     public const int Format = 1;
 
+    /// <summary>The folder key that stands for the menus folder itself rather than a folder under it.</summary>
+    public const string Common = "common";
+
     private static readonly JsonSerializerOptions Indented = new()
     {
         WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
