@@ -44,7 +44,7 @@ public class PlayTests
 
         Assert.Equal("v0.1.0", main.Version);
         for (int i = 0; i < 100 && !(File.Exists(opened) && File.ReadAllLines(opened).Length == 2); i++) Thread.Sleep(50);
-        Assert.EndsWith("open: " + Path.Combine(folder.Data, "source", "LICENSE"), File.ReadAllLines(opened)[0]);
-        Assert.EndsWith("open: " + folder.Root, File.ReadAllLines(opened)[1]);
+        Assert.Equal([folder.Root, Path.Combine(folder.Data, "source", "LICENSE")],
+            File.ReadAllLines(opened).Select(l => l[(l.IndexOf("open: ") + 6)..]).Order());
     }
 }

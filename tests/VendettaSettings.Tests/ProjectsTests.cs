@@ -15,9 +15,12 @@ public class ProjectsTests
         projects.DialogName = "Mine";
         projects.CopySave = true;
         projects.SaveSource = projects.SaveSources.First(s => s.Key == "");
+        projects.NewPicturePath = Path.Combine(Stand.Repo, "003_VendettaSettings", "Assets", "icon.png");   // as the picker leaves it
         projects.ConfirmCommand.Execute(null);
         Assert.Equal("Mine", GameSettings.LoadProject(folder.SettingsPath));
-        Assert.True(Projects.List(folder).Single(p => p.Name == "Mine").HasSave);
+        var mine = Projects.List(folder).Single(p => p.Name == "Mine");
+        Assert.True(mine.HasSave);
+        Assert.Equal(Path.Combine(mine.Folder, "picture.png"), mine.Picture);
 
         projects.CopyCommand.Execute(null);
         projects.ConfirmCommand.Execute(null);

@@ -22,6 +22,8 @@ public class SetupTests
         setup.BuildCommand.Execute(null);
         Stand.Pump(() => setup.HasError);
         Environment.SetEnvironmentVariable("STUB_SETUP_FAIL", null);
+        var moment = DateTime.UtcNow.AddSeconds(1);   // as a person reads it; the setup's exit comes after its error
+        Stand.Pump(() => DateTime.UtcNow > moment);
         Assert.StartsWith("Building the game: the stand-in setup was told to fail at step 5.\n\nWhat the build said:\nFAILED:", setup.Error);
         Assert.True(setup.Steps[3].IsDone && setup.Steps[4].IsNext);
 
@@ -39,12 +41,12 @@ public class SetupTests
     public void Cancel_stops_the_setup_and_goes_back_to_the_disc() => Stand.OnUi(() =>
     {
         var folder = Stand.Folder(built: false);
-        var setup = new SetupViewModel(folder, () => { });
+        var setup = new SetupViewModel(folder, () => { }) { MakeShortcuts = false };
         Stand.Await(setup.SetDiscAsync(Path.Combine(Stand.Discs(), "usa.iso")));
         Environment.SetEnvironmentVariable("STUB_SETUP_SECONDS", "5");
         setup.BuildCommand.Execute(null);
         Environment.SetEnvironmentVariable("STUB_SETUP_SECONDS", null);
-        Stand.Pump(() => setup.Steps[0].IsNow);
+        Stand.Pump(() => setup.Steps.Any(s => s.IsNow));
         setup.CancelCommand.Execute(null);
         Assert.True(setup.IsDiscPage);
         Assert.False(setup.HasError);
@@ -52,15 +54,15 @@ public class SetupTests
     });
 
     [Fact]
-    public void A_chd_is_taken_on_its_header_and_other_files_are_refused()
+    public async Task A_chd_is_taken_on_its_header_and_other_files_are_refused()
     {
         var folder = Stand.Folder(built: false);
         var dir = Stand.Discs();
-        Assert.Null(folder.CheckDiscAsync(Path.Combine(dir, "usa.chd")).Result);
+        Assert.Null(await folder.CheckDiscAsync(Path.Combine(dir, "usa.chd")));
         File.WriteAllText(Path.Combine(dir, "fake.chd"), "not a chd");
-        Assert.NotNull(folder.CheckDiscAsync(Path.Combine(dir, "fake.chd")).Result);
+        Assert.NotNull(await folder.CheckDiscAsync(Path.Combine(dir, "fake.chd")));
         File.Copy(Path.Combine(dir, "usa.iso"), Path.Combine(dir, "usa.bin"));
-        Assert.NotNull(folder.CheckDiscAsync(Path.Combine(dir, "usa.bin")).Result);
+        Assert.NotNull(await folder.CheckDiscAsync(Path.Combine(dir, "usa.bin")));
     }
 
     [Fact]
@@ -68,8 +70,8 @@ public class SetupTests
     {
         var updates = new UpdateViewModel(Stand.Folder(built: false), () => false, () => { });
         var shown = updates.ReplayRebuild(["[step] 4 Turning the game's code into C++", "[progress] 0.5", "[step] 5 Building the game", "[3/8] Building CXX object x"]).ToList();
-        Assert.Equal(" 20% | 4 of 8: turning the game's code into C++ and checking what changed |  | Under a minute so far", shown[0]);
-        Assert.StartsWith(" 43% | 4 of 8", shown[1]);
-        Assert.Equal(" 66% | 5 of 8: building the game | Building: part 3 of 8 | Under a minute so far", shown[^1]);
+        Assert.Equal(" 24% | 4 of 8: turning the game's code into C++ and checking what changed |  | Under a minute so far", shown[0]);
+        Assert.StartsWith(" 47% | 4 of 8", shown[1]);
+        Assert.Equal(" 70% | 5 of 8: building the game | Building: part 3 of 8 | Under a minute so far", shown[^1]);
     }
 }

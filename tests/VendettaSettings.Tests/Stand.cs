@@ -17,9 +17,20 @@ internal static class Stand
     private static string FindRepo([System.Runtime.CompilerServices.CallerFilePath] string file = "") =>
         Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", ".."));
 
+    /// <summary>Where the tests' folders go; the last run's are cleared first.</summary>
+    private static readonly string Scratch = Clear(Path.Combine(Path.GetTempPath(), "vendetta-tests"));
+
+    private static string Clear(string dir)
+    {
+        if (Directory.Exists(dir)) Directory.Delete(dir, recursive: true);
+        // no test asks the real feed: a feed that isn't there, until a test starts the stand-in
+        Environment.SetEnvironmentVariable("VENDETTA_UPDATE_URL", "http://127.0.0.1:9/latest.json");
+        return dir;
+    }
+
     public static string Temp()
     {
-        var dir = Path.Combine(Path.GetTempPath(), "vendetta-tests", Guid.NewGuid().ToString("N")[..8]);
+        var dir = Path.Combine(Scratch, Guid.NewGuid().ToString("N")[..8]);
         Directory.CreateDirectory(dir);
         return dir;
     }

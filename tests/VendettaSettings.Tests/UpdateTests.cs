@@ -32,13 +32,13 @@ public class UpdateTests
     });
 
     [Fact]
-    public void An_update_cut_off_in_its_rebuild_carries_on_from_the_journal()
+    public async Task An_update_cut_off_in_its_rebuild_carries_on_from_the_journal()
     {
         var folder = Stand.Folder(built: true);
         using (Stand.Feed(folder))
         {
-            var release = Updater.CheckAsync().Result!;
-            Updater.DownloadAsync(release, Updater.ZipPath(folder), (_, _) => { }, CancellationToken.None).Wait();
+            var release = (await Updater.CheckAsync())!;
+            await Updater.DownloadAsync(release, Updater.ZipPath(folder), (_, _) => { }, CancellationToken.None);
             Updater.Apply(folder, Updater.ZipPath(folder), release, _ => { });
         }
         Stand.OnUi(() => CarriesOn(folder));
@@ -56,14 +56,14 @@ public class UpdateTests
     }
 
     [Fact]
-    public void A_download_that_doesnt_match_its_digest_never_reaches_the_game()
+    public async Task A_download_that_doesnt_match_its_digest_never_reaches_the_game()
     {
         var folder = Stand.Folder(built: true);
         using var feed = Stand.Feed(folder, "--bad-digest");
-        var release = Updater.CheckAsync().Result!;
-        var error = Assert.Throws<AggregateException>(() =>
-            Updater.DownloadAsync(release, Updater.ZipPath(folder), (_, _) => { }, CancellationToken.None).Wait()).InnerException;
-        Assert.Equal("damaged", Assert.IsType<UpdateException>(error).Kind);
+        var release = (await Updater.CheckAsync())!;
+        var error = await Assert.ThrowsAsync<UpdateException>(() =>
+            Updater.DownloadAsync(release, Updater.ZipPath(folder), (_, _) => { }, CancellationToken.None));
+        Assert.Equal("damaged", error.Kind);
         Assert.False(File.Exists(Updater.ZipPath(folder)));
     }
 }

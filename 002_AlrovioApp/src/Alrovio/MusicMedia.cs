@@ -90,7 +90,7 @@ public static unsafe partial class MusicMedia
     }
 
     /// One peak byte per slice of the song, 0..255.
-    public static byte[] Peaks(short[] stereo, int count)
+    public static byte[] Peaks(short[] stereo, int count = 2000)
     {
         var made = new byte[count];
         int n = stereo.Length / 2;

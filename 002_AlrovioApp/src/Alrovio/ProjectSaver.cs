@@ -124,7 +124,7 @@ public static class ProjectSaver
         PlanFor(item.Name, project, id, ProblemWith(item));
 
     /// <summary>The same, by name and with a problem found already.</summary>
-    public static Plan PlanFor(string name, GameProject project, string id, string? problem)
+    public static Plan PlanFor(string name, GameProject project, string id, string? problem = null)
     {
         var existing = Copies(project).FirstOrDefault(c => c.Id == id);
         string safe = ModExport.SafeName(name);

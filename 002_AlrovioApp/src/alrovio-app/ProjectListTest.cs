@@ -136,7 +136,7 @@ public static class ProjectListTest
         ProjectList made = result1.List;
 
         ok(made.Slots.Count == 1 && made.Slots[0].Wrestler == "S-WORD"
-               && made.Slots[0].Attires.SequenceEqual([
+               && made.Slots[0].Places.SequenceEqual([
                       SlotPlace.Of("katana", "wrestlers/KATANA", 1),
                       SlotPlace.Of("katana", "wrestlers/KATANA", 2)]),
             "S-WORD's slot: the mod's attire in his one place, and the attire it adds");

@@ -30,13 +30,13 @@ public static class SlotRules
     public static void Set(ProjectList list, string wrestler, IReadOnlyList<SlotPlace> places, int attires)
     {
         list.HasRoster = true;
-        var at = list.Slots.FindIndex(s => s.Name.Equals(wrestler, StringComparison.OrdinalIgnoreCase));
+        var at = list.Slots.FindIndex(s => s.Wrestler.Equals(wrestler, StringComparison.OrdinalIgnoreCase));
         if (IsGamesOwn(places, attires))
         {
             if (at >= 0) list.Slots.RemoveAt(at);
             return;
         }
-        if (at >= 0) list.Slots[at] = (list.Slots[at].Name, [.. places]);
+        if (at >= 0) list.Slots[at] = (list.Slots[at].Wrestler, [.. places]);
         else list.Slots.Add((wrestler, [.. places]));
     }
 

@@ -112,6 +112,7 @@ public partial class WrestlerEditorViewModel : ObservableObject
         Item = item;
         _doc = WrestlerLibrary.Load(item);
         _savedText = _doc.ToJsonString();
+        _lastDoc = _savedText;
         Build();
         Recheck();
         StartPreviewAsync();
@@ -179,6 +180,7 @@ public partial class WrestlerEditorViewModel : ObservableObject
 
     private void Changed()
     {
+        _lastDoc = _doc.ToJsonString();
         Recheck();
         RefreshPreview();
         foreach (var name in new[] { nameof(Dirty), nameof(SavedText), nameof(CanUndo), nameof(CanRedo), nameof(Title) })

@@ -11,17 +11,17 @@ namespace Alrovio.App.Services;
 // drawer gets from its selection, and what another mod brought in, turning off.
 public static class ProjectInstall
 {
-    public static (string? Error, string ModId, string Folder) Wrestler(ToolHome home, GameProject project,
-        RosterWrestler item, string author, bool again = false)
+    public static (string? Failed, string ModId, string Folder) Wrestler(ToolHome home, GameProject project,
+        RosterWrestler item, string author, bool refresh = false)
     {
         var id = RosterMod.IdFor(item, author);
         var folder = "wrestlers/" + ModExport.SafeName(item.Name);
         var copy = ProjectSaver.Copies(project).FirstOrDefault(c => c.Id == id);
-        if (again || copy is null || !Directory.Exists(Path.Combine(copy.Folder, folder)) || ToolsIsNewer(home, item, id, author, copy))
+        if (refresh || copy is null || !Directory.Exists(Path.Combine(copy.Folder, folder)) || ToolsIsNewer(home, item, id, author, copy))
         {
             var plan = ProjectSaver.PlanFor(item.Name, project, id);
-            var made = RosterMod.Mod(home, item, id, author, ProjectSaver.NextVersion(plan));
-            var error = ProjectSaver.SaveFiles(plan, made.ModJson, made.Files, item.Name);
+            var made = RosterMod.Mod(home, item, id, author, ProjectSaver.NextVersion(plan), null);
+            var error = ProjectSaver.SaveFiles(plan, made.MainFile, made.Files, item.Name);
             if (error is not null)
             {
                 return (error, id, folder);
@@ -53,7 +53,7 @@ public static class ProjectInstall
     {
         try
         {
-            var made = RosterMod.Mod(home, item, id, author, copy.Version);
+            var made = RosterMod.Mod(home, item, id, author, copy.Version, null);
             return IsNewer(made.Files, copy.Folder);
         }
         catch
@@ -93,7 +93,7 @@ public static class ProjectInstall
         return false;
     }
 
-    public static (string? Error, string? ModId) Theme(MainViewModel main, GameProject project, object theme)
+    public static (string? Failed, string? ModId) Theme(MainViewModel main, GameProject project, object theme)
     {
         var author = main.Author;
         try
@@ -107,7 +107,7 @@ public static class ProjectInstall
                     var id = MenuThemeLibrary.IdFor(menu, author);
                     var plan = ProjectSaver.PlanFor(menu.Name, project, id);
                     var made = MenuThemeLibrary.Mod(menu, id, author, ProjectSaver.NextVersion(plan));
-                    return (ProjectSaver.SaveFiles(plan, made.ModJson, made.Files, menu.Name), id);
+                    return (ProjectSaver.SaveFiles(plan, made.Item1, made.Item2, menu.Name), id);
                 }
                 case VideoThemeItem video:
                 {
@@ -119,7 +119,7 @@ public static class ProjectInstall
                     var id = VideoThemeLibrary.IdFor(video, author);
                     var plan = ProjectSaver.PlanFor(video.Name, project, id);
                     var made = VideoThemeLibrary.Mod(main.Home, main.Link, video, id, author, ProjectSaver.NextVersion(plan));
-                    return (ProjectSaver.SaveFiles(plan, made.ModJson, made.Files, video.Name), id);
+                    return (ProjectSaver.SaveFiles(plan, made.Item1, made.Item2, video.Name), id);
                 }
                 case MusicThemeItem music:
                 {
@@ -131,7 +131,7 @@ public static class ProjectInstall
                     var id = MusicThemeLibrary.IdFor(music, author);
                     var plan = ProjectSaver.PlanFor(music.Name, project, id);
                     var made = MusicThemeLibrary.Mod(main.Home, main.Link, music, id, author, ProjectSaver.NextVersion(plan));
-                    return (ProjectSaver.SaveFiles(plan, made.ModJson, made.Files, music.Name), id);
+                    return (ProjectSaver.SaveFiles(plan, made.Item1, made.Item2, music.Name), id);
                 }
                 default:
                     return ("That isn't a theme.", null);
@@ -148,7 +148,7 @@ public static class ProjectInstall
     {
         try
         {
-            using var made = ArenaMod.Mod(main.Home, null, item, id, main.Author, copy.Version);
+            using var made = ArenaMod.Mod(main.Home, null, item, id, main.Author, copy.Version, null);
             return IsNewer(made.Files, copy.Folder);
         }
         catch
@@ -157,13 +157,13 @@ public static class ProjectInstall
         }
     }
 
-    public static async System.Threading.Tasks.Task<(string? Error, string ModId, string Folder)> ArenaAsync(
-        MainViewModel main, GameProject project, ArenaItem item, bool again = false)
+    public static async System.Threading.Tasks.Task<(string? Failed, string ModId, string Folder)> ArenaAsync(
+        MainViewModel main, GameProject project, ArenaItem item, bool refresh = false)
     {
         var id = ArenaMod.IdFor(item, main.Author);
         var folder = "arenas/" + ModExport.SafeName(item.Name);
         var copy = ProjectSaver.Copies(project).FirstOrDefault(c => c.Id == id);
-        if (!again && copy is not null && Directory.Exists(Path.Combine(copy.Folder, folder)) && !ArenaIsNewer(main, item, id, copy))
+        if (!refresh && copy is not null && Directory.Exists(Path.Combine(copy.Folder, folder)) && !ArenaIsNewer(main, item, id, copy))
         {
             ProjectSaver.TurnOnCopy(project, copy);
             return (null, id, folder);
@@ -180,7 +180,7 @@ public static class ProjectInstall
         {
             var plan = ProjectSaver.PlanFor(item.Name, project, id);
             using var made = ArenaMod.Mod(main.Home, landing, item, id, main.Author,
-                ProjectSaver.NextVersion(plan));
+                ProjectSaver.NextVersion(plan), null);
             var error = ProjectSaver.SaveFiles(plan, made.ModJson, made.Files, item.Name);
             return (error, id, folder);
         }

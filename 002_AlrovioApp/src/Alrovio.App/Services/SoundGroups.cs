@@ -59,7 +59,7 @@ public static class SoundGroups
                 groups.Add(new SoundGroup("Background loops",
                     "all match long, blended as the crowd gets louder",
                     singles.Select(x => x.Item1).ToList(),
-                    InNoise: true, Labels: singles.Select(x => x.Item2).ToList()));
+                    InNoise: true, Names: singles.Select(x => x.Item2).ToList()));
             }
             if (bed.CalmShouts.Count > 0)
             {
@@ -77,7 +77,7 @@ public static class SoundGroups
             {
                 groups.Add(new SoundGroup("Extra loops", "under the background loops",
                     blends.Select(x => x.Item1).ToList(), InNoise: true,
-                    Labels: blends.Select(x => x.Item2).ToList()));
+                    Names: blends.Select(x => x.Item2).ToList()));
             }
         }
         else if (the.Count > 0)

@@ -39,10 +39,10 @@ public sealed partial class VideoPlayback : ObservableObject, IDisposable
     bool _useA, _showNext;
     byte[] _bytes = new byte[32768];
 
-    public VideoPlayback(Func<IVideoSource> open, VideoInfo info, int width = 640)
+    public VideoPlayback(Func<IVideoSource> open, VideoInfo info, int stillWidth = 640)
     {
         _open = open;
-        _width = width;
+        _width = stillWidth;
         Info = info;
         Duration = info.Seconds;
     }

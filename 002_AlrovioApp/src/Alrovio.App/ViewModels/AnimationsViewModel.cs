@@ -269,7 +269,7 @@ public partial class AnimationsViewModel : ObservableObject
     private void AskDelete()
     {
         DeleteUsers = Selected == null ? ""
-            : string.Join("\n", UsedByList.OfAnimation(_main.Home, Selected.Item).Profiles);
+            : string.Join("\n", UsedByList.OfAnimation(_main.Home, Selected.Item).Names);
         Dialog = DialogKind.Delete;
     }
 

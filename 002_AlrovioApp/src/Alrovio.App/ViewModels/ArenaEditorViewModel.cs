@@ -97,7 +97,7 @@ public partial class ArenaEditorViewModel : ObservableObject
         _savedParts = item.Parts;
         _model = ArenaModelLibrary.Find(main.Home, item.Parts.Model);
         _modelKey = item.Parts.Model;
-        View = new ArenaViewState(main, editing: true);
+        View = new ArenaViewState(main, true);
         // The sides the view is drawn with, redrawn when the Ring changes.
         _shownSides = item.Parts.Sides;
         if (GameModel >= 0) View.ShowGame(GameModel);
@@ -676,27 +676,27 @@ public partial class ArenaEditorViewModel : ObservableObject
         if (HasModel && (_model == null || Facts != null))
         {
             if (Parts.Sides == 6 && ModelSides != 6)
-                Add(new("Ring: it is 6 SIDES, but the model's ring is square, so the fight's walls, corners and ropes follow six sides while the posts and mat drawn are square: pick a six-sided model, or set the Ring to 4 SIDES.", fix: false));
+                Add(new("Ring: it is 6 SIDES, but the model's ring is square, so the fight's walls, corners and ropes follow six sides while the posts and mat drawn are square: pick a six-sided model, or set the Ring to 4 SIDES.", Fix: false));
             else if (Parts.Sides == 4 && ModelSides == 6)
-                Add(new("Ring: the model's ring has 6 sides, but the Ring is 4 SIDES, so the fight keeps the original square ring: set the Ring to 6 SIDES.", fix: false));
+                Add(new("Ring: the model's ring has 6 sides, but the Ring is 4 SIDES, so the fight keeps the original square ring: set the Ring to 6 SIDES.", Fix: false));
         }
         if (Name.Trim().Length == 0) Add(new("Name: type the arena's name."));
         if (FlyInIsTool)
         {
             var fly = FlyInLibrary.Find(_main.Home, Parts.FlyIn!);
             if (fly == null)
-                Add(new("Fly-in: " + Parts.FlyIn + " isn't in Fly-ins any more: the arena gets the fly-in of the arena it was made from.", fix: false));
+                Add(new("Fly-in: " + Parts.FlyIn + " isn't in Fly-ins any more: the arena gets the fly-in of the arena it was made from.", Fix: false));
             else if (fly.Camera == null)
-                Add(new($"Fly-in: {fly.Name} can't be read ({fly.CameraProblem}): the arena gets the fly-in of the arena it was made from.", fix: false));
+                Add(new($"Fly-in: {fly.Name} can't be read ({fly.CameraProblem}): the arena gets the fly-in of the arena it was made from.", Fix: false));
         }
         LightChecks(Add);
         if (SoundIsTool)
         {
             var set = SoundSetLibrary.Find(_main.Home, Parts.Sounds!);
             if (set == null)
-                Add(new("Sound set: " + Parts.Sounds + " isn't in Sounds any more: the arena gets the sounds of the arena it was made from.", fix: false));
+                Add(new("Sound set: " + Parts.Sounds + " isn't in Sounds any more: the arena gets the sounds of the arena it was made from.", Fix: false));
             else if (set.Pieces == null)
-                Add(new($"Sound set: {set.Name} can't be read ({set.PiecesProblem}): the arena gets the sounds of the arena it was made from.", fix: false));
+                Add(new($"Sound set: {set.Name} can't be read ({set.PiecesProblem}): the arena gets the sounds of the arena it was made from.", Fix: false));
         }
         // Each stage picture: a standard arena's must be in the linked game, a stored one must be
         // there and usable.
@@ -707,12 +707,12 @@ public partial class ArenaEditorViewModel : ObservableObject
             if (StandardArenas.IsKey(key))
             {
                 if (StandardArenas.PictureFile(StandardArenas.NameOf(key), kind) == null)
-                    Add(new($"Choose Stage: the {label.ToLowerInvariant()} is the recomp's {key[("standard:").Length..]}'s, which isn't in the linked game: choose another, or none.", fix: false));
+                    Add(new($"Choose Stage: the {label.ToLowerInvariant()} is the recomp's {key[("standard:").Length..]}'s, which isn't in the linked game: choose another, or none.", Fix: false));
                 continue;
             }
             var name = "the " + label.ToLowerInvariant();
-            if (PictureLibrary.Find(_main.Home, key) is not { } item) Add(new($"Choose Stage: {name}, {Path.GetFileName(key)}, isn't in Stage pictures any more: choose another, or none.", fix: false));
-            else if (PictureLibrary.ProblemOf(name, item) is { } problem) Add(new("Choose Stage: " + problem, fix: false));
+            if (PictureLibrary.Find(_main.Home, key) is not { } item) Add(new($"Choose Stage: {name}, {Path.GetFileName(key)}, isn't in Stage pictures any more: choose another, or none.", Fix: false));
+            else if (PictureLibrary.ProblemOf(name, item) is { } problem) Add(new("Choose Stage: " + problem, Fix: false));
         }
         foreach (var n in new[] { nameof(ChecksOk), nameof(ChecksFix), nameof(ChecksLook), nameof(HasLookChecks), nameof(ChecksText), nameof(FixHeading), nameof(LookHeading) }) OnPropertyChanged(n);
     }
@@ -1503,7 +1503,7 @@ public partial class ArenaEditorViewModel : ObservableObject
     {
         if (Facts == null) return;
         if (_lights == null)
-            add(new("Lights: the model has none of its own (its part −2), so " + MadeFrom + "'s are used: Start from another arena's to change them.", fix: false));
+            add(new("Lights: the model has none of its own (its part −2), so " + MadeFrom + "'s are used: Start from another arena's to change them.", Fix: false));
         int sets = _lights?.Sets.Count ?? ArenaLightsFile.GameSets(Facts.Venue);
         foreach (var (n, people) in _crowdSets.Where(kv => kv.Key >= sets).OrderBy(kv => kv.Key))
             add(new(_lights != null

@@ -49,7 +49,7 @@ public partial class ArenasViewModel : ObservableObject
         {
             try
             {
-                var r = new ArenaViewState(_main, interactive: false, recordUsage: false);
+                var r = new ArenaViewState(_main, false, false);
                 r.ShowArena(row.Item);
                 row.Thumb = await ArenaThumb.MakeAsync(r, null, 320, 180);
             }
@@ -109,7 +109,7 @@ public partial class ArenasViewModel : ObservableObject
     private ArenaRow? _selected;
 
     private ArenaViewState? _view;
-    public ArenaViewState View => _view ??= new ArenaViewState(_main, interactive: false, recordUsage: true);
+    public ArenaViewState View => _view ??= new ArenaViewState(_main, false, true);
 
     partial void OnSelectedChanged(ArenaRow? value)
     {
@@ -147,7 +147,7 @@ public partial class ArenasViewModel : ObservableObject
             {
                 What = "",
                 Names = Array.Empty<string>(),
-                EmptyHeading = ArenaMod.MadeForWords(model, madeOn: true),
+                EmptyHeading = ArenaMod.MadeForWords(model, capital: true),
             });
         UsedBy.Show(groups.ToArray());
     }

@@ -34,7 +34,7 @@ public sealed partial class AttireCardRow : ObservableObject
 
     public string Story { get; init; } = "";
 
-    public string Warn { get; init; } = "";
+    public string Warn { get; set; } = "";
 
     /// <summary>
     ///     Off on a program Open's new profile, rows there swap their Name for "New" and leave Story empty.
@@ -66,7 +66,7 @@ public sealed partial class AttireCardRow : ObservableObject
     /// <summary>
     ///     The pack whose off state the warning's button starts on, null without one.
     /// </summary>
-    public InstalledCopy? FixCopy { get; init; }
+    public InstalledCopy? FixCopy { get; set; }
 
     public string FixText => FixCopy is null ? "" : $"Turn on {FixCopy.Name.ToUpperInvariant()}";
 

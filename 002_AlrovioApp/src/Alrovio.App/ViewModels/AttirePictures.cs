@@ -11,12 +11,12 @@ public static class AttirePictures
     /// <summary>Which of an attire's faces a picture key names.</summary>
     public static SelectPictureKind Of(PictureKind kind) => kind switch
     {
-        PictureKind.Render => SelectPictureKind.Model,
+        PictureKind.Render => SelectPictureKind.Render,
         PictureKind.Icon => SelectPictureKind.Icon,
         PictureKind.StagePicture => SelectPictureKind.StagePicture,
         PictureKind.StageThumbnail => SelectPictureKind.StageThumbnail,
         PictureKind.StageName => SelectPictureKind.StageName,
-        _ => SelectPictureKind.LargeIcon,
+        _ => SelectPictureKind.Logo,
     };
 
     /// <summary>The picture a key names, from what is already at hand: the game's copy for a game pick, a

@@ -34,7 +34,7 @@ public partial class EditorViewModel
     /// <summary>Write <paramref name="pose"/> into the posed role at the current key frame as
     /// one undoable edit. With <paramref name="mirrorHands"/> the pose word at that frame is
     /// mirrored too. A refused frame or an unreadable clip leaves a message instead.</summary>
-    private void PutPose(PoseCopy pose, string what, bool mirrorHands)
+    private void PutPose(PoseCopy pose, string what, bool mirrorHands = false)
     {
         if (!IsPoseTab || PosedRole() is not { } role || role.Index >= Part.Roles.Count)
             return;
@@ -103,7 +103,7 @@ public partial class EditorViewModel
         Vec3d ray = EditPose.Norm(cam.Forward + cam.Right * ((x - cam.CentreX) / cam.Focal)
                                   - cam.Up * ((y - cam.CentreY) / cam.Focal));
         bool hips = _poseBone == 1;
-        var from = _poseStart.ToWorld(ep.Point(BodyParts.Limb(_poseBone)?.Pivot ?? _poseBone));
+        var from = _poseStart.ToWorld(ep.Point(BodyParts.Limb(_poseBone)?.A ?? _poseBone));
         var no = new Vec3d(cam.Forward.X, 0, cam.Forward.Z);
         if (hips && _poseHandle == PoseHandle.Lift && no.Length < 0.3)
             return null;
@@ -240,7 +240,7 @@ public partial class EditorViewModel
             double f = Timing.FrameAt(p, r.Speed, r.Loop && Loop, r.LastFrame, AsInGame);
             var start = Animation.StartAt(i, f);
             var body = start.ToWorld(PoseEngine.Pose(_skeleton, r.Clip, f).Point(1));
-            var mode = pair && f <= PushedUntil(r.Index) ? RingPush.Mode.Chase : RingPush.Mode.Stop;
+            var mode = pair && f <= PushedUntil(r.Index) ? RingPush.Mode.Pair : RingPush.Mode.Alone;
             return (body, start.Anchor, mode);
         }, null);
         PushNote = Note(first, through);
@@ -254,7 +254,7 @@ public partial class EditorViewModel
     {
         var chain = Chain;
         bool pair = chain.Chains.Count >= 2 && Part.Roles.Count >= 2;
-        var scenarios = chain.Scenarios.Select(s => s.BranchIndex).ToHashSet();
+        var scenarios = chain.Scenarios.Select(s => s.After).ToHashSet();
         var (push, first, through) = RingPush.Run(chain.Chains.Count, chain.Length, (i, p) =>
         {
             var track = chain.Chains[i];

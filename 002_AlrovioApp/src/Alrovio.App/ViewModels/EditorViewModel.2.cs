@@ -7,8 +7,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
-using Alrovio.App.Controls;
-using Alrovio.App.Emulation;
 using Alrovio.App.Services;
 using Alrovio.Core.MoveFormat;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -21,6 +19,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
 {
     private void BuildSections()
     {
+        var role = Math.Clamp(RoleIndex, 0, Math.Max(0, Part.Roles.Count - 1));
         var b = new FieldBuilder(EditValue, Change, _endingWords, () => FrameMax, (i) => FrameMax = i, ShowUnused)
         {
             Stats = _main.Stats,
@@ -29,14 +28,13 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
             Listen = Listen,
             HeardOn = FloorChoice,
             SetHeardOn = (k) => FloorChoice = k,
+            HeardAs = Part.Type is "intro" or "victory" or "taunt" ? (AttireForRole(role)?.ToString() ?? "")
+                : AttackerAttire is { } at && ReceiverAttire is { } rt ? $"{at} (the attacker's), {rt} (the receiver's)" : "",
+            HeardAsOne = Part.Type is "intro" or "victory" or "taunt",
+            CameraNow = () => CameraFrame,
+            CameraGo = PickCameraKeyAt,
+            CameraOpen = _cameraNumbersOpen,
         };
-        var role = Math.Clamp(RoleIndex, 0, Math.Max(0, Part.Roles.Count - 1));
-        b.HeardAs = Part.Type is "intro" or "victory" or "taunt" ? (AttireForRole(role)?.ToString() ?? "")
-            : AttackerAttire is { } at && ReceiverAttire is { } rt ? $"{at} (the attacker's), {rt} (the receiver's)" : "";
-        b.HeardAsOne = Part.Type is "intro" or "victory" or "taunt";
-        b.CameraNow = () => _cameraNow?.TryGetValue(CurrentFrame, out var c) == true ? (c.x, c.z) : null;
-        b.CameraGo = Restart;
-        b.CameraOpen = _cameraNumbersOpen;
         List<FieldSection> Out() => Tab switch
         {
             "move" => b.Move(Part, Part == Doc.Parts[0]),

@@ -37,12 +37,12 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
 
             if (_stanceClip is null)
             {
-                var (g, _) = await _main.LoadGameAsync();
+                var (g, _, _) = await _main.LoadGameAsync();
                 lock (g)
                     _stanceClip = Clip.Read(g.ClipBytes(10000 + g.SharedClipNames.ToList().IndexOf("A101")), _skeleton);
             }
             var stance = _stanceClip;
-            var faces = model.Pieces.FirstOrDefault(p => p.IsFace)?.Rig?.Poses?.LastFrame ?? 10;
+            var faces = model.Pieces.FirstOrDefault(p => p.Rig?.Shift == 20)?.Rig?.Poses?.LastFrame ?? 10;
 
             // Every face and every hand, not just the keyed ones.
             var needed = new List<(int Col, int N)>();
@@ -65,7 +65,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
             {
                 PicturesNote = $"Drawing {attire.Name}'s faces and hands…";
                 var made = await Task.Run(() => PosePictures.Faces(model, stance, missing, PictureSize)
-                    .Concat(PosePictures.Details(model, stance, missingDetails, PictureSize)).ToList());
+                    .Concat(DrawEyesLips(model, stance, missingDetails)).ToList());
                 foreach (var ((col, n), px) in made)
                     _posePictures[(model, col, n)] = PosePictures.ToBitmap(px, PictureSize);
             }
@@ -173,7 +173,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
     {
         try
         {
-            var (g, _) = await _main.LoadGameAsync();
+            var (g, _, _) = await _main.LoadGameAsync();
             lock (g)
                 _placeholder = g.ClipBytes(10000 + g.SharedClipNames.ToList().IndexOf("A109"));
             RefreshPlaceholderNote();

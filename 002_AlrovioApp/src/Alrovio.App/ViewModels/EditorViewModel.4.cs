@@ -98,28 +98,28 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
         switch (part.Type)
         {
             case "front grapple": case "Blazin' from the front": case "ring-edge grapple":
-                return attacker ? fnh("in the front lock-up (D201)", GameFrame(game, "D201", false))
-                                : fnh("in the front lock-up (D202)", GameFrame(game, "D202", false));
+                return attacker ? StartHere("in the front lock-up (D201)", GameFrame(game, "D201", false))
+                                : StartHere("in the front lock-up (D202)", GameFrame(game, "D202", false));
             case "back grapple": case "Blazin' from behind":
-                return attacker ? fnh("in the lock-up from behind (D301)", GameFrame(game, "D301", false))
-                                : fnh("in the lock-up from behind (D302)", GameFrame(game, "D302", false));
+                return attacker ? StartHere("in the lock-up from behind (D301)", GameFrame(game, "D301", false))
+                                : StartHere("in the lock-up from behind (D302)", GameFrame(game, "D302", false));
             case "grapple across the ropes":
-                return attacker ? fnh("in the rope lock-up (CC302)", GameFrame(game, "CC302", false))
-                                : fnh("in the rope lock-up (CC301)", GameFrame(game, "CC301", false));
+                return attacker ? StartHere("in the rope lock-up (CC302)", GameFrame(game, "CC302", false))
+                                : StartHere("in the rope lock-up (CC301)", GameFrame(game, "CC301", false));
             case "corner move":
             {
                 bool top = move["lead-in"]?.ToString() == "onto the top turnbuckle";
                 var name = (top ? "H40" : "D40") + (attacker ? "1" : "2");
-                return fnh($"where {name} ends ({(top ? "onto the top turnbuckle" : attacker ? "the walk in" : "slumped in the corner")})",
+                return StartHere($"where {name} ends ({(top ? "onto the top turnbuckle" : attacker ? "the walk in" : "slumped in the corner")})",
                     GameFrame(game, name, true));
             }
             case "ground grapple":
-                if (attacker) return fnh("in the crouch (J603)", GameFrame(game, "J603", false));
+                if (attacker) return StartHere("in the crouch (J603)", GameFrame(game, "J603", false));
                 var lying = ((move["position"] as JsonObject)?["opponent"]?.ToString()) switch
                 {
                     "face down" => "V102", "sitting" => "K301", "on all fours" => "K401", _ => "V101",
                 };
-                return fnh($"in the slot's lying pose ({lying})", GameFrame(game, lying, false));
+                return StartHere($"in the slot's lying pose ({lying})", GameFrame(game, lying, false));
             case "hold" or "pin" or "submission":
                 // The loop starts where the grapple before it ends.
                 if (role.EndsWith(" loop", StringComparison.Ordinal))
@@ -129,31 +129,31 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
                     var ga1 = Clip.Read(grapple.Roles[0].Bin, _skeleton);
                     var ga2 = attacker ? ga1 : Clip.Read(grapple.Roles[1].Bin, _skeleton);
                     var (gaPose, gaSpot) = FrameRules.Carried(ga2, _skeleton, ga1.LastFrame);
-                    return fnh(attacker ? "where the attacker's grapple animation ends" : "where the grapple's animation is cut (the attacker's last frame)",
+                    return StartHere(attacker ? "where the attacker's grapple animation ends" : "where the grapple's animation is cut (the attacker's last frame)",
                         new FramePose("the grapple's end", gaPose, gaSpot));
                 }
                 var sibling = part.Roles.FindIndex(x => x.Role == (attacker ? "attacker loop" : "receiver loop"));
                 if (sibling < 0) return null;
                 var sibNow = Clip.Read(part.Roles[sibling].Bin, _skeleton);
                 var (sibPose, sibSpot) = FrameRules.Carried(sibNow, _skeleton, 0);
-                return fnh($"at the first frame of the {part.Type}'s loop", new FramePose("the loop's first frame", sibPose, sibSpot));
+                return StartHere($"at the first frame of the {part.Type}'s loop", new FramePose("the loop's first frame", sibPose, sibSpot));
             case "running catch at an edge" or "Irish whip catch":
-                if (role == "reach") return fnh("in the stance (A109)", GameFrame(game, "A109", false));
-                if (role == "runner") return fni("in a running pose (B201)", GameFrame(game, "B201", false));
+                if (role == "reach") return StartHere("in the stance (A109)", GameFrame(game, "A109", false));
+                if (role == "runner") return StartNow("in a running pose (B201)", GameFrame(game, "B201", false));
                 break;
             case "hard strike" or "standing strike" or "strike at a runner":
-                return fni("in the stance (A109)", GameFrame(game, "A109", false));
+                return StartNow("in the stance (A109)", GameFrame(game, "A109", false));
             case "running attack":
-                return fni("in a running pose (B201)", GameFrame(game, "B201", false));
+                return StartNow("in a running pose (B201)", GameFrame(game, "B201", false));
             case "ground strike":
                 if (move["from"]?.ToString()?.StartsWith("running", StringComparison.Ordinal) == true)
-                    return fni("in a running pose (B201)", GameFrame(game, "B201", false));
-                return fni("in the stance (A109)", GameFrame(game, "A109", false));
+                    return StartNow("in a running pose (B201)", GameFrame(game, "B201", false));
+                return StartNow("in the stance (A109)", GameFrame(game, "A109", false));
             case "rising strike":
-                return fnh("in the crouch (J601)", GameFrame(game, "J601", false));
+                return StartHere("in the crouch (J601)", GameFrame(game, "J601", false));
             case "parry pair":
                 if (role != "parrier") return null;
-                return fni("in the stance (A109)", GameFrame(game, "A109", false));
+                return StartNow("in the stance (A109)", GameFrame(game, "A109", false));
             case "aerial":
                 {
                     var kind = move["kind"]?.ToString() ?? "";
@@ -163,23 +163,23 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
                     {
                         var d = Clip.Read(part.Roles[0].Bin, _skeleton);
                         var (dp, ds) = FrameRules.Carried(d, _skeleton, d.LastFrame);
-                        return fnh("where the dive ends (on top of the opponent)", new FramePose("the dive's last frame", dp, ds));
+                        return StartHere("where the dive ends (on top of the opponent)", new FramePose("the dive's last frame", dp, ds));
                     }
                     return kind switch
                     {
-                        "top rope onto a standing opponent" or "top rope onto a downed opponent" => fnh("on the top turnbuckle (H201)", GameFrame(game, "H201", false)),
-                        "apron into the ring" => fnh("in the apron stance (A120)", GameFrame(game, "A120", false)),
-                        "apron to the floor" => fni("in the apron stance (A120)", GameFrame(game, "A120", false)),
-                        _ => fni("in a running pose (B201)", GameFrame(game, "B201", false)),
+                        "top rope onto a standing opponent" or "top rope onto a downed opponent" => StartHere("on the top turnbuckle (H201)", GameFrame(game, "H201", false)),
+                        "apron into the ring" => StartHere("in the apron stance (A120)", GameFrame(game, "A120", false)),
+                        "apron to the floor" => StartNow("in the apron stance (A120)", GameFrame(game, "A120", false)),
+                        _ => StartNow("in a running pose (B201)", GameFrame(game, "B201", false)),
                     };
                 }
             case "taunt":
                 return (move["kind"]?.ToString() ?? "") switch
                 {
-                    "crouched" => fnh("in the crouch (J601)", GameFrame(game, "J601", false)),
-                    "turnbuckle" => fnh("on the top turnbuckle (H201)", GameFrame(game, "H201", false)),
-                    "apron" => fnh("in the apron stance (A120)", GameFrame(game, "A120", false)),
-                    _ => fni("in the stance (A109)", GameFrame(game, "A109", false)),
+                    "crouched" => StartHere("in the crouch (J601)", GameFrame(game, "J601", false)),
+                    "turnbuckle" => StartHere("on the top turnbuckle (H201)", GameFrame(game, "H201", false)),
+                    "apron" => StartHere("in the apron stance (A120)", GameFrame(game, "A120", false)),
+                    _ => StartNow("in the stance (A109)", GameFrame(game, "A109", false)),
                 };
         }
         return null;

@@ -10,6 +10,7 @@ using Alrovio.Core;
 using Alrovio.Core.Model;
 using Alrovio.Core.Pose;
 using Alrovio.Core.Sound;
+using MoveFormat = Alrovio.Core.MoveFormat;
 
 namespace Alrovio.App.ViewModels;
 
@@ -195,20 +196,24 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
             var chain = Chain;
             return RopeBend.Run(chain.Length, ring.RopePlaces, ring.RopeSpring,
                 p => chain.BounceChances(p, static (c, frame)
-                    => c.Segments[c.SegmentAt[frame]].Bounces, c => c.FrameAt));
+                    => c.Segments[c.SegmentAt[frame]].RopeWindows, c => c.FrameAt));
         }
         var roles = Animation.Roles;
-        var windows = roles.Select(r => r.Bounces(Part.Roles[r.Index].Settings, Loop, AsInGame)).ToList();
+        var windows = roles.Select(r => ContextBuilder.RopesOf(Part.Roles[r.Index].Settings)).ToList();
         return windows.All(w => w.Count == 0) ? null
             : RopeBend.Run((int)Math.Ceiling(EndPicture) + 1, ring.RopePlaces, ring.RopeSpring, p =>
             {
-                var events = new List<(int Rope, double Push, Vec3d At)>();
+                var events = new List<(int Rope, double Width, Vec3d Point)>();
                 for (int i = 0; i < roles.Count; i++)
-                    foreach (var w in windows[i]) if (w.Frame == p)
+                {
+                    double frame = Timing.FrameAt(p, roles[i].Speed, roles[i].Loop && Loop, roles[i].LastFrame, AsInGame);
+                    foreach (var w in windows[i]) if (frame >= w.From && frame <= w.To)
                     {
-                        var spot = roles[i].StartAt(p, Animation.Roles);
-                        events.Add((w.Rope, w.Push, spot.ToWorld(roles[i].Clip.Frames[roles[i].FrameAt(p)].Point(w.Bone))));
+                        var spot = Animation.StartAt(i, frame);
+                        var posed = PoseEngine.Pose(_skeleton, roles[i].Clip, frame);
+                        events.AddRange(RopeBend.Pulls(w.Type, b => spot.ToWorld(posed.Point(b))));
                     }
+                }
                 return events;
             });
     }
@@ -269,8 +274,8 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
 
     /// <summary>Whether the standard wrestler sounds are loaded.</summary>
     public string SoundsLoaded => _sounds is not null ? "yes" : _soundsProblem ?? "not yet";
-    private Floor SoundFloor => FloorChoice == Floors[2] ? Floor.Ring
-        : FloorChoice == Floors[1] ? Floor.Rubber : Floor.Mats;
+    private Alrovio.Core.Sound.Floor SoundFloor => FloorChoice == Floors[2] ? Alrovio.Core.Sound.Floor.Dirt
+        : FloorChoice == Floors[1] ? Alrovio.Core.Sound.Floor.Concrete : Alrovio.Core.Sound.Floor.Mat;
 
     private void InitSound()
     {

@@ -84,8 +84,8 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
     [RelayCommand] private void NudgeFarther() => Nudge(k => Dolly(k, 1 / Big(0.92, 0.7)));
     [RelayCommand] private void ZoomIn() => Nudge(k => Zoom(k, -Big(2, 8)));
     [RelayCommand] private void ZoomOut() => Nudge(k => Zoom(k, Big(2, 8)));
-    [RelayCommand] private void RollLeft() => Nudge(k => Roll(k, -Big(1, 5)));
-    [RelayCommand] private void RollRight() => Nudge(k => Roll(k, Big(1, 5)));
+    [RelayCommand] private void RollLeft() => Nudge(k => Roll(k, k.Roll - Big(1, 5)));
+    [RelayCommand] private void RollRight() => Nudge(k => Roll(k, k.Roll + Big(1, 5)));
     [RelayCommand] private void RollLevel() => Nudge(k => Roll(k, 0));
     public void SetRoll(double degrees) => CameraChange(k => Roll(k, degrees), _rollSource);
 

@@ -4,7 +4,6 @@ using Alrovio.Core.Model;
 using Alrovio.Core.MoveFormat;
 using Alrovio.Core.Pose;
 using Alrovio.Core.Sound;
-using Alrovio.Core.Undo;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using System;
@@ -113,6 +112,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser {
             MoveStart = moveStart,
             MoveEnd = moveEnd,
             Scenarios = scenarios,
+            Skeleton = _skeleton,
         };
     }
 

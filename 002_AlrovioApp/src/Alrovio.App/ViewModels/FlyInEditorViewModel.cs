@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Alrovio.App.Services;
 using Alrovio.Core;
+using MoveFormat = Alrovio.Core.MoveFormat;
 using Alrovio.Core.Pose;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;

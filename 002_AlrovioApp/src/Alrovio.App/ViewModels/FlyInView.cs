@@ -24,7 +24,7 @@ public sealed partial class FlyInView : ObservableObject
     public FlyInView(MainViewModel main)
     {
         _main = main;
-        View  = new ArenaViewState(main, interior: false, editing: false);
+        View  = new ArenaViewState(main, false, false);
 
         OverPicker = new ChoicePicker { Picked = c => PickOver(c.Value as string) };
 

@@ -387,7 +387,7 @@ public partial class MainViewModel
         try
         {
             var look = new MenuLook { OnlySongBox = true };
-            MenuScreenPageViewModel.PutSamples(look, new() { [1] = artist, [2] = song, [3] = album });
+            MenuScreenPageViewModel.PutSamples(look, new Dictionary<int, string> { [1] = artist, [2] = song, [3] = album });
             var view = inMatch ? "song-box-match" : "title-rest";
             var drawn = await Task.Run(async () =>
             {

@@ -220,7 +220,7 @@ public sealed partial class MenuGalleriesViewModel : ObservableObject
         var here = (Girl: _girl, Slot: _slot);
         var photo = await _main.MenuGalleryPhotoAsync($"{MenuGalleries.Toc(here.Girl, here.Slot)}{(MenuGalleries.IsGameAcross(here.Girl, here.Slot) ? ":turned" : "")}");
         if (photo != null)
-            GamePreview = MainViewModel.MenuBitmap(photo.Value.Pixels, photo.Value.W, photo.Value.H);
+            GamePreview = MainViewModel.MenuBitmap(photo.Value.pixels, photo.Value.w, photo.Value.h);
     }
 
     // The name it is saved under: this girl's and the place it will be
@@ -239,7 +239,7 @@ public sealed partial class MenuGalleriesViewModel : ObservableObject
             {
                 _main.Message = "The game has no photo in this place to save."; return;
             }
-            PngFile.Write(path, photo.Value.Pixels, photo.Value.W, photo.Value.H);
+            PngFile.Write(path, photo.Value.pixels, photo.Value.w, photo.Value.h);
             _main.Message = Path.GetFileName(path) + " is saved.";
         }
         catch (Exception ex) { _main.Message = "It couldn't be saved: " + ex.Message; }
@@ -438,7 +438,7 @@ public sealed partial class MenuGalleriesViewModel : ObservableObject
     {
         var png = MakeThumb();
         var shown = png != null ? MenuGalleries.Decode(png) : null;
-        ThumbPreview = shown is { } s ? MainViewModel.MenuBitmap(s.Pixels, s.W, s.H) : null;
+        ThumbPreview = shown is { } s ? MainViewModel.MenuBitmap(s.Texels, s.W, s.H) : null;
     }
 
     [RelayCommand]

@@ -293,7 +293,10 @@ public partial class MenuScreenPageViewModel : ObservableObject
         ColourNone = true;
         ChosenFile = "";
         ChosenText = "";
+        ReplaceTitle = tile.Name;
+        GamePicture = null;
         Replacing = true;
+        GamePicture = await _main.MenuPieceAsync(tile.Piece);
     }
 
     public void ChooseFile(string path)

@@ -32,12 +32,12 @@ public partial class MenuThemeViewModel : ObservableObject
 
     /// <summary>Reads the theme's pictures afresh once it has been saved.</summary>
     public void ThemeSaved(MenuThemeItem item) =>
-        Drawings = _main.PrepareMenuTheme(item, reset: true);
+        Drawings = _main.PrepareMenuTheme(item, afresh: true);
 
     public MenuThemeViewModel(MainViewModel main, MenuThemeItem item)
     {
         _main = main; Item = item;
-        Drawings = main.PrepareMenuTheme(item, reset: false);
+        Drawings = main.PrepareMenuTheme(item, afresh: false);
         Show();
     }
 
@@ -146,7 +146,7 @@ public partial class MenuThemeViewModel : ObservableObject
     {
         if (MenuScreenDraw.SeeWide == wide) return;
         MenuScreenDraw.SeeWide = wide;
-        Drawings = _main.PrepareMenuTheme(Item, reset: false);
+        Drawings = _main.PrepareMenuTheme(Item, afresh: false);
         Show();
         ScreenPage?.SeenWideChanged();
         GalleriesPage?.SeenWideChanged();
@@ -158,7 +158,7 @@ public partial class MenuThemeViewModel : ObservableObject
     {
         var picked = MenuThemeLibrary.Read(Item.Folder) ?? Item;
         Item = picked;
-        Drawings = _main.PrepareMenuTheme(picked, reset: false);
+        Drawings = _main.PrepareMenuTheme(picked, afresh: false);
         foreach (var p in new[] { nameof(Name), nameof(IsWide), nameof(SavedText) })
             OnPropertyChanged(p);
         Show();

@@ -168,7 +168,7 @@ public partial class MusicFilesViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(HasSelected))]
     private void Edit()
     {
-        if (Selected is { } r) _main.OpenMusicSong(r.Item);
+        if (Selected is { } r) _main.OpenMusicSong(r.Item, MainViewModel.MusicFilesPage);
     }
     [RelayCommand(CanExecute = nameof(HasSelected))]
     private void Export()

@@ -299,7 +299,7 @@ public partial class PicturesViewModel : ObservableObject
                     Kind = kind,
                     Name = arena,
                     SizeText = PictureLibrary.Size(file) is var size && size != null
-                        ? $"{size.Value.W} × {size.Value.H}"
+                        ? $"{size.Value.width} × {size.Value.height}"
                         : $"{w} × {h}",
                     TileWidth = tw,
                     ThumbHeight = th,

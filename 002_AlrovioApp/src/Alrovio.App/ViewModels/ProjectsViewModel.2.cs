@@ -111,10 +111,10 @@ public partial class ProjectsViewModel : ObservableObject
     private Dictionary<string, InstalledCopy> _copies = new(StringComparer.OrdinalIgnoreCase);
     private Dictionary<string, RosterWrestler> _library = new(StringComparer.OrdinalIgnoreCase);
     private List<SlotPlace> _wholePlaces = new();
-    private List<(RosterWrestler, int)?> _wholeLibrary = new();
+    private List<(RosterWrestler Library, int Attire)?> _wholeLibrary = new();
     private HashSet<string> _usedAtRead = new(StringComparer.OrdinalIgnoreCase);
     private List<SlotPlace> _wholeResult = new();
-    private List<(string, int)?> _wholeOriginal = new();
+    private List<(string Short, int Attire)?> _wholeOriginal = new();
     private List<int> _wholeFrom = new();
 
     // ---- installing --------------------------------------------------
@@ -328,14 +328,14 @@ public partial class ProjectsViewModel : ObservableObject
         // a costume.
         foreach (var (record, costume) in grid)
         {
-            var w = facts.Wrestlers.FirstOrDefault(w => w.Record == record);
+            var w = facts.Places.FirstOrDefault(w => w.Number == record);
             if (w.Name is { Length: > 0 }) _game.Add((w.Name, w.Full, record, costume, false));
         }
         foreach (var s in StandardWrestlers.All())
             _game.Add((s.Name, s.Full, s.Number, 1, true));
     }
 
-    private (string Name, int Record)? GameWrestler(string name)
+    private (string Short, int Record)? GameWrestler(string name)
     {
         foreach (var w in _game)
             if (w.Name.Equals(name, StringComparison.OrdinalIgnoreCase)

@@ -29,9 +29,9 @@ public partial class ProjectsViewModel
         var describe = DescribeStage(stage);
         StageTitle = StageTitleOf(stage);
         StageNumber = $"STAGE {stage.Number}";
-        StageName = describe.name;
-        StageSource = describe.source;
-        StageIsCustom = describe.custom;
+        StageName = describe.Name;
+        StageSource = describe.Source;
+        StageIsCustom = describe.Modded;
         StageLine = stage.Arena is null ? "" : IsOriginal(stage.Arena.Mod)
             ? "" : _copies.TryGetValue(stage.Arena.Mod, out var copy) ? copy.Name : "";
         StageTag = stage.IsNew ? "BATTLE ONLY" : "BATTLE, SURVIVAL AND STORY";
@@ -52,10 +52,10 @@ public partial class ProjectsViewModel
             PictureKind.StageThumbnail, bitmap => { if (_stagePicked == key) StageThumbPicture = bitmap; });
         _ = LoadStagePictureAsync(stage.Venue, stage.Arena,
             PictureKind.StageName, bitmap => { if (_stagePicked == key) StageNamePicture = bitmap; });
-        StageFrom = $"{describe.name} · " + (stage.Arena is null
+        StageFrom = $"{describe.Name} · " + (stage.Arena is null
             ? stage.Venue >= 100 ? "from the recomp" : "original"
-            : StageLine.Length > 0 ? "from " + StageLine : describe.source.ToLowerInvariant());
-        StageCaption = describe.name + " · drag to turn, ctrl + scroll to zoom";
+            : StageLine.Length > 0 ? "from " + StageLine : describe.Source.ToLowerInvariant());
+        StageCaption = describe.Name + " · drag to turn, ctrl + scroll to zoom";
         ShowStageArena(StageView, stage.Venue, stage.Arena);
     }
     private Task LoadStagePictureAsync(int venue, StagePlace? arena, bool thumbnail, Action<Bitmap?> set)
@@ -80,7 +80,7 @@ public partial class ProjectsViewModel
                 })
                 .ContinueWith(t => set(t.IsCompletedSuccessfully ? t.Result : null),
                     TaskScheduler.FromCurrentSynchronizationContext()),
-            >= 0 and < 100 => DrawStagePictureAsync(venue, set),
+            >= 0 and < 100 => DrawStagePictureAsync(venue, set, which),
             _ => Task.FromResult<Bitmap?>(null).ContinueWith(_ => set(null), TaskScheduler.FromCurrentSynchronizationContext())
         };
     }
@@ -248,7 +248,7 @@ public partial class ProjectsViewModel
             }
             int number = _stages.Count(s => s.IsNew) + 1;
             string key = $"new:{number - 1}";
-            _stages.Add(new Stage { Number = "NEW " + number,
+            _stages.Add(new Stage { Number = _stages.Count + 1,
                 Venue = ArenaMod.PlaceOf(place.Arena), Arena = place, IsNew = true, Key = key });
             _stagePicked = key;
             ApplyStages();
@@ -256,14 +256,14 @@ public partial class ProjectsViewModel
         else if (row.Library is { } bundled)
         {
             bool fine = SaveChangedStage() && BuildStageChange(_main.ArtworkFolder(ProjectSlots.Arenas),
-                Tried("Arena", () => Path.Combine(bundled.Folder, bundled.Parts.File)));
-            PickedStage!.Arena = StagePlace.Of(ModPreview.StagePlace(fine, bundled.Id), StagePlace.Folder(bundled.Parts.File));
+                Tried("Arena", () => Path.Combine(bundled.Folder, "parts.json")));
+            PickedStage!.Arena = StagePlace.Of(ModPreview.StagePlace(fine, ArenaMod.IdFor(bundled, _main.Author)), "arenas/" + ModExport.SafeName(bundled.Name));
             ApplyStages();
         }
         else if (row.OriginalVenue >= 0)
         {
             SavePartsOver(PickedStage!.Arena);
-            Tried("Turning the stage back", () => Mod.Arena.RestoreArena(_project!.Folder, PickedStage!.Venue));
+            Tried("Turning the stage back", () => RestoreArena(_project!.Folder, PickedStage!.Venue));
             PickedStage.Arena = null;
             ApplyStages();
         }
@@ -292,7 +292,7 @@ public partial class ProjectsViewModel
     {
         var stage = PickedStage;
         if (stage is null) return "";
-        return $"{StageTitleOf(stage)} = {DescribeStage(stage).name} ({DescribeStage(stage).source})";
+        return $"{StageTitleOf(stage)} = {DescribeStage(stage).Name} ({DescribeStage(stage).Source})";
     }
 
     /// <summary>The stage's view</summary>

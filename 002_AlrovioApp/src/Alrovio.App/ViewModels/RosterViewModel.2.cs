@@ -88,7 +88,7 @@ public partial class RosterViewModel : ObservableObject
         }
         if (chosen.Item.MadeFor is { } sourceId)
             groups.Add(new UsedByGroup { What = "", Names = Array.Empty<string>(),
-                EmptyHeading = ProjectPlaces.MadeForWords(sourceId.Length > 0 ? sourceId : null) });
+                EmptyHeading = ProjectPlaces.MadeForWords(sourceId.Length > 0 ? sourceId : null, true) });
         UsedBy.Show(groups.ToArray());
     }
 

@@ -228,8 +228,8 @@ public partial class ShareViewModel : ObservableObject
             .Where(w => named.Contains(WrestlerLibrary.MoveName(w)))
             .Select(w => w.Name).ToList();
         var taken = RosterMod.OriginMoves(_main.Home, item)
-            .Where(m => named.Contains(m.MoveName) || named.Contains(m.OriginalName))
-            .Select(m => m.OriginalName).ToList();
+            .Where(m => named.Contains(m.Id) || named.Contains(m.Title))
+            .Select(m => m.Title).ToList();
         Contents.Add(new DetailLine("Custom animations",
             workItems.Count > 0 ? $"{workItems.Count}: {string.Join(", ", workItems)}" : "none"));
         if (taken.Count > 0)
@@ -270,7 +270,7 @@ public partial class ShareViewModel : ObservableObject
         var parts = item.Parts;
         Contents.Add(new DetailLine("Model",
             item.HasModel
-                ? item.StandardModel is { } name && ArenaLibrary.ReadLights(item).model is null
+                ? item.StandardModel is { } name && ArenaLibrary.ReadLights(item).Lights is null
                     ? name + "'s, from the game · made from " + item.MadeFrom
                     : item.Model is {} facts
                         ? item.ModelFile + " · " + facts.Size + " · made from " + item.MadeFrom
@@ -284,7 +284,7 @@ public partial class ShareViewModel : ObservableObject
         int lightSets;
         try
         {
-            var lights = ArenaLibrary.ReadLights(item).model ??
+            var lights = ArenaLibrary.ReadLights(item).Lights ??
                          ArenaLightsFile.ReadModel(File.ReadAllBytes(item.ModelPath));
             lightSets = lights?.Sets.Count ?? 0;
         }
@@ -553,12 +553,12 @@ public partial class ShareViewModel : ObservableObject
             var arenas = mod.Arenas
                 .Select(a => (name: a, f: DownloadLibrary.ArenaFacts(mod, a))).ToList();
             Contents.Add(new DetailLine("Arenas", string.Join("\n",
-                arenas.Select(a => a.f.Name + " · " + ArenaMod.MadeForWords(mod.ArenaPlaces.GetValueOrDefault(a.name)) +
-                    (a.f.From >= 0 ? " · made from " + GameArenas.Name(a.f.From) : "")))));
+                arenas.Select(a => a.f.Title + " · " + ArenaMod.MadeForWords(mod.ArenaPlaces.GetValueOrDefault(a.name), false) +
+                    (a.f.MadeFrom >= 0 ? " · made from " + GameArenas.Name(a.f.MadeFrom) : "")))));
             var flyIns = arenas.Select(a => a.f.FlyIn).OfType<string>().ToList();
             Contents.Add(new DetailLine("Fly-ins",
                 flyIns.Count > 0 ? string.Join("\n", flyIns) : "none"));
-            var soundSets = arenas.Select(a => a.f.SoundSet).OfType<string>().ToList();
+            var soundSets = arenas.Select(a => a.f.Sounds).OfType<string>().ToList();
             Contents.Add(new DetailLine("Sound sets",
                 soundSets.Count > 0 ? string.Join("\n", soundSets) : "none"));
         }
@@ -587,7 +587,7 @@ public partial class ShareViewModel : ObservableObject
         {
             Contents.Add(new DetailLine("Wrestlers", mod.Wrestlers.Count > 0
                 ? string.Join("\n", mod.Wrestlers.Select(w =>
-                    Path.GetFileName(w.TrimEnd('/')) + " · " + ProjectPlaces.MadeForWords(mod.Places.GetValueOrDefault(w))))
+                    Path.GetFileName(w.TrimEnd('/')) + " · " + ProjectPlaces.MadeForWords(mod.Places.GetValueOrDefault(w), false)))
                 : "none"));
             Contents.Add(new DetailLine("Moves", mod.Moves.Count.ToString()));
         }
@@ -647,7 +647,7 @@ public partial class ShareViewModel : ObservableObject
         var parts = new List<string> { Word("arena", facts.Count) };
         var flyIns = facts.Count(f => f.FlyIn is not null);
         if (flyIns > 0) parts.Add(Word("fly-in", flyIns));
-        var soundSets = facts.Count(f => f.SoundSet is not null);
+        var soundSets = facts.Count(f => f.Sounds is not null);
         if (soundSets > 0) parts.Add(Word("sound set", soundSets));
         return parts.Count == 1 ? parts[0]
             : string.Join(", ", parts.Take(parts.Count - 1)) + " and " + parts[^1];

@@ -14,7 +14,7 @@ public static class VideoPreviews
 {
     /// <summary>A preview of a video. A named file from the library plays from that file;
     /// otherwise the game's own movie comes off the disc. Null when there's nothing to show.</summary>
-    public static VideoPlayback? Make(MainViewModel main, GameMovie? movie, string? fileName, int width = 640)
+    public static VideoPlayback? Make(MainViewModel main, GameMovie? movie, string? fileName = null, int stillWidth = 640)
     {
         if (!VideoFfmpeg.Ready(main.Link))
         {
@@ -30,7 +30,7 @@ public static class VideoPreviews
             }
 
             var path = found.File;
-            return new VideoPlayback(() => FileVideoSource.Open(path, out _, true), info, width);
+            return new VideoPlayback(() => FileVideoSource.Open(path, out _, true), info, stillWidth);
         }
 
         if (VideoCatalogue.GameFile(main.Link, movie) is not { } file)
@@ -39,7 +39,7 @@ public static class VideoPreviews
         }
 
         var gameInfo = new VideoInfo(640, 448, 4.0 / 3.0, 30000.0 / 1001.0, movie!.Seconds, true, "mpeg2video");
-        return new VideoPlayback(() => GameMovieSource.Open(file, out _), gameInfo, width);
+        return new VideoPlayback(() => GameMovieSource.Open(file, out _), gameInfo, stillWidth);
     }
 }
 

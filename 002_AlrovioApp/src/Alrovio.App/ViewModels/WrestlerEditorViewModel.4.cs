@@ -16,7 +16,7 @@ public partial class WrestlerEditorViewModel : ObservableObject
 {
     /// <summary>The role a scene assigns to each wrestler. <c>Own</c> is the clips a ROLE
     /// owns — its own attitude — so the role's animation follows the role.</summary>
-    private sealed record SceneRole(int[] Clips, Start Start, bool Opponent, IReadOnlyList<OwnClip>? Own = null);
+    private sealed record SceneRole(int[] Clips, Start Start, bool Opponent = false, IReadOnlyList<OwnClip>? Own = null, bool MatchFirstClip = false);
 
     /// <summary>A clip a ROLE brings, named by it and carrying ITS OWN attitude and timing:
     /// full pose frames, speed, and the cues for an oscillation and the rope.</summary>
@@ -31,5 +31,5 @@ public partial class WrestlerEditorViewModel : ObservableObject
         string View = "Side", ChainTrack[]? Built = null,
         Func<int, CameraShot?>? Camera = null,
         // WHICH clip and WHICH frame raise the title over it.
-        string? LineClip = null, double? LineFrame = null);
+        string? LineClip = null, double? LineFrame = null, bool LeaveRing = false);
 }

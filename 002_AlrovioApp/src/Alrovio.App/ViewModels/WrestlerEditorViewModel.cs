@@ -159,8 +159,10 @@ public partial class WrestlerEditorViewModel : ObservableObject
             Hint = "A step is one of the wrestler's slots: a custom move shows here once it is in a slot (the Moveset tab). Hover to try it; click to use it.",
             LeaveEmpty = () => { },
             CanLeaveEmpty = false,
+            Closed = () => { if (Tab == 1) PreviewForTab(); else UpdateMoves(); },
         };
-        picker.Closed = () => { if (Tab == 1) PreviewForTab(); else UpdateMoves(); };
+        _openStep = (combo, at, set);
+        _openSlot = null;
         picker.Filter();
         return picker;
     }
@@ -211,8 +213,8 @@ public partial class WrestlerEditorViewModel : ObservableObject
     }
 
     /// <summary>One clip on the stage: a role with one clip and no own recording.</summary>
-    private static SceneRole One(int clip, Start start, bool opponent = false)
-        => new(new[] { clip }, start, opponent);
+    private static SceneRole One(int clip, Start start, bool opponent = false, bool MatchFirstClip = false)
+        => new(new[] { clip }, start, opponent, MatchFirstClip: MatchFirstClip);
 
     /// <summary>Where a wrestler stands on the ring: at x and z, facing the given way.</summary>
     private static Start OnRing(double x = 0, double z = 0, double facing = 0)
@@ -246,7 +248,7 @@ public partial class WrestlerEditorViewModel : ObservableObject
     {
         _previewTimer?.Stop();
         PreviewPlaying = false;
-        _ = _main.Player.Stop(VoiceTag);
+        _main.Player.Stop(VoiceTag);
         PreviewPlayer.Shared.Pause();
     }
 
@@ -276,7 +278,7 @@ public partial class WrestlerEditorViewModel : ObservableObject
     }
 
     /// <summary>Puts a group of scenes on the preview, in the order they are played.</summary>
-    private void SetGroup(List<Func<Scene>> group, int at, bool play, string[] chips = null)
+    private void SetGroup(List<Func<Scene>> group, int at, bool play = true, string[] chips = null)
     {
         _group = group;
         _playThrough = false;
@@ -299,7 +301,7 @@ public partial class WrestlerEditorViewModel : ObservableObject
             _previewChip = PreviewChips[_groupAt];
             OnPropertyChanged(nameof(PreviewChip));
         }
-        _ = ShowSceneAsync(_group[_groupAt](), reset: true, play: play);
+        _ = ShowSceneAsync(_group[_groupAt](), restart: true, play: play);
     }
 
     /// <summary>Shows the current scene of the group again: what a change to the data or to the
@@ -307,7 +309,7 @@ public partial class WrestlerEditorViewModel : ObservableObject
     private void RefreshPreview()
     {
         if (_previewStarted && _group.Count > 0)
-            _ = ShowSceneAsync(_group[_groupAt](), reset: false, play: PreviewPlaying);
+            _ = ShowSceneAsync(_group[_groupAt](), restart: false, play: PreviewPlaying);
         UpdateMoveRows();
     }
 
@@ -321,7 +323,7 @@ public partial class WrestlerEditorViewModel : ObservableObject
         PreviewPlaying = !PreviewPlaying;
         if (!PreviewPlaying)
         {
-            _ = _main.Player.Stop(VoiceTag);
+            _main.Player.Stop(VoiceTag);
             return;
         }
         _linePlayed = false;

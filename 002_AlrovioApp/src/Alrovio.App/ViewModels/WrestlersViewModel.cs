@@ -253,8 +253,8 @@ public partial class WrestlersViewModel : ObservableObject
         if (DialogName.Trim().Length == 0 || DialogName == _autoName)
         {
             _autoName = choice.Value is StartChoice s
-                ? WrestlerLibrary.FreeName(_main.Home, s.Name, standard: true)
-                : WrestlerLibrary.FreeName(_main.Home, choice.Name, standard: false);
+                ? WrestlerLibrary.FreeName(_main.Home, s.Name, numbered: true)
+                : WrestlerLibrary.FreeName(_main.Home, choice.Name, numbered: false);
             DialogName = _autoName;
         }
     }
@@ -309,7 +309,7 @@ public partial class WrestlersViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(HasSelected))]
     private void AskDuplicate()
     {
-        DialogName = WrestlerLibrary.FreeName(_main.Home, Selected?.Name ?? "", standard: false);
+        DialogName = WrestlerLibrary.FreeName(_main.Home, Selected?.Name ?? "", numbered: false);
         DialogError = "";
         Dialog = DialogKind.Duplicate;
     }

@@ -18,6 +18,8 @@ namespace Alrovio.App.Views;
 
 public partial class FlyInsView : UserControl
 {
+    private Button OverButton = null!;
+
     public FlyInsView()
     {
         BuildLayout();
@@ -106,7 +108,7 @@ public partial class FlyInsView : UserControl
                                 },
                             },
                         },
-                        new TextBlock { Classes = { "cap" }, [!TextBlock.TextProperty] = new Binding("GroupTitle") },
+                        new TextBlock { Classes = { "cap" }, [!TextBlock.TextProperty] = new Binding("YoursHeading") },
                     },
                 },
                 new Border { Classes = { "capline" }, Margin = new Thickness(0) },
@@ -123,7 +125,7 @@ public partial class FlyInsView : UserControl
                     [DockPanel.DockProperty] = Dock.Top,
                     Classes = { "outline" },
                     Content = "+ Create new",
-                    [!Button.CommandProperty] = new Binding("NewCommand"),
+                    [!Button.CommandProperty] = new Binding("CreateNewCommand"),
                     [TemplatedControl.BorderBrushProperty] = StaticResource("VAccent"),
                     HorizontalAlignment = HorizontalAlignment.Left,
                     Margin = new Thickness(0, 14, 0, 18),
@@ -148,7 +150,7 @@ public partial class FlyInsView : UserControl
                             new StackPanel
                             {
                                 Spacing = 6,
-                                [!Visual.IsVisibleProperty] = new Binding("HasFlyIns"),
+                                [!Visual.IsVisibleProperty] = new Binding("HasYours"),
                                 Children =
                                 {
                                     groupToggle,
@@ -160,7 +162,7 @@ public partial class FlyInsView : UserControl
                                             new ListBox
                                             {
                                                 Classes = { "choices", "tiles" },
-                                                [!ItemsControl.ItemsSourceProperty] = new Binding("FlyIns"),
+                                                [!ItemsControl.ItemsSourceProperty] = new Binding("Yours"),
                                                 [!SelectingItemsControl.SelectedItemProperty] = new Binding("Selected"),
                                                 ItemsPanel = new FuncTemplate<Panel?>(BuildFlyInTilesPanel),
                                                 ItemTemplate = new FuncDataTemplate<FlyInRow>((_, _) => BuildFlyInTile()),
@@ -176,16 +178,17 @@ public partial class FlyInsView : UserControl
         };
 
         // side panel with the selected fly-in
-        var overButton = PickerButton("Preview");
+        var overButton = PickerButton("Fly");
         overButton.Name = "OverButton";
         scope.Register("OverButton", overButton);
+        OverButton = overButton;
 
-        var sidePlay = PlayButton("Preview");
+        var sidePlay = PlayButton("Fly");
         sidePlay.HorizontalAlignment = HorizontalAlignment.Right;
         sidePlay.VerticalAlignment = VerticalAlignment.Bottom;
         sidePlay.Margin = new Thickness(0, 0, 10, 10);
 
-        var sideFrame = Frame(220, Stage("Preview"), overButton, sidePlay);
+        var sideFrame = Frame(220, Stage("Fly"), overButton, sidePlay);
         DockPanel.SetDock(sideFrame, Dock.Top);
 
         var side = new DockPanel
@@ -208,14 +211,14 @@ public partial class FlyInsView : UserControl
                         new Border
                         {
                             Classes = { "sidepanel" },
-                            [!Visual.IsVisibleProperty] = new Binding("HasSelection"),
+                            [!Visual.IsVisibleProperty] = new Binding("HasSelected"),
                             Child = new ScrollViewer
                             {
                                 HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
                                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                                 Content = new DockPanel
                                 {
-                                    [!Visual.IsVisibleProperty] = new Binding("HasSelection"),
+                                    [!Visual.IsVisibleProperty] = new Binding("HasSelected"),
                                     Children =
                                     {
                                         sideFrame,
@@ -232,7 +235,7 @@ public partial class FlyInsView : UserControl
                                                         ColumnDefinitions = new ColumnDefinitions("104,*"),
                                                         RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto,Auto"),
                                                         RowSpacing = 6,
-                                                        [!Visual.IsVisibleProperty] = new Binding("!IsMissing"),
+                                                        [!Visual.IsVisibleProperty] = new Binding("!HasProblem"),
                                                         Children =
                                                         {
                                                             Key("Frames", 0),
@@ -242,12 +245,12 @@ public partial class FlyInsView : UserControl
                                                             Key("Cuts", 2),
                                                             Value("CutsText", 2),
                                                             Key("Started from", 3),
-                                                            Value("StartedFrom", 3),
+                                                            Value("StartedFromText", 3),
                                                             Key("Saved", 4),
-                                                            Value("SavedText", 4),
+                                                            Value("SavedLong", 4),
                                                         },
                                                     },
-                                                    WarnNote("IsMissing", "MissingMessage"),
+                                                    WarnNote("HasProblem", "ProblemText"),
                                                     new UsedByView { [!StyledElement.DataContextProperty] = new Binding("UsedBy") },
                                                     new StackPanel
                                                     {
@@ -271,19 +274,19 @@ public partial class FlyInsView : UserControl
                                                             {
                                                                 Classes = { "line" },
                                                                 Content = "Duplicate",
-                                                                [!Button.CommandProperty] = new Binding("DuplicateCommand"),
+                                                                [!Button.CommandProperty] = new Binding("AskDuplicateCommand"),
                                                             },
                                                             new Button
                                                             {
                                                                 Classes = { "line" },
                                                                 Content = "Rename",
-                                                                [!Button.CommandProperty] = new Binding("RenameCommand"),
+                                                                [!Button.CommandProperty] = new Binding("AskRenameCommand"),
                                                             },
                                                             new Button
                                                             {
                                                                 Classes = { "line", "danger" },
                                                                 Content = "Delete",
-                                                                [!Button.CommandProperty] = new Binding("DeleteCommand"),
+                                                                [!Button.CommandProperty] = new Binding("AskDeleteCommand"),
                                                             },
                                                         },
                                                     },
@@ -313,7 +316,7 @@ public partial class FlyInsView : UserControl
         }, null!);
 
         // new fly-in dialog
-        var createDialog = Overlay("IsCreating", 800, new Thickness(22, 18), new StackPanel
+        var createDialog = Overlay("Creating", 800, new Thickness(22, 18), new StackPanel
         {
             Spacing = 14,
             Children =
@@ -341,7 +344,7 @@ public partial class FlyInsView : UserControl
                                 new Grid
                                 {
                                     ColumnDefinitions = new ColumnDefinitions("16,*,Auto"),
-                                    [!Visual.IsVisibleProperty] = new Binding("ShowLinkHint"),
+                                    [!Visual.IsVisibleProperty] = new Binding("NeedsLink"),
                                     Margin = new Thickness(0, 4, 0, 0),
                                     Children =
                                     {
@@ -359,7 +362,7 @@ public partial class FlyInsView : UserControl
                                             [Grid.ColumnProperty] = 2,
                                             Classes = { "outline", "small" },
                                             Content = "Linked games",
-                                            [!Button.CommandProperty] = new Binding("LinkGamesCommand"),
+                                            [!Button.CommandProperty] = new Binding("ShowLinkedCommand"),
                                             Margin = new Thickness(10, 0, 0, 0),
                                         },
                                     },
@@ -372,15 +375,15 @@ public partial class FlyInsView : UserControl
                             Spacing = 8,
                             Children =
                             {
-                                new TextBlock { Classes = { "cap" }, [!TextBlock.TextProperty] = new Binding("StartCaption") },
-                                Frame(230, Stage("StartPreview"), PickerButton("StartPreview")),
+                                new TextBlock { Classes = { "cap" }, [!TextBlock.TextProperty] = new Binding("StartHeading") },
+                                Frame(230, Stage("StartFly"), PickerButton("StartFly")),
                                 new StackPanel
                                 {
                                     Orientation = Orientation.Horizontal,
                                     Spacing = 10,
                                     Children =
                                     {
-                                        PlayButton("StartPreview"),
+                                        PlayButton("StartFly"),
                                         new TextBlock
                                         {
                                             FontSize = 13.5,
@@ -389,13 +392,13 @@ public partial class FlyInsView : UserControl
                                             {
                                                 new Run
                                                 {
-                                                    [!Run.TextProperty] = new Binding("StartPreview.Title"),
+                                                    [!Run.TextProperty] = new Binding("StartHeading"),
                                                     FontWeight = FontWeight.SemiBold,
                                                 },
                                                 " ",
                                                 new Run
                                                 {
-                                                    [!Run.TextProperty] = new Binding("StartDetail"),
+                                                    [!Run.TextProperty] = new Binding("StartLength"),
                                                     [TextElement.ForegroundProperty] = StaticResource("VText2"),
                                                 },
                                             },
@@ -404,7 +407,7 @@ public partial class FlyInsView : UserControl
                                 },
                                 new TextBlock { Classes = { "cap" }, Text = "NAME", Margin = new Thickness(0, 4, 0, 0) },
                                 NameBox(),
-                                WarnNote("HasNameWarning", "NameWarning"),
+                                WarnNote("HasNameProblem", "NameProblem"),
                             },
                         },
                     },
@@ -429,7 +432,7 @@ public partial class FlyInsView : UserControl
                         {
                             Classes = { "accent" },
                             Content = "Create",
-                            [!Button.CommandProperty] = new Binding("CreateCommand"),
+                            [!Button.CommandProperty] = new Binding("ConfirmCreateCommand"),
                             [!InputElement.IsEnabledProperty] = new Binding("CanCreate"),
                             Width = 110,
                             HorizontalContentAlignment = HorizontalAlignment.Center,
@@ -440,7 +443,7 @@ public partial class FlyInsView : UserControl
         });
 
         // duplicate / rename / delete dialog
-        var actionDialog = Overlay("IsActing", 520, new Thickness(22, 20), new StackPanel
+        var actionDialog = Overlay("DialogOpen", 520, new Thickness(22, 20), new StackPanel
         {
             Spacing = 14,
             Children =
@@ -448,26 +451,26 @@ public partial class FlyInsView : UserControl
                 new TextBlock
                 {
                     Classes = { "h1" },
-                    [!TextBlock.TextProperty] = new Binding("ActionTitle"),
+                    [!TextBlock.TextProperty] = new Binding("DialogTitle"),
                     TextTrimming = TextTrimming.CharacterEllipsis,
                 },
                 new StackPanel
                 {
                     Spacing = 6,
-                    [!Visual.IsVisibleProperty] = new Binding("ActionNeedsName"),
+                    [!Visual.IsVisibleProperty] = new Binding("Naming"),
                     Children =
                     {
                         new TextBlock { Classes = { "cap" }, Text = "NAME" },
                         NameBox(),
-                        WarnNote("HasNameWarning", "NameWarning"),
+                        WarnNote("HasNameProblem", "NameProblem"),
                     },
                 },
                 new TextBlock
                 {
                     TextWrapping = TextWrapping.Wrap,
                     [TextBlock.ForegroundProperty] = StaticResource("VText2"),
-                    [!Visual.IsVisibleProperty] = new Binding("IsDeleting"),
-                    [!TextBlock.TextProperty] = new Binding("DeleteMessage"),
+                    [!Visual.IsVisibleProperty] = new Binding("Deleting"),
+                    [!TextBlock.TextProperty] = new Binding("DeleteText"),
                 },
                 ErrorText(),
                 new StackPanel
@@ -481,30 +484,30 @@ public partial class FlyInsView : UserControl
                         {
                             Classes = { "outline" },
                             Content = "Cancel",
-                            [!Button.CommandProperty] = new Binding("CancelActionCommand"),
+                            [!Button.CommandProperty] = new Binding("CancelCommand"),
                         },
                         new Button
                         {
                             Classes = { "redfill" },
                             Content = "Delete",
-                            [!Button.CommandProperty] = new Binding("ConfirmActionCommand"),
-                            [!Visual.IsVisibleProperty] = new Binding("IsDeleting"),
+                            [!Button.CommandProperty] = new Binding("ConfirmCommand"),
+                            [!Visual.IsVisibleProperty] = new Binding("Deleting"),
                         },
                         new Button
                         {
                             Classes = { "accent" },
                             Content = "Duplicate",
-                            [!Button.CommandProperty] = new Binding("ConfirmActionCommand"),
-                            [!Visual.IsVisibleProperty] = new Binding("IsDuplicating"),
-                            [!InputElement.IsEnabledProperty] = new Binding("CanConfirm"),
+                            [!Button.CommandProperty] = new Binding("ConfirmCommand"),
+                            [!Visual.IsVisibleProperty] = new Binding("Duplicating"),
+                            [!InputElement.IsEnabledProperty] = new Binding("CanName"),
                         },
                         new Button
                         {
                             Classes = { "accent" },
                             Content = "Rename",
-                            [!Button.CommandProperty] = new Binding("ConfirmActionCommand"),
-                            [!Visual.IsVisibleProperty] = new Binding("IsRenaming"),
-                            [!InputElement.IsEnabledProperty] = new Binding("CanConfirm"),
+                            [!Button.CommandProperty] = new Binding("ConfirmCommand"),
+                            [!Visual.IsVisibleProperty] = new Binding("Renaming"),
+                            [!InputElement.IsEnabledProperty] = new Binding("CanName"),
                         },
                     },
                 },
@@ -556,16 +559,16 @@ public partial class FlyInsView : UserControl
 
     static TextBox NameBox() => new()
     {
-        [!TextBox.TextProperty] = new Binding("NewName"),
+        [!TextBox.TextProperty] = new Binding("DialogName"),
         MaxLength = 150,
     };
 
     static TextBlock ErrorText() => new()
     {
         Classes = { "bad" },
-        [!TextBlock.TextProperty] = new Binding("Error"),
+        [!TextBlock.TextProperty] = new Binding("DialogError"),
         TextWrapping = TextWrapping.Wrap,
-        [!Visual.IsVisibleProperty] = new Binding("Error") { Converter = StringConverters.IsNotNullOrEmpty },
+        [!Visual.IsVisibleProperty] = new Binding("DialogError") { Converter = StringConverters.IsNotNullOrEmpty },
     };
 
     static Border Overlay(string visible, double width, Thickness padding, StackPanel content) => new()
@@ -604,18 +607,18 @@ public partial class FlyInsView : UserControl
         ClipToBounds = true,
         Child = new ArenaView
         {
-            [!ArenaView.ArenaProperty] = new Binding(preview + ".Player.Arena"),
-            [!ArenaView.ShotProperty] = new Binding(preview + ".Player.Shot"),
-            [!ArenaView.LightsProperty] = new Binding(preview + ".Player.Lights"),
-            [!ArenaView.PlayingProperty] = new Binding(preview + ".Player.Playing"),
-            [!ArenaView.NoteProperty] = new Binding(preview + ".Player.Note"),
+            [!ArenaView.ArenaProperty] = new Binding(preview + ".View.Drawn"),
+            [!ArenaView.ShotProperty] = new Binding(preview + ".View.Shot"),
+            [!ArenaView.LightsProperty] = new Binding(preview + ".View.Lights"),
+            [!ArenaView.PlayingProperty] = new Binding(preview + ".View.Playing"),
+            [!ArenaView.NoteProperty] = new Binding(preview + ".View.Note"),
         },
     };
 
     static Button PickerButton(string preview) => new()
     {
         Classes = { "outline", "small" },
-        [!Button.CommandProperty] = new Binding(preview + ".PickCommand"),
+        [!Button.CommandProperty] = new Binding(preview + ".ShowOverPickerCommand"),
         HorizontalAlignment = HorizontalAlignment.Left,
         VerticalAlignment = VerticalAlignment.Top,
         Margin = new Thickness(10, 8, 0, 0),
@@ -625,13 +628,13 @@ public partial class FlyInsView : UserControl
         {
             Placement = PlacementMode.BottomEdgeAlignedLeft,
             FlyoutPresenterClasses = { "picker" },
-            Content = new ChoicePickerView { [!StyledElement.DataContextProperty] = new Binding(preview + ".Picker") },
+            Content = new ChoicePickerView { [!StyledElement.DataContextProperty] = new Binding(preview + ".OverPicker") },
         },
         Content = new TextBlock
         {
             Inlines =
             {
-                new Run { [!Run.TextProperty] = new Binding(preview + ".ChoiceName") },
+                new Run { [!Run.TextProperty] = new Binding(preview + ".OverText") },
                 new Run("  ⌄") { [TextElement.ForegroundProperty] = StaticResource("VText2") },
             },
         },
@@ -650,4 +653,59 @@ public partial class FlyInsView : UserControl
         HorizontalContentAlignment = HorizontalAlignment.Center,
         VerticalContentAlignment = VerticalAlignment.Center,
     };
+
+    static Panel BuildFlyInTilesPanel() => new WrapPanel();
+
+    // one fly-in in the list: its picture, name, counts, tag and when it was saved
+    static Control BuildFlyInTile() => new StackPanel
+    {
+        Width = 220,
+        Spacing = 4,
+        Children =
+        {
+            new Border
+            {
+                Height = 124,
+                CornerRadius = new CornerRadius(6),
+                ClipToBounds = true,
+                Background = Brushes.Black,
+                Child = new Image { Stretch = Stretch.UniformToFill, [!Image.SourceProperty] = new Binding("Thumb") },
+            },
+            new TextBlock { FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis, [!TextBlock.TextProperty] = new Binding("Name") },
+            new TextBlock { Classes = { "muted" }, FontSize = 12.5, [!TextBlock.TextProperty] = new Binding("CountsTag") },
+            new Border
+            {
+                Classes = { "needtag" },
+                HorizontalAlignment = HorizontalAlignment.Left,
+                [!Visual.IsVisibleProperty] = new Binding("IsDownloaded"),
+                Child = new TextBlock { [!TextBlock.TextProperty] = new Binding("DownloadedTag") },
+            },
+            new TextBlock { Classes = { "muted" }, FontSize = 12, [!TextBlock.TextProperty] = new Binding("SavedText") },
+        },
+    };
+
+    static Panel BuildStartsPanel() => new WrapPanel();
+
+    // one fly-in to start from in the new fly-in dialog
+    static Control BuildStartTile()
+    {
+        var button = new Button
+        {
+            Classes = { "start" },
+            Width = 190,
+            [!Button.CommandProperty] = new Binding("Page.PickStartCommand"),
+            [!Button.CommandParameterProperty] = new Binding("."),
+            Content = new StackPanel
+            {
+                Spacing = 2,
+                Children =
+                {
+                    new TextBlock { FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis, [!TextBlock.TextProperty] = new Binding("Name") },
+                    new TextBlock { Classes = { "muted" }, FontSize = 12, [!TextBlock.TextProperty] = new Binding("Line") },
+                },
+            },
+        };
+        button.BindClass("on", new Binding("IsOn"), null!);
+        return button;
+    }
 }

@@ -6,6 +6,8 @@ namespace Alrovio.App.Views;
 
 public partial class MusicThemeView : UserControl
 {
+    public MusicThemeView() => InitializeComponent();
+
     private static Control BuildTextItem()
     {
         var textBlock = new TextBlock

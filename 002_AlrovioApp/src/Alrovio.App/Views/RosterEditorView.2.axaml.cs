@@ -18,7 +18,7 @@ public partial class RosterEditorView : UserControl
     private static Control BuildPartEditor()
     {
         var root = new StackPanel { Spacing = 12 };
-        root.Bind(Visual.IsVisibleProperty, new Binding("IsSelected"));
+        root.Bind(Visual.IsVisibleProperty, new Binding("IsCurrent"));
         root.Children.Add(BuildModelPart());
         root.Children.Add(BuildProfilePart());
         root.Children.Add(BuildPicturesPart());
@@ -37,8 +37,8 @@ public partial class RosterEditorView : UserControl
 
         var detail = new TextBlock { FontSize = 12.5, TextTrimming = TextTrimming.CharacterEllipsis, MinHeight = 15 };
         detail.Classes.Add("muted");
-        detail.Bind(TextBlock.TextProperty, new Binding("ModelDetail"));
-        column.Children.Add(BuildPickButton("Owner.PickModelCommand", "Owner.ModelPicker", BuildPickTitle("ModelName"), detail));
+        detail.Bind(TextBlock.TextProperty, new Binding("ModelLine"));
+        column.Children.Add(BuildPickButton("Page.ChooseModelCommand", "Page.ModelPicker", BuildPickTitle("ModelName"), detail));
         grid.Children.Add(column);
 
         return BuildPart(grid);
@@ -55,14 +55,14 @@ public partial class RosterEditorView : UserControl
 
         var detail = new TextBlock { FontSize = 12.5 };
         detail.Classes.Add("muted");
-        detail.Bind(TextBlock.TextProperty, new Binding("ProfileDetail"));
-        column.Children.Add(BuildPickButton("Owner.PickProfileCommand", "Owner.ProfilePicker", BuildPickTitle("ProfileName"), detail));
+        detail.Bind(TextBlock.TextProperty, new Binding("ProfileLine"));
+        column.Children.Add(BuildPickButton("Page.ChooseProfileCommand", "Page.ProfilePicker", BuildPickTitle("ProfileName"), detail));
         grid.Children.Add(column);
 
         var edit = new Button { Content = "Edit profile", VerticalAlignment = VerticalAlignment.Bottom };
         Grid.SetColumn(edit, 2);
         edit.Classes.Add("accent");
-        edit.Bind(Button.CommandProperty, new Binding("Owner.EditProfileCommand"));
+        edit.Bind(Button.CommandProperty, new Binding("Page.EditProfileCommand"));
         edit.Bind(Button.CommandParameterProperty, new Binding());
         grid.Children.Add(edit);
 
@@ -98,8 +98,8 @@ public partial class RosterEditorView : UserControl
         remove.Classes.Add("outline");
         remove.Classes.Add("small");
         remove.Classes.Add("danger");
-        remove.Bind(ContentControl.ContentProperty, new Binding("Name") { StringFormat = "Remove {0}" });
-        remove.Bind(Button.CommandProperty, new Binding("Owner.RemovePartCommand"));
+        remove.Bind(ContentControl.ContentProperty, new Binding("Title") { StringFormat = "Remove {0}" });
+        remove.Bind(Button.CommandProperty, new Binding("Page.RemoveAttireCommand"));
         remove.Bind(Button.CommandParameterProperty, new Binding());
         remove.Bind(InputElement.IsEnabledProperty, new Binding("CanRemove"));
         return remove;

@@ -3,16 +3,10 @@ using Avalonia.Markup.Xaml;
 
 namespace Alrovio.App.Views;
 
-public class SettingsView : UserControl
+public partial class SettingsView : UserControl
 {
     public SettingsView()
     {
         InitializeComponent();
-    }
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-            AvaloniaXamlLoader.Load(this);
     }
 }

@@ -43,13 +43,13 @@ public partial class EditorViewModel
         if (keys.All(k => k.Frame > frame))
         {
             EyeKey first = keys[0];
-            first.Frame = frame;
+            first = first with { Frame = frame };
             return first;
         }
         if (keys.All(k => k.Frame < frame) || prev.Frame == next.Frame)
         {
             EyeKey last = prev;
-            last.Frame = frame;
+            last = last with { Frame = frame };
             return last;
         }
         double t = (double)(frame - prev.Frame) / (next.Frame - prev.Frame);
@@ -121,8 +121,7 @@ public partial class EditorViewModel
         if (keys.Any(k => k.Frame == to)) return false;
         int index = keys.FindIndex(k => k.Frame == from);
         if (index < 0) return false;
-        EyeKey key = keys[index];
-        key.Frame = to;
+        EyeKey key = keys[index] with { Frame = to };
         keys[index] = key;
         SetEyeKeys(role, keys);
         AfterEdit(false);
@@ -345,7 +344,7 @@ public partial class EditorViewModel
     private void SetPoseKeys(int role, Dictionary<int, List<PoseKey>> keys)
     {
         RoleDoc doc = Part.Roles[role];
-        int face = PoseWords.Read(doc.Bin).Face;
+        int face = PoseWords.Read(doc.Bin).PoseLast;
         foreach (List<PoseKey> list in keys.Values)
             list.Sort((a, b) => a.Frame.CompareTo(b.Frame));
         doc.Bin = PoseWords.Write(doc.Bin, PoseWords.Compose(keys, face));
@@ -428,8 +427,7 @@ public partial class EditorViewModel
         if (keys.Any(k => k.Frame == to)) return false;
         int index = keys.FindIndex(k => k.Frame == from);
         if (index < 0) return false;
-        PoseKey key = keys[index];
-        key.Frame = to;
+        PoseKey key = keys[index] with { Frame = to };
         keys[index] = key;
         SetPoseKeys(role, all);
         AfterEdit(false);

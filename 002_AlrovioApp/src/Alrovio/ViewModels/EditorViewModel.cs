@@ -395,7 +395,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
     /// <summary>The <c>path</c> array of the showing role's camera: the scene's own, of the
     /// scene's corner, and the victory's, an array of its own. Making the
     /// array is an edit, reading it is not.</summary>
-    private JsonArray? CameraPath(bool make) {
+    private JsonArray? CameraPath(bool make = false) {
         if (!HasSceneCamera || Part.Roles.Count == 0) { return null; }
         var kit = Part.Roles[0].Settings;
         if (Part.Type == "victory") {

@@ -314,9 +314,9 @@ public partial class WrestlerEditorViewModel : ObservableObject
             count = (int)Math.Clamp(nf | (long)EffectValues(next).Count << 16, 1, 3);
 
         var voice = EffectsVoice(opponent);
-        var banks = _effects.MatchBanks([EffectsVoice(false), EffectsVoice(true)], Alrovio.Core.Sound.Floor.Ring);
+        var banks = _effects.MatchBanks([EffectsVoice(false), EffectsVoice(true)], Alrovio.Core.Sound.Floor.Mat);
         foreach (var p in _effects.Engine.Run(
-            id, Alrovio.Core.Sound.SoundLibrary.Numbers(id, EffectValues(effect), Alrovio.Core.Sound.Floor.Ring, voice, count),
+            id, Alrovio.Core.Sound.SoundLibrary.Numbers(id, EffectValues(effect), Alrovio.Core.Sound.Floor.Mat, voice, count),
             banks, _effectsRng))
         {
             var s = p.Bank.Sample(p.Sample);

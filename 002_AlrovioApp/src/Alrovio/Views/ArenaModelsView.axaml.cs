@@ -17,7 +17,7 @@ public partial class ArenaModelsView : UserControl
 
     private async void OnAdd(object? sender, RoutedEventArgs e)
     {
-        var provider = GetTopLevel(this)?.StorageProvider;
+        var provider = TopLevel.GetTopLevel(this)?.StorageProvider;
         if (provider is null || DataContext is not ArenaModelsViewModel model) return;
 
         var picked = await provider.OpenFilePickerAsync(new FilePickerOpenOptions
@@ -31,7 +31,7 @@ public partial class ArenaModelsView : UserControl
 
     private async void OnReplace(object? sender, RoutedEventArgs e)
     {
-        var provider = GetTopLevel(this)?.StorageProvider;
+        var provider = TopLevel.GetTopLevel(this)?.StorageProvider;
         if (provider is null || DataContext is not ArenaModelsViewModel model) return;
 
         var picked = await provider.OpenFilePickerAsync(new FilePickerOpenOptions

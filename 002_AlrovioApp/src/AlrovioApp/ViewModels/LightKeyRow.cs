@@ -57,7 +57,7 @@ public sealed partial class LightKeyRow : ObservableObject
     {
         _ready = false;
         _key = key;
-        HasAt = kind is LightKind.Directional or LightKind.Spot;
+        HasAt = kind is LightKind.Directional or LightKind.Point;
         AtWord = kind == LightKind.Point ? "at" : "from";
         HasRange = kind == LightKind.Point;
         T = N(key.T);
@@ -110,7 +110,7 @@ public sealed partial class LightKeyRow : ObservableObject
     }
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ColourOpen))] private LightColourEdit? _colourEdit;
-    private LightKey? _key;
+    private LightKey _key;
     private bool _ready;
 
     /// <summary>

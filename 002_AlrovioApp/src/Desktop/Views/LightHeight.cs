@@ -19,7 +19,7 @@ public sealed class LightHeight : LightPicture
         var row = Row; var l = row?.Light;
         if (l == null) return;
         if (l.Kind == LightKind.Point) row!.Page.LiftTo(row, Math.Clamp(FromY(p.Y), 0, Top));
-        else if (l.Kind == LightKind.Sun)
+        else if (l.Kind == LightKind.Directional)
         {
             var c = ArcCentre;
             var sun = Math.Atan2(c.Y - p.Y, Math.Max(1, p.X - c.X)) * 180 / Math.PI;
@@ -64,7 +64,7 @@ public sealed class LightHeight : LightPicture
             }, null, lamp, 26, 26);
             ctx.DrawEllipse(Brush(key.Colour, 255), new Pen(Brushes.White, 2.2), lamp, 7.5, 7.5);
         }
-        else if (l.Kind == LightKind.Sun)
+        else if (l.Kind == LightKind.Directional)
         {
             ctx.DrawLine(new Pen(new SolidColorBrush(Color.Parse("#4a4a50"))), ArcCentre, new Point(ArcCentre.X + ArcRadius + 4, ArcCentre.Y));
             // The dome is an arc, not a line, so it is traced as one rather than as three walls.
@@ -84,7 +84,7 @@ public sealed class LightHeight : LightPicture
             ctx.DrawText(below, new Point(ArcCentre.X + 6, ArcCentre.Y + ArcRadius - 2));
             // The lamp's own place: on the foot of it, straight across from the player.
             ctx.FillRectangle(new SolidColorBrush(Color.Parse("#6b6b73")), new Rect(ArcCentre.X - 8, ArcCentre.Y - 3, 16, 6), 1);
-            var height = LightWords.Sky(key.At).Height * Math.PI / 180;
+            var height = LightWords.Sky(key.At).Up * Math.PI / 180;
             var sun = new Point(ArcCentre.X + ArcRadius * Math.Cos(height), ArcCentre.Y - ArcRadius * Math.Sin(height));
             ctx.DrawLine(new Pen(new SolidColorBrush(Color.FromArgb(150, 0xff, 0xd2, 0x7a)), 1.4), ArcCentre, sun);
             LightPicture.Sun(ctx, sun, LightPicture.Warm);

@@ -36,7 +36,7 @@ public sealed class LightMap : LightPicture
             row!.Page.MoveTo(row, Math.Clamp((p.X - Centre.X) / Scale, -Span, Span), Math.Clamp((p.Y - Centre.Y) / Scale, -Span, Span));
             return;
         }
-        if (l.Kind == LightKind.Sun)
+        if (l.Kind == LightKind.Directional)
         {
             var dx = p.X - Centre.X; var dz = p.Y - Centre.Y;
             var from = Math.Sqrt(dx * dx + dz * dz);
@@ -84,7 +84,7 @@ public sealed class LightMap : LightPicture
             }, null, p, warmth, warmth);
             ctx.DrawEllipse(Brush(key.Colour, 255), new Pen(Brushes.White, 2.2), p, 7.5, 7.5);
         }
-        else if (l.Kind == LightKind.Sun)
+        else if (l.Kind == LightKind.Directional)
         {
             ctx.DrawEllipse(null, new Pen(new SolidColorBrush(Color.Parse("#55555c")), 1, new DashStyle(new[] { 3.0, 4.0 }, 0)), c, Round, Round);
             if (l.Keys.Select(k => k.At).Distinct().Count() > 1)
@@ -109,7 +109,7 @@ public sealed class LightMap : LightPicture
                 ctx.DrawGeometry(new SolidColorBrush(LightPicture.Warm), null, arrow);
             }
             // A sun below the horizon is drawn in grey.
-            LightPicture.Sun(ctx, sun, LightWords.Sky(key.At).Height < 0 ? Color.Parse("#8a8a92") : LightPicture.Warm);
+            LightPicture.Sun(ctx, sun, LightWords.Sky(key.At).Up < 0 ? Color.Parse("#8a8a92") : LightPicture.Warm);
         }
     }
 

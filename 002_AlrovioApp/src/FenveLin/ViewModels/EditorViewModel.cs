@@ -4,17 +4,12 @@ using System.Linq;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Alrovio.Core.Assets;
-using Alrovio.Core.Corpus;
-using Alrovio.Core.Camera;
-using Alrovio.Core.Orbit;
 using Alrovio.Core.Pose;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using Alrovio.App.Models;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SkiaSharp;
@@ -99,15 +94,6 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
 
     private static readonly object VoiceTag = new();
 
-    /// <summary>Moves the key here: to the view's eye and target, with the default lens and no roll.</summary>
-    private void ViewHereHooked() => ChangeKeyHere(k =>
-    {
-        k.Eye = _viewEye;
-        k.At = _viewTarget;
-        k.Fov = 40;
-        k.Roll = 0;
-        return k;
-    });
 
     /// <summary>“2 keys”, pluralised, or “none yet”.</summary>
     internal static string Keys(int n) => n <= 0 ? "none yet" : $"{n} key{(n == 1 ? "" : "s")}";

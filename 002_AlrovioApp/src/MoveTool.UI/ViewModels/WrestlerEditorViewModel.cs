@@ -17,7 +17,7 @@ public partial class WrestlerEditorViewModel : ObservableObject
   /// it when there is one. An empty slot, a bare move number and a standard's
   /// key are all kinds of reference, so the answer is one shape — and "can't
   /// find it" is a kind too, telling the artist the save is about to fail.</summary>
-  private (string text, string from, string kind, string? folder) Describe(string text)
+  private (string Name, string From, string Kind, string? Folder) Describe(string text)
   {
     if (text.Equals("none", StringComparison.OrdinalIgnoreCase) || text.Length == 0)
       return ("empty", "", "empty", null);
@@ -104,7 +104,7 @@ public partial class WrestlerEditorViewModel : ObservableObject
     row.IsEmpty = kind == "empty";
     var opened = OpenedText(row.Slot);
     row.Changed = !opened.Equals(text, StringComparison.OrdinalIgnoreCase);
-    row.Was = row.Changed ? $"Was {Describe(opened).text}" : "";
+    row.Was = row.Changed ? $"Was {Describe(opened).Name}" : "";
     row.Problem = kind == "empty" && WrestlerFile.MustHaveMove.Contains(row.Slot)
       ? "The game plays this slot without asking first: pick a move."
       : kind == "missing"
@@ -204,7 +204,7 @@ public partial class WrestlerEditorViewModel : ObservableObject
     {
       var start = stands[Math.Min(role.Index, 1)];
       var segment = new Segment(role.Role, role.Clip, role.Speed, role.Loop,
-        (int)Math.Ceiling(role.LastFrame * 100 / role.Speed) + 1, false, SegmentStart.Standard, start)
+        (int)Math.Ceiling(role.LastFrame * 100.0 / role.Speed) + 1, false, SegmentStart.Fresh, start)
       { Shakes = ContextBuilder.ShakesOf(part.Roles[role.Index].Settings, role.LastFrame),
         RopeWindows = ContextBuilder.RopesOf(part.Roles[role.Index].Settings) };
       chains.Add(ChainPlayer.Run(_sk, new[] { segment }, start));
@@ -246,8 +246,8 @@ public partial class WrestlerEditorViewModel : ObservableObject
     {
       var start = new Start(new(0, 0, 0), 0);
       var role = anim.Roles[0];
-      var chain = ChainPlayer.Run(_sk, new[] { new Segment(role.Role, role.Clip, role.Speed, role.Loop, (int)Math.Ceiling(role.LastFrame * 100 / role.Speed) + 1, false, SegmentStart.Standard, start)
-        { Tag = part.Roles[role.Index].Settings["sounds"] } });
+      var chain = ChainPlayer.Run(_sk, new[] { new Segment(role.Role, role.Clip, role.Speed, role.Loop, (int)Math.Ceiling(role.LastFrame * 100.0 / role.Speed) + 1, false, SegmentStart.Fresh, start)
+        { Tag = part.Roles[role.Index].Settings["sounds"] } }, start);
       var camera = part.Roles[0].Settings["camera"];
       var path = part.Type == "intro" ? (camera as JsonObject)?[Spec.Corners[0]] as JsonArray : camera as JsonArray;
       var keys = path?.OfType<JsonObject>().Select(EditorViewModel.PathKey.Read).OrderBy(k => k.Frame).ToList();
@@ -280,7 +280,7 @@ public partial class WrestlerEditorViewModel : ObservableObject
         anim = anim.WithStarts(anim.Roles.Select(x => air.Item1[Math.Min(x.Index, air.Item1.Length - 1)]).ToArray(),
           null, air.Item2);
       else if (_builder.GameStarts(doc, part, i, j) is { } starts)
-        anim = anim.WithStarts(anim.Roles.Select(x => starts[x.Index % 2]).ToArray());
+        anim = anim.WithStarts(anim.Roles.Select(x => starts[x.Index % 2]).ToArray(), null);
       plan = _builder.Build(doc, part, anim, new ContextChoices(20, 100, 0, false, "big stagger", 3, "released", true, "hit", slot), i, j);
     }
     var chains = new List<ChainTrack>();

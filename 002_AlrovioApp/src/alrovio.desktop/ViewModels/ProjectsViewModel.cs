@@ -88,6 +88,11 @@ public partial class ProjectsViewModel : ObservableObject
             if (target.IsNew) _list.NewSlots[int.Parse(target.Key[4..])] = copyAttires(folder);
             else SlotRules.Set(_list, target.Short, copyAttires(folder), target.Count);
             _picked = target.Key;
+
+            // The row's places once installed: the preview's own, each incoming attire as the copy has it.
+            List<SlotPlace> copyAttires(string folder) => row.Result is { } result
+                ? result.Select(p => p.Mod == "?incoming" ? SlotPlace.Of(slotId, folder, p.Attire) : p).ToList()
+                : row.Attires.Select(a => SlotPlace.Of(slotId, folder, a)).ToList();
         }
         if (menus) _list.Menus = slotId;
         if (videos) _list.Videos = slotId;
@@ -135,13 +140,15 @@ public partial class ProjectsViewModel : ObservableObject
     private List<SlotPlace> Lost(UpdatePlan plan)
     {
         if (plan.Paths is not { } paths) return [];
-        return _list.Slots.SelectMany(x => x.Attires).Concat(_list.NewSlots.SelectMany(x => x))
-            .Where(p => p.Wrestler[..^1] == paths[p.Attire]
-                && (!p.HasAnimation || paths[p.Animation] == p.Wrestler + "_p.scr")
-                && (!p.HasEntrance || paths[p.Entrance] == p.Wrestler + "_rs.scr")
-                && (!p.HasArena || paths[p.Arena] == p.Wrestler + "_a.scr")
-                && (!p.HasMusic || paths[p.Music] == p.Wrestler + "_m.scr")
-                && (!p.HasAlt || paths[p.Alt] == p.Wrestler + "_alt.scr"))
+        // A place of this copy is lost when the new files have no folder for its attire.
+        bool Kept(SlotPlace p)
+        {
+            var under = paths.Where(f => f.StartsWith(p.Wrestler + "/", StringComparison.OrdinalIgnoreCase)).ToList();
+            return under.Any(f => f.StartsWith($"{p.Wrestler}/attires/{p.Attire}/", StringComparison.OrdinalIgnoreCase))
+                || (p.Attire == 1 && under.Count > 0 && !under.Any(f => f.StartsWith(p.Wrestler + "/attires/", StringComparison.OrdinalIgnoreCase)));
+        }
+        return _list.Slots.SelectMany(x => x.Places).Concat(_list.NewSlots.SelectMany(x => x))
+            .Where(p => !p.IsGame && p.Mod.Equals(plan.Copy.Id, StringComparison.OrdinalIgnoreCase) && !Kept(p))
             .Distinct().ToList();
     }
 
@@ -157,7 +164,7 @@ public partial class ProjectsViewModel : ObservableObject
                 foreach (var p in spots)
                 {
                     string wrestler = Path.GetFileName(p.Wrestler.TrimEnd('/')).ToUpperInvariant();
-                    foreach (var slot in _list.Slots.Where(x => x.Attires.Contains(p)).Select(x => x.Short)
+                    foreach (var slot in _list.Slots.Where(x => x.Places.Contains(p)).Select(x => x.Wrestler)
                         .Concat(_list.NewSlots.Where(x => x.Contains(p)).Select(_ => NewSlotChoice)))
                         UpdateAskLines.Add($"{slot} loses attire {p.Attire} of {wrestler}: " +
                             $"the new {plan.Copy.Name.ToUpperInvariant()} doesn't have it.");
@@ -175,7 +182,7 @@ public partial class ProjectsViewModel : ObservableObject
         {
             ReadProject();
             var slots = _list.Slots
-                .Select(x => (x.Short, Kept: x.Attires.Where(p => !gone.Contains(p)).ToList()))
+                .Select(x => (x.Wrestler, Kept: x.Places.Where(p => !gone.Contains(p)).ToList()))
                 .Where(x => x.Kept.Count > 0).ToList();
             _list.Slots.Clear(); _list.Slots.AddRange(slots);
             var news = _list.NewSlots.Select(x => x.Where(p => !gone.Contains(p)).ToList()).Where(x => x.Count > 0).ToList();
@@ -203,9 +210,9 @@ public partial class ProjectsViewModel : ObservableObject
             try
             {
                 if (RosterMod.IdOf(item) is not { } id || !copyById.TryGetValue(id, out var copy)) continue;
-                if (!ProjectInstall.IsNewer(RosterMod.Mod(_main.Home, item, id, author, version: copy.Version).Files, copy.Folder)) continue;
+                if (!ProjectInstall.IsNewer(RosterMod.Mod(_main.Home, item, id, author, version: copy.Version, replaces: null).Files, copy.Folder)) continue;
                 _updates[copy.FolderName] = new UpdatePlan(copy,
-                    Paths(() => RosterMod.Mod(_main.Home, item, id, author, version: copy.Version).Files),
+                    Paths(() => RosterMod.Mod(_main.Home, item, id, author, version: copy.Version, replaces: null).Files),
                     () => Task.FromResult(ProjectInstall.Wrestler(_main.Home, project, item, author, refresh: true).Failed));
             }
             catch { }
@@ -213,7 +220,7 @@ public partial class ProjectsViewModel : ObservableObject
             try
             {
                 if (ArenaMod.IdOf(item) is not { } id || !copyById.TryGetValue(id, out var copy)) continue;
-                using var attempt = ArenaMod.Mod(_main.Home, null, item, id, author, copy.Version);
+                using var attempt = ArenaMod.Mod(_main.Home, null, item, id, author, copy.Version, null);
                 if (!ProjectInstall.IsNewer(attempt.Files, copy.Folder)) continue;
                 _updates[copy.FolderName] = new UpdatePlan(copy, null, async () => (await ProjectInstall.ArenaAsync(_main, project, item, refresh: true)).Failed);
             }
@@ -225,8 +232,8 @@ public partial class ProjectsViewModel : ObservableObject
                     if (id is null || !copyById.TryGetValue(id, out var copy)) continue;
                     var files = thing switch
                     {
-                        MenuThemeItem theme => MenuThemeLibrary.Mod(theme, id, author, copy.Version).Files,
-                        VideoThemeItem theme => VideoThemeLibrary.Mod(_main.Home, _main.Link, theme, id, author, copy.Version).Files,
+                        MenuThemeItem theme => MenuThemeLibrary.Mod(theme, id, author, copy.Version).Item2,
+                        VideoThemeItem theme => VideoThemeLibrary.Mod(_main.Home, _main.Link, theme, id, author, copy.Version).Item2,
                         MusicThemeItem theme => MusicThemeLibrary.Mod(_main.Home, _main.Link, theme, id, author, copy.Version).Files,
                         _ => null,
                     };

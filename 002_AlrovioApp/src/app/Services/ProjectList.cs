@@ -90,9 +90,9 @@ public sealed class ProjectList
     public string? Videos { get; set; }
     public string? Music { get; set; }
 
-    public List<(string Slot, List<SlotPlace> Places)> Slots { get; } = [];
+    public List<(string Wrestler, List<SlotPlace> Places)> Slots { get; } = [];
     public List<List<SlotPlace>> NewSlots { get; } = [];
-    public List<(string Place, StagePlace Stage)> Stages { get; } = [];
+    public List<(string Name, StagePlace Place)> Stages { get; } = [];
     public List<StagePlace> NewPlaces { get; } = [];
 
     /// <summary>The order the project sets its character select's list in, with the new characters' place in it; null lists the game's way.</summary>

@@ -78,7 +78,7 @@ public sealed record BedRecordings(
         var set = new HashSet<ArenaRecording>();
         if (m != CrowdMoment.Wild)
             Add(Calm);
-        if (m is CrowdMoment.Tense or CrowdMoment.Loud)
+        if (m is CrowdMoment.HeatingUp or CrowdMoment.Loud)
             Add(Excited);
         if (m == CrowdMoment.Calm)
             set.UnionWith(CalmShouts);
@@ -88,7 +88,7 @@ public sealed record BedRecordings(
         Add(Always);
         if (m != CrowdMoment.Calm)
             Add(Tension);
-        if (m is CrowdMoment.Tense or CrowdMoment.Loud)
+        if (m is CrowdMoment.HeatingUp or CrowdMoment.Loud)
             Add(WhenLoud);
 
         return set;
@@ -115,7 +115,7 @@ public sealed record BedRecordings(
             yield return (Always, 3200);
         if (Tension is not null && m != CrowdMoment.Calm)
             yield return (Tension, 7500);
-        if (WhenLoud is not null && m is CrowdMoment.Tense or CrowdMoment.Loud)
+        if (WhenLoud is not null && m is CrowdMoment.HeatingUp or CrowdMoment.Loud)
             yield return (WhenLoud, m == CrowdMoment.Loud ? 5500
                                                           : 7500);
     }

@@ -9,7 +9,7 @@ using CommunityToolkit.Mvvm.Input;
 namespace Alrovio.App.ViewModels;
 
 // One row of a stage's problem list, with a flag for the fixable ones.
-public sealed record ArenaCheck(string Text, bool Fix);
+public sealed record ArenaCheck(string Text, bool Fix = true);
 
 /// <summary>One picture slot of a stage: the thumbnail and the
 /// page it belongs to.</summary>

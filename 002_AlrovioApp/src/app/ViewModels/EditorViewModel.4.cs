@@ -52,8 +52,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
                     }
                 }
                 var rows = sounds.Lines(intro)
-                    .Select(file => new VoiceLineChoice(file))
-                    .OrderBy(c => c.Row).ThenBy(c => c.File, StringComparer.OrdinalIgnoreCase)
+                    .Select(file => new VoiceLineChoice(file, speakers.TryGetValue(file, out var who) ? $"{file} ({string.Join(", ", who)})" : file))
                     .ToList();
                 entrants = rows;
                 // The game move this one is based on, if any.
@@ -77,7 +76,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
                         string? bank = sounds.Line(sounds.Voice(row).Row, intro);
                         if (bank != null)
                         {
-                            byEntrant = rows.FirstOrDefault(c => c.File == bank);
+                            byEntrant = rows.FirstOrDefault(c => c.Bank == bank);
                             _voiceOwner = game.Attires().FirstOrDefault(a => a.Item1 == row).Item2;
                         }
                     }
@@ -92,7 +91,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
                     }
                     var choice = new VoiceLineChoice("",
                         $"{recorded.Name} ({(intro ? "intro" : "win")} line) · the recomp's own", file, true);
-                    int at = entrants.FindIndex(c => c.Locked);
+                    int at = entrants.FindIndex(c => c.Bank.Length > 0 && !speakers.ContainsKey(c.Bank));
                     entrants.Insert(at >= 0 ? at : entrants.Count, choice);
                     if (byEntrant == null && mine.Length > 0)
                     {

@@ -5,11 +5,8 @@ using Avalonia.Controls;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Alrovio.App.Services;
-using Alrovio.Core.Color;
-using Alrovio.Core.Frames;
 using Alrovio.Core.Model;
 using Alrovio.Core.Pose;
-using Alrovio.Core.Render;
 using Alrovio.Core.Sound;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -138,7 +135,6 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
 
     [ObservableProperty]
     private string? _modelNote;
-    private ChoicePicker? _attackerPicker, _receiverPicker;
     private Alrovio.Core.Model.WrsModel? _attackerModel, _receiverModel;
     private bool _loadingAttires;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(AttackerText))]
@@ -151,7 +147,6 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
     private IReadOnlyList<PosedModel>? _models;
 
     private readonly MainViewModel _main;
-    private readonly Skeleton _skeleton;
     private readonly IReadOnlyDictionary<int, string> _endings;
     private readonly IReadOnlyList<string> _endingWords;
     private readonly GameRanges? _ranges;
@@ -206,7 +201,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
     [ObservableProperty] private bool _copyingSounds;
     [ObservableProperty] private string? _copySearch;
     [ObservableProperty] private SoundSource? _copyPick;
-    private IReadOnlyList<SoundSource> _soundClips = [];
+    private IReadOnlyList<SoundSource>? _soundClips;
     private const string StandardSounds = "standard|";
 
     [ObservableProperty] private bool _askingUnsaved;
@@ -356,7 +351,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
     [ObservableProperty]
     private bool _fillMat;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(FillStraight), nameof(FillEased), nameof(FillSmooth))]
-    private string _fillMovement = PoseFill.Straight;
+    private string _fillMovement = MovementNames[0];
     [ObservableProperty]
     private bool _showBeforeFill;
     [ObservableProperty]
@@ -408,14 +403,9 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
     private bool _lastMatches;
     private object? _rulesFor;
 
-    private StartRule _startRule = new(StartChoice.FromFile);
+    private StartRule? _startRule;
     private EndRule? _endRule;
     private bool _rulesWaiting;
-    private enum StartChoice { FromFile, GameStart, FromAnother, Unlocked }
-    private enum EndChoice { OwnFile, FromAnother, Locked }
-    private sealed record StartRule(StartChoice Choice, string? Other = null,
-        int Play = 0, double Frame = 0, Pose? Done = null);
-    private sealed record EndRule(bool Lock, string Other, int Play, int Frame);
     private readonly Dictionary<string, string?> _seenEndings = [];
     private bool _restoring;
 

@@ -7,6 +7,7 @@ namespace Alrovio.App.ViewModels;
 internal static class FieldExtensions
 {
     public static FieldSection With(this FieldSection s, FieldRow row) { s.Rows.Add(row); return s; }
+    public static T Also<T>(this T self, Action<T> act) { act(self); return self; }
 }
 
 public sealed partial class FieldSection : ObservableObject

@@ -79,6 +79,7 @@ namespace Alrovio.App.ViewModels
             MusicTheme = null;
             Music.Reload(folder);
         }
+        public void OpenMusicSong(MusicFileItem item) => OpenMusicSong(item, PageIndex);
         public void OpenMusicSong(MusicFileItem item, int backPage)
         {
             MusicSong = new MusicSongViewModel(this, item, backPage);

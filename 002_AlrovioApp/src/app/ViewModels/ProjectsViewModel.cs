@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Alrovio.App.Models;
 using Alrovio.App.Services;
 using Alrovio.Core.MoveFormat;
 using Avalonia.Media.Imaging;
@@ -287,7 +286,7 @@ public partial class ProjectsViewModel : ObservableObject
     }
 
     private Task LoadPictureAsync(Slot slot, SlotPlace place, bool icon, Action<Bitmap?> set, int index = -1)
-        => LoadKindAsync(slot, place, icon ? SelectPictureKind.Icon : SelectPictureKind.Full, set, index);
+        => LoadKindAsync(slot, place, icon ? SelectPictureKind.Icon : SelectPictureKind.Render, set, index);
 
     // ---------------------------------------------------------------- saving
 

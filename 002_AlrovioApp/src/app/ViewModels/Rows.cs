@@ -21,6 +21,8 @@ public sealed partial class ComboStepRow : FieldRow
     [ObservableProperty] private bool _playing;
     [ObservableProperty] private MovePicker? _picker;
     [RelayCommand] private void OpenPicker() => Picker = MakePicker(this);
+    // The step was changed from the picker: it closes, the next click rebuilds it.
+    public void ChangeStep(int step) => Picker = null;
 }
 
 /// <summary>A button that runs one action.</summary>

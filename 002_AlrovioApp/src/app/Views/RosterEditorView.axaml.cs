@@ -189,7 +189,7 @@ public partial class RosterEditorView : UserControl
                 new TextBlock
                 {
                     [DockPanel.DockProperty] = Dock.Left,
-                    [!TextBlock.TextProperty] = new Binding("Title"),
+                    [!TextBlock.TextProperty] = new Binding("Name"),
                     FontSize = 24,
                     FontWeight = FontWeight.ExtraBold,
                     Margin = new Thickness(14, 0, 0, 0),
@@ -198,7 +198,7 @@ public partial class RosterEditorView : UserControl
                 new TextBlock
                 {
                     [DockPanel.DockProperty] = Dock.Left,
-                    [!TextBlock.TextProperty] = new Binding("Subtitle"),
+                    [!TextBlock.TextProperty] = new Binding("AttireCountText"),
                     FontSize = 12.5,
                     Classes = { "muted" },
                     Margin = new Thickness(14, 0, 0, 0),
@@ -218,7 +218,7 @@ public partial class RosterEditorView : UserControl
                     [DockPanel.DockProperty] = Dock.Right,
                     Classes = { "outline" },
                     Content = "Export as zip…",
-                    [!Button.CommandProperty] = new Binding("ExportZipCommand"),
+                    [!Button.CommandProperty] = new Binding("ExportCommand"),
                     VerticalAlignment = VerticalAlignment.Center,
                 },
             },
@@ -250,11 +250,11 @@ public partial class RosterEditorView : UserControl
                         new Button
                         {
                             Classes = { "pill", "add" },
-                            [!Button.CommandProperty] = new Binding("AddPartCommand"),
-                            [!IsVisibleProperty] = new Binding("CanAddPart"),
+                            [!Button.CommandProperty] = new Binding("AddAttireCommand"),
+                            [!IsVisibleProperty] = new Binding("CanAddAttire"),
                             Content = new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("AddPartLabel") { StringFormat = "+ {0}" },
+                                [!TextBlock.TextProperty] = new Binding("AddAttireText") { StringFormat = "+ {0}" },
                             },
                         },
                     },
@@ -262,7 +262,7 @@ public partial class RosterEditorView : UserControl
                 CardsList,
                 new ItemsControl
                 {
-                    [!ItemsControl.ItemsSourceProperty] = new Binding("Details"),
+                    [!ItemsControl.ItemsSourceProperty] = new Binding("Checks"),
                     ItemTemplate = new FuncDataTemplate<DetailLine>((line, _) => BuildDetailLine(line)),
                 },
             },
@@ -313,12 +313,11 @@ public partial class RosterEditorView : UserControl
             [!Button.CommandProperty] = new Binding("OpenPicturesCommand"),
             Classes = { "outline" },
         };
-        openPicturesButton.BindClass("lit", new Binding("IsPicturesHighlighted"), null);
 
         var chooser = new Border
         {
             Background = new ImmutableSolidColorBrush(0xA8000000),
-            [!IsVisibleProperty] = new Binding("IsChooserOpen"),
+            [!IsVisibleProperty] = new Binding("ChooserOpen"),
             Child = new Border
             {
                 Classes = { "dialog" },

@@ -4,12 +4,9 @@ using Avalonia;
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Alrovio.App.Render;
 using Alrovio.App.Services;
 using Alrovio.Core;
-using Alrovio.Core.Formats;
 using Alrovio.Core.Pose;
-using Alrovio.Core.Vrm;
 
 namespace Alrovio.App.ViewModels;
 

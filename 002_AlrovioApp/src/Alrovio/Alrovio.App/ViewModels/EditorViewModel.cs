@@ -1,11 +1,7 @@
 using System;
 using System.Linq;
-using Alrovio.Core.Camera;
 using Alrovio.Core.MoveFormat;
 using Alrovio.Core.Pose;
-using Alrovio.Core.Render;
-using Alrovio.App.Cameras;
-using Alrovio.Core.Stage;
 using Avalonia.Platform.Storage;
 using Alrovio.App.Services;
 using CommunityToolkit.Mvvm.ComponentModel;

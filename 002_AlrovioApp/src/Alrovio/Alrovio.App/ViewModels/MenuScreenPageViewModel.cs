@@ -335,7 +335,7 @@ public partial class MenuScreenPageViewModel : ObservableObject
 				{
 					FixChecks.Add(new ArenaCheck(
 						(which == "header" ? "Header font" : which == "banner" ? "Banner font" : "Menu font") + ": " + Path.GetFileName(name) + " isn't in the theme's folder, so the original font is drawn: choose it again.",
-						fix: true));
+						Fix: true));
 				}
 			}
 		}

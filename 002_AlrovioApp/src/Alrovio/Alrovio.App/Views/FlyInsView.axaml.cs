@@ -9,11 +9,6 @@ namespace Alrovio.App.Views;
 /// </summary>
 public partial class FlyInsView : UserControl
 {
-    public FlyInsView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Opens the over picker from the fly-in pane's button.
     /// </summary>

@@ -18,7 +18,7 @@ public partial class ProjectsViewModel : ObservableObject
     public bool HasPickSelected => PickSelected != null;
 
     /// <summary>Finds the block a from-the-game model is made from — reads its attire.j…</summary>
-    (string Short, int Attire)? OriginalOf(SlotPlace place)
+    (string Wrestler, int Attire)? OriginalOf(SlotPlace place)
     {
         if (place.IsGame || !IsOriginal(place.Mod) || !_copies.TryGetValue(place.Mod, out var copy)) return null;
         try
@@ -87,13 +87,13 @@ public partial class ProjectsViewModel : ObservableObject
 
     async Task SetThumbAsync(AttirePickRow row, Alrovio.Core.MoveFormat.GameAttire a)
     {
-        try { row.Thumb = await _main.GamePictureAsync(Alrovio.Core.MoveFormat.SelectPictureKind.Card, a); }
+        try { row.Thumb = await _main.GamePictureAsync(Alrovio.Core.MoveFormat.SelectPictureKind.Icon, a); }
         catch { }
     }
 
     async Task SetCardIconAsync(AttireCardRow card, Alrovio.Core.MoveFormat.GameAttire a)
     {
-        try { card.Picture = await _main.GamePictureAsync(Alrovio.Core.MoveFormat.SelectPictureKind.Card, a); }
+        try { card.Picture = await _main.GamePictureAsync(Alrovio.Core.MoveFormat.SelectPictureKind.Icon, a); }
         catch { }
     }
 
@@ -286,7 +286,7 @@ public partial class ProjectsViewModel : ObservableObject
                 var flyIns = await _main.LoadGameFlyInsAsync();
                 var slot = ProjectSaver.PlanFor(name, project, place.Mod, null);
                 // The model is the game's own, so a shared copy is added once and a new sl…
-                using var built = ArenaMod.Mod(_main.Home, flyIns, item, place.Mod, _main.Author, "1");
+                using var built = ArenaMod.Mod(_main.Home, flyIns, item, place.Mod, _main.Author, "1", null);
                 built.ModJson["name"] = name;
                 return ProjectSaver.SaveFiles(slot, built.ModJson, built.Files, name) is { } error ? (error, null) : (null, place);
             }

@@ -1,4 +1,3 @@
-using Alrovio.Core.Data;
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 

@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using Alrovio.Core.Data;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Alrovio.App.ViewModels;

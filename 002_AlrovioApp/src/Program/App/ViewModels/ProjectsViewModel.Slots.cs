@@ -67,7 +67,7 @@ public partial class ProjectsViewModel
                 var place = SlotPlace.Own(n);
                 var row = new AttirePickRow { IsAttire = true, Text = slot.Short.ToUpperInvariant(), Line = $"attire {n} of {slot.Short.ToUpperInvariant()}",
                     Place = place, IsHere = here.Contains(place), Right = here.Contains(place) ? "here now" : "" };
-                LoadPictureAsync(slot, place, render: true, bitmap => row.Thumb = bitmap);
+                LoadPictureAsync(slot, place, icon: false, bitmap => row.Thumb = bitmap);
                 PickRows.Add(row);
             }
         }
@@ -92,7 +92,7 @@ public partial class ProjectsViewModel
                     var row = new AttirePickRow { IsAttire = true, Parent = group, Place = place, IsShown = false,
                         Text = ProfileName(copy, place) ?? whose, Line = $"attire {attire} of {whose}",
                         IsHere = here.Contains(place), Right = here.Contains(place) ? "here now" : "" };
-                    LoadPictureAsync(slot ?? new Slot { Key = "" }, place, render: true, bitmap => row.Thumb = bitmap);
+                    LoadPictureAsync(slot ?? new Slot { Key = "" }, place, icon: false, bitmap => row.Thumb = bitmap);
                     group.Attires.Add(row);
                     installed.Add(row);
                 }
@@ -199,14 +199,14 @@ public partial class ProjectsViewModel
                 var profile = RosterLibrary.Profile(_main.Home, parts.Profile);
                 card = new AttireCardRow { Index = i, IsAttire = true, Name = (profile?.ShortName is { Length: > 0 } s ? s : library.Library.Name).ToUpperInvariant(),
                     Of = $"attire {library.Attire} of {library.Library.Name.ToUpperInvariant()}", CanRemove = _wholeResult.Count > 1,
-                    Picture = AttirePictures.Now(_main, parts.Render, PictureKind.Render) };
+                    Picture = AttirePictures.Now(_main, parts.Render, PictureKind.Render, 200) };
             }
             else
             {
                 var place = _wholeResult[i];
                 var (name, of, _, _) = Describe(shown, place);
                 var row = new AttireCardRow { Index = i, IsAttire = true, Name = name, Of = of, CanRemove = _wholeResult.Count > 1 };
-                LoadPictureAsync(shown, place, true, bitmap => row.Picture = bitmap, i);
+                LoadPictureAsync(shown, place, false, bitmap => row.Picture = bitmap, i);
                 card = row;
             }
             WholeAfter.Add(card);

@@ -198,7 +198,7 @@ public partial class AddToProjectViewModel : ObservableObject
         if (_own != null)
             Before = $"{_item.Name} is in {project.Name} already ({ProjectPlaces.Words(project, _own)}): this replaces it.";
         else if (_item.MadeFor is { } before)
-            Before = $"{_item.Name} was {ProjectPlaces.MadeForWords(before.Length > 0 ? before : null)}.";
+            Before = $"{_item.Name} was {ProjectPlaces.MadeForWords(before.Length > 0 ? before : null, false)}.";
 
         var own = _ownPlaced?.Replaces;    // from the copy's own place script
         var otherGameName = own != null && Game(own) is { } placed ? placed.Name : null;

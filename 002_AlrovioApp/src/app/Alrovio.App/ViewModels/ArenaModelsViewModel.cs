@@ -51,7 +51,7 @@ public partial class ArenaModelsViewModel : ObservableObject
     public ArenaModelsViewModel(MainViewModel main)
     {
         _main = main;
-        View = new ArenaViewState(main, allowSelect: false, global: true);
+        View = new ArenaViewState(main, false, true);
     }
 
     /// <summary>Renders each row's model turning in the small arena box, a frame or
@@ -62,7 +62,7 @@ public partial class ArenaModelsViewModel : ObservableObject
         {
             try
             {
-                var one = new ArenaViewState(_main, allowSelect: false, global: false);
+                var one = new ArenaViewState(_main, false, false);
                 one.Show(row.Item);
                 row.Thumb = await ArenaThumb.MakeAsync(one);
             }
@@ -100,8 +100,8 @@ public partial class ArenaModelsViewModel : ObservableObject
     {
         var words = Search.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         Rows.Clear();
-        foreach (var row in _all.Where(r => words.All(w => $"{r.Name} {string.Join(" ", r.UsedBy)}"
-            + $" {r.From} {r.Item.Line}".Contains(w, StringComparison.OrdinalIgnoreCase))))
+        foreach (var row in _all.Where(r => words.All(w => ($"{r.Name} {string.Join(" ", r.UsedBy)}"
+            + $" {r.From} {r.Item.Line}").Contains(w, StringComparison.OrdinalIgnoreCase))))
             Rows.Add(row);
         Yours.Clear();
         foreach (var row in Rows) Yours.Add(row);   // the same rows, shown twice

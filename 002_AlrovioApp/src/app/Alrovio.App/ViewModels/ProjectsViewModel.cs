@@ -5,32 +5,11 @@ using Avalonia.Threading;
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Alrovio.App.Installs;
 
 namespace Alrovio.App.ViewModels;
 
 public partial class ProjectsViewModel : ObservableObject
 {
-    [ObservableProperty] public partial string ThemeVideosTag { get; set; } = "";
-
-    // Project card theme song state
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasThemeSong))]
-    public partial MusicPreview? ThemeSong { get; set; }
-    [ObservableProperty] public partial byte[]? ThemeSongPeaks { get; set; } = [];
-    [ObservableProperty] public partial double ThemeSongTotal { get; set; } = 1;
-    [ObservableProperty] public partial string ThemeSongTitle { get; set; } = "";
-    [ObservableProperty] public partial string ThemeSongLine { get; set; } = "";
-    [ObservableProperty] public partial string ThemeSongsTag { get; set; } = "";
-
-    // Project themes properties
-    [ObservableProperty] public partial bool ThemesStacked { get; set; }
-    [ObservableProperty] public partial double ThemeSectionHeight { get; set; }
-    [ObservableProperty] public partial double ThemeListMaxHeight { get; set; }
-    [ObservableProperty] public partial ThemeCard? MenuThemeCard { get; set; }
-    [ObservableProperty] public partial string ThemesCount { get; set; } = "";
-    [ObservableProperty] public partial bool ThemePickerOpen { get; set; }
-    [ObservableProperty] public partial string ThemePickerTitle { get; set; } = "";
 
     partial void OnShowListChanged(bool value) { if (value) StopThemePlayback(); }
 

@@ -188,7 +188,6 @@ public partial class ProjectsViewModel
         {
             name = w.Name;
             InstallIn = $"1 wrestler · " + Plural(w.Attires.Count, "attire");
-            var attires = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(w.Attires, x => x.Attire));
             var where = WrestlerChoices(string.IsNullOrEmpty(w.MadeFor) ? null : w.MadeFor, out var start);
             WhereRows.Add(new WhereRow
             {
@@ -196,7 +195,7 @@ public partial class ProjectsViewModel
                 Line = Plural(w.Attires.Count, "attire"),
                 Choices = where, Choice = start,
                 Attires = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Range(1, w.Attires.Count)),
-                Names = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(attires, AttireModel.AppearanceName)),
+                Names = w.Attires.Select(a => ModelLibrary.Find(_main.Home, a.Model)?.Name ?? GamePick.Parse(a.Model)?.Text(_main.GameAttiresNow) ?? "No model").ToList(),
             });
         }
         else if (item is ArenaItem a)
@@ -321,7 +320,7 @@ public partial class ProjectsViewModel
                 // wrestler is gone still has its place in it, and the
                 // list says so rather than quietly holding fewer cards.
                 card = new AttireCardRow { Index = i, IsAttire = true, Name = names[i], CanRemove = row.Result.Count > 1, Of = Describe(slot, place).Item2 };
-                LoadPictureAsync(slot, place, true, bitmap => card.Picture = bitmap, i);
+                LoadPictureAsync(slot, place, false, bitmap => card.Picture = bitmap, i);
             }
             row.AfterCards.Add(card);
         }

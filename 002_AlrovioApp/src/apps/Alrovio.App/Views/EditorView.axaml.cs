@@ -54,7 +54,6 @@ public partial class EditorView : UserControl
         e.Handled = true;
     }
 
-    public EditorView() { InitializeComponent(); }
 
     /// <summary>The timeline hint only shows while the view is at least 640 wide.</summary>
     private void OnShellSize(object? sender, SizeChangedEventArgs e)
@@ -80,6 +79,4 @@ public partial class EditorView : UserControl
         if (DataContext is EditorViewModel vm) { vm.SoundOn = !vm.SoundOn; e.Handled = true; }
     }
 
-    /// <summary>The width a control wants when it is measured without constraints.</summary>
-    internal static double Width(Control c) { c.Measure(Size.Infinity); return c.DesiredSize.Width; }
 }

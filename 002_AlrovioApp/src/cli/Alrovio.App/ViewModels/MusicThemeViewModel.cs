@@ -231,7 +231,7 @@ public partial class MusicThemeViewModel : ObservableObject
     {
         if (PickedFile is not { } file) return;
         if (Dirty) Save();
-        _main.OpenMusicSong(file);
+        _main.OpenMusicSong(file, MainViewModel.MusicThemePage);
     }
 
     public void Refresh()

@@ -15,15 +15,20 @@ public static class ArenaPicture
     /// <summary>The framed shot of one arena, optionally lit, with the
     /// wrestlers drawn over the building.</summary>
     public static int[] Draw(ArenaRing arena, ArenaLights? lights, IReadOnlyList<PosedModel> wrestlers,
-                             CameraShot shot, int w, int h)
+                             CameraShot shot, int w, int h, double elapsed = 0)
     {
         int sw = w * Samples, sh = h * Samples;
         var cam = PosePictures.Camera(shot.Eye, shot.Aim, sw, sh, shot.Fov);
+        if (shot.Roll != 0)
+        {
+            double a = shot.Roll * Math.PI / 180, cos = Math.Cos(a), sin = Math.Sin(a);
+            cam = cam with { Right = cam.Right * cos - cam.Up * sin, Up = cam.Up * cos + cam.Right * sin };
+        }
         var px = new int[sw * sh];
         var depth = new float[sw * sh];
         var crowd = arena.At(0).Facing(cam.Forward);
         if (lights is not null)
-            crowd = ArenaLighting.LitCrowd(crowd, lights, cam.Forward, 0);
+            crowd = ArenaLighting.LitCrowd(crowd, lights, cam.Forward, elapsed);
         ModelRaster.RenderArena(crowd, cam, px, depth, sw, sh, bg: unchecked((int)0xFF000000));
 
         // The wrestlers over the building, in the stage light; the building's
@@ -33,7 +38,7 @@ public static class ArenaPicture
             var fig = new int[sw * sh];
             var figDepth = new float[sw * sh];
             var lit = lights is null ? wrestlers
-                      : ArenaLighting.Lit(wrestlers, lights, 0, cam.Forward, 0);
+                      : ArenaLighting.Lit(wrestlers, lights, 0, cam.Forward, elapsed);
             ModelRaster.Render(lit, cam, fig, figDepth, sw, sh, depth);
             ModelRaster.Over(fig, px);
         }

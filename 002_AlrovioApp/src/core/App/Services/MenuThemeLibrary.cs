@@ -172,7 +172,7 @@ public static class MenuThemeLibrary
     /// <summary>A folder containing menus/ with <paramref name="startFrom"/>'s pictures and files in it, or
     /// nothing but a fresh about.json for a blank one. The theme's name is whatever it's saved under; the
     /// caller makes that unique first (FreeName) and checks it (CheckName).</summary>
-    public static MenuThemeItem Create(ToolHome home, string name, MenuThemeItem? startFrom)
+    public static MenuThemeItem Create(ToolHome home, string name, MenuThemeItem? startFrom = null)
     {
         name = name.Trim();
         var folder = FreeFolder(home, name);

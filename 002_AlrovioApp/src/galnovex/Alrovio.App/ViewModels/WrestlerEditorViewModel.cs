@@ -48,7 +48,7 @@ public partial class WrestlerEditorViewModel : ObservableObject
                         int span = (int)Math.Ceiling(own.Clip.LastFrame * 100.0 / own.Speed) + 1;
                         bool first = segments.Count == 0;
                         segments.Add(new Segment(own.Name, own.Clip, own.Speed, own.Loop, span, !first,
-                            first ? SegmentStart.Anchored : SegmentStart.Continue, first ? role.Start : null, false, -1, 0, "")
+                            first ? SegmentStart.Fresh : SegmentStart.Continue, first ? role.Start : null, false, -1, 0, "")
                         { Shakes = own.Shakes, RopeWindows = own.Ropes, Tag = own.Sounds });
                         frames += span;
                     }
@@ -82,7 +82,7 @@ public partial class WrestlerEditorViewModel : ObservableObject
                         lock (game)
                             sounds = MoveExport.SoundsJson(game, game.ClipName(clip));
                         segments.Add(new Segment(game.ClipName(clip), read, speed, scene.Loop || (entry[17] & 1) != 0, span, !first,
-                            first ? SegmentStart.Anchored : SegmentStart.Continue, first ? role.Start : null, false, -1, 0, "")
+                            first ? SegmentStart.Fresh : SegmentStart.Continue, first ? role.Start : null, false, -1, 0, "")
                         { Shakes = shakes, RopeWindows = ropes, Tag = sounds });
                         frames += span;
                         if (chains.Count == 0 && first)
@@ -102,7 +102,7 @@ public partial class WrestlerEditorViewModel : ObservableObject
                     chain.Starts[i].Anchor += new Vec3d(Math.Sin(facing), 0, Math.Cos(facing)) * (scene.Walk * i);
                 }
         }
-        if (!scene.Fixed)
+        if (!scene.Fixed && !scene.LeaveRing)
         {
             double minX = double.MaxValue, maxX = double.MinValue, minZ = double.MaxValue, maxZ = double.MinValue;
             foreach (ChainTrack chain in chains)

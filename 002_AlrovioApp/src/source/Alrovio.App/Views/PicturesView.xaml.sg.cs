@@ -38,8 +38,8 @@ namespace Alrovio.App.Views
             grid.Children.Add(CreateMainColumn(services, view));
             grid.Children.Add(CreateSideColumn(view));
 
-            root.Children.Add(CreateOverlay("IsSettingName", CreateNameDialog()));
-            root.Children.Add(CreateOverlay("IsDeleting", CreateDeleteDialog(view)));
+            root.Children.Add(CreateOverlay("Naming", CreateNameDialog()));
+            root.Children.Add(CreateOverlay("DeleteAsked", CreateDeleteDialog(view)));
 
             var nameScope = new NameScope();
             NameScope.SetNameScope(view, nameScope);
@@ -77,13 +77,13 @@ namespace Alrovio.App.Views
             var tabs = new ListBox();
             tabs.Classes.Add("seg");
             tabs.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tabs"));
-            tabs.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("ActiveIndex"));
+            tabs.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("KindIndex"));
             tabs.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)XamlClosure_22.Build_1(services));
             tabs.ItemTemplate = new FuncDataTemplate<PictureTab>((_, _) => (Control)XamlClosure_22.Build_2(services));
             tabsRow.Children.Add(tabs);
 
             var libTitle = new TextBlock { FontSize = 12.5 };
-            libTitle.Bind(TextBlock.TextProperty, new Binding("LibTitle"));
+            libTitle.Bind(TextBlock.TextProperty, new Binding("SizeLine"));
             libTitle.Foreground = FindStaticResource(view, "VText2") as IBrush;
             libTitle.VerticalAlignment = VerticalAlignment.Center;
             tabsRow.Children.Add(libTitle);
@@ -95,11 +95,11 @@ namespace Alrovio.App.Views
                 FontSize = 13,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            movingText.Bind(TextBlock.TextProperty, new Binding("MovingNote"));
+            movingText.Bind(TextBlock.TextProperty, new Binding("Added"));
 
             var closeButton = new Button { Content = "×" };
             Grid.SetColumn(closeButton, 1);
-            closeButton.Bind(Button.CommandProperty, new Binding("CancelCommand"));
+            closeButton.Bind(Button.CommandProperty, new Binding("CloseAddedCommand"));
             closeButton.Background = Brushes.Transparent;
             closeButton.BorderThickness = new Thickness(0);
             closeButton.Padding = new Thickness(6, 0, 6, 0);
@@ -119,7 +119,7 @@ namespace Alrovio.App.Views
             };
             DockPanel.SetDock(movingNote, Dock.Top);
             movingNote.Classes.AddRange(new[] { "note", "warn" });
-            movingNote.Bind(Visual.IsVisibleProperty, new Binding("IsMovingNote"));
+            movingNote.Bind(Visual.IsVisibleProperty, new Binding("HasAdded"));
             main.Children.Add(movingNote);
 
             var listScroll = new ScrollViewer
@@ -127,23 +127,23 @@ namespace Alrovio.App.Views
                 HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
                 Margin = new Thickness(0, 10, 0, 0)
             };
-            listScroll.Bind(Visual.IsVisibleProperty, new Binding("!IsEmpty"));
+            listScroll.Bind(Visual.IsVisibleProperty, new Binding("HasGroups"));
 
             var lists = new StackPanel { Spacing = 8 };
             listScroll.Content = lists;
 
-            lists.Children.Add(CreateGroupHead("GoFirstCommand", "FirstArrow", "FirstTitle"));
+            lists.Children.Add(CreateGroupHead("ToggleCustomCommand", "CustomArrow", "CustomHeading"));
 
             var pictures = new ListBox();
             pictures.Classes.AddRange(new[] { "choices", "tiles" });
-            pictures.Bind(ItemsControl.ItemsSourceProperty, new Binding("Pictures"));
-            pictures.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedPicture"));
-            pictures.Bind(Visual.IsVisibleProperty, new Binding("FirstExpanded"));
+            pictures.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
+            pictures.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Selected"));
+            pictures.Bind(Visual.IsVisibleProperty, new Binding("ShowsCustomRows"));
             pictures.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)XamlClosure_22.Build_3(services));
             pictures.ItemTemplate = new FuncDataTemplate<PictureRow>((_, _) => (Control)XamlClosure_22.Build_4(services));
             lists.Children.Add(pictures);
 
-            var secondHead = CreateGroupHead("GoSecondCommand", "SecondArrow", "SecondTitle");
+            var secondHead = CreateGroupHead("ToggleGameCommand", "GameArrow", "GameHeading");
             secondHead.Margin = new Thickness(0, 8, 0, 0);
             lists.Children.Add(secondHead);
 
@@ -154,7 +154,7 @@ namespace Alrovio.App.Views
                 FontSize = 13,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            var linkedGames = CreateCommandButton("Linked games", "ShowWrestlersCommand", "outline", "small");
+            var linkedGames = CreateCommandButton("Linked games", "ShowLinkedCommand", "outline", "small");
             Grid.SetColumn(linkedGames, 1);
 
             var unlinkedGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("1*,Auto"), ColumnSpacing = 10 };
@@ -163,19 +163,19 @@ namespace Alrovio.App.Views
 
             var unlinkedNote = new Border { Child = unlinkedGrid };
             unlinkedNote.Classes.AddRange(new[] { "note", "warn" });
-            unlinkedNote.Bind(Visual.IsVisibleProperty, new Binding("IsSecondUnlinked"));
+            unlinkedNote.Bind(Visual.IsVisibleProperty, new Binding("ShowsGameNotLinked"));
             lists.Children.Add(unlinkedNote);
 
             var busyText = new TextBlock { Text = "Reading the original wrestlers…", FontSize = 13 };
             busyText.Classes.Add("muted");
-            busyText.Bind(Visual.IsVisibleProperty, new Binding("SecondBusy"));
+            busyText.Bind(Visual.IsVisibleProperty, new Binding("ShowsGameReading"));
             lists.Children.Add(busyText);
 
             var wrestlers = new ListBox();
             wrestlers.Classes.AddRange(new[] { "choices", "tiles" });
-            wrestlers.Bind(ItemsControl.ItemsSourceProperty, new Binding("SecondWrestlerChoices"));
-            wrestlers.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SecondWrestlerChoice"));
-            wrestlers.Bind(Visual.IsVisibleProperty, new Binding("SecondHasWrestlers"));
+            wrestlers.Bind(ItemsControl.ItemsSourceProperty, new Binding("GameRows"));
+            wrestlers.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedGame"));
+            wrestlers.Bind(Visual.IsVisibleProperty, new Binding("ShowsGameRows"));
             wrestlers.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)XamlClosure_22.Build_5(services));
             wrestlers.ItemTemplate = new FuncDataTemplate<GamePictureRow>((_, _) => (Control)XamlClosure_22.Build_6(services));
             lists.Children.Add(wrestlers);
@@ -196,8 +196,8 @@ namespace Alrovio.App.Views
             side.Children.Add(search);
 
             var panels = new Panel();
-            panels.Children.Add(CreateSidePanel("HasSelectedPicture", CreatePictureDetails(view)));
-            panels.Children.Add(CreateSidePanel("HasSecondWrestlerChoice", CreateGamePictureDetails(view)));
+            panels.Children.Add(CreateSidePanel("HasSelected", CreatePictureDetails(view)));
+            panels.Children.Add(CreateSidePanel("HasGameSelected", CreateGamePictureDetails(view)));
             side.Children.Add(panels);
             return side;
         }
@@ -205,15 +205,15 @@ namespace Alrovio.App.Views
         private static StackPanel CreatePictureDetails(PicturesView view)
         {
             var details = new StackPanel();
-            details.Bind(Visual.IsVisibleProperty, new Binding("HasSelectedPicture"));
-            details.Children.Add(CreatePreview(view, "SelectedPicture.SizeText", false));
+            details.Bind(Visual.IsVisibleProperty, new Binding("HasSelected"));
+            details.Children.Add(CreatePreview(view, "Selected.Caption", false));
 
             var warningText = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 13 };
-            warningText.Bind(TextBlock.TextProperty, new Binding("SelectedPicture.Warning"));
+            warningText.Bind(TextBlock.TextProperty, new Binding("Selected.Problem"));
 
             var warningNote = new Border { Margin = new Thickness(0, 12, 0, 0), Child = warningText };
             warningNote.Classes.AddRange(new[] { "note", "warn" });
-            warningNote.Bind(Visual.IsVisibleProperty, new Binding("SelectedPicture.HasWarning") { FallbackValue = false });
+            warningNote.Bind(Visual.IsVisibleProperty, new Binding("Selected.HasProblem") { FallbackValue = false });
             details.Children.Add(warningNote);
 
             details.Children.Add(CreateUsedBy());
@@ -227,9 +227,9 @@ namespace Alrovio.App.Views
             replaceButton.Click += view.OnReplace;
             actions.Children.Add(replaceButton);
 
-            actions.Children.Add(CreateCommandButton("Duplicate", "DuplicateCommand", "line"));
-            actions.Children.Add(CreateCommandButton("Rename", "RenameCommand", "line"));
-            actions.Children.Add(CreateCommandButton("Delete", "DeleteCommand", "line", "danger"));
+            actions.Children.Add(CreateCommandButton("Duplicate", "AskDuplicateCommand", "line"));
+            actions.Children.Add(CreateCommandButton("Rename", "AskRenameCommand", "line"));
+            actions.Children.Add(CreateCommandButton("Delete", "AskDeleteCommand", "line", "danger"));
             details.Children.Add(actions);
             return details;
         }
@@ -237,8 +237,8 @@ namespace Alrovio.App.Views
         private static StackPanel CreateGamePictureDetails(PicturesView view)
         {
             var details = new StackPanel();
-            details.Bind(Visual.IsVisibleProperty, new Binding("HasSecondWrestlerChoice"));
-            details.Children.Add(CreatePreview(view, "SecondWrestlerChoice.SizeText", true));
+            details.Bind(Visual.IsVisibleProperty, new Binding("HasGameSelected"));
+            details.Children.Add(CreatePreview(view, "SelectedGame.Caption", true));
             details.Children.Add(CreateUsedBy());
 
             var export = new StackPanel { Spacing = 12, Margin = new Thickness(0, 12, 0, 0) };
@@ -256,7 +256,7 @@ namespace Alrovio.App.Views
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            savedText.Bind(TextBlock.TextProperty, new Binding("SavedPath"));
+            savedText.Bind(TextBlock.TextProperty, new Binding("SavedLine"));
             savedText.Classes.Add("good");
 
             var openFolder = CreateCommandButton("Open its folder", "OpenSavedFolderCommand", "outline", "small");
@@ -268,7 +268,7 @@ namespace Alrovio.App.Views
 
             var savedNote = new Border { Child = savedGrid };
             savedNote.Classes.AddRange(new[] { "note", "good" });
-            savedNote.Bind(Visual.IsVisibleProperty, new Binding("HasSavedPath"));
+            savedNote.Bind(Visual.IsVisibleProperty, new Binding("HasSaved"));
             export.Children.Add(savedNote);
 
             details.Children.Add(export);
@@ -285,7 +285,7 @@ namespace Alrovio.App.Views
             caption.Classes.Add("cap");
 
             var nameBox = new TextBox { MaxLength = 150 };
-            nameBox.Bind(TextBox.TextProperty, new Binding("NameText"));
+            nameBox.Bind(TextBox.TextProperty, new Binding("DialogName"));
 
             var extension = new TextBlock { Text = ".png", VerticalAlignment = VerticalAlignment.Center };
             Grid.SetColumn(extension, 1);
@@ -296,11 +296,11 @@ namespace Alrovio.App.Views
             nameRow.Children.Add(extension);
 
             var noteText = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 13 };
-            noteText.Bind(TextBlock.TextProperty, new Binding("NameNote"));
+            noteText.Bind(TextBlock.TextProperty, new Binding("NameProblem"));
 
             var note = new Border { Child = noteText };
             note.Classes.AddRange(new[] { "note", "warn" });
-            note.Bind(Visual.IsVisibleProperty, new Binding("HasNameNote"));
+            note.Bind(Visual.IsVisibleProperty, new Binding("HasNameProblem"));
 
             var fields = new StackPanel { Spacing = 6 };
             fields.Children.Add(caption);
@@ -309,14 +309,14 @@ namespace Alrovio.App.Views
 
             var error = new TextBlock { TextWrapping = TextWrapping.Wrap };
             error.Classes.Add("bad");
-            error.Bind(TextBlock.TextProperty, new Binding("NameError"));
-            error.Bind(Visual.IsVisibleProperty, new Binding("NameError") { Converter = StringConverters.IsNotNullOrEmpty });
+            error.Bind(TextBlock.TextProperty, new Binding("DialogError"));
+            error.Bind(Visual.IsVisibleProperty, new Binding("DialogError") { Converter = StringConverters.IsNotNullOrEmpty });
 
             var saveButton = new Button();
             saveButton.Classes.Add("accent");
-            saveButton.Bind(ContentControl.ContentProperty, new Binding("SaveLabel"));
-            saveButton.Bind(Button.CommandProperty, new Binding("SaveCommand"));
-            saveButton.Bind(InputElement.IsEnabledProperty, new Binding("CanSave"));
+            saveButton.Bind(ContentControl.ContentProperty, new Binding("NameConfirm"));
+            saveButton.Bind(Button.CommandProperty, new Binding("ConfirmNameCommand"));
+            saveButton.Bind(InputElement.IsEnabledProperty, new Binding("CanName"));
 
             var buttons = new StackPanel
             {
@@ -339,11 +339,11 @@ namespace Alrovio.App.Views
         {
             var heading = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
             heading.Classes.Add("h1");
-            heading.Bind(TextBlock.TextProperty, new Binding("SelectedPicture.Title") { StringFormat = "Delete {0} from the tool?" });
+            heading.Bind(TextBlock.TextProperty, new Binding("Selected.Name") { StringFormat = "Delete {0} from the tool?" });
 
             var confirmText = new TextBlock { TextWrapping = TextWrapping.Wrap };
             confirmText.Foreground = FindStaticResource(view, "VText2") as IBrush;
-            confirmText.Bind(TextBlock.TextProperty, new Binding("ConfirmText"));
+            confirmText.Bind(TextBlock.TextProperty, new Binding("DeleteText"));
 
             var buttons = new StackPanel
             {
@@ -366,7 +366,7 @@ namespace Alrovio.App.Views
             var head = new Button();
             head.Classes.Add("grouphead");
             head.Bind(Button.CommandProperty, new Binding(commandPath));
-            head.Bind(Visual.IsVisibleProperty, new Binding("HasSecond"));
+            head.Bind(Visual.IsVisibleProperty, new Binding("HasGroups"));
             head.HorizontalContentAlignment = HorizontalAlignment.Stretch;
             head.VerticalContentAlignment = VerticalAlignment.Stretch;
             head.Padding = new Thickness(0, 2, 0, 2);
@@ -412,7 +412,7 @@ namespace Alrovio.App.Views
         private static Border CreatePreview(PicturesView view, string captionPath, bool pixelated)
         {
             var image = new Image { Stretch = Stretch.Uniform, Margin = new Thickness(10, 30, 10, 10) };
-            image.Bind(Image.SourceProperty, new Binding("Preview"));
+            image.Bind(Image.SourceProperty, new Binding("Big"));
             if (pixelated)
                 RenderOptions.SetBitmapInterpolationMode(image, BitmapInterpolationMode.None);
 

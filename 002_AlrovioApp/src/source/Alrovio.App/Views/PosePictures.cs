@@ -1,4 +1,3 @@
-using Alrovio.Core.Formats;
 using Alrovio.Core.Model;
 using Alrovio.Core.Pose;
 using Avalonia;
@@ -107,6 +106,11 @@ public static class PosePictures
         }
         return count > 0 ? center * (1.0 / count) : null;
     }
+
+    /// <summary>Each wanted face or hand (its shift and pose number) drawn with <see cref="Render"/>.</summary>
+    public static IEnumerable<((int Col, int N) Wanted, int[] Pixels)> Faces(
+        WrsModel model, Clip stance, IEnumerable<(int Col, int N)> wanted, int size)
+        => wanted.Select(w => (w, Render(model, stance, w.Col, w.N, size)));
 
     public static int[] Render(
         WrsModel model, Clip stance, int shift, int pose, int size)

@@ -1,6 +1,5 @@
 using Alrovio.App.Services;
 using Alrovio.Core;
-using Alrovio.Core.FCam;
 using Alrovio.Core.MoveFormat;
 using Alrovio.Core.Pose;
 using System.Collections.Generic;

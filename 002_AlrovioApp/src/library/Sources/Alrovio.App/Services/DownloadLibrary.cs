@@ -626,8 +626,8 @@ public static class DownloadLibrary
             Look(PictureKind.StagePicture,   "picture.png",   "picture"),
             Look(PictureKind.StageThumbnail, "thumbnail.png", "thumbnail"),
             Look(PictureKind.StageName,      "name.png",      "name"));
-        parts.Ring = json?["ring"]?["sides"] is JsonValue sidesSaid
-                     && sidesSaid.TryGetValue(out int sides) && sides == 6 ? 6 : null;
+        parts = parts with { Ring = json?["ring"]?["sides"] is JsonValue sidesSaid
+                     && sidesSaid.TryGetValue(out int sides) && sides == 6 ? 6 : null };
         string venue = fromGame >= 0 ? ArenaParts.GameKey(fromGame)
             : standard != null ? StandardArenas.Key(standard)
             : ArenaModelLibrary.Add(home, model, title).FolderName;

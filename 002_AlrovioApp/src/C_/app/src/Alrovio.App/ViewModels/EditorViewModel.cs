@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Alrovio.App.Services;
 using Alrovio.Core;
-using Alrovio.Core.Assets;
 using Alrovio.Core.Pose;
 
 namespace Alrovio.App.ViewModels;
@@ -278,7 +277,6 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
 
     // The frame as it is being typed, none while it matches the shown number;
     // committed when you leave the box.
-    private string? _frameEdit;
 
     public string FrameBoxText
     {

@@ -12,19 +12,11 @@ public partial class FlyInEditorView : UserControl
     public FlyInEditorView() => InitializeComponent();
 
     /// <summary>
-    /// Scroll the editor canvas to the bottom (most-recently-added row)
-    /// and focus the first editable cell of the last row.
+    /// Open the "Start the camera from" picker (screenshots).
     /// </summary>
     public async Task ShotStartFrom()
     {
-        // Let the new row render before we scroll/focus.
-        await Task.Yield();
-        var scroll = this.FindControl<ScrollViewer>("EditorScroll");
-        scroll?.ScrollToEnd();
-        // Find the most recently added row's first name TextBox by visual scan.
-        var texts = scroll?.GetVisualDescendants().OfType<TextBox>().ToList();
-        var last = texts?.LastOrDefault(t => ((Avalonia.AvaloniaObject?)t)?.GetValue(TextBox.TextProperty) is string s && s == "Tree");
-        last?.Focus();
+        await ShowStartFromPickerAsync();
     }
 
     /// <summary>
