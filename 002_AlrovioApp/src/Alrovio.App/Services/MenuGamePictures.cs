@@ -32,7 +32,8 @@ public sealed class MenuGamePictures(Game game)
     {
         if (piece.Source != "menus" || Chunk(piece.A) is not { } chunk) return null;
         var t = GsMemory.Tex0.From(tex0);
-        var (u, v, w, h) = piece.Uv ?? (0, 0, 1 << (int)((tex0 >> 26) & 0xF), 1 << (int)((tex0 >> 30) & 0xF));
+        var (u, v, r, b) = piece.Uv ?? (0, 0, 1 << (int)((tex0 >> 26) & 0xF), 1 << (int)((tex0 >> 30) & 0xF));
+        int w = r - u, h = b - v;
         return w <= 0 || h <= 0 ? null : (w, h, chunk.Memory.Read(t, u, v, w, h));
     }
 

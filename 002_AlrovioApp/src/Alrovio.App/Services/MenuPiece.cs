@@ -7,7 +7,7 @@ namespace Alrovio.App.Services;
 /// for a part of a picture drawn whole, the whole it joins, how (1 halves, 2 stretched) and its share of the whole.
 /// </summary>
 public sealed record MenuPiece(string Name, string Kind, string Owner, IReadOnlyList<string> Screens, string Source,
-    int A, int B, (int U, int V, int W, int H)? Uv, int Tbp, string Label, bool Grows, string Joined, int Join,
+    int A, int B, (int Left, int Top, int Right, int Bottom)? Uv, int Tbp, string Label, bool Grows, string Joined, int Join,
     (double X, double Y, double Right, double Bottom) Share, IReadOnlyList<MenuPiece>? Parts = null)
 {
     /// <summary>The page it's listed on, where that isn't its screens' ("off": on none).</summary>

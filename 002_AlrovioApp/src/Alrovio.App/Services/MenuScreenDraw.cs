@@ -7,7 +7,7 @@ namespace Alrovio.App.Services;
 public static class MenuScreenDraw
 {
     /// <summary>The game's screen, in its own points.</summary>
-    public const int Width = 640, Height = 448;
+    public const int Width = 640, Height = 480;
 
     /// <summary>Themes are seen as 16:9 (the recomp's wide screen) rather than 4:3.</summary>
     public static bool SeeWide { get; set; } = true;
@@ -33,7 +33,7 @@ public static class MenuScreenDraw
 
     /// <summary>The view drawn: each place's picture (the theme's where it changes it) scaled into its corners, and a
     /// box for each place. Null when the view has no places.</summary>
-    public static MenuDrawn? Draw(MenuGamePictures pictures, string screen, MenuLook? look = null, bool wide = false, bool help = false)
+    public static MenuDrawn? Draw(MenuGamePictures pictures, string screen, MenuLook? look, bool wide, bool help)
     {
         var places = Places(screen, look?.SongBox ?? false).Where(p => help || !p.Piece.StartsWith("help.", StringComparison.Ordinal)).ToList();
         if (places.Count == 0) return null;
@@ -55,6 +55,9 @@ public static class MenuScreenDraw
         }
         return new MenuDrawn(canvas, w, boxes);
     }
+
+    /// <summary>The view as the game shows it, without a theme: Width × Height pixels, or null.</summary>
+    public static int[]? Draw(MenuGamePictures pictures, string screen) => Draw(pictures, screen, null, false, false)?.Pixels;
 
     // A picture scaled (nearest) into a rectangle of the canvas, laid over what is there by its alpha.
     private static void Blit(int[] canvas, int cw, int ch, int[] src, int sw, int sh, double x0, double y0, double x1, double y1)

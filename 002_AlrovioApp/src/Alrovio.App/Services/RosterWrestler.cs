@@ -82,6 +82,10 @@ public sealed class GamePick
     public string Text(IReadOnlyList<GameAttire>? attires)
         => Find(attires)?.ToString() ?? (Attire == 1 ? Wrestler : $"{Wrestler} · Attire {Attire}");
 
+    /// <summary>It in short: the wrestler, and the attire's number where he has more than one.</summary>
+    public string Short(IReadOnlyList<GameAttire>? attires)
+        => Find(attires) is { Of: 1 } one ? one.Name : $"{Wrestler} {Attire}";
+
     public string Words(IReadOnlyList<GameAttire>? attires) => "from " + Text(attires);
 
     public string Possessive(IReadOnlyList<GameAttire>? attires) => Text(attires) + "'s";

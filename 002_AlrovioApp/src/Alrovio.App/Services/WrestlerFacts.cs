@@ -14,8 +14,11 @@ public sealed class WrestlerFacts
     /// <summary>The game it was read from.</summary>
     public required Game Game { get; init; }
 
-    /// <summary>Each wrestler: his name, his first roster record and how many attires he has.</summary>
-    public required IReadOnlyList<(string name, int type, int attires)> Wrestlers { get; init; }
+    /// <summary>One of the game's wrestlers: his names, his first roster record and how many attires he has.</summary>
+    public sealed record Wrestler(string Name, string Full, int First, int Count);
+
+    /// <summary>Each wrestler, in roster order.</summary>
+    public required IReadOnlyList<Wrestler> Wrestlers { get; init; }
 
     /// <summary>Each wrestler's place in the game: short name, full name, first record, attires.</summary>
     public required (string Name, string Full, int Number, int Attires)[] Places { get; init; }
@@ -70,7 +73,7 @@ public sealed class WrestlerFacts
             return new WrestlerFacts
             {
                 Game = game,
-                Wrestlers = places.Select(p => (p.Full, p.Number, p.Attires)).ToList(),
+                Wrestlers = places.Select(p => new Wrestler(p.Name, p.Full, p.Number, p.Attires)).ToList(),
                 Places = [.. places],
                 Names = places.SelectMany(p => new[] { p.Name, p.Full }).Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
                 ShortNames = places.Select(p => p.Name).ToList(),

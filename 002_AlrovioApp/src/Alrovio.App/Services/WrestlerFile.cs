@@ -22,7 +22,7 @@ public static class WrestlerFile
     public static readonly string[] SpecialSounds = ["none", .. Enumerable.Range(1, 6).Select(n => $"SPECIAL{n}")];
 
     /// <summary>The moveset slots the game plays without asking first: its intros and victories.</summary>
-    public static readonly ISet<string> MustHaveMove = new HashSet<string> { "84", "85", "95", "96" };
+    public static readonly ISet<int> MustHaveMove = new HashSet<int> { 84, 85, 95, 96 };
 
     private static string Text(JsonNode? o, string key) => o?[key] is JsonValue v && v.TryGetValue<string>(out var s) ? s.Trim() : "";
 
@@ -51,7 +51,7 @@ public static class WrestlerFile
         var moveset = wrestler["moveset"] as JsonObject;
         foreach (var slot in MustHaveMove.Order())
         {
-            var entry = moveset?[slot];
+            var entry = moveset?[slot.ToString()];
             var move = (entry is JsonObject o ? Text(o, "move") : entry is JsonValue ? entry.ToString().Trim() : "");
             if (move.Length == 0 || move.Equals("none", StringComparison.OrdinalIgnoreCase))
                 problems.Add($"Slot {slot} has no move: the game plays it without asking first.");

@@ -56,7 +56,10 @@ public interface IRevertible
 public enum PoseHandle { Part, Ring, Lift }
 
 /// <summary>The bones the pose tab names (the same numbers as Core's body parts).</summary>
-public enum Bone { Hips = 1, LeftArm = 13, RightArm = 19, LeftLeg = 29, RightLeg = 39 }
+public static class Bone
+{
+    public const int Hips = 1, LeftArm = 13, RightArm = 19, LeftLeg = 29, RightLeg = 39;
+}
 
 /// <summary>One wrestler as the stick view draws it: every bone's point in the world, the parents, a colour.</summary>
 public sealed record DrawnWrestler(Vec3d[] Points, int[] Parent, string Color);

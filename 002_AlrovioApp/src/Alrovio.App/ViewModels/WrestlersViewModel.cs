@@ -116,9 +116,9 @@ public partial class WrestlersViewModel : ObservableObject
             Facts = await Task.Run(() => WrestlerFacts.Read(game));
             StartChoices.Clear();
             foreach (var w in Facts.Wrestlers)
-                for (var i = 0; i < w.attires; i++)
-                    StartChoices.Add(new StartChoice(w.type + i,
-                        $"{w.name} · Attire {i + 1}", w.name, i + 1));
+                for (var i = 0; i < w.Count; i++)
+                    StartChoices.Add(new StartChoice(w.First + i,
+                        $"{w.Name} · Attire {i + 1}", w.Name, i + 1));
             foreach (var s in StandardWrestlers.All())
                 StartChoices.Add(new StartChoice(s.Number, s.Name + " · the recomp's own", s.Name, 1));
             return Facts;

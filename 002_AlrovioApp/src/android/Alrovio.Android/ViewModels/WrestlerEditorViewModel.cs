@@ -156,7 +156,7 @@ public partial class WrestlerEditorViewModel : ObservableObject
     }
     var comma = pick.LastIndexOf(", attire ", StringComparison.Ordinal);
     if (comma < 0 || !int.TryParse(pick[(comma + 9)..], out var attire)) return (null, null);
-    var start = _facts.Wrestlers.FirstOrDefault(x => x.Folder == pick[..comma]).Start + attire - 1;
+    var start = (_facts.Wrestlers.FirstOrDefault(x => x.Name == pick[..comma])?.First ?? 0) + attire - 1;
     lock (_facts.Game)
       return (FightRecord.MovesetJson(_facts.Game.Movesets[start], _facts.Game.MoveNames),
         _facts.Fights[start]["combos"]?.DeepClone() as JsonArray);

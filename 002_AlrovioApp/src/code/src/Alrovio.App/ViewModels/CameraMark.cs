@@ -1,7 +1,5 @@
 using Alrovio.App.Services;
 using Alrovio.Core;
-using Alrovio.Core.Adj;
-using Alrovio.Core.Osl;
 using Alrovio.Core.Pose;
 
 namespace Alrovio.App.ViewModels;

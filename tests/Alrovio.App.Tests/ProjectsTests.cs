@@ -1,0 +1,147 @@
+using System.IO.Compression;
+using Alrovio.App.Services;
+using Alrovio.App.ViewModels;
+using Alrovio.StandIn;
+
+namespace Alrovio.App.Tests;
+
+/// <summary>The PROJECTS side on the stand-in game, through the view models as the window makes them.</summary>
+[Collection("ToolHome")]
+public class ProjectsTests
+{
+    private static readonly object Making = new();
+
+    /// <summary>The window's view models over a fresh stand-in recomp and a scratch tool home.</summary>
+    private static MainViewModel Window(out string root)
+    {
+        root = Path.Combine(Path.GetTempPath(), "alrovio-projects-" + Guid.NewGuid().ToString("N"));
+        StandInGame.Write(Path.Combine(root, "recomp"));
+        lock (Making)
+        {
+            Environment.SetEnvironmentVariable("ALROVIO_RECOMP", Path.Combine(root, "recomp"));
+            Environment.SetEnvironmentVariable("ALROVIO_HOME", Path.Combine(root, "home"));
+            return new MainViewModel(ToolHome.Find());
+        }
+    }
+
+    private static async Task<ProjectsViewModel> NewProject(MainViewModel main, string name)
+    {
+        var vm = main.Projects;
+        vm.NewProjectCommand.Execute(null);
+        vm.NewProjectName = name;
+        await vm.ConfirmNewProjectCommand.ExecuteAsync(null);
+        return vm;
+    }
+
+    /// <summary>A mod zip of one wrestler with one attire.</summary>
+    private static string WrestlerZip(string root, string id, string version)
+    {
+        var dir = Path.Combine(root, "zip-" + id + version);
+        Directory.CreateDirectory(Path.Combine(dir, "wrestlers", "ZIPPO", "attires", "1"));
+        File.WriteAllText(Path.Combine(dir, "mod.json"),
+            $$"""{ "name": "Zip Ronin", "id": "{{id}}", "version": "{{version}}", "author": "test", "new": { "wrestlers": ["wrestlers/ZIPPO"] } }""");
+        File.WriteAllText(Path.Combine(dir, "wrestlers", "ZIPPO", "attires", "1", "wrestler.json"), """{ "profile": { "name": "Zippo" } }""");
+        var zip = dir + ".zip";
+        ZipFile.CreateFromDirectory(dir, zip);
+        return zip;
+    }
+
+    [Fact]
+    public async Task A_project_is_made_copied_renamed_and_deleted()
+    {
+        var main = Window(out _);
+        var vm = await NewProject(main, "ONE");
+        Assert.True(vm.IsProjectShown);
+        Assert.Equal("ONE", vm.ProjectName);
+        Assert.True(File.Exists(Path.Combine(ProjectSaver.Find(main.Link!, "ONE")!.Folder, "project.json")));
+
+        vm.AskCopyProjectCommand.Execute(null);
+        Assert.Equal("ONE COPY", vm.ManageName);
+        await vm.ConfirmManageCommand.ExecuteAsync(null);
+        Assert.NotNull(ProjectSaver.Find(main.Link!, "ONE COPY"));
+
+        vm.AskRenameProjectCommand.Execute(null);
+        vm.ManageName = "TWO";
+        await vm.ConfirmManageCommand.ExecuteAsync(null);
+        Assert.Null(ProjectSaver.Find(main.Link!, "ONE COPY"));
+        Assert.Equal("TWO", vm.ProjectName);
+
+        vm.AskDeleteProjectCommand.Execute(null);
+        await vm.ConfirmManageCommand.ExecuteAsync(null);
+        Assert.Null(ProjectSaver.Find(main.Link!, "TWO"));
+        Assert.True(vm.IsListShown);
+        Assert.Contains(vm.Projects, p => p.Name == "ONE");
+    }
+
+    [Theory]
+    [InlineData("")]
+    [InlineData("original")]
+    [InlineData("ONE")]
+    [InlineData("a/b")]
+    public async Task A_project_name_that_cant_be_a_folder_or_is_taken_is_refused(string name)
+    {
+        var main = Window(out _);
+        var vm = await NewProject(main, "ONE");
+        await NewProject(main, name);
+        Assert.True(vm.NewProjectOpen);
+        Assert.NotEqual("", vm.NewProjectError);
+    }
+
+    [Fact]
+    public async Task A_mod_zip_goes_into_a_new_slot_and_comes_out_again()
+    {
+        var main = Window(out var root);
+        var vm = await NewProject(main, "ONE");
+        vm.OpenInstall(WrestlerZip(root, "test.zip-ronin", "1"));
+        Assert.True(vm.InstallOpen);
+        var row = Assert.Single(vm.WhereRows);
+        row.Choice = "New slot";
+        await vm.ConfirmInstallCommand.ExecuteAsync(null);
+
+        var project = ProjectSaver.Find(main.Link!, "ONE")!;
+        var slot = Assert.Single(ProjectList.Read(project).NewSlots);
+        Assert.Equal(SlotPlace.Of("test.zip-ronin", "wrestlers/ZIPPO", 1), Assert.Single(slot));
+
+        vm.ShowInstalledCommand.Execute(null);
+        vm.AskRemoveCommand.Execute(Assert.Single(vm.Installed));
+        vm.ConfirmRemoveCommand.Execute(null);
+        Assert.Empty(ProjectList.Read(project).NewSlots);
+        Assert.DoesNotContain(ProjectSaver.Copies(project), c => c.Id == "test.zip-ronin");
+    }
+
+    [Fact]
+    public async Task A_zip_that_is_no_mod_is_refused()
+    {
+        var main = Window(out var root);
+        var vm = await NewProject(main, "ONE");
+        var bad = Path.Combine(root, "bad.zip");
+        using (var zip = ZipFile.Open(bad, ZipArchiveMode.Create))
+            zip.CreateEntry("readme.txt");
+        vm.OpenInstall(bad);
+        Assert.True(vm.NotAModOpen);
+        Assert.False(vm.InstallOpen);
+    }
+
+    [Fact]
+    public async Task An_arena_exported_as_a_mod_zip_is_imported_back_beside_or_over_itself()
+    {
+        var main = Window(out var root);
+        var arena = ArenaLibrary.CreateOnGame(main.Home, 0, "HOME RING");
+        var zip = Path.Combine(root, "home ring.zip");
+        Assert.Null(await main.Share.ExportNowAsync(arena, zip, "1.0", ""));
+
+        main.Share.OpenImport(zip);
+        Assert.Equal("", main.Share.Error);
+        var first = main.Share.ImportNow(false)!;
+        Assert.Single(first.Arenas);
+
+        main.Share.OpenImport(zip);
+        Assert.True(main.Share.HasExisting);
+        main.Share.ImportNow(false);
+        Assert.Equal(2, DownloadLibrary.List(main.Home).Count(m => m.Id == first.Id));
+
+        main.Share.OpenImport(zip);
+        main.Share.ImportNow(true);
+        Assert.Equal(2, DownloadLibrary.List(main.Home).Count(m => m.Id == first.Id));
+    }
+}
