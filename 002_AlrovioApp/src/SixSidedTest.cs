@@ -37,7 +37,7 @@ public static class SixSidedTest
         try
         {
             Directory.CreateDirectory(folder);
-            foreach (var a in ArenaLibrary.List(vm.Home).Where(x => x.Name.StartsWith("SIX SIDED ", StringComparison.Ordinal))) ArenaLibrary.Delete(a);
+            foreach (var old in ArenaLibrary.List(vm.Home).Where(x => x.Name.StartsWith("SIX SIDED ", StringComparison.Ordinal))) ArenaLibrary.Delete(old);
             if (Directory.Exists(project)) Directory.Delete(project, true);
             Directory.CreateDirectory(project);
             File.WriteAllText(Path.Combine(project, "project.json"),
@@ -54,7 +54,7 @@ public static class SixSidedTest
             // The linked game's own six-sided arena.
             Check(StandardArenas.Names().Contains(Six), "the linked game's standard arenas: " + string.Join(", ", StandardArenas.Names()));
             var model = StandardArenas.Model(Six);
-            Check(model is { Standard: true, Sides: 6 } && model.Facts?.Venue == GameArenas.TheFaceClub && model.Key == "standard:" + Six && model.Name == Six,
+            Check(model is { Standard: true, Sides: 6 } && model.Facts?.Venue == GameArenas.Venue("THE FACE CLUB") && model.Key == "standard:" + Six && model.Name == Six,
                 $"its model: {model?.Name}, {model?.Sides} sides, made from {(model?.Facts is { } mf ? GameArenas.Name(mf.Venue) : "?")}: {model?.Line}");
             var picks = ArenaModelChoices.Groups(vm.Home, null)[1].Item2.ToList();
             Check(picks.Count == 13 && picks[^1].Value is "standard:" + Six, $"the model picker's ORIGINAL: {picks.Count}, the last {picks[^1].Name}");
@@ -62,7 +62,7 @@ public static class SixSidedTest
             // An arena begun on it.
             var a = ArenaLibrary.Create(vm.Home, model, ArenaLibrary.FreeName(vm.Home, "SIX SIDED TEST"));
             made.Add(a.Folder);
-            Check(a.Parts.Model == "standard:" + Six && a.Parts.Ring == 6 && a.StandardModel == Six && a.Venue == GameArenas.TheFaceClub && a.MadeFrom == "THE FACE CLUB",
+            Check(a.Parts.Model == "standard:" + Six && a.Parts.Ring == 6 && a.StandardModel == Six && a.Venue == GameArenas.Venue("THE FACE CLUB") && a.MadeFrom == "THE FACE CLUB",
                 $"made on it: model {a.Parts.Model}, ring {a.Parts.Ring}, made from {a.MadeFrom}");
             Check(ArenaLibrary.Read(a.Folder) is { Parts.Ring: 6 }, "its ring kept in parts.json");
 
@@ -71,10 +71,10 @@ public static class SixSidedTest
             var flyIns = vm.LoadGameFlyInsAsync().GetAwaiter().GetResult();
             using (var files = ArenaMod.Mod(vm.Home, flyIns, a, "test.six-arena", "test", "1.0", "DEF JAM"))
             {
-                var body = JsonNode.Parse(File.ReadAllText(files.Files.First(f => f.Path.EndsWith("/arena.json")).Text));
+                var body = JsonNode.Parse(File.ReadAllText(files.Files.First(f => f.Item1.EndsWith("/arena.json")).Item2));
                 Check(body?["from the game"]?["model"]?.ToString() == Six
-                    && !files.Files.Any(f => f.Path.EndsWith("/model.arena") || f.Path.Contains("/textures/")),
-                    "the mod names its model (no model.arena, no textures): " + string.Join(", ", files.Files.Select(f => f.Path)));
+                    && !files.Files.Any(f => f.Item1.EndsWith("/model.arena") || f.Item1.Contains("/textures/")),
+                    "the mod names its model (no model.arena, no textures): " + string.Join(", ", files.Files.Select(f => f.Item1)));
                 Check(body?["ring"]?["sides"]?.GetValue<int>() == 6 && body?["ring"]?["rope distance"]?.GetValue<int>() == 35,
                     "arena.json's ring: " + body?["ring"]?.ToJsonString());
                 Check(body?["sounds"]?.ToString() == "THE FACE CLUB" && body?["fly-in"]?["game"]?.ToString() == "THE FACE CLUB",
@@ -89,20 +89,19 @@ public static class SixSidedTest
             ArenaLibrary.SaveLights(lit, locals, "test");
             using (var files = ArenaMod.Mod(vm.Home, flyIns, lit, "test.six-lit-arena", "test", "1.0", null))
             {
-                var body = JsonNode.Parse(File.ReadAllText(files.Files.First(f => f.Path.EndsWith("/arena.json")).Text));
-                Check(files.Files.Any(f => f.Path.EndsWith("/model.arena"))
-                    && files.Files.Count(f => f.Path.Contains("/textures/")) == ArenaLibrary.PictureCount(model.TexturesFolder)
+                var body = JsonNode.Parse(File.ReadAllText(files.Files.First(f => f.Item1.EndsWith("/arena.json")).Item2));
+                Check(files.Files.Any(f => f.Item1.EndsWith("/model.arena"))
+                    && files.Files.Count(f => f.Item1.Contains("/textures/")) == ArenaLibrary.PictureCount(model.TexturesFolder)
                     && body?["from the game"]?["model"] is null && body?["ring"]?["sides"]?.GetValue<int>() == 6,
-                    $"with its own lights: the model copied ({files.Files.Count(f => f.Path.Contains("/textures/"))} textures), the ring written");
+                    $"with its own lights: the model copied ({files.Files.Count(f => f.Item1.Contains("/textures/"))} textures), the ring written");
             }
 
             // And with no ring, none is written.
-            var rest = a.Parts with { };
-            rest.Ring = null;
+            var rest = a.Parts with { Ring = null };
             var plain = ArenaLibrary.Save(a, rest, a.Name);
             using (var files = ArenaMod.Mod(vm.Home, flyIns, plain, "test.six-arena", "test", "1.0", "DEF JAM"))
             {
-                Check(JsonNode.Parse(File.ReadAllText(files.Files.First(f => f.Path.EndsWith("/arena.json")).Text))?["ring"] is null, "4 SIDES writes no ring");
+                Check(JsonNode.Parse(File.ReadAllText(files.Files.First(f => f.Item1.EndsWith("/arena.json")).Item2))?["ring"] is null, "4 SIDES writes no ring");
             }
             a = ArenaLibrary.Save(plain, plain.Parts with { Ring = 6 }, plain.Name);
 

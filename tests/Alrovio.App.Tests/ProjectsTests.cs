@@ -142,6 +142,6 @@ public class ProjectsTests
 
         main.Share.OpenImport(zip);
         main.Share.ImportNow(true);
-        Assert.Equal(2, DownloadLibrary.List(main.Home).Count(m => m.Id == first.Id));
+        Assert.Single(DownloadLibrary.List(main.Home), m => m.Id == first.Id);
     }
 }

@@ -47,7 +47,7 @@ public static partial class EditTest
                     ed.RoleIndex = r;
                     ed.ShowUnused = true;
                     Console.WriteLine($"[{ed.Parts[part].Name}] {(tab == "move" ? "The move" : tab + ": " + ed.Doc.Parts[part].Roles[r].Role)}: "
-                                    + string.Join(" | ", ed.Sections.Select(s => s.Heading)));
+                                    + string.Join(" | ", ed.Sections.Select(s => s.Title)));
                     ed.ShowUnused = false;
                 }
             }
@@ -65,13 +65,13 @@ public static partial class EditTest
         {
             var lasting = ed.Doc.Parts[0].Move["damage"]?["lasting"]?.ToString();
             var gameChoice = damage.Items.FirstOrDefault(i => lasting is not null && i.Text.StartsWith(lasting + " for ", StringComparison.Ordinal))
-                             ?? damage.Items.First(i => !i.IsCustom);
+                             ?? damage.Items.First(i => i.Value != SetRow.Custom);
             damage.Selected = gameChoice;
             var dmg = ed.Doc.Parts[0].Move["damage"];
             Expect($"{dmg!["hit"]} / {dmg["lasting"]}" == gameChoice.Value,
                 $"the game pair {gameChoice.Text} picked: hit and lasting written");
             damage = Rows().OfType<SetRow>().First(r => r.Label == "Damage");
-            damage.Selected = damage.Items.First(i => i.IsCustom);
+            damage.Selected = damage.Items.First(i => i.Value == SetRow.Custom);
             Expect(damage.IsCustom, "Custom… shows the plain boxes");
         }
 
@@ -92,7 +92,7 @@ public static partial class EditTest
         ed.Tab = "animation";
         ed.RoleIndex = 0;
         var speed = Row<SetRow>("Speed");
-        speed.Selected = speed.Items.First(i => !i.IsCustom);   // a choice, not the plain box
+        speed.Selected = speed.Items.First(i => i.Value != SetRow.Custom);   // a choice, not the plain box
         Expect(ed.Doc.Parts[0].Roles.All(r => r.Settings["speed"]?.ToString() == "110"), "speed 110 picked from its list, on every animation");
         Row<NumberRow>("Speed").Text = "150";                   // a pair shares one speed, so both move
         Expect(ed.Doc.Parts[0].Roles.All(r => r.Settings["speed"]?.ToString() == "150"), "speed 150 set on every animation of the move (a pair shares one speed)");
@@ -127,14 +127,14 @@ public static partial class EditTest
         var ending = Rows().OfType<PickRow>().FirstOrDefault(r => r.Label == "Ending");
         if (ending is not null)
         {
-            var pick = ending.Items.First(i => i.IsEditable);
+            var pick = ending.Items.First(i => i.IsItem);
             ending.Selected = pick;
             Expect(Ints(role)["ending"]?.ToString() == pick.Value, $"the ending picked by its words: {pick.Value} (picture: {(pick.HasPose ? "yes" : "no")})");
             Expect(ending.Items.Any(i => i.Text == "standing, turned"), "\"standing, turned\" is said as what it is");
         }
         ed.SeekFrame(20);
         var windowCount = (Ints(role)["windows"] as JsonArray)?.Count ?? 0;
-        ed.Sections.First(s => s.Key == MoveLabels.Windows).Add.Execute(null);
+        ed.Sections.First(s => s.Title.StartsWith(MoveLabels.Windows, StringComparison.OrdinalIgnoreCase)).Add.Execute(null);
         var windows = Ints(role)["windows"] as JsonArray;
         long? damageFrame = PyJson.TryInt(Ints(role)["damage frame"], out var dfValue) ? dfValue : null;
         Expect(windows?.Count == windowCount + 1 && PyJson.TryInt(windows![^1]!["from"], out var winFrom)
@@ -149,18 +149,18 @@ public static partial class EditTest
         Expect(shown.IsTwoMoments && shown.FromLabel == "first", "a screen shake's frames are \"first\" and \"second\"");
         // The checks reach the move's own numbers too: a window that ends before it starts.
         ed.RunChecksNow();
-        Expect(ed.Checks.Any(c => c.TextFor(role)?.Contains("before it starts") == true), "a window ending before it starts is \"to fix\"");
+        Expect(ed.Checks.Any(c => c.Role == role && c.Detail.Contains("before it starts")), "a window ending before it starts is \"to fix\"");
         Expect(!ed.TestCommand.CanExecute(null), "Test in game waits while something is to fix");
         Console.WriteLine("  checks now: " + ed.ChecksText);
-        foreach (var c in ed.Checks) Console.WriteLine($"    {c.Badge}: {c.Title}: {c.Text}");
+        foreach (var c in ed.Checks) Console.WriteLine($"    {(c.ToFix ? "to fix" : "to look at")}: {c.Text}: {c.Detail}");
 
         // Sounds: a sound's values are named, and a sound that takes none writes none.
         ed.Tab = "sounds";
         var soundCount = (Ints(role)["sounds"] as JsonArray)?.Count ?? 0;
         ed.SeekFrame(10);
-        ed.Sections.First(s => s.Key == MoveLabels.Sounds).Add.Execute(null);
+        ed.Sections.First(s => s.Title.StartsWith(MoveLabels.Sounds, StringComparison.OrdinalIgnoreCase)).Add.Execute(null);
         Expect((Ints(role)["sounds"] as JsonArray)?.Count == soundCount + 1, "a sound added at the playhead");
-        var added = ed.Sections.First(s => s.Key == MoveLabels.Sounds).Rows.OfType<SoundRow>().First(r => r.Sound == SoundChoice.Unset);
+        var added = ed.Sections.First(s => s.Title.StartsWith(MoveLabels.Sounds, StringComparison.OrdinalIgnoreCase)).Rows.OfType<SoundRow>().First(r => r.Sound == SoundChoice.Unset);
         added.Sound = "FLEX shout";
         Expect(added.Slots.Count == 2 && added.Slots[0].Selected?.Value == 16417 && added.Slots[1].Selected?.Value == 0L,
             $"another sound brings its own named values ({added.Slots.Count}: {string.Join(" / ", added.Slots.Select(s => s.Label))})");
@@ -175,7 +175,7 @@ public static partial class EditTest
             "its sound, value and first time only written");
 
         // Dragging the damage frame twice in one drag is one undo step.
-        var damageMoment = ed.Animation.Roles.First(p => p.Role == ed.Doc.Parts[0].Roles[role].Role).Moments.FirstOrDefault(m => m.Kind == "damage frame");
+        var damageMoment = ed.Animation.Roles.First(p => p.Role == ed.Doc.Parts[0].Roles[role].Role).Moments.FirstOrDefault(m => m.Key == "damage frame");
         if (damageMoment is not null)
         {
             ed.BeginDrag();
@@ -193,7 +193,7 @@ public static partial class EditTest
         var sounds = (JsonArray)Ints(role)["sounds"]!;
         if (sounds.Count >= 2)
         {
-            var first = ed.Animation.Roles.First(p => p.Role == ed.Doc.Parts[0].Roles[role].Role).Moments.First(m => m.Kind == "sound");
+            var first = ed.Animation.Roles.First(p => p.Role == ed.Doc.Parts[0].Roles[role].Role).Moments.First(m => m.Kind == MomentKind.Sound);
             ed.BeginDrag();
             ed.DragMoment(role, first, 60);
             ed.EndDrag();
@@ -207,12 +207,12 @@ public static partial class EditTest
         if (Ints(role).ContainsKey("impact")) Row<FrameRow>("Impact").Text = Math.Min(35, lastFrame).ToString();
         ed.RunChecksNow();
         Expect(ed.ToFix == 0 && ed.TestCommand.CanExecute(null), $"fixed: {ed.ChecksText}");
-        var look = ed.Checks.FirstOrDefault(c => c.PagePart is not null);
+        var look = ed.Checks.FirstOrDefault(c => !c.ToFix);
         if (look is not null)
         {
             ed.MeantItCommand.Execute(look);
-            Expect(!ed.Checks.Any(c => c.FindingId == look.FindingId) && ed.HasPutAway,
-                $"\"I meant it\" puts \"{look.Title}\" away ({ed.PutAwayText})");
+            Expect(!ed.Checks.Any(c => c.Id == look.Id) && ed.HasPutAway,
+                $"\"I meant it\" puts \"{look.Text}\" away ({ed.PutAwayText})");
             ed.ShowAllChecksCommand.Execute(null);
         }
         var savedText = ed.Doc.Snapshot();
@@ -226,12 +226,12 @@ public static partial class EditTest
         Expect(packed.Roles.All(r => r.Play[16] == 150),
                "each animation's f16 (speed): " + string.Join(", ", packed.Roles.Select(r => r.Play[16])));
         if (damageMoment is not null) Expect(packed.Roles[role].Play[12] == damageMoment.From + 7, $"the {packed.Roles[role].Role}'s f12 (damage frame): {packed.Roles[role].Play[12]}");
-        Expect(packed.Roles[role].Sounds.Any(s => s.Offset == -2000), "the added sound (dragged to 60) packed with first time only");
+        Expect(packed.Roles[role].Sounds.Any(s => s.Frame == 60 && (s.Id & Spec.FirstTimeOnly) != 0), "the added sound (dragged to 60) packed with first time only");
         if (writeTest)
         {
             // What the game's Test in game would do: write this animation into the game's folder for a slot.
             var slots = GameTest.SlotsFor(ed.Doc.Parts[0].Move);
-            Console.WriteLine("Test in game: the slots offered: " + string.Join(", ", slots.Select(s => (s.Slot == -1 ? "AI " : "") + s.System)));
+            Console.WriteLine("Test in game: the slots offered: " + string.Join(", ", slots.Select(s => (s.Slot == -1 ? "AI " : "") + s.Name)));
             if (vm.Link is { } link && slots.Count > 0)
             {
                 var pick = slots.FirstOrDefault(s => s.Slot == 0) ?? slots[0];
@@ -255,14 +255,14 @@ public static partial class EditTest
         if (context is not null)
         {
             foreach (var track in context.Tracks)
-                Console.WriteLine($"    {track.Name}: {string.Join(" > ", track.Segments.Select(s => s.Position))} | {track.After}");
+                Console.WriteLine($"    {track.Name}: {string.Join(" > ", track.Segments.Select(s => s.Label))} | {track.After}");
             if (ed.Kind is "front grapple" or "back grapple")
                 Expect(context.MoveStart == 40, $"the move starts at picture {context.MoveStart} (his stance 20 + the lock-up 20)");
-            Expect(context.Tracks.All(tr => tr.Segments[^1].Position == "standing"), "each wrestler ends back in his stance");
+            Expect(context.Tracks.All(tr => tr.Segments[^1].Note == "the stance"), "each wrestler ends back in his stance");
             // His lie: the original formula from his part's own hit.
             var atk = ed.Doc.Parts.Count > 1 && ed.Doc.Parts[1].Type is "hold" or "pin" or "submission" ? ed.Doc.Parts[1] : ed.Doc.Parts[0];
             var hit = PyJson.TryInt(atk.Move["damage"]?["hit"], out var hv) ? (int)hv : 0;
-            var lying = context.Tracks.FirstOrDefault(tr => tr.Segments.Any(s => s.Lying is not null))?.Segments.FirstOrDefault(s => s.Lying is not null);
+            var lying = context.Tracks.FirstOrDefault(tr => tr.Segments.Any(s => s.Note.StartsWith("lies ")))?.Segments.FirstOrDefault(s => s.Note.StartsWith("lies "));
             if (lying is not null)
             {
                 Expect(lying.Pictures == LyingPictures(hit), $"he lies {lying.Pictures} pictures: the original formula for a fresh opponent and hit {hit} gives {LyingPictures(hit)}");
@@ -271,7 +271,7 @@ public static partial class EditTest
                 {
                     Row<NumberRow>("Hit").Text = "16";
                     Dispatcher.UIThread.RunJobs();
-                    var lies = ed.Chain?.Tracks.FirstOrDefault(tr => tr.Segments.Any(s => s.Lying is not null))?.Segments.FirstOrDefault(s => s.Lying is not null)?.Pictures;
+                    var lies = ed.Chain?.Tracks.FirstOrDefault(tr => tr.Segments.Any(s => s.Note.StartsWith("lies ")))?.Segments.FirstOrDefault(s => s.Note.StartsWith("lies "))?.Pictures;
                     Expect(lies == LyingPictures(16), $"the damage typed as 16: he lies {lies} picture(s) at once (the formula: {LyingPictures(16)})");
                     ed.UndoCommand.Execute(null);
                     Dispatcher.UIThread.RunJobs();
@@ -279,7 +279,7 @@ public static partial class EditTest
             }
             ed.Tab = "context";
             Dispatcher.UIThread.RunJobs();
-            Console.WriteLine("    the tab: " + string.Join(" | ", ed.Sections.Select(s => s.Heading)));
+            Console.WriteLine("    the tab: " + string.Join(" | ", ed.Sections.Select(s => s.Title)));
             var lockUpRow = Rows().OfType<PickRow>().FirstOrDefault(r => r.Label == "Lock-up");
             if (lockUpRow is not null)
             {
@@ -288,7 +288,7 @@ public static partial class EditTest
                 Expect(ed.Chain?.MoveStart == 20, $"the lock-up set to none: the move starts at picture {ed.Chain?.MoveStart}");
             }
             var joinRows = Rows().OfType<JoinRow>().ToList();
-            Expect(joinRows.Count > 0, $"the joins listed: {string.Join("; ", joinRows.Select(j => j.Phrase))}");
+            Expect(joinRows.Count > 0, $"the joins listed: {string.Join("; ", joinRows.Select(j => j.Text))}");
             ed.Scenario = "Every ending, one after another";
             Dispatcher.UIThread.RunJobs();
             Expect(ed.Chain is not null && ed.Chain.Scenarios.Count >= 2,
@@ -306,7 +306,7 @@ public static partial class EditTest
         ed.Comparing = true;
         Settle(ed.CompareReady);
         ed.SeekPicture(50);
-        Expect(ed.CompareRows.Count >= 6 && ed.Ghosts.Count > 0, $"compare: {ed.CompareMove?.Text}; {ed.Ghosts.Count} wrestlers drawn; {string.Join("; ", ed.CompareRows.Select(l => l.Heading + " " + l.Key))}");
+        Expect(ed.CompareRows.Count >= 6 && ed.Ghosts.Count > 0, $"compare: {ed.CompareMove?.Text}; {ed.Ghosts.Count} wrestlers drawn; {string.Join("; ", ed.CompareRows.Select(l => l.What + " " + l.Mine))}");
         ed.LineUpAt = "the impact";
         Expect(ed.CompareNow.Contains("lined up at the impact"), ed.CompareNow);
         ed.Comparing = false;
@@ -365,6 +365,12 @@ public static partial class EditTest
             var eyeFit = EditPose.Norm(far.Points[1] - goal);
             var rightFit = EditPose.Norm(EditPose.Cross(eyeFit, new Vec3d(0, 1, 0)));
             var cam = new ViewCamera(goal, eyeFit, rightFit, EditPose.Cross(rightFit, eyeFit), 760 / (2 * Math.Tan(20 * Math.PI / 180)), 550, 380);
+            (double X, double Y) PixelOf(Vec3d p)
+            {
+                var d = p - cam.Eye;
+                var depth = EditPose.Dot(d, cam.Forward);
+                return (cam.CentreX + EditPose.Dot(d, cam.Right) / depth * cam.Focal, cam.CentreY - EditPose.Dot(d, cam.Up) / depth * cam.Focal);
+            }
             var (midX, midY) = PixelOf(far.Points[19]);
             ed.BeginPose(ed.PosedIndex, 19, cam, midX, midY);
             ed.DragPose(cam, midX, midY - 20); ed.DragPose(cam, midX, midY - 40);
@@ -473,9 +479,9 @@ public static partial class EditTest
                 Expect(ed.PoseGhosts == null, "ghost poses switched off: none drawn");
                 ed.ShowGhostPoses = true;
                 Settle(ed.LoadReadyPosesAsync());
-                var tag = string.Join(", ", ed.ReadyPoseGroups.Select(g => g.Tab));
-                var tile = ed.ReadyPoseGroups.FirstOrDefault(g => g.Tab == MoveLabels.DefaultPoses)?.Tiles.FirstOrDefault();
-                Expect(ed.ReadyPoseGroups.FirstOrDefault(g => g.Tab == MoveLabels.DefaultPoses)?.Tiles.Count == 10 && tile is not null, "the ready-made poses: " + tag);
+                var tag = string.Join(", ", ed.ReadyPoseGroups.Select(g => g.Title));
+                var tile = ed.ReadyPoseGroups.FirstOrDefault(g => g.Title == MoveLabels.DefaultPoses)?.Tiles.FirstOrDefault();
+                Expect(ed.ReadyPoseGroups.FirstOrDefault(g => g.Title == MoveLabels.DefaultPoses)?.Tiles.Count == 10 && tile is not null, "the ready-made poses: " + tag);
                 if (tile is not null)
                 {
                     var top = ed.Doc.Parts[0].Roles[0].Bin.ToArray();
@@ -506,12 +512,12 @@ public static partial class EditTest
                     var keysThere = PoseKeys.Take(Clip.Read(ed.Doc.Parts[0].Roles[0].Bin, ed.Skeleton), ed.Skeleton, away);
                     Expect(saved.Count == savedBefore + 1 && mySaved is not null
                         && mySaved.Pose.Rotations.SequenceEqual(keysThere.Rotations)
-                        && ed.ReadyPoseGroups.First(g => g.Tab == MoveLabels.SavedPoses).Tiles.Count == saved.Count,
+                        && ed.ReadyPoseGroups.First(g => g.Title == MoveLabels.SavedPoses).Tiles.Count == saved.Count,
                         $"\"Save this pose\": \"{mySaved?.Name}\" in the tool's folder, read again the same numbers ({saved.Count} saved)");
                     if (mySaved is not null)
                     {
                         var renamed = library.Rename(mySaved, "Lying test");
-                        Expect(library.All().Any(p => p.Id == mySaved.Id && p.Name == "Lying test"), "renamed, the same file");
+                        Expect(library.All().Any(p => p.File == mySaved.File && p.Name == "Lying test"), "renamed, the same file");
                         var later = Enumerable.Range(away + 1, Math.Max(0, poseClip.LastFrame - away - 1)).FirstOrDefault(f => !keyFrames.Contains(f), -1);
                         if (later > 0)
                         {
@@ -637,13 +643,13 @@ public static partial class EditTest
         {
             ed.SeekFrame(mid);
             ed.PickPart(ed.PosedIndex, 12);
-            Expect(string.Join(", ", ed.PoseAngles.Select(a => a.Name)) == "Bend, Bend sideways, Twist",
-                $"the left forearm's turns: {string.Join(", ", ed.PoseAngles.Select(a => a.Name + " " + a.Text))} ({ed.PoseAnglesTitle})");
+            Expect(string.Join(", ", ed.PoseAngles.Select(a => a.Label)) == "Bend, Bend sideways, Twist",
+                $"the left forearm's turns: {string.Join(", ", ed.PoseAngles.Select(a => a.Label + " " + a.Text))} ({ed.PoseAnglesTitle})");
             var bendSide = ed.PoseAngle("Bend sideways").Value;
             var twist = ed.PoseAngle("Twist").Value;
             ed.PoseAngle("Bend").Text = "30";
             var stored = ClipWriter.RotationAt(AttackerClip(), ed.Skeleton, mid, 12);
-            var keyedThere = AttackerClip().Rotations[12].Any(k => k.Time == mid);
+            var keyedThere = AttackerClip().Rotations[12].Any(k => k.Frame == mid);
             var typedTurn = Quat.FromEuler(ToRadians(twist), ToRadians(30), ToRadians(bendSide));
             var off = GameAngles.Between(Quat.FromEuler(stored.X / 4096.0, stored.Y / 4096.0, stored.Z / 4096.0), typedTurn);
             Expect(keyedThere && off < .1, $"Bend typed 30: the forearm's key at frame {mid} is the turn typed ({off:0.0000}° off; stored {stored.X} / {stored.Y} / {stored.Z})");
@@ -668,7 +674,7 @@ public static partial class EditTest
             ed.PoseAngle("Twist").Revert();
             // the hips' own axes
             ed.PickPart(ed.PosedIndex, 1);
-            Expect(string.Join(", ", ed.PoseAngles.Select(a => a.Name)) == "Lean, Lean sideways, Turn, Across, Height, Forward", "the hips: " + string.Join(", ", ed.PoseAngles.Select(a => a.Name)));
+            Expect(string.Join(", ", ed.PoseAngles.Select(a => a.Label)) == "Lean, Lean sideways, Turn, Across, Height, Forward", "the hips: " + string.Join(", ", ed.PoseAngles.Select(a => a.Label)));
             var hipsStart = HipsPose();
             var height = ed.PoseAngle("Height");
             height.Text = (height.Value - 1).ToString("0.0", CultureInfo.InvariantCulture);
@@ -732,7 +738,7 @@ public static partial class EditTest
             for (var f = 0; f <= FilledClip(0).LastFrame && handHeld == 0; f++)
             {
                 ed.SeekFrame(f);
-                handHeld = ed.FillMarks?.Count(m => m.Hand is not null) ?? 0;
+                handHeld = ed.FillMarks?.Count(m => !m.Foot) ?? 0;
             }
         }
         Expect(!ed.FillHasPartner || handHeld > 0, "a hand kept on the opponent somewhere: " + (ed.FillHasPartner ? handHeld + " link(s) shown" : "no opponent"));
@@ -744,6 +750,9 @@ public static partial class EditTest
                 var pose = PoseEngine.Pose(ed.Skeleton, FilledClip(0), keyFrame);
                 var pair = PoseEngine.Pose(ed.Skeleton, partner, Math.Min(keyFrame, partner.LastFrame));
                 var other = new Start(new Vec3d(0, 0, 8.5), 180);
+                // Where a fist is, and how near it comes to the opponent set in front of him.
+                string Fist(int bone) => $"{pose.Point(bone).X:0.00} {pose.Point(bone).Y:0.00} {pose.Point(bone).Z:0.00}, "
+                    + $"{Enumerable.Range(1, 40).Min(k => (other.ToWorld(pair.Point(k)) - pose.Point(bone)).Length):0.00} from him";
                 Console.WriteLine($"    frame {keyFrame}: left fist {Fist(14)}, right fist {Fist(20)}");
             }
         }
@@ -753,10 +762,10 @@ public static partial class EditTest
             .FirstOrDefault(g => FilledClip(0).KeyFrames().Any(f => f > g.from && f < g.to && ed.KeyFilled(0, f)));
         if (gap.to > 0)
         {
-            ed.GapChoices(0, gap.from + 1).First(c => c.Text == "Don't fill in").Pick();
+            ed.GapChoices(0, gap.from + 1).First(c => c.Label == "Don't fill in").Pick();
             var held = FilledClip(0).KeyFrames().Count(f => f > gap.from && f < gap.to && ed.KeyFilled(0, f));
             Expect(held == 0 && ed.GapsSet(0).Contains(gap.from), $"frames {gap.from} to {gap.to} set to \"Don't fill in\": {held} filled keys left there, the timeline marks it");
-            ed.GapChoices(0, gap.from + 1).First(c => c.Text == "Automatic").Pick();
+            ed.GapChoices(0, gap.from + 1).First(c => c.Label == "Automatic").Pick();
         }
         // a filled key posed by hand becomes one of the user's
         var filledKey = FilledClip(0).KeyFrames().FirstOrDefault(f => ed.KeyFilled(0, f));
@@ -853,5 +862,66 @@ public static partial class EditTest
         }
         Console.WriteLine(fails != 0 ? $"{fails} failed" : "all passed");
         return fails != 0 ? 1 : 0;
+
+        void Expect(bool ok, string what) => Check(ok, what, ref fails);
+        IEnumerable<FieldRow> Rows() => ed.Sections.SelectMany(s => s.Rows);
+        T Row<T>(string label) where T : FieldRow => Rows().OfType<T>().First(r => r.Label == label);
+        JsonObject Ints(int r) => ed.Doc.Parts[0].Roles[r].Settings;
+        byte[] RoleBin(int r) => ed.Doc.Parts[0].Roles[r].Bin;
+        Clip RoleClip(int r) => Clip.Read(RoleBin(r), ed.Skeleton);
+        byte[] AttackerBin() => RoleBin(0);
+        Clip AttackerClip() => RoleClip(0);
+        Clip FilledClip(int r) => RoleClip(r);
+        int FilledCount(int r) => FilledClip(r).KeyFrames().Count(f => ed.KeyFilled(r, f));
+        double FillApart(int r, Clip source) => source.KeyFrames()
+            .Select(f => FrameRules.Apart(PoseEngine.Pose(ed.Skeleton, FilledClip(r), f), PoseEngine.Pose(ed.Skeleton, source, f))).DefaultIfEmpty().Max();
+        Posed PoseOf(int r, int frame) => PoseEngine.Pose(ed.Skeleton, RoleClip(r), frame);
+        Posed PoseAt(int frame) => PoseOf(0, frame);
+        Posed PoseNow(int r) => PoseOf(r, (int)Math.Round(ed.Frame));
+        Posed HipsPose() => PoseNow(0);
+        void Settle(Task task) => UiSettles(task);
+        IEnumerable<int> SoundFrames(JsonObject settings) => Sounds(settings);
+        int? MomentFrame(int moment, JsonObject settings) => Slot(moment, settings);
+        int LyingPictures(int hit) => HandlingFrames(hit);
+        double BodyApart(Posed a, Posed b) => Influence(a, b);
+        double PoseApart(Posed a, Posed b) => Clearance(a, b);
+        double MirroredApart(Posed a, Posed b) => Reached(a, b);
+        double MirroredAroundHips(Posed a, Posed b) => ReachGap(a, b);
+        double FeetShift(Posed a, Posed b) => Travel(a, b);
+        double FeetApart(Posed a, Posed b) => OverFeet(a, b);
+        double HipTurn(Posed a) => FrontAngle(a);
+        double ScreenAngle(double dy, double dx) => AngleDeg(dy, dx);
+        double ToRadians(double deg) => Rad(deg);
+        // Every joint of the posed body against the clip's first frame turned by `turn` degrees, both about their hips.
+        double ApartFrom(Posed posed, Clip clip, double turn)
+        {
+            var them = PoseEngine.Pose(ed.Skeleton, clip, 0);
+            double c = Math.Cos(Rad(turn)), n = Math.Sin(Rad(turn));
+            return Enumerable.Range(1, Math.Min(posed.World.Length, them.World.Length) - 1).Where(k => k != 41).Max(k =>
+            {
+                var d = them.Point(k) - them.Point(1);
+                return (posed.Point(k) - posed.Point(1) - new Vec3d(d.X * c + d.Z * n, d.Y, d.Z * c - d.X * n)).Length;
+            });
+        }
+        // The largest distance any joint is apart between the two clips, on the frames picked.
+        double MaxMoved(Clip a, Clip b, Func<int, bool> where) =>
+            Enumerable.Range(0, Math.Max(a.LastFrame, b.LastFrame) + 1).Where(where)
+                .Select(f => Clearance(PoseEngine.Pose(ed.Skeleton, a, f), PoseEngine.Pose(ed.Skeleton, b, f))).DefaultIfEmpty().Max();
+        // A game clip by name, the game's own or a shared one.
+        Clip GameClip(string name)
+        {
+            var g = vm.LoadGameAsync().Result.Game;
+            var own = g.ClipNames.ToList().IndexOf(name);
+            return Clip.Read(g.ClipBytes(own >= 0 ? own : 10000 + g.SharedClipNames.ToList().IndexOf(name)), ed.Skeleton);
+        }
+        // The posed animation's ending picked by its words, on the animation tab as a person would.
+        void PickEnding(string name)
+        {
+            var tab = ed.Tab;
+            ed.Tab = "animation";
+            var row = Row<PickRow>("Ending");
+            row.Selected = row.Items.First(i => i.Value == name);
+            ed.Tab = tab;
+        }
     }
 }

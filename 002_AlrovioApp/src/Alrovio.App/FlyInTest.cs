@@ -280,7 +280,7 @@ internal static class FlyInTest
 
         ed.BackCommand.Execute(null);
         FlyInLibrary.Delete(main.Home, reread!);
-        ok(main.PageIndex == (int)Page.FlyIns && main.FlyInEditor is null && !Directory.Exists(reread!.Folder),
+        ok(main.PageIndex == MainViewModel.FlyInsPage && main.FlyInEditor is null && !Directory.Exists(reread!.Folder),
             "back to Fly-ins, the copy deleted");
         Console.WriteLine(fails == 0 ? "editor: all ok" : $"editor: {fails} failed");
     }

@@ -484,7 +484,7 @@ static class Program
         bool followed = refs["84"]!.ToString() == "TOOL TEST RENAMED" && refs["85"]!["move"]!.ToString() == "TOOL TEST RENAMED"
                      && refs["86"]!.ToString() == "game move 0 RAPID FIRE";
         var users = Alrovio.App.ViewModels.UsedByList.OfAnimation(home, again);
-        Console.WriteLine($"a profile using it follows the rename: {followed} (slots 84 {refs["84"]}, 85 {refs["85"]!["move"]}, 86 {refs["86"]}); used by: {string.Join(", ", users.Users)}");
+        Console.WriteLine($"a profile using it follows the rename: {followed} (slots 84 {refs["84"]}, 85 {refs["85"]!["move"]}, 86 {refs["86"]}); used by: {string.Join(", ", users.Names)}");
         Directory.Delete(profile, true);
         if (!followed) return 1;
 

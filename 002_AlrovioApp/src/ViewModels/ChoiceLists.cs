@@ -15,14 +15,14 @@ public static class ProfileChoices
         var authors = DownloadLibrary.Authors(home);              // once for the list, not once a profile
         return WrestlerLibrary.List(home).Select(p =>
         {
-            var choice = new PickChoice {Name = p.Name,
-                                         Line = p.From is not null ? "" : p.Source,
-                                         Value = p,
-                                         Right = p.FolderName == current ? "now" : ""};
             var from = p.From;
             var author = p.Author ??
                          (p.FromId is { } id ? authors.GetValueOrDefault(id) : null);
-            choice.Tag = DownloadLibrary.Tag(from, author);
+            var choice = new PickChoice {Name = p.Name,
+                                         Line = p.From is not null ? "" : p.Source,
+                                         Value = p,
+                                         Right = p.FolderName == current ? "now" : "",
+                                         Tag = DownloadLibrary.Tag(from, author)};
             return choice;
         }).ToList();
     }

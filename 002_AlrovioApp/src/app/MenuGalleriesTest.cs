@@ -143,8 +143,8 @@ internal static class MenuGalleriesTest
         Check(page.Item.ChangesByScreen.GetValueOrDefault("galleries") == 6, "the tile's count");
         Check(File.Exists(Path.Combine(menus, "galleries", "deja", "_3-own.png")), "an own picture's original kept");
         var (json, files) = MenuThemeLibrary.Mod(page.Item, "test/galleries", "test", "1.0.0");
-        Check(!files.Any(f => f.Path.Contains("_3-own")), "the original isn't exported");
-        Check(json["menus"]?["galleries"]?.GetValue<string>() == "menus/galleries.json" && files.Any(f => f.Path == "menus/galleries/deja/1.png"),
+        Check(!files.Any(f => f.path.Contains("_3-own")), "the original isn't exported");
+        Check(json["menus"]?["galleries"]?.GetValue<string>() == "menus/galleries.json" && files.Any(f => f.path == "menus/galleries/deja/1.png"),
               "the mod carries them");
         if (wait == "changed") { page.PickSlot(0); await Task.Delay(1500); return; }
 

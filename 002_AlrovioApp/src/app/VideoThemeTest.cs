@@ -65,14 +65,14 @@ public static class VideoThemeTest
         var wanted = JsonNode.Parse(File.ReadAllText(Path.Combine(themeFolder, "videos", "videos.json")))!["videos"]!.AsObject();
 
         // The folder's video files, added on the Video files page; the odd shape said once.
-        main.PageIndex = MainViewModel.VideoFilePage;
+        main.PageIndex = MainViewModel.VideoFilesPage;
         var files = Directory.GetFiles(Path.Combine(themeFolder, "videos")).Where(VideoFileLibrary.IsVideo).ToList();
         main.VideoFiles.AddFiles(files);
         var shown = VideoFileLibrary.List(home, recomp);
         Check(shown.Count == files.Count && shown.All(f => f.Info != null),
             $"Video files: {shown.Count} added and read ({string.Join(", ", shown.Select(f => f.Name + " " + f.Line))})");
         Check(main.VideoFiles.Added.Contains("neither 4:3 nor 16:9"), "the odd shape said once as it is added: \"" + main.VideoFiles.Added.Replace('\n', ' ') + "\"");
-        main.PageIndex = MainViewModel.VideoThemesPage;
+        main.PageIndex = MainViewModel.VideoThemePage;
 
         // ───────────────────────── the builder ─────────────────────────
         main.Videos.CreateNewCommand.Execute(null);
@@ -186,7 +186,7 @@ public static class VideoThemeTest
         Check(main.Videos.Rows.Count == 1 && main.Videos.Rows[0].Name == "WCW", "Delete: ECW gone, WCW left");
 
         // ───────────────────────── the video files page keeps the themes in step ─────────────────────────
-        main.PageIndex = MainViewModel.VideoFilePage;
+        main.PageIndex = MainViewModel.VideoFilesPage;
         main.VideoFiles.Selected = main.VideoFiles.Rows.First(r => r.Name == "tutorial 1 short.mp4");
         main.VideoFiles.AskRenameCommand.Execute(null);
         main.VideoFiles.DialogName = "tutorial one";
@@ -196,7 +196,7 @@ public static class VideoThemeTest
             "Rename in Video files: WCW's TUTORIAL 1 follows (" + kept.Entries.GetValueOrDefault("tutorial/t01") + ") " + main.VideoFiles.DialogError);
         var used = main.VideoFiles.UsedBy.FirstOrDefault();
         Check(used?.Names.FirstOrDefault() == "WCW · HEALTH & PINNING", "its Used by: WCW · HEALTH & PINNING");
-        main.PageIndex = MainViewModel.VideoThemesPage;
+        main.PageIndex = MainViewModel.VideoThemePage;
 
         // ───────────────────────── Export as zip: the transfer's archive ─────────────────────────
         var zip = Path.Combine(home.Root, "WCW videos 1.0.zip");

@@ -108,7 +108,7 @@ public static class GameTest
                 && Spec.RopesApron.GetValueOrDefault(slot) != apron) continue;
             if (type == "ground grapple"
                 && move["position"] is JsonObject p && Spec.GroundPosition.TryGetValue(slot, out var at)
-                && (at.At != (p["at"]?.ToString() ?? "") || at.Opp != (p["opponent"]?.ToString() ?? ""))) continue;
+                && (at.Wrestler != (p["at"]?.ToString() ?? "") || at.Posture != (p["opponent"]?.ToString() ?? ""))) continue;
             seen++;
             slots.Add(new(slot, SlotName(type, slot, seen)));
         }
@@ -121,7 +121,7 @@ public static class GameTest
         "aerial" => "Aerial: " + Spec.AerialKinds[slot],
         "taunt" => "Taunt: " + Spec.TauntKinds[slot],
         "ground strike" => "Ground strike: " + Spec.GroundStrikeFrom[slot],
-        "ground grapple" => "Ground grapple at the " + Spec.GroundPosition[slot].At + ", " + Spec.GroundPosition[slot].Opp,
+        "ground grapple" => "Ground grapple at the " + Spec.GroundPosition[slot].Wrestler + ", " + Spec.GroundPosition[slot].Posture,
         "intro" => $"Intro {slot - 83}",
         "victory" => $"Victory {slot - 94}",
         _ => $"{char.ToUpperInvariant(type[0])}{type[1..]} {n}",

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Alrovio.App.Abilities;
 using Alrovio.Core;
 
 namespace Alrovio.App.Services;

@@ -1074,7 +1074,7 @@ public partial class MainViewModel : ObservableObject
                                 if (pieceRow != null)
                                 {
                                     screenPage.PickRow(pieceRow);
-                                    screenPage.PickTile(screenPage.Tiles.FirstOrDefault(t => !t.Empty));
+                                    screenPage.PickTile(screenPage.Tiles.FirstOrDefault(t => t.Picture != null || t.Words.Length > 0));
                                     var saveFile = Environment.GetEnvironmentVariable("ALROVIO_SHOT_SAVE");
                                     if (saveFile != null && saveFile.Length > 0)
                                     {
@@ -1110,7 +1110,7 @@ public partial class MainViewModel : ObservableObject
                                 }
                                 else
                                 {
-                                    var moment = screenPage.Moments.FirstOrDefault(m => m.Moment.Name == momentName);
+                                    var moment = screenPage.Moments.FirstOrDefault(m => m.Name == momentName);
                                     if (moment != null)
                                     {
                                         screenPage.PickMoment(moment);
@@ -1119,7 +1119,7 @@ public partial class MainViewModel : ObservableObject
                             }
                             if (Environment.GetEnvironmentVariable("ALROVIO_SHOT_SEENON") is { Length: > 0 } seenPick)
                             {
-                                var seenScreen = screenPage.SeenOnScreens.FirstOrDefault(s => s.Key == seenPick || s.Name == seenPick || s.File.Name == seenPick);
+                                var seenScreen = screenPage.SeenOnScreens.FirstOrDefault(s => s.Key == seenPick || s.Name == seenPick);
                                 if (seenScreen != null)
                                 {
                                     screenPage.SeenOn = seenScreen;

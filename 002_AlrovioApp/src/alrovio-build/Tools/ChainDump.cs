@@ -35,8 +35,8 @@ internal static class ChainDump
         var clips = new Dictionary<string, Clip>();
         IEnumerable<ContextTrack> T(IReadOnlyList<int> g) =>
             builder.Build(doc, part, LoadedAnimation.From(part, g, part.Roles[g[0]].Role, sk, clips),
-                          new ContextChoices(FromSpeaker: 20, Volume: 100, Handedness: 0, Nocturnal: false,
-                              NearMiss: "big stagger", GrabCount: 3, GrabPose: "released", RopeBreaksVariant: true, "hit", null),
+                          new ContextChoices(LockUp: 20, HealthPercent: 100, Momentum: 0, Mashing: false,
+                              Reaction: "big stagger", Loops: 3, StageEnding: "released", IntoStage: true, "hit", null),
                           stances[0], stances[Math.Min(9, stances.Count - 1)]).Tracks;
         var tracks = new List<(ContextTrack Track, ChainTrack Chain)>();
         foreach (var tr in keys.SelectMany(T))
@@ -162,8 +162,8 @@ internal static class ChainDump
                 foreach (var g in keys)
                 {
                     var ctx = builder.Build(doc, part, LoadedAnimation.From(part, g, name, sk, clips),
-                                            new ContextChoices(FromSpeaker: 20, Volume: 100, Handedness: 0, Nocturnal: false,
-                                                NearMiss: "big stagger", GrabCount: 3, GrabPose: "released", RopeBreaksVariant: true, "hit", null),
+                                            new ContextChoices(LockUp: 20, HealthPercent: 100, Momentum: 0, Mashing: false,
+                                                Reaction: "big stagger", Loops: 3, StageEnding: "released", IntoStage: true, "hit", null),
                                             stances[0], stances[Math.Min(9, stances.Count - 1)]);
                     var tracks = ctx.Tracks.Select(t => (t, ChainPlayer.Run(sk, t.Segments, t.First))).ToList();
                     if (tracks.Count == 0) continue;

@@ -11,6 +11,8 @@ public partial class ProjectsViewModel : ObservableObject
     {
         var project = _project;
         if (project is null) return;
+        // A project still read from its mods keeps that list as it is now, so what goes in is placed once.
+        if (!_ownList) Save();
         bool menus = false, videos = false, music = false;
         var folders = new Dictionary<WhereRow, string>();
         string slotId;

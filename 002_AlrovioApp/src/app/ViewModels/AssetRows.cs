@@ -269,7 +269,7 @@ public sealed class WrestlerRow
 }
 
 // One option out of a set, picked by pressing it.
-public sealed class SegmentRow : FieldRow
+public sealed partial class SegmentRow : FieldRow
 {
     public required Action<string> Set { get; init; }
 

@@ -1,12 +1,10 @@
 namespace Alrovio.App.ViewModels;
 
-using Alrovio.Core.Compiling;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Alrovio.Core.Text;
 
 /// <summary>One player combo step: its move, where it sits, and the picker it opens.</summary>
 public sealed partial class ComboStepRow : FieldRow

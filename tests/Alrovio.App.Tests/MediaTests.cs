@@ -1,0 +1,216 @@
+using System.Text.Json.Nodes;
+using Alrovio.App.Services;
+using Alrovio.App.ViewModels;
+using Alrovio.StandIn;
+using SkiaSharp;
+
+namespace Alrovio.App.Tests;
+
+/// <summary>Menus, videos and music: their themes, files and pages, through the view models as the window makes them,
+/// on a scratch home linked to the stand-in recomp (no FFmpeg there: nothing is decoded).</summary>
+[Collection("ToolHome")]
+public class MediaTests
+{
+    private static MainViewModel Window(out string root)
+    {
+        root = Path.Combine(Path.GetTempPath(), "alrovio-media-" + Guid.NewGuid().ToString("N"));
+        StandInGame.Write(Path.Combine(root, "recomp"));
+        Environment.SetEnvironmentVariable("ALROVIO_RECOMP", Path.Combine(root, "recomp"));
+        Environment.SetEnvironmentVariable("ALROVIO_HOME", Path.Combine(root, "home"));
+        return new MainViewModel(ToolHome.Find());
+    }
+
+    private static string Png(string root)
+    {
+        var path = Path.Combine(root, "blue.png");
+        using var bitmap = new SKBitmap(64, 32);
+        bitmap.Erase(new SKColor(40, 80, 200));
+        using var data = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+        File.WriteAllBytes(path, data.ToArray());
+        return path;
+    }
+
+    [Fact]
+    public void A_menu_theme_is_created_opened_duplicated_renamed_and_deleted()
+    {
+        var main = Window(out _);
+        var menus = main.Menus;
+        menus.CreateNewCommand.Execute(null);
+        menus.DialogName = "my menus";
+        Assert.Equal("MY MENUS", menus.DialogName);
+        menus.ConfirmCreateCommand.Execute(null);
+        Assert.Equal("MY MENUS", main.MenuTheme!.Name);
+        Assert.Contains(main.MenuTheme.Groups, g => g.Heading.StartsWith("START"));
+        main.MenuTheme.PickChangedCommand.Execute(null);
+        Assert.Empty(main.MenuTheme.Groups);
+        main.MenuTheme.BackCommand.Execute(null);
+
+        menus.AskDuplicateCommand.Execute(null);
+        menus.ConfirmCommand.Execute(null);
+        Assert.Equal(2, menus.Rows.Count);
+        menus.AskRenameCommand.Execute(null);
+        menus.DialogName = "MY MENUS";
+        Assert.True(menus.HasNameProblem);
+        menus.DialogName = "OTHER MENUS";
+        menus.ConfirmCommand.Execute(null);
+        Assert.Contains(menus.Rows, r => r.Name == "OTHER MENUS");
+        menus.AskDeleteCommand.Execute(null);
+        menus.ConfirmCommand.Execute(null);
+        Assert.Single(menus.Rows);
+    }
+
+    [Fact]
+    public void A_screen_picture_is_replaced_undone_redone_saved_and_put_back()
+    {
+        var main = Window(out var root);
+        var item = MenuThemeLibrary.Create(main.Home, "SCREENS");
+        main.OpenMenuTheme(item);
+        main.MenuTheme!.OpenScreen(MenuCatalogue.Screen("title")!);
+        var page = main.MenuTheme.ScreenPage!;
+        Assert.False(page.Dirty);
+
+        page.PickRow(page.ThisOnly.First(r => r.Pieces.Any(p => p.Name == "title.logo")));
+        page.PickTile(page.Tiles.First(t => t.Piece.Name == "title.logo"));
+        page.AskReplaceCommand.Execute(null);
+        page.ChooseFile(Png(root));
+        page.UseThisCommand.Execute(null);
+        Assert.True(page.Dirty && page.Tile!.IsChanged);
+        page.UndoCommand.Execute(null);
+        Assert.False(page.Dirty);
+        page.RedoCommand.Execute(null);
+        page.SaveCommand.Execute(null);
+
+        var screenJson = Path.Combine(item.MenusFolder, "title", "screen.json");
+        var entry = JsonNode.Parse(File.ReadAllText(screenJson))!["pieces"]!["title.logo"]!;
+        Assert.Equal("blue.png", (string?)entry["picture"]);
+        Assert.True(File.Exists(Path.Combine(item.MenusFolder, "title", "blue.png")));
+        Assert.False(page.Dirty);
+
+        // Back to the game's: the screen's file and its picture go with the save.
+        page.BackToGameCommand.Execute(null);
+        page.SaveCommand.Execute(null);
+        Assert.False(File.Exists(screenJson));
+        Assert.False(Directory.Exists(Path.Combine(item.MenusFolder, "title")));
+    }
+
+    [Fact]
+    public void Typed_words_are_one_undo_step_and_a_font_is_picked_for_the_theme()
+    {
+        var main = Window(out _);
+        main.OpenMenuTheme(MenuThemeLibrary.Create(main.Home, "WORDS"));
+        main.MenuTheme!.OpenScreen(MenuCatalogue.Screen("main-menu")!);
+        var page = main.MenuTheme.ScreenPage!;
+        page.PickRow(page.ThisOnly.First(r => r.Pieces.Any(p => p.Name == "main-menu.story")));
+        page.PickTile(page.Tiles.First(t => t.Piece.Name == "main-menu.story"));
+        page.WordsText = "NEW";
+        page.WordsText = "NEW STORY";
+        Assert.True(page.Dirty);
+        page.UndoCommand.Execute(null);
+        Assert.False(page.Dirty);
+
+        main.MenuTheme.OpenScreen(MenuCatalogue.Screen("fonts")!);
+        var fonts = main.MenuTheme.ScreenPage!;
+        Assert.Equal(["menu-font", "header-font", "banner-font"], fonts.OnOthers.Select(r => r.Key));
+        fonts.PickRow(fonts.OnOthers[0]);
+        Assert.Equal("ORIGINAL MENU FONT", fonts.FontText);
+        fonts.AddFont(Path.Combine(Path.GetTempPath(), "not-a-font.txt"));
+        Assert.False(fonts.Dirty);
+    }
+
+    [Fact]
+    public void A_video_theme_plays_a_file_of_video_files_and_its_checks_say_what_is_wrong()
+    {
+        var main = Window(out var root);
+        var clip = Path.Combine(root, "intro.mp4");
+        File.WriteAllBytes(clip, [0, 0, 0, 24]);
+        main.VideoFiles.AddFiles([clip]);
+        Assert.Contains(main.VideoFiles.Rows, r => r.Name == "intro.mp4");
+
+        main.Videos.CreateNewCommand.Execute(null);
+        main.Videos.DialogName = "MY VIDEOS";
+        main.Videos.ConfirmCreateCommand.Execute(null);
+        var theme = main.VideoTheme!;
+        theme.ChooseCommand.Execute(null);
+        theme.PickChoice(theme.Choices.Single());
+        theme.UseChoiceCommand.Execute(null);
+        Assert.True(theme.CanSave);
+        theme.UndoCommand.Execute(null);
+        Assert.False(theme.CanSave);
+        theme.RedoCommand.Execute(null);
+        theme.SaveCommand.Execute(null);
+        Assert.Equal("intro.mp4", VideoThemeLibrary.Read(theme.Item.Folder)!.Entries.Values.Single());
+
+        File.Delete(Path.Combine(main.Home.VideoFiles, "intro.mp4"));
+        theme.RunChecks();
+        Assert.Contains(theme.Problems, p => p.Contains("isn't in Video files any more"));
+    }
+
+    [Fact]
+    public void Video_files_are_added_duplicated_renamed_and_deleted_under_the_name_rules()
+    {
+        var main = Window(out var root);
+        var clip = Path.Combine(root, "clip.mp4");
+        File.WriteAllBytes(clip, [1, 2, 3]);
+        var files = main.VideoFiles;
+        files.AddFiles([clip, clip]);
+        Assert.Equal(["clip 2.mp4", "clip.mp4"], files.Rows.Select(r => r.Name).Order());
+
+        files.Selected = files.Rows.First(r => r.Name == "clip.mp4");
+        files.AskRenameCommand.Execute(null);
+        files.DialogName = "clip 2";
+        Assert.True(files.HasNameProblem);
+        files.DialogName = "a:b";
+        Assert.True(files.HasNameProblem);
+        files.DialogName = "opening";
+        files.ConfirmNameCommand.Execute(null);
+        Assert.Contains(files.Rows, r => r.Name == "opening.mp4");
+
+        files.AskDeleteCommand.Execute(null);
+        files.ConfirmDeleteCommand.Execute(null);
+        Assert.Single(files.Rows);
+    }
+
+    [Fact]
+    public void A_music_theme_plays_a_file_and_keeps_its_fight_and_song_box_choices()
+    {
+        var main = Window(out var root);
+        var song = Path.Combine(root, "anthem.mp3");
+        File.WriteAllBytes(song, [0xff, 0xfb, 0x90, 0x00]);
+        main.MusicFiles.AddFiles([song]);
+        Assert.Contains(main.MusicFiles.Rows, r => r.Name == "anthem.mp3");
+
+        main.Music.CreateNewCommand.Execute(null);
+        main.Music.DialogName = "MY MUSIC";
+        main.Music.ConfirmCreateCommand.Execute(null);
+        var theme = main.MusicTheme!;
+        theme.Pick(theme.Lines.First(l => l.IsRow && l.Song is not null));
+        theme.ChooseCommand.Execute(null);
+        theme.PickChoice(theme.Choices.Single());
+        theme.UseChoiceCommand.Execute(null);
+        theme.SetFightGameCommand.Execute(null);
+        theme.SetBoxHiddenCommand.Execute(null);
+        theme.SaveCommand.Execute(null);
+
+        var saved = MusicThemeLibrary.Read(theme.Item.Folder)!;
+        Assert.Equal("anthem.mp3", saved.Entries.Values.Single());
+        Assert.Equal("game", saved.Fight);
+        Assert.False(saved.SongBox);
+        Assert.Contains("MY MUSIC", MusicFileLibrary.UsedBy(main.Home, "anthem.mp3"));
+    }
+
+    [Fact]
+    public void Theme_names_are_needed_and_never_another_themes()
+    {
+        var main = Window(out _);
+        var home = main.Home;
+        var menus = MenuThemeLibrary.Create(home, "ONE");
+        Assert.NotNull(MenuThemeLibrary.CheckName(home, "  "));
+        Assert.NotNull(MenuThemeLibrary.CheckName(home, "one"));
+        Assert.Null(MenuThemeLibrary.CheckName(home, "one", menus));
+        Assert.Equal("ONE 2", MenuThemeLibrary.FreeName(home, "ONE"));
+
+        VideoThemeLibrary.Create(home, "ONE", null);
+        Assert.NotNull(VideoThemeLibrary.CheckName(home, "One"));
+        Assert.Null(MusicThemeLibrary.CheckName(home, "ONE"));
+    }
+}
