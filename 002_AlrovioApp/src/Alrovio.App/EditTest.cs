@@ -864,7 +864,8 @@ public static partial class EditTest
         return fails != 0 ? 1 : 0;
 
         void Expect(bool ok, string what) => Check(ok, what, ref fails);
-        IEnumerable<FieldRow> Rows() => ed.Sections.SelectMany(s => s.Rows);
+        // The rows the page shows, with the plain boxes under a pair's Custom….
+        IEnumerable<FieldRow> Rows() => ed.Sections.SelectMany(s => s.Rows).SelectMany(r => r is SetRow set ? set.CustomRows.Prepend(r) : new[] { r });
         T Row<T>(string label) where T : FieldRow => Rows().OfType<T>().First(r => r.Label == label);
         JsonObject Ints(int r) => ed.Doc.Parts[0].Roles[r].Settings;
         byte[] RoleBin(int r) => ed.Doc.Parts[0].Roles[r].Bin;

@@ -342,7 +342,8 @@ static class Program
         page.SetForTest("profile", "full name", Alrovio.App.ViewModels.NameRow.Clean(name + " THE TEST", 150));
         page.SetForTest("profile", "size", "tall");
         ((System.Text.Json.Nodes.JsonObject)page.Document["fight"]!["stats"]!)["speed"] = 7;
-        // A voice line typed in, and a bank chosen by name.
+        // A voice line typed in, and a bank chosen by name: the voice made his own first (a "voice" of its own, not "sounds like").
+        if (page.Document["profile"]!["voice"] is null) page.SetForTest("profile", "voice", new System.Text.Json.Nodes.JsonObject());
         ((System.Text.Json.Nodes.JsonObject)page.Document["profile"]!["voice"]!)["win line"] = "REDMAN";
         ((System.Text.Json.Nodes.JsonObject)page.Document["profile"]!["voice"]!)["grunts"] = "White Male";
         Console.WriteLine($"dirty after changes: {page.Dirty}; checks: {page.ChecksText}");

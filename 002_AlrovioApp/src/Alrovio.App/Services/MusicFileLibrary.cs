@@ -278,16 +278,11 @@ public static class MusicFileLibrary
         DropPeaks(home, item.Name);
     }
 
-    /// <summary>Every music theme choosing this file, with the song it replaces.</summary>
+    /// <summary>The music themes choosing this file.</summary>
     public static IReadOnlyList<string> UsedBy(ToolHome home, string name)
-    {
-        var used = new List<string>();
-        foreach (var theme in MusicThemeLibrary.List(home))
-            foreach (var (key, file) in theme.Entries)
-                if (file.Equals(name, StringComparison.OrdinalIgnoreCase))
-                    used.Add($"{theme.Name} · {MusicCatalogue.Find(key)?.Title ?? key}");
-        return used;
-    }
+        => MusicThemeLibrary.List(home)
+            .Where(t => t.Entries.Values.Any(f => f.Equals(name, StringComparison.OrdinalIgnoreCase)))
+            .Select(t => t.Name).ToList();
 
     private static string PeaksPath(ToolHome home, string name) => Path.Combine(PeaksFolder(home), name + ".peaks");
     private static void DropPeaks(ToolHome home, string name)

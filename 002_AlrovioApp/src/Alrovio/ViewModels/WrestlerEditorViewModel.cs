@@ -73,13 +73,13 @@ public partial class WrestlerEditorViewModel : ObservableObject
         for (int i = 0; i < 3; i++)
         {
             int ii = i;
-            cpu.Rows.Add(NumberField(levels[i], "", 127, () => computer["caution"][ii], v => Part("fight")["computer"]["caution"][ii] = v));
+            cpu.Rows.Add(NumberField(levels[i], "", 127, () => computer["skill in other modes"][ii], v => Part("fight")["computer"]["skill in other modes"][ii] = v));
         }
         for (int i = 0; i < 3; i++)
         {
             int ii = i;
-            cpu.Rows.Add(NumberField($"{levels[i]} (Story)", "", 127, () => computer["caution against wrestlers in the story"][ii],
-                v => Part("fight")["computer"]["caution against wrestlers in the story"][ii] = v));
+            cpu.Rows.Add(NumberField($"{levels[i]} (Story)", "", 127, () => computer["skill in story"][ii],
+                v => Part("fight")["computer"]["skill in story"][ii] = v));
         }
 
         var switches = new FieldSection { Title = "Switches" };
