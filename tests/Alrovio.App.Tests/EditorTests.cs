@@ -37,6 +37,8 @@ public class EditorTests
         Settle(page.ConfirmCommand.ExecuteAsync(null));
         Assert.Equal("", page.DialogError);
         Assert.Equal("MY MOVE", page.Selected!.Name);
+        var pre = main.PreviewEditorAsync(page.Selected.Item);
+        Settle(pre);
         Settle(page.OpenEditorCommand.ExecuteAsync(null));
         Assert.Equal("", main.Message);
         var ed = main.Editor!;

@@ -2,6 +2,8 @@ using System.Text.Json.Nodes;
 using Alrovio.App.Services;
 using Alrovio.App.ViewModels;
 using Alrovio.StandIn;
+using Avalonia;
+using Avalonia.Headless;
 using SkiaSharp;
 
 namespace Alrovio.App.Tests;
@@ -11,8 +13,18 @@ namespace Alrovio.App.Tests;
 [Collection("ToolHome")]
 public class MediaTests
 {
+    /// <summary>The pages draw bitmaps: Avalonia's headless platform with Skia, once for the run.</summary>
+    private static readonly Lazy<bool> Drawing = new(() =>
+    {
+        if (Application.Current is null)
+            AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+                .SetupWithoutStarting();
+        return true;
+    });
+
     private static MainViewModel Window(out string root)
     {
+        _ = Drawing.Value;
         root = Path.Combine(Path.GetTempPath(), "alrovio-media-" + Guid.NewGuid().ToString("N"));
         StandInGame.Write(Path.Combine(root, "recomp"));
         Environment.SetEnvironmentVariable("ALROVIO_RECOMP", Path.Combine(root, "recomp"));
@@ -159,7 +171,7 @@ public class MediaTests
         files.AskRenameCommand.Execute(null);
         files.DialogName = "clip 2";
         Assert.True(files.HasNameProblem);
-        files.DialogName = "a:b";
+        files.DialogName = "a/b";
         Assert.True(files.HasNameProblem);
         files.DialogName = "opening";
         files.ConfirmNameCommand.Execute(null);

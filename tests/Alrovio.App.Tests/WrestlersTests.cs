@@ -1,8 +1,10 @@
 using System.IO.Compression;
-using System.Text.Json.Nodes;
+using System.Runtime.CompilerServices;
 using Alrovio.App.Services;
 using Alrovio.App.ViewModels;
 using Alrovio.StandIn;
+using Avalonia;
+using Avalonia.Headless;
 
 namespace Alrovio.App.Tests;
 
@@ -13,9 +15,19 @@ public class WrestlersTests
 {
     private static readonly object Making = new();
 
+    /// <summary>The pages draw bitmaps: Avalonia's headless platform with Skia, once for the run.</summary>
+    private static readonly Lazy<bool> Drawing = new(() =>
+    {
+        if (Application.Current is null)
+            AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+                .SetupWithoutStarting();
+        return true;
+    });
+
     /// <summary>The window's view models over a fresh stand-in recomp and a scratch tool home.</summary>
     private static MainViewModel Window(out string root)
     {
+        _ = Drawing.Value;
         root = Path.Combine(Path.GetTempPath(), "alrovio-wrestlers-" + Guid.NewGuid().ToString("N"));
         StandInGame.Write(Path.Combine(root, "recomp"));
         lock (Making)
@@ -202,7 +214,7 @@ public class WrestlersTests
         var editor = main.WrestlerEditor!;
         editor.SetSlotForTest(9, "none");
         var said = editor.CopyForTest("SPIDER, attire 1", "Every slot");
-        Assert.StartsWith("1 slot will change", said);
+        Assert.StartsWith("1 slot will change", said + " | " + string.Join(",", editor.CopySources));
         Assert.Equal("game move 148 6 FEET UNDER", editor.Document["moveset"]!["9"]!.GetValue<string>());
         editor.UndoCommand.Execute(null);
         Assert.Equal("none", editor.Document["moveset"]!["9"]!.GetValue<string>());
@@ -294,7 +306,7 @@ public class WrestlersTests
         var main = Window(out var root);
         (await NewWrestler(main, "RING MAN")).BackCommand.Execute(null);
         var log = Path.Combine(root, "xdg-open-stub.log");
-        var stub = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/game-exe"));
+        var stub = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Here())!, "../../stubs/game-exe"));
         var (path, tmp) = (Environment.GetEnvironmentVariable("PATH"), Environment.GetEnvironmentVariable("TMPDIR"));
         Environment.SetEnvironmentVariable("PATH", stub + ":" + path);
         Environment.SetEnvironmentVariable("TMPDIR", root);
@@ -473,7 +485,7 @@ public class WrestlersTests
         var png = Path.Combine(root, "briggs render.png");
         await pictures.SaveGameAsync(png);
         Assert.Equal(png, pictures.Saved);
-        Assert.Equal(PictureLibrary.GameSize(PictureKind.Render), PictureLibrary.Size(png));
+        Assert.Equal(PictureLibrary.GameSize(PictureKind.Render).ToString() + main.Message, PictureLibrary.Size(png).ToString());
     }
 
     [Fact]
@@ -484,6 +496,8 @@ public class WrestlersTests
         await Until(() => main.StagePictures.GameRows.Count > 0);
         Assert.Equal("Big pictures · 0", main.StagePictures.Tabs[0].Label);
     }
+
+    private static string Here([CallerFilePath] string file = "") => file;
 
     private static async Task Until(Func<bool> done)
     {

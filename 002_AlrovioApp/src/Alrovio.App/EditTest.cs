@@ -92,7 +92,7 @@ public static partial class EditTest
         ed.Tab = "animation";
         ed.RoleIndex = 0;
         var speed = Row<SetRow>("Speed");
-        speed.Selected = speed.Items.First(i => i.Value != SetRow.Custom);   // a choice, not the plain box
+        speed.Selected = speed.Items.First(i => i.Value == "110");   // a choice, not the plain box
         Expect(ed.Doc.Parts[0].Roles.All(r => r.Settings["speed"]?.ToString() == "110"), "speed 110 picked from its list, on every animation");
         Row<NumberRow>("Speed").Text = "150";                   // a pair shares one speed, so both move
         Expect(ed.Doc.Parts[0].Roles.All(r => r.Settings["speed"]?.ToString() == "150"), "speed 150 set on every animation of the move (a pair shares one speed)");
@@ -110,9 +110,9 @@ public static partial class EditTest
         if (release is not null)
         {
             var pickable = release.FrameChoices("frame");
-            Expect(pickable.Any(c => c.Value == "impact") && pickable.Any(c => c.Value == "end"),
-                $"the release's picker lists the original usual and the playhead ({pickable.Count(c => c.Value == "impact")} choices)");
-            var usual = pickable.First(c => c.Value == "impact");
+            Expect(pickable.Any(c => c.Text == "USUAL IN ORIGINAL MOVES") && pickable.Any(c => c.Text.StartsWith("at the playhead", StringComparison.Ordinal)),
+                $"the release's picker lists the original usual and the playhead ({pickable.Count(c => c.IsItem)} choices)");
+            var usual = pickable.SkipWhile(c => c.Text != "USUAL IN ORIGINAL MOVES").Skip(1).First();
             release.PickFrame("frame", usual.Value);
             Expect(Ints(role)["release"]?.ToString() == usual.Value, $"picked \"{usual.Text}\": the release is {usual.Value}");
         }
