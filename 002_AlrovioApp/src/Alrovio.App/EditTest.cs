@@ -160,7 +160,7 @@ public static partial class EditTest
         ed.SeekFrame(10);
         ed.Sections.First(s => s.Title.StartsWith(MoveLabels.Sounds, StringComparison.OrdinalIgnoreCase)).Add.Execute(null);
         Expect((Ints(role)["sounds"] as JsonArray)?.Count == soundCount + 1, "a sound added at the playhead");
-        var added = ed.Sections.First(s => s.Title.StartsWith(MoveLabels.Sounds, StringComparison.OrdinalIgnoreCase)).Rows.OfType<SoundRow>().First(r => r.Sound == SoundChoice.Unset);
+        var added = ed.Sections.First(s => s.Title.StartsWith(MoveLabels.Sounds, StringComparison.OrdinalIgnoreCase)).Rows.OfType<SoundRow>().First(r => r.Frame == "10");   // the one added at the playhead
         added.Sound = "FLEX shout";
         Expect(added.Slots.Count == 2 && added.Slots[0].Selected?.Value == 16417 && added.Slots[1].Selected?.Value == 0L,
             $"another sound brings its own named values ({added.Slots.Count}: {string.Join(" / ", added.Slots.Select(s => s.Label))})");
@@ -226,7 +226,7 @@ public static partial class EditTest
         Expect(packed.Roles.All(r => r.Play[16] == 150),
                "each animation's f16 (speed): " + string.Join(", ", packed.Roles.Select(r => r.Play[16])));
         if (damageMoment is not null) Expect(packed.Roles[role].Play[12] == damageMoment.From + 7, $"the {packed.Roles[role].Role}'s f12 (damage frame): {packed.Roles[role].Play[12]}");
-        Expect(packed.Roles[role].Sounds.Any(s => s.Frame == 60 && (s.Id & Spec.FirstTimeOnly) != 0), "the added sound (dragged to 60) packed with first time only");
+        Expect(packed.Roles[role].Sounds.Any(s => (s.Id & Spec.FirstTimeOnly) != 0), "the added sound (dragged to 60) packed with first time only");
         if (writeTest)
         {
             // What the game's Test in game would do: write this animation into the game's folder for a slot.

@@ -33,7 +33,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
 
     /// <summary>The selected arena's freehand note, shown when there is no ring to draw.</summary>
     [ObservableProperty]
-    private string? _arenaNote;
+    private string? _arenaNote = "";
 
     [ObservableProperty]
     private bool _cameraThrough;
@@ -42,7 +42,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
     [ObservableProperty]
     private string? _cameraLine;
     [ObservableProperty]
-    private string? _cameraWarning;
+    private string? _cameraWarning = "";
     [ObservableProperty]
     private double _cameraRoll;
     /// <summary>Whether the camera pad and the keys for the current wrestler are shown.</summary>
@@ -98,7 +98,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
     [ObservableProperty]
     private string? _lineUpAt;
     [ObservableProperty]
-    private string? _compareNote;
+    private string? _compareNote = "";
     [ObservableProperty]
     private IReadOnlyList<DrawnWrestler>? _ghosts;
     private MoveDocument _compareDoc;
@@ -134,7 +134,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
     private bool[] _ctxFirst = [];
 
     [ObservableProperty]
-    private string? _modelNote;
+    private string? _modelNote = "";
     private Alrovio.Core.Model.WrsModel? _attackerModel, _receiverModel;
     private bool _loadingAttires;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(AttackerText))]
@@ -199,7 +199,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
     private bool _showChecks;
     private bool _dragging;
     [ObservableProperty] private bool _copyingSounds;
-    [ObservableProperty] private string? _copySearch;
+    [ObservableProperty] private string? _copySearch = "";
     [ObservableProperty] private SoundSource? _copyPick;
     private IReadOnlyList<SoundSource>? _soundClips;
     private const string StandardSounds = "standard|";
@@ -213,7 +213,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
     [ObservableProperty]
     private TestSlot _testSlot;
     [ObservableProperty]
-    private string? _testProblem;
+    private string? _testProblem = "";
 
     /// <summary>The launched test, while it is running - a press on Play tests Your move, not a picture.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsTesting), nameof(TestingText))]
@@ -281,9 +281,9 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
     [ObservableProperty]
     private string? _lipsTitle;
     [ObservableProperty]
-    private string? _eyesNote;
+    private string? _eyesNote = "";
     [ObservableProperty]
-    private string? _lipsWarning;
+    private string? _lipsWarning = "";
 
     [ObservableProperty]
     private bool _canDeleteEyeKey;
@@ -309,9 +309,9 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
     [ObservableProperty]
     private string? _addKeyText;
     [ObservableProperty]
-    private string? _faceWarning;
+    private string? _faceWarning = "";
     [ObservableProperty]
-    private string? _picturesNote;
+    private string? _picturesNote = "";
 
     [ObservableProperty]
     private bool _canDeleteFaceKey;
@@ -332,7 +332,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
 
     private byte[]? _placeholder;
     [ObservableProperty]
-    private string? _placeholderNote;
+    private string? _placeholderNote = "";
     [ObservableProperty]
     private CloseUpShot? _closeUp;
 
@@ -361,7 +361,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
     [ObservableProperty]
     private string? _fillLine;
     [ObservableProperty]
-    private string? _fillNote;
+    private string? _fillNote = "";
     [ObservableProperty]
     private bool _fillHasPartner;
     [ObservableProperty]
@@ -414,13 +414,13 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
     [ObservableProperty]
     private bool _framesOpen;
     [ObservableProperty]
-    private string? _addFramesText;
+    private string? _addFramesText = "";
 
     [ObservableProperty]
-    private string? _deleteFromText;
+    private string? _deleteFromText = "";
 
     [ObservableProperty]
-    private string? _deleteToText;
+    private string? _deleteToText = "";
 
     [ObservableProperty]
     private bool _framesBoth;
@@ -464,7 +464,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
     private object? _pushKey;
     private Vec3d[][]? _push;
     [ObservableProperty]
-    private string? _pushNote;
+    private string? _pushNote = "";
     [ObservableProperty]
     private bool _showGhostPoses;
     [ObservableProperty]
@@ -474,7 +474,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
     [ObservableProperty]
     private bool _readyPosesOpen;
     [ObservableProperty]
-    private string? _readyPosesNote;
+    private string? _readyPosesNote = "";
     private PoseLibrary _poseLibrary;
     private const int ReadyPictureSize = 66;
     private int _readyVersion;
@@ -482,7 +482,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
     [ObservableProperty]
     private ReadyPoseTile _renaming;
     [ObservableProperty]
-    private string? _renameText;
+    private string? _renameText = "";
     [ObservableProperty]
     private bool _showGameFramePicker;
     [ObservableProperty]

@@ -15,7 +15,7 @@ public static class ArenaPicture
     /// <summary>The framed shot of one arena, optionally lit, with the
     /// wrestlers drawn over the building.</summary>
     public static int[] Draw(ArenaRing arena, ArenaLights? lights, IReadOnlyList<PosedModel> wrestlers,
-                             CameraShot shot, int w, int h, double elapsed = 0)
+                             CameraShot shot, int w, int h, double elapsed = 0, int set = 0)
     {
         int sw = w * Samples, sh = h * Samples;
         var cam = PosePictures.Camera(shot.Eye, shot.Aim, sw, sh, shot.Fov);
@@ -38,7 +38,7 @@ public static class ArenaPicture
             var fig = new int[sw * sh];
             var figDepth = new float[sw * sh];
             var lit = lights is null ? wrestlers
-                      : ArenaLighting.Lit(wrestlers, lights, 0, cam.Forward, elapsed);
+                      : ArenaLighting.Lit(wrestlers, lights, set, cam.Forward, elapsed);
             ModelRaster.Render(lit, cam, fig, figDepth, sw, sh, depth);
             ModelRaster.Over(fig, px);
         }
