@@ -105,12 +105,13 @@ public static class StandInGame
         (last, [P(0, turns, hipsY), P(last, turns, hipsY)]);
 
     /// <summary>The moves: a standing strike with its next hit, a hard strike, an aerial, a taunt, an intro (with the
-    /// camera of each corner and an eye track), a victory, and a front grapple (record 148) with its hold.</summary>
+    /// camera of each corner and an eye track), a victory, and a front grapple (record 148) with its hold. Field 21
+    /// is each type's F21 (Spec: a front grapple 3, an aerial onto a standing opponent 3, the others 1).</summary>
     static Move[] Moves()
     {
         var punch = With(Guard, (17, 0, 1.4, 0.2), (18, 0, 0, 0));
         var jab = With(Guard, (11, 0, -1.4, -0.2), (12, 0, 0, 0));
-        var strike = new Dictionary<int, int> { [0] = 12, [1] = 4, [3] = 3, [5] = 2, [6] = 0, [7] = 13, [8] = 13, [9] = 13, [12] = 1, [13] = 1, [14] = 1, [15] = 0, [16] = 0, [23] = 15, [24] = 0x20000000, [26] = 5 };
+        var strike = new Dictionary<int, int> { [0] = 12, [1] = 4, [3] = 3, [5] = 2, [6] = 0, [7] = 13, [8] = 13, [9] = 13, [12] = 1, [13] = 1, [14] = 1, [15] = 0, [16] = 0, [21] = 1, [23] = 15, [24] = 0x20000000, [26] = 5 };
         Dictionary<int, int> F(Dictionary<int, int> d, params (int Field, int Value)[] more)
         {
             var c = new Dictionary<int, int>(d);
@@ -124,15 +125,15 @@ public static class StandInGame
             new(1, "RAPID FIRE 2", -1, strike, [(20, [P(0, Guard), P(6, jab), P(20, Guard)])]),
             new(2, "HAYMAKER", 50, F(strike, (0, 25), (11, 1), (23, 0), (24, 0)),
                 [(30, [P(0, Guard), P(10, With(Guard, (17, 0, -0.8, 0), (3, 0, 0.5, 0))), P(16, punch), P(30, Guard)])]),
-            new(3, "FLYING ELBOW", 73, F(strike, (5, 2), (10, 3), (19, 10), (25, 20), (23, 0), (24, 0)),
+            new(3, "FLYING ELBOW", 73, F(strike, (5, 2), (10, 3), (19, 10), (21, 3), (25, 20), (23, 0), (24, 0)),
                 [(40, [P(0, Guard), P(15, With(Guard, (12, 0, -2.4, 0)), 16, 6), P(30, With(Guard, (3, -1.4, 0, 0)), 2, 12), P(40, Guard, 2, 12)])]),
-            new(4, "CALL OUT", 86, new() { [1] = 6, [26] = 5 }, [(60, [P(0, ArmsDown), P(30, ArmsUp), P(60, ArmsDown)])]),
-            new(5, "STEP THROUGH THE ROPES", 84, new(), [(90, [P(0, ArmsDown, hipsZ: -10), P(45, With(ArmsDown, (25, -0.4, 0, 0), (35, 0.4, 0, 0)), hipsZ: -5), P(90, Guard)])],
+            new(4, "CALL OUT", 86, new() { [1] = 6, [21] = 1, [26] = 5 }, [(60, [P(0, ArmsDown), P(30, ArmsUp), P(60, ArmsDown)])]),
+            new(5, "STEP THROUGH THE ROPES", 84, new() { [21] = 1 }, [(90, [P(0, ArmsDown, hipsZ: -10), P(45, With(ArmsDown, (25, -0.4, 0, 0), (35, 0.4, 0, 0)), hipsZ: -5), P(90, Guard)])],
                 Venues.IntroCamera, true),
-            new(6, "ARMS UP", 95, new(), [(60, [P(0, Guard), P(20, ArmsUp), P(60, ArmsUp)])], Venues.VictoryCamera),
-            new(7, "HEADLOCK", -1, new() { [0] = 8, [3] = 2, [5] = 1, [6] = 0, [26] = 3 },
+            new(6, "ARMS UP", 95, new() { [21] = 1 }, [(60, [P(0, Guard), P(20, ArmsUp), P(60, ArmsUp)])], Venues.VictoryCamera),
+            new(7, "HEADLOCK", -1, new() { [0] = 8, [3] = 2, [5] = 1, [6] = 0, [21] = 1, [26] = 3 },
                 [Hold(0.3), Hold(-0.3), Hold(0.1), Hold(-0.1), Hold(0.5), Hold(-0.5), Hold(0.2), Hold(-0.2)]),
-            new(148, "6 FEET UNDER", 9, new() { [0] = 30, [1] = 8, [3] = 6, [5] = 1, [6] = 1, [12] = 1, [22] = 1, [24] = 1, [26] = 10, [29] = 7 },
+            new(148, "6 FEET UNDER", 9, new() { [0] = 30, [1] = 8, [3] = 6, [5] = 1, [6] = 1, [12] = 1, [21] = 3, [22] = 1, [24] = 1, [26] = 10, [29] = 7 },
                 [(50, [P(0, Guard), P(20, With(ArmsUp, (3, 0.4, 0, 0))), P(50, Guard)]),
                  (50, [P(0, Guard), P(20, With(ArmsDown, (1, -1.5, 0, 0)), 16), P(50, With(ArmsDown, (1, -1.57, 0, 0)), 1.5)])]),
         ];
@@ -154,7 +155,7 @@ public static class StandInGame
             names[m.Record] = m.Name;
             foreach (var (f, v) in m.Fields) rows[m.Record][f] = v;
             rows[m.Record][28] = clips.Count;
-            foreach (var (last, keys) in m.Roles)
+            foreach (var ((last, keys), role) in m.Roles.Select((r, i) => (r, i)))
             {
                 string name = $"M{clips.Count:000}";
                 var words = m.Eyes ? PoseWords.Compose(new Dictionary<int, List<PoseKey>>
@@ -165,6 +166,8 @@ public static class StandInGame
                 clipNames.Add(name);
                 var play = Play(loop: false);
                 if (m.Slot is 46 or 50 || m.Record == 1) { play[0] = 6; play[1] = 10; play[12] = 8; }
+                // The grapple's receiver: impact (8), released (9) and damaged (12) at frames of its own, as a real grapple's.
+                if (m.Record == 148 && role == 1) (play[8], play[9], play[12]) = (20, 45, 23);
                 play[14] = m.Camera;
                 play[15] = m.Eyes ? 1 : 0;
                 plays.Add(play);
@@ -172,6 +175,8 @@ public static class StandInGame
                     sounds.Add((name, [(2, 11, []), (8, 0, [1, 3])]));
                 if (m.Slot == 84)
                     sounds.Add((name, [(0, 65555, [])]));
+                if (m.Record == 148 && role == 1)
+                    sounds.Add((name, [(20, 0, [1, 3])]));
             }
         }
 

@@ -103,9 +103,16 @@ public class EditorTests
         log.Add($"compare: {ed.CompareMoves.Count} rows {ed.CompareRows.Count} ghosts {ed.Ghosts?.Count} {ed.CompareNow} note {ed.CompareNote}");
         ed.TestCommand.Execute(null);
         log.Add($"test: asking {ed.AskingTest} slots {ed.TestSlots.Count} problem {ed.TestProblem}");
+        var runner = Path.Combine(root, "recomp", "files", "PS2Recomp", "out", "fast", "ps2xRuntime", "ps2EntryRunner.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(runner)!);
+        File.Copy("/work/main/stubs/game-exe/ps2EntryRunner", runner);
+        File.SetUnixFileMode(runner, (UnixFileMode)0b111_101_101);
+        Environment.SetEnvironmentVariable("STUB_GAME_SECONDS", "2");
         ed.StartTestCommand.Execute(null);
         Settle(Task.Delay(500));
         log.Add($"test started: {ed.IsTesting} {ed.TestingText} {main.Message} {ed.TestProblem}");
+        Settle(Task.Delay(3000));
+        log.Add($"test after: {ed.IsTesting} {ed.TestingText} {main.Message} {ed.TestProblem} log {File.ReadAllText(Path.Combine(root, "recomp", "files", "logs", "game-stub.log"))}");
         ed.BackCommand.Execute(null);
         log.Add($"back: page {main.PageIndex} editor {main.Editor != null}");
         page.AskExportCommand.Execute(null);
