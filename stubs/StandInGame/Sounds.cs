@@ -1,6 +1,6 @@
 // The stand-in game's sound: the executable's sound tables (speech rows, record map, grunt and special bank names,
-// the 13 sound sets, the event-graph node sizes) and AUDIO/: MAIN.VIV (eventsys.aem and one .abk per bank name),
-// SPEECH.VIV (one .bnk per line bank) and VOLUMES.TXT. WCommon1 plays one short beep on events 0 and 9; every line
+// the 13 sound sets, the event-graph node sizes) and AUDIO/: MAIN.VIV (eventsys.aem and one .abk per bank name, the
+// arena banks and crowd streams of ArenaSounds), SPEECH.VIV (one .bnk per line bank), FLEX.VIV and VOLUMES.TXT. WCommon1 plays one short beep on events 0 and 9; every line
 // bank holds it too. Layouts as Core's SoundLibrary, SoundEngine, SoundBank, ArenaSoundFiles and VivArchive read them.
 using System.Buffers.Binary;
 using System.Text;
@@ -73,12 +73,18 @@ static class Sounds
         Body.Put(aem, 0x18, 0x20);          // 128 events of 32 bytes, none with numbers
         var main = new List<(string, byte[])> { (@"audio\eventsys.aem", aem) };
         var banks = new[] { "WCommon1", "WCommon2", "Djam1Sfx", "JunkSfx", "CrSmInt" }
-            .Concat(Crowds).Concat(Effects)
+            .Concat(Crowds).Concat(Effects).Concat(ArenaSounds.Banks)
             .Concat(Enumerable.Range(1, 9).Select(Grunt)).Concat(Enumerable.Range(1, 6).Select(Special))
             .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         for (int b = 0; b < banks.Count; b++)
-            main.Add(($@"audio\{banks[b]}.abk", b == 0 ? Beeping(b + 1) : Silent(b + 1)));
+        {
+            var arena = ArenaSounds.Bank(banks[b].ToUpperInvariant(), b + 1);
+            main.Add(($@"audio\{banks[b]}.abk", b == 0 ? Beeping(b + 1) : arena?.Abk ?? Silent(b + 1)));
+            if (arena?.Ast is { } ast) main.Add(($@"audio\{banks[b]}.ast", ast));
+        }
         File.WriteAllBytes(Path.Combine(audio, "MAIN.VIV"), Big(main));
+        var (index, takes) = ArenaSounds.Flex();
+        File.WriteAllBytes(Path.Combine(audio, "FLEX.VIV"), Big([(@"audio\q1.hdr", index), (@"audio\q1.dat", takes)]));
         File.WriteAllBytes(Path.Combine(audio, "SPEECH.VIV"), Big([.. Voices.SelectMany(v => new[] { "INT", "EXT" }
             .Select(end => ($@"audio\speech\{v.Line}{end}.bnk", Bnkl(Beep()))))]));
         File.WriteAllText(Path.Combine(audio, "VOLUMES.TXT"),

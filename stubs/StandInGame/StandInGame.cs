@@ -1,7 +1,8 @@
 // The stand-in game: writes a stand-in recomp folder. The game itself (the recompiled disc's files) can't be had, so
 // this writes small files in its place: files/game/SLUS_206.39 (zeros and the tables Core reads), DATA/DATA.BIN
 // (chunks by the executable's chunk table), DATA/BANK.PAK (the move bank, roster and select screen in the project's
-// own layout, Game.StandIn; not the disc's), AUDIO/, and files/projects, files/mods, files/settings.toml.
+// own layout, Game.StandIn; not the disc's), AUDIO/, and files/projects, files/mods, files/settings.toml; beside
+// files/, samples/ (Samples: stand-ins for files a user brings to the self-tests).
 using Alrovio.Core.MoveFormat;
 using Alrovio.Core.Pose;
 using Alrovio.Core.Wrestlers;
@@ -95,6 +96,7 @@ public static class StandInGame
 
         File.WriteAllBytes(Path.Combine(data, Game.StandIn.File), Bank(skeleton));
         Sounds.Write(Path.Combine(game, "AUDIO"));
+        Samples.Write(Path.Combine(folder, "samples"), wrs, v => (Venues.Scene(v), Venues.Textures(v)));
         return game;
     }
 
@@ -128,7 +130,7 @@ public static class StandInGame
             new(3, "FLYING ELBOW", 73, F(strike, (5, 2), (10, 3), (19, 10), (21, 3), (25, 20), (23, 0), (24, 0)),
                 [(40, [P(0, Guard), P(15, With(Guard, (12, 0, -2.4, 0)), 16, 6), P(30, With(Guard, (3, -1.4, 0, 0)), 2, 12), P(40, Guard, 2, 12)])]),
             new(4, "CALL OUT", 86, new() { [1] = 6, [21] = 1, [26] = 5 }, [(60, [P(0, ArmsDown), P(30, ArmsUp), P(60, ArmsDown)])]),
-            new(5, "STEP THROUGH THE ROPES", 84, new() { [21] = 1 }, [(90, [P(0, ArmsDown, hipsZ: -10), P(45, With(ArmsDown, (25, -0.4, 0, 0), (35, 0.4, 0, 0)), hipsZ: -5), P(90, Guard)])],
+            new(5, "STEP THROUGH THE ROPES", 84, new() { [21] = 1 }, [(240, [P(0, ArmsDown, hipsZ: -10), P(120, With(ArmsDown, (25, -0.4, 0, 0), (35, 0.4, 0, 0)), hipsZ: -5), P(240, Guard)])],
                 Venues.IntroCamera, true),
             new(6, "ARMS UP", 95, new() { [21] = 1 }, [(60, [P(0, Guard), P(20, ArmsUp), P(60, ArmsUp)])], Venues.VictoryCamera),
             new(7, "HEADLOCK", -1, new() { [0] = 8, [3] = 2, [5] = 1, [6] = 0, [21] = 1, [26] = 3 },
@@ -160,7 +162,7 @@ public static class StandInGame
                 string name = $"M{clips.Count:000}";
                 var words = m.Eyes ? PoseWords.Compose(new Dictionary<int, List<PoseKey>>
                 {
-                    [PoseWords.Face] = [new(0, 2), new(45, 3)], [PoseWords.LeftHand] = [new(0, 1)], [PoseWords.RightHand] = [new(0, 1)],
+                    [PoseWords.Face] = [new(0, 2), new(120, 3)], [PoseWords.LeftHand] = [new(0, 1)], [PoseWords.RightHand] = [new(0, 1)],
                 }, last) : null;
                 clips.Add(Clip(sk, last, keys, words));
                 clipNames.Add(name);
@@ -223,7 +225,7 @@ public static class StandInGame
             for (int kind = 3; kind < 6; kind++)
                 pictures[kind * 256 + v] = Pictures.Indexed(32, 16, (x, y) => (x / 4 + v) % 2 + 1, [0, 0x808080, 0x20A020 + 0x10 * v]);
 
-        byte[] eyes = EyeTrack.Write(90, [new(0, 0, 0), new(45, 8, 4), new(90, 0, 0)], [new(0, 0, 0), new(45, 8, 4), new(90, 0, 0)]);
+        byte[] eyes = EyeTrack.Write(240, [new(0, 0, 0), new(120, 8, 4), new(240, 0, 0)], [new(0, 0, 0), new(120, 8, 4), new(240, 0, 0)]);
 
         var entries = new byte[]?[Game.StandIn.Count];
         entries[Game.StandIn.MoveNames] = Strings(names);

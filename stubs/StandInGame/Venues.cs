@@ -71,13 +71,7 @@ static class Venues
         ushort[] triangles = [0, 2, 1, 1, 2, 3];
         for (int t = 0; t < 6; t++) BinaryPrimitives.WriteUInt16LittleEndian(post.AsSpan(16 + 64 * 4 + 2 * t), triangles[t]);
 
-        int slots = 4 * LightSets[venue];
-        var lit = new byte[12 + 4 * slots];
-        "LIT "u8.CopyTo(lit);
-        Body.Put(lit, 4, lit.Length - 8); Body.Put(lit, 8, slots);
-        for (int s = 0; s < slots; s++) Body.Put(lit, 12 + 4 * s, -1);
-
-        (int Id, byte[] Data)[] objects = [(81, post), (-2, lit)];
+        (int Id, byte[] Data)[] objects = [(81, post), (-2, Lit(venue))];
         int at = (0x14 + 8 * objects.Length + 15) & ~15;
         var scene = new byte[at + objects.Sum(o => (o.Data.Length + 15) & ~15)];
         Body.Put(scene, 0, objects.Length);
@@ -90,6 +84,41 @@ static class Venues
             at += (objects[g].Data.Length + 15) & ~15;
         }
         return scene;
+    }
+
+    /// <summary>A light: kind (0 directional, 1 point, 3 ambient), time, loop, start (counts, 120 a second), and its keys:
+    /// frame, where it stands (not for ambient), colour 0-255, and for a point light the distances of full and no light.</summary>
+    sealed record Light(int Kind, float Time, float Loop, float Start, float[][] Keys);
+
+    /// <summary>The LIT block (id -2): four slots a light set, an offset to each light from its slot (-1 empty), the
+    /// lights one after another. Each set: a point light over the ring, a directional one, an empty slot, the ambient.
+    /// The Dragon House's first set lights the ring by a fire: a point light of 161 keys.</summary>
+    static byte[] Lit(int venue)
+    {
+        var lights = new List<Light?>();
+        for (int set = 0; set < LightSets[venue]; set++)
+        {
+            float r = 90 + 15 * ((venue + set) % 8), g = 80 + 10 * (set % 5), b = 200 - 12 * (venue % 9);
+            Light point = venue == 4 && set == 0
+                ? new(1, 0, 160 * 4, 0, [.. Enumerable.Range(0, 161).Select(k => new float[] { 4 * k, 0, 45 + k % 3, 0, 230, 120 + 37 * k % 60, 40, 30, 90 })])
+                : new(1, 0, 160, 0, [[0, 10, 55, 10, r, g, b, 40, 100], [80, 10, 55, 10, b, r, g, 40, 100], [160, 10, 55, 10, r, g, b, 40, 100]]);
+            lights.AddRange([point, new(0, 0, 0, 0, [[0, -0.4f, 1, 0.6f, 120, 120, 140]]), null, new(3, 0, 0, 0, [[0, 60 + 5 * set, 60, 70]])]);
+        }
+        int size = 12 + 4 * lights.Count + lights.Sum(l => l == null ? 0 : 20 + 4 * l.Keys.Sum(k => k.Length));
+        var lit = new byte[size];
+        "LIT "u8.CopyTo(lit);
+        Body.Put(lit, 4, size - 8); Body.Put(lit, 8, lights.Count);
+        int o = 12 + 4 * lights.Count;
+        for (int i = 0; i < lights.Count; i++)
+        {
+            if (lights[i] is not { } l) { Body.Put(lit, 12 + 4 * i, -1); continue; }
+            Body.Put(lit, 12 + 4 * i, o - (12 + 4 * i));
+            Body.Put(lit, o, l.Kind); Body.PutF(lit, o + 4, l.Time); Body.PutF(lit, o + 8, l.Loop); Body.PutF(lit, o + 12, l.Start);
+            Body.Put(lit, o + 16, l.Keys.Length);
+            o += 20;
+            foreach (float f in l.Keys.SelectMany(k => k)) { Body.PutF(lit, o, f); o += 4; }
+        }
+        return lit;
     }
 
     /// <summary>A venue's texture chunk: where the uploads start and their length, then one 8×8 CT32 floor at block 0.</summary>
@@ -137,7 +166,7 @@ static class Venues
         for (int corner = 0; corner < 4; corner++)
         {
             double x = corner is 0 or 3 ? 45 : -45, z = corner < 2 ? 45 : -45;
-            blocks.Add(Block(90, [(0, x, 20, z, x / 2, 18, z / 2), (90, x / 2, 18, z / 2, 0, 16, 0)]));
+            blocks.Add(Block(240, [(0, x, 20, z, x / 2, 18, z / 2), (240, x / 2, 18, z / 2, 0, 16, 0)]));
         }
         blocks.Add(Block(60, [(0, 0, 25, -40, 0, 16, 0), (60, 20, 22, -30, 0, 16, 0)]));
         return Game.StandIn.Pak(blocks);

@@ -1,14 +1,29 @@
+using System.IO.Compression;
+using System.Runtime.CompilerServices;
 using Alrovio.App.Services;
 using Alrovio.App.ViewModels;
+using Alrovio.Core.Pose;
 using Alrovio.StandIn;
+using Avalonia;
+using Avalonia.Headless;
 using Avalonia.Threading;
 
 namespace Alrovio.App.Tests;
 
-/// <summary>The animations page and the animation editor, as the window makes them, on the stand-in recomp.</summary>
+/// <summary>The Animations page and the animation editor, as the window makes them, on the stand-in recomp.</summary>
 [Collection("ToolHome")]
 public class EditorTests
 {
+    /// <summary>The UI thread the view models live on, as in the window.</summary>
+    private static readonly HeadlessUnitTestSession Session =
+        HeadlessUnitTestSession.StartNew(typeof(Application), AvaloniaTestIsolationLevel.PerAssembly);
+
+    private static void Ui(Func<Task> body) =>
+        Session.Dispatch(async () => { await body(); return true; }, CancellationToken.None).GetAwaiter().GetResult();
+
+    private static string Stubs([CallerFilePath] string here = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "stubs"));
+
     private static MainViewModel Window(out string root)
     {
         root = Path.Combine(Path.GetTempPath(), "alrovio-editor-" + Guid.NewGuid().ToString("N"));
@@ -18,147 +33,276 @@ public class EditorTests
         return new MainViewModel(ToolHome.Find());
     }
 
-    private static void Settle(Task t)
+    /// <summary>A new animation made on the page from the game's first move of a type.</summary>
+    private static async Task Create(AnimationsViewModel page, string kind, string name)
     {
-        while (!t.IsCompleted) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(5); }
-        Dispatcher.UIThread.RunJobs();
-        t.GetAwaiter().GetResult();
+        await page.CreateNewCommand.ExecuteAsync(null);
+        page.GameKind = kind;
+        page.DialogName = name;
+        await page.ConfirmCommand.ExecuteAsync(null);
+        Assert.Equal("", page.DialogError);
+    }
+
+    private static async Task<EditorViewModel> Open(MainViewModel main, string kind, string name = "MY MOVE")
+    {
+        await Create(main.Animations, kind, name);
+        await main.Animations.OpenEditorCommand.ExecuteAsync(null);
+        Assert.Equal(MainViewModel.EditorPage, main.PageIndex);
+        await main.Editor!.ContextReady;
+        return main.Editor;
+    }
+
+    /// <summary>The "Hit" number of the move's damage, typed in.</summary>
+    private static NumberRow HitRow(EditorViewModel ed)
+    {
+        var set = ed.Sections.SelectMany(s => s.Rows).OfType<SetRow>().First(r => r.Label == "Hit and lasting");
+        set.Selected = set.Items[^1];
+        return set.CustomRows.OfType<NumberRow>().First(r => r.Label == "Hit");
     }
 
     [Fact]
-    public void Explore()
+    public void Animations_are_listed_made_from_a_game_move_and_found_by_search() => Ui(async () =>
     {
-        var log = new List<string>();
-        try { Go(log); } finally { File.WriteAllLines("/tmp/edexplore.txt", log); }
-    }
-    void Go(List<string> log)
+        var page = Window(out _).Animations;
+        await Create(page, "front grapple", "MY GRAPPLE");
+        await Create(page, "standing strike", "MY STRIKE");
+        Assert.Equal(["MY GRAPPLE", "MY STRIKE"], page.Rows.Select(r => r.Name).Order());
+        Assert.Equal("MY STRIKE", page.Selected!.Name);
+        Assert.StartsWith("From the recomp, based on", page.Selected.Item.Source);
+
+        page.Search = "grap";
+        Assert.Equal(["MY GRAPPLE"], page.Rows.Select(r => r.Name));
+        page.Search = "nothing like it";
+        Assert.True(page.NothingMatches);
+        page.ClearSearchCommand.Execute(null);
+        page.KindFilter = "standing strike";
+        Assert.Equal(["MY STRIKE"], page.Rows.Select(r => r.Name));
+    });
+
+    [Fact]
+    public void An_animation_is_renamed_duplicated_and_deleted_on_the_page() => Ui(async () =>
+    {
+        var page = Window(out _).Animations;
+        await Create(page, "front grapple", "MY MOVE");
+        page.AskRenameCommand.Execute(null);
+        page.DialogName = "my other";
+        await page.ConfirmCommand.ExecuteAsync(null);
+        Assert.Equal("MY OTHER", page.Selected!.Name);
+
+        page.AskDuplicateCommand.Execute(null);
+        Assert.Equal("MY OTHER 2", page.DialogName);
+        await page.ConfirmCommand.ExecuteAsync(null);
+        Assert.Equal(["MY OTHER", "MY OTHER 2"], page.Rows.Select(r => r.Name).Order());
+
+        page.AskRenameCommand.Execute(null);
+        page.DialogName = "MY OTHER";
+        await page.ConfirmCommand.ExecuteAsync(null);
+        Assert.NotEqual("", page.DialogError);
+
+        page.CancelCommand.Execute(null);
+        page.AskDeleteCommand.Execute(null);
+        Assert.True(page.CanDelete);
+        await page.ConfirmCommand.ExecuteAsync(null);
+        Assert.Equal(["MY OTHER"], page.Rows.Select(r => r.Name));
+    });
+
+    [Fact]
+    public void The_editor_plays_steps_and_scrubs() => Ui(async () =>
+    {
+        var ed = await Open(Window(out _), "front grapple");
+        Assert.Equal(2, ed.Drawn!.Count);
+        ed.StepForwardCommand.Execute(null);
+        ed.StepForwardCommand.Execute(null);
+        Assert.Equal(2, ed.Frame);
+        ed.StepBackCommand.Execute(null);
+        Assert.Equal(1, ed.Frame);
+        ed.ToEndCommand.Execute(null);
+        Assert.Equal(ed.LastFrame, ed.Frame);
+        Assert.False(ed.CanGoForward);
+        ed.ScrubTo(7.6);
+        Assert.Equal(8, ed.Frame);
+
+        ed.ToStartCommand.Execute(null);
+        ed.TogglePlayCommand.Execute(null);
+        Assert.True(ed.Playing);
+        Thread.Sleep(50);
+        typeof(EditorViewModel).GetMethod("Tick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(ed, null);
+        Assert.True(ed.Picture > 0);
+        ed.TogglePlayCommand.Execute(null);
+        Assert.False(ed.Playing);
+    });
+
+    [Fact]
+    public void Move_numbers_and_sounds_are_edited_then_undone_and_redone() => Ui(async () =>
+    {
+        var ed = await Open(Window(out _), "front grapple");
+        var hit = HitRow(ed);
+        var before = hit.Text;
+        hit.Text = "31";
+        Assert.Equal(31, (long)ed.Doc.Parts[0].Move["damage"]!["hit"]!);
+        Assert.True(ed.Dirty);
+        hit.Text = "9999";
+        Assert.NotEqual("", hit.Problem);
+        Assert.Equal(31, (long)ed.Doc.Parts[0].Move["damage"]!["hit"]!);
+
+        ed.UndoCommand.Execute(null);
+        Assert.Equal(before, ed.Doc.Parts[0].Move["damage"]!["hit"]!.ToString());
+        Assert.False(ed.Dirty);
+        ed.RedoCommand.Execute(null);
+        Assert.Equal(31, (long)ed.Doc.Parts[0].Move["damage"]!["hit"]!);
+
+        ed.TabSoundsCommand.Execute(null);
+        ed.Sections.First(s => s.IsSoundList).Add!.Execute(null);
+        Assert.Single(ed.Doc.Parts[0].Roles[0].Settings["sounds"]!.AsArray());
+        Assert.False(ed.CanRedo);
+    });
+
+    [Fact]
+    public void Bones_are_posed_and_face_keys_added() => Ui(async () =>
+    {
+        var ed = await Open(Window(out _), "front grapple");
+        var bin = ed.Doc.Parts[0].Roles[0].Bin;
+        ed.TabPoseCommand.Execute(null);
+        ed.SeekFrame(10);
+        var hand = ed.Drawn![0].Points[13];
+        ed.PoseForTest(13, new Vec3d(2, 2, 0));
+        Assert.NotEqual(bin, ed.Doc.Parts[0].Roles[0].Bin);
+        Assert.True(Vec3d.Distance(hand, ed.Drawn![0].Points[13]) > 1);
+
+        ed.TabFaceCommand.Execute(null);
+        ed.AddFaceKeyCommand.Execute(null);
+        Assert.Contains(ed.PoseKeysOf(0)[20], k => k.Frame == 10);
+        Assert.True(ed.CanDeleteFaceKey);
+        ed.DeleteFaceKeyCommand.Execute(null);
+        Assert.DoesNotContain(ed.PoseKeysOf(0)[20], k => k.Frame == 10);
+    });
+
+    [Fact]
+    public void An_intros_camera_gets_a_key_from_the_view_and_a_swing() => Ui(async () =>
+    {
+        var main = Window(out _);
+        var ed = await Open(main, "intro", "MY INTRO");
+        ed.TabCameraCommand.Execute(null);
+        int keys = ed.CameraKeyRows.Count;
+        ed.ScrubTo(5);
+        ed.ViewIs(new Vec3d(0, 20, 80), new Vec3d(0, 15, 0));
+        ed.UseThisViewCommand.Execute(null);
+        var key = ed.CameraKeyRows.Single(r => r.Frame == "5");
+        Assert.Equal(keys + 1, ed.CameraKeyRows.Count);
+        Assert.Equal("0.0, 15.0, 0.0", key.LooksAt);
+
+        ed.CameraThrough = true;
+        ed.SwingLeftCommand.Execute(null);
+        Assert.False(ed.HasPendingShot);
+        Assert.Equal(keys + 1, ed.CameraKeyRows.Count);
+        Assert.NotEqual(key.Eye, ed.CameraKeyRows.Single(r => r.Frame == "5").Eye);
+    });
+
+    [Fact]
+    public void Saving_writes_the_animation_and_the_checks_remember_what_was_meant() => Ui(async () =>
+    {
+        var main = Window(out _);
+        var ed = await Open(main, "front grapple");
+        HitRow(ed).Text = "31";
+        ed.RunChecksNow();
+        var odd = Assert.Single(ed.Checks, c => !c.ToFix);
+        ed.SaveCommand.Execute(null);
+        Assert.False(ed.Dirty);
+
+        ed.MeantItCommand.Execute(odd);
+        Assert.True(ed.ChecksOk);
+        Assert.True(ed.HasPutAway);
+
+        ed.BackCommand.Execute(null);
+        await main.Animations.OpenEditorCommand.ExecuteAsync(null);
+        Assert.Equal(31, (long)main.Editor!.Doc.Parts[0].Move["damage"]!["hit"]!);
+        Assert.True(main.Editor.ChecksOk);
+    });
+
+    [Fact]
+    public void An_animation_is_exported_as_a_mod_and_saved_to_a_project() => Ui(async () =>
     {
         var main = Window(out var root);
         var page = main.Animations;
-        Settle(page.CreateNewCommand.ExecuteAsync(null));
-        log.Add("kinds: " + string.Join(",", page.GameKinds));
-        page.GameKind = "front grapple";
-        page.DialogName = "MY MOVE";
-        log.Add("picked " + page.PickedMove?.Name + " " + page.PickedMoveLine);
-        Settle(page.ConfirmCommand.ExecuteAsync(null));
-        log.Add("create: " + page.DialogError + " | " + main.Message);
-        Settle(page.OpenEditorCommand.ExecuteAsync(null));
-        log.Add("open: " + main.Message);
-        var ed = main.Editor!;
-        Settle(ed.ContextReady);
-        log.Add($"ctx {ed.WithContext} chain {ed.Chain?.Length} sections {ed.Sections.Count} drawn {ed.Drawn?.Count} checks {ed.ChecksText}");
-        foreach (var c in ed.Checks) log.Add("  check " + c.Text);
-        ed.StepForwardCommand.Execute(null); ed.StepForwardCommand.Execute(null);
-        log.Add($"frame {ed.Frame} pic {ed.Picture} {ed.FrameText} {ed.TimeText}");
-        ed.ToEndCommand.Execute(null);
-        log.Add($"end frame {ed.Frame} {ed.FrameText}");
-        ed.ScrubTo(3);
-        log.Add($"scrub {ed.Frame}");
-        ed.TogglePlayCommand.Execute(null);
-        Thread.Sleep(100);
-        typeof(EditorViewModel).GetMethod("Tick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(ed, null);
-        log.Add($"played to {ed.Picture} playing {ed.Playing}");
-        ed.TogglePlayCommand.Execute(null);
-        foreach (var sct in ed.Sections) log.Add($"section {sct.Title}: " + string.Join(", ", sct.Rows.Select(r => r.GetType().Name + ":" + r.Label)));
-        var set = ed.Sections.SelectMany(x => x.Rows).OfType<SetRow>().First();
-        set.Selected = set.Items[^1];
-        var num = set.CustomRows.OfType<NumberRow>().First();
-        log.Add($"number {num.Label} = {num.Text}");
-        num.Text = (long.Parse(num.Text) + 1).ToString();
-        log.Add($"after edit dirty {ed.Dirty} undo {ed.CanUndo} problem {num.Problem}");
-        ed.UndoCommand.Execute(null);
-        log.Add($"undo dirty {ed.Dirty} redo {ed.CanRedo}");
-        ed.RedoCommand.Execute(null);
-        log.Add($"redo dirty {ed.Dirty}");
-        ed.TabSoundsCommand.Execute(null);
-        foreach (var sct in ed.Sections) log.Add($"section {sct.Title}: {sct.Rows.Count} add {sct.HasAdd}");
-        ed.Sections.First(x => x.IsSoundList).Add!.Execute(null);
-        log.Add("sounds: " + string.Join("; ", ed.Sections.First(x => x.IsSoundList).Rows.OfType<SoundRow>().Select(r => r.Frame + " " + r.Sound)));
-        ed.TabPoseCommand.Execute(null);
-        ed.PoseForTest(13, new Alrovio.Core.Pose.Vec3d(1, 1, 0));
-        log.Add($"pose dirty {ed.Dirty} undo {ed.CanUndo}");
-        log.Add($"pose: {main.Message} hint {ed.PoseHint} angles {ed.PoseAngles.Count}");
-        ed.TabFaceCommand.Execute(null);
-        Settle(Task.Delay(300));
-        log.Add($"face: {ed.FacePictures.Count} {ed.FaceTitle} note {ed.PicturesNote}");
-        ed.AddFaceKeyCommand.Execute(null);
-        log.Add($"face key: {ed.FaceTitle} {main.Message}");
-        ed.SaveCommand.Execute(null);
-        log.Add($"save: {main.Message} dirty {ed.Dirty}");
-        ed.RunChecksNow();
-        log.Add("checks " + ed.ChecksText);
-        ed.TabMoveCommand.Execute(null);
-        ed.WithContext = true;
-        Settle(Task.Delay(50));
-        log.Add($"context: chain {ed.Chain?.Length} show {ed.ShowContext} {ed.NowTitle} {ed.FrameText} joins {ed.Chain?.Joins.Count}");
-        ed.TabContextCommand.Execute(null);
-        Settle(Task.Delay(50));
-        foreach (var sct in ed.Sections) log.Add($"ctx section {sct.Title}: " + string.Join(", ", sct.Rows.Select(r => r.GetType().Name + ":" + r.Label)));
-        ed.Scenario = EditorViewModel.EveryEnding;
-        Settle(Task.Delay(50));
-        log.Add($"every ending: {ed.Chain?.Scenarios.Count} {string.Join(",", ed.Chain?.Scenarios.Select(x => x.Name) ?? [])}");
-        ed.Comparing = true;
-        Settle(ed.CompareReady);
-        Settle(Task.Delay(300));
-        log.Add($"compare: {ed.CompareMoves.Count} rows {ed.CompareRows.Count} ghosts {ed.Ghosts?.Count} {ed.CompareNow} note {ed.CompareNote}");
-        ed.TestCommand.Execute(null);
-        log.Add($"test: asking {ed.AskingTest} slots {ed.TestSlots.Count} problem {ed.TestProblem}");
-        var runner = Path.Combine(root, "recomp", "files", "PS2Recomp", "out", "fast", "ps2xRuntime", "ps2EntryRunner.exe");
-        Directory.CreateDirectory(Path.GetDirectoryName(runner)!);
-        File.Copy("/work/main/stubs/game-exe/ps2EntryRunner", runner);
-        File.SetUnixFileMode(runner, (UnixFileMode)0b111_101_101);
-        Environment.SetEnvironmentVariable("STUB_GAME_SECONDS", "2");
-        ed.StartTestCommand.Execute(null);
-        Settle(Task.Delay(500));
-        log.Add($"test started: {ed.IsTesting} {ed.TestingText} {main.Message} {ed.TestProblem}");
-        Settle(Task.Delay(3000));
-        log.Add($"test after: {ed.IsTesting} {ed.TestingText} {main.Message} {ed.TestProblem} log {File.ReadAllText(Path.Combine(root, "recomp", "files", "logs", "game-stub.log"))}");
-        ed.BackCommand.Execute(null);
-        log.Add($"back: page {main.PageIndex} editor {main.Editor != null}");
+        await Create(page, "front grapple", "MY MOVE");
         page.AskExportCommand.Execute(null);
-        page.ExportPath = Path.Combine(root, "my.zip");
-        Settle(page.ConfirmCommand.ExecuteAsync(null));
-        log.Add($"export: {page.DialogError} {page.ExportedLine} {File.Exists(Path.Combine(root, "my.zip"))}");
+        page.ExportPath = Path.Combine(root, "my");
+        await page.ConfirmCommand.ExecuteAsync(null);
+        Assert.True(page.IsExported);
+        using (var zip = ZipFile.OpenRead(Path.Combine(root, "my.zip")))
+            Assert.Contains(zip.Entries, e => e.Name == "mod.json");
+
         main.Projects.NewProjectCommand.Execute(null);
         main.Projects.NewProjectName = "ONE";
-        Settle(main.Projects.ConfirmNewProjectCommand.ExecuteAsync(null));
+        await main.Projects.ConfirmNewProjectCommand.ExecuteAsync(null);
         page.AskSaveToProjectCommand.Execute(null);
-        log.Add($"to project: {page.SaveWhere} projects {page.SaveProjects.Count}");
-        Settle(page.ConfirmCommand.ExecuteAsync(null));
-        log.Add($"saved to project: {page.DialogError} {page.SavedLine} {main.Message}");
-        page.AskRenameCommand.Execute(null); page.DialogName = "MY RENAMED";
-        Settle(page.ConfirmCommand.ExecuteAsync(null));
-        log.Add($"renamed: {page.Selected?.Name} {page.DialogError}");
-        page.AskDuplicateCommand.Execute(null);
-        Settle(page.ConfirmCommand.ExecuteAsync(null));
-        log.Add($"duplicated: {page.Selected?.Name} rows {page.Rows.Count}");
-        page.Search = "renamed";
-        log.Add($"search: {page.Rows.Count} {string.Join(",", page.Rows.Select(r => r.Name))}");
-        page.AskDeleteCommand.Execute(null);
-        Settle(page.ConfirmCommand.ExecuteAsync(null));
-        log.Add($"deleted: rows {page.Rows.Count} {main.Message} users [{page.DeleteUsers}]");
-        // an intro's camera
-        page.Search = "";
-        Settle(page.CreateNewCommand.ExecuteAsync(null));
-        page.GameKind = "intro";
-        page.DialogName = "MY INTRO";
-        Settle(page.ConfirmCommand.ExecuteAsync(null));
-        Settle(page.OpenEditorCommand.ExecuteAsync(null));
-        var intro = main.Editor!;
-        Settle(intro.ContextReady);
-        intro.TabCameraCommand.Execute(null);
-        log.Add($"camera tab: {intro.IsCameraTab} scene {intro.HasSceneCamera} corners {intro.CornerChips.Count} keys {intro.CameraKeyRows.Count} line {intro.CameraLine} warn {intro.CameraWarning}");
-        intro.ScrubTo(5);
-        intro.ViewIs(new Alrovio.Core.Pose.Vec3d(0, 20, 80), new Alrovio.Core.Pose.Vec3d(0, 15, 0));
-        intro.AddCameraKeyCommand.Execute(null);
-        log.Add($"key added: keys {intro.CameraKeyRows.Count} {main.Message} dirty {intro.Dirty}");
-        intro.CameraThrough = true;
-        intro.SwingLeftCommand.Execute(null);
-        log.Add($"swing: pending {intro.HasPendingShot} {intro.PendingText}");
-        intro.AddPendingShotCommand.Execute(null);
-        log.Add($"pending added: keys {intro.CameraKeyRows.Count} {main.Message}");
-        intro.SaveCommand.Execute(null);
-        log.Add($"intro saved {main.Message}");
-        log.Add($"to project: {page.SaveWhere} projects {page.SaveProjects.Count}");
+        Assert.False(page.SaveHasProblem);
+        await page.ConfirmCommand.ExecuteAsync(null);
+        Assert.True(page.IsSavedToProject);
+        Assert.True(Directory.Exists(Path.Combine(root, "recomp", "files", "projects", "ONE", "mods", "MY MOVE")));
+    });
+
+    [Fact]
+    public void A_test_starts_the_game_on_a_test_match() => Ui(async () =>
+    {
+        var main = Window(out var root);
+        var runner = Path.Combine(root, "recomp", "files", "PS2Recomp", "out", "fast", "ps2xRuntime", "ps2EntryRunner.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(runner)!);
+        File.Copy(Path.Combine(Stubs(), "game-exe", "ps2EntryRunner"), runner);
+        File.SetUnixFileMode(runner, (UnixFileMode)0b111_101_101);
+        Environment.SetEnvironmentVariable("STUB_GAME_SECONDS", "0");
+        var ed = await Open(main, "front grapple");
+        ed.TestCommand.Execute(null);
+        Assert.True(ed.AskingTest);
+        Assert.Equal("", ed.TestProblem);
+        ed.StartTestCommand.Execute(null);
+        Assert.True(ed.IsTesting, main.Message);
+        ed.TestGame!.WaitForExit();
+        Assert.Contains("--test-match", File.ReadAllText(Path.Combine(root, "recomp", "files", "logs", "game-stub.log")));
+    });
+
+    [Fact]
+    public void The_context_plays_every_ending_of_a_hold_in_turn() => Ui(async () =>
+    {
+        var ed = await Open(Window(out _), "front grapple");
+        ed.WithContext = true;
+        Assert.True(ed.ShowContext);
+        int one = ed.Chain!.Length;
+        Assert.Single(ed.Chain.Scenarios);
+        ed.Scenario = EditorViewModel.EveryEnding;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(3, ed.Chain!.Scenarios.Count);
+        Assert.True(ed.Chain.Length > one);
+        ed.TabPoseCommand.Execute(null);
+        Assert.False(ed.ShowContext);
+    });
+
+    [Fact]
+    public void Frames_hold_or_loop_past_the_clips_end()
+    {
+        Assert.Equal(2, Timing.FrameAt(4, 50, false, 10, false));
+        Assert.Equal(2.5, Timing.FrameAt(4, 50, false, 10, true));
+        Assert.Equal(10, Timing.FrameAt(30, 50, false, 10, false));
+        Assert.Equal(5, Timing.FrameAt(30, 50, true, 10, false));
     }
+
+    [Fact]
+    public void The_ending_a_move_leaves_names_its_clip()
+    {
+        Assert.Equal("A101", FrameRules.EndingClip(1, "standing"));
+        Assert.Equal("K301", FrameRules.EndingClip(75, "sitting (K301)"));
+        Assert.Null(FrameRules.EndingClip(30, null));
+    }
+
+    [Fact]
+    public void The_last_frame_is_put_in_its_ending() => Ui(async () =>
+    {
+        var ed = await Open(Window(out _), "front grapple");
+        ed.TabPoseCommand.Execute(null);
+        Assert.True(ed.CanSnapLast);
+        ed.SnapLastCommand.Execute(null);
+        Assert.False(ed.CanSnapLast);
+        Assert.Contains("It matches", ed.LastFrameText);
+    });
 }

@@ -106,6 +106,35 @@ public class MediaTests
     }
 
     [Fact]
+    public async Task A_gallery_photo_is_replaced_saved_and_reset()
+    {
+        void Log(string s) => File.AppendAllText("/tmp/gal-log.txt", s + "\n");
+        Log("start");
+        var main = Window(out var root);
+        Log("window");
+        main.OpenMenuTheme(MenuThemeLibrary.Create(main.Home, "GALLERY"));
+        Log("opened");
+        main.MenuTheme!.OpenScreen(MenuCatalogue.Screen("galleries")!);
+        Log("screen");
+        var page = main.MenuTheme.GalleriesPage!;
+        await page.AskReplaceCommand.ExecuteAsync(null).WaitAsync(TimeSpan.FromSeconds(10));
+        Log("asked");
+        page.ChooseFile(Png(root));
+        Log("chosen");
+        await page.UseThisCommand.ExecuteAsync(null).WaitAsync(TimeSpan.FromSeconds(10));
+        Log("used");
+        Assert.True(page.Dirty && page.AnyChanged);
+        page.SaveCommand.Execute(null);
+        Assert.False(page.Dirty);
+        Assert.Equal(1, MenuGalleries.CountOf(page.Item));
+
+        await page.DoResetCommand.ExecuteAsync(null).WaitAsync(TimeSpan.FromSeconds(10));
+        page.SaveCommand.Execute(null);
+        Assert.Equal(0, MenuGalleries.CountOf(page.Item));
+        Log("end");
+    }
+
+    [Fact]
     public void Typed_words_are_one_undo_step_and_a_font_is_picked_for_the_theme()
     {
         var main = Window(out _);

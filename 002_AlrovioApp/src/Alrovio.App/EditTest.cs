@@ -197,7 +197,7 @@ public static partial class EditTest
             ed.BeginDrag();
             ed.DragMoment(role, first, 60);
             ed.EndDrag();
-            var frames = sounds.Select(s => s!["frame"]!.GetValue<long>()).ToList();
+            var frames = sounds.Select(s => PyJson.TryInt(s!["frame"], out var f) ? f : -1).ToList();
             Expect(frames.SequenceEqual(frames.Order()), $"a sound dragged to 60: the list stays in frame order ({string.Join(", ", frames)})");
         }
 

@@ -194,6 +194,13 @@ static class Program
         }
         if (args.Length >= 1 && args[0] == "--selftest-projects")
         {
+            AppBuilder.Configure<App>()
+                .UseSkia()
+                .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+                .WithInterFont()
+                .SetupWithoutStarting();
+            // Its steps wait on the page's tasks on this thread: their continuations go to the thread pool.
+            SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
             Environment.ExitCode = ProjectsTest.Run();
             return;
         }

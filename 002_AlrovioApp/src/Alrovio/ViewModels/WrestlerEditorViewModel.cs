@@ -41,17 +41,17 @@ public partial class WrestlerEditorViewModel : ObservableObject
             8 => "a placeholder, not a stance (avoid)",
             >= 10 => "not a stance: runs into other animations (avoid)",
             _ => null,
-        }), Number(styles["stance"]).ToString(), v => Part("fight")["styles"]["stance"] = v));
+        }), Number(styles["stance"]).ToString(), v => Part("fight")["styles"]["stance"] = Lead(v)));
         moving.Rows.Add(ChoiceField("Run", "", StyleChoices("run", 2, v => v is 1 or 3 ? "a real run no wrestler uses" : null),
-            Number(styles["run"]).ToString(), v => Part("fight")["styles"]["run"] = v));
+            Number(styles["run"]).ToString(), v => Part("fight")["styles"]["run"] = Lead(v)));
         moving.Rows.Add(ChoiceField("Block & Dodge", "", StyleChoices("block and dodge", 3, v => v is 3 or 4 ? "a real block no wrestler uses" : null),
-            Number(styles["block and dodge"]).ToString(), v => Part("fight")["styles"]["block and dodge"] = v));
+            Number(styles["block and dodge"]).ToString(), v => Part("fight")["styles"]["block and dodge"] = Lead(v)));
         moving.Rows.Add(ChoiceField("Pin", "", StyleChoices("pin", 3, v => v == 2 ? "a real pin set no wrestler uses"
                 : v is 3 or 4 ? "not a pin set: runs into other animations (avoid)" : null),
-            Number(styles["pin"]).ToString(), v => Part("fight")["styles"]["pin"] = v));
+            Number(styles["pin"]).ToString(), v => Part("fight")["styles"]["pin"] = Lead(v)));
         moving.Rows.Add(ChoiceField("Reversals and parries", "Styles 1 to 3's parries are copies of style 0's.",
             StyleChoices("reversal and parry", 2, v => "the same parries as style 0"),
-            Number(styles["reversal and parry"]).ToString(), v => Part("fight")["styles"]["reversal and parry"] = v));
+            Number(styles["reversal and parry"]).ToString(), v => Part("fight")["styles"]["reversal and parry"] = Lead(v)));
         var ringStep = RingFlags.Select((k, i) => (k, i)).FirstOrDefault(p => f["flags"]?[p.k]?.GetValue<bool>() == true);
         moving.Rows.Add(ChoiceField("Ring in and out", "", RingWords, ringStep.k == null ? RingWords[0] : RingWords[ringStep.i + 1], v =>
         {
@@ -62,11 +62,11 @@ public partial class WrestlerEditorViewModel : ObservableObject
         moving.Rows.Add(SwitchField("The women's get-ups", "Only the get-ups after a break-fall change.", flags, "woman get-up animations"));
         moving.Rows.Add(ChoiceField("Grab reach", "How far the lunge for a grab reaches.",
             new string[] { "0 · short (× 0.6)", "1 · normal", "2 · long (× 1.15)", "3 · a stopped grab (avoid)" },
-            Number(styles["grab reach"]).ToString(), v => Part("fight")["styles"]["grab reach"] = v));
+            Number(styles["grab reach"]).ToString(), v => Part("fight")["styles"]["grab reach"] = Lead(v)));
         moving.Rows.Add(ChoiceField("Dive reach", "How far the dives carry.",
             new string[] { "0 · × 1", "1 · × 0.85", "2 · × 1", "3 · × 1.15", "4 · × 1.3",
                 "5 · reads past the original table (avoid)", "6 · reads past the original table (avoid)", "7 · reads past the original table (avoid)" },
-            Number(styles["dive reach"]).ToString(), v => Part("fight")["styles"]["dive reach"] = v));
+            Number(styles["dive reach"]).ToString(), v => Part("fight")["styles"]["dive reach"] = Lead(v)));
 
         var cpu = new FieldSection { Title = "CPU Control", Note = "Original wrestlers use 15 to 100. The game can take 0 to 127, but above 100 the CPU plays worse, not better." };
         string[] levels = { "Easy", "Medium", "Hard" };

@@ -525,7 +525,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
     [ObservableProperty]
     private double _soundVolume;
     [ObservableProperty]
-    private string? _floorChoice;
+    private string? _floorChoice = Floors[0];
     [ObservableProperty]
     private bool _viewOptionsOpen;
     private string? _viewKey;

@@ -40,7 +40,7 @@ public sealed record ArenaModelFacts(int Venue, long Bytes, int Parts, int Light
                 long child = scene + 20 + 8 * i;
                 if (Word(child) != 0xFFFFFFFE) continue;
                 var at = child + 4 + (int)Word(child + 4);
-                if (at + 12 > scene + length || Word(at) != 0x20444E45) continue;
+                if (at + 12 > scene + length || Word(at) != 0x2054494C) continue;
                 lightSets = (int)(Word(at + 8) / 4);
             }
             long crowdAt = Word(48), crowdLength = Word(52);
