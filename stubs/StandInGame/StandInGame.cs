@@ -177,8 +177,8 @@ public static class StandInGame
                     sounds.Add((name, [(2, 11, []), (8, 0, [1, 3])]));
                 if (m.Slot == 84)
                     sounds.Add((name, [(0, 65555, [])]));
-                if (m.Record == 148 && role == 1)
-                    sounds.Add((name, [(20, 0, [1, 3])]));
+                if (m.Record == 148 && role == 1 || m.Slot == 73)
+                    sounds.Add((name, [(m.Slot == 73 ? 30 : 20, 0, [1, 3])]));
             }
         }
 

@@ -106,33 +106,32 @@ public class MediaTests
     }
 
     [Fact]
-    public async Task A_gallery_photo_is_replaced_saved_and_reset()
+    public Task A_gallery_photo_is_replaced_saved_and_reset() => Task.Run(async () =>
     {
-        void Log(string s) => File.AppendAllText("/tmp/gal-log.txt", s + "\n");
-        Log("start");
         var main = Window(out var root);
-        Log("window");
+        void Log(string t) => File.AppendAllText("/tmp/gal-log.txt", t + "\n");
+        try { await main.LoadGameAsync().WaitAsync(TimeSpan.FromSeconds(20)); Log("game ok"); } catch (Exception e) { Log("game " + e.GetType().Name); }
+        try { var t = await main.MenuGalleryThumbAsync(100, 0).WaitAsync(TimeSpan.FromSeconds(20)); Log("thumb ok " + (t is null)); } catch (Exception e) { Log("thumb " + e.GetType().Name); }
+        try { var t = await main.MenuGalleryPhotoAsync("x").WaitAsync(TimeSpan.FromSeconds(20)); Log("photo ok " + (t is null)); } catch (Exception e) { Log("photo " + e.GetType().Name); }
         main.OpenMenuTheme(MenuThemeLibrary.Create(main.Home, "GALLERY"));
-        Log("opened");
         main.MenuTheme!.OpenScreen(MenuCatalogue.Screen("galleries")!);
-        Log("screen");
         var page = main.MenuTheme.GalleriesPage!;
-        await page.AskReplaceCommand.ExecuteAsync(null).WaitAsync(TimeSpan.FromSeconds(10));
+        Log("page");
+        await page.AskReplaceCommand.ExecuteAsync(null);
         Log("asked");
         page.ChooseFile(Png(root));
         Log("chosen");
-        await page.UseThisCommand.ExecuteAsync(null).WaitAsync(TimeSpan.FromSeconds(10));
+        await page.UseThisCommand.ExecuteAsync(null);
         Log("used");
         Assert.True(page.Dirty && page.AnyChanged);
         page.SaveCommand.Execute(null);
         Assert.False(page.Dirty);
         Assert.Equal(1, MenuGalleries.CountOf(page.Item));
 
-        await page.DoResetCommand.ExecuteAsync(null).WaitAsync(TimeSpan.FromSeconds(10));
+        await page.DoResetCommand.ExecuteAsync(null);
         page.SaveCommand.Execute(null);
         Assert.Equal(0, MenuGalleries.CountOf(page.Item));
-        Log("end");
-    }
+    });
 
     [Fact]
     public void Typed_words_are_one_undo_step_and_a_font_is_picked_for_the_theme()

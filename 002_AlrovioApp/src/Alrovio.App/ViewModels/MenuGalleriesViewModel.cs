@@ -203,7 +203,6 @@ public sealed partial class MenuGalleriesViewModel : ObservableObject
     [RelayCommand]
     private async Task AskReplace()
     {
-        System.IO.File.AppendAllText("/tmp/gal-log.txt", "ask0\n");
         _chosen?.Dispose();
         _chosenSmall?.Dispose();
         _chosen = _chosenSmall = null;
@@ -211,17 +210,13 @@ public sealed partial class MenuGalleriesViewModel : ObservableObject
         ChosenText = "";
         ChosenWarning = "";
         NewPreview = null;
-        System.IO.File.AppendAllText("/tmp/gal-log.txt", "ask1\n");
         Fit = "fill";
-        System.IO.File.AppendAllText("/tmp/gal-log.txt", "ask2\n");
         ChosenAcross = ShownAcross(_girl, _slot);
-        System.IO.File.AppendAllText("/tmp/gal-log.txt", "ask3\n");
         OnPropertyChanged(nameof(ReplaceTitle));
         OnPropertyChanged(nameof(CanUse));
 
         GamePreview = null;
         Replacing = true;
-        System.IO.File.AppendAllText("/tmp/gal-log.txt", "ask4\n");
         var here = (Girl: _girl, Slot: _slot);
         var photo = await _main.MenuGalleryPhotoAsync($"{MenuGalleries.Toc(here.Girl, here.Slot)}{(MenuGalleries.IsGameAcross(here.Girl, here.Slot) ? ":turned" : "")}");
         if (photo != null)
