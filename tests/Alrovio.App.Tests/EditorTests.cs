@@ -15,8 +15,7 @@ namespace Alrovio.App.Tests;
 public class EditorTests
 {
     /// <summary>The UI thread the view models live on, as in the window.</summary>
-    private static readonly HeadlessUnitTestSession Session =
-        HeadlessUnitTestSession.StartNew(typeof(Application), AvaloniaTestIsolationLevel.PerAssembly);
+    private static readonly HeadlessUnitTestSession Session = Headless.Session;
 
     private static void Ui(Func<Task> body) =>
         Session.Dispatch(async () => { await body(); return true; }, CancellationToken.None).GetAwaiter().GetResult();

@@ -2,8 +2,6 @@ using System.Text.Json.Nodes;
 using Alrovio.App.Services;
 using Alrovio.App.ViewModels;
 using Alrovio.StandIn;
-using Avalonia;
-using Avalonia.Headless;
 using SkiaSharp;
 
 namespace Alrovio.App.Tests;
@@ -13,18 +11,14 @@ namespace Alrovio.App.Tests;
 [Collection("ToolHome")]
 public class MediaTests
 {
-    /// <summary>The pages draw bitmaps: Avalonia's headless platform with Skia, once for the run.</summary>
-    private static readonly Lazy<bool> Drawing = new(() =>
-    {
-        if (Application.Current is null)
-            AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
-                .SetupWithoutStarting();
-        return true;
-    });
+    /// <summary>A test's body on the headless UI thread, as the window runs its view models (they draw bitmaps).</summary>
+    private static void Ui(Action body) => Headless.Session.Dispatch(body, CancellationToken.None).GetAwaiter().GetResult();
+
+    private static void Ui(Func<Task> body) =>
+        Headless.Session.Dispatch(async () => { await body(); return true; }, CancellationToken.None).GetAwaiter().GetResult();
 
     private static MainViewModel Window(out string root)
     {
-        _ = Drawing.Value;
         root = Path.Combine(Path.GetTempPath(), "alrovio-media-" + Guid.NewGuid().ToString("N"));
         StandInGame.Write(Path.Combine(root, "recomp"));
         Environment.SetEnvironmentVariable("ALROVIO_RECOMP", Path.Combine(root, "recomp"));
@@ -43,7 +37,7 @@ public class MediaTests
     }
 
     [Fact]
-    public void A_menu_theme_is_created_opened_duplicated_renamed_and_deleted()
+    public void A_menu_theme_is_created_opened_duplicated_renamed_and_deleted() => Ui(() =>
     {
         var main = Window(out _);
         var menus = main.Menus;
@@ -69,10 +63,10 @@ public class MediaTests
         menus.AskDeleteCommand.Execute(null);
         menus.ConfirmCommand.Execute(null);
         Assert.Single(menus.Rows);
-    }
+    });
 
     [Fact]
-    public void A_screen_picture_is_replaced_undone_redone_saved_and_put_back()
+    public void A_screen_picture_is_replaced_undone_redone_saved_and_put_back() => Ui(() =>
     {
         var main = Window(out var root);
         var item = MenuThemeLibrary.Create(main.Home, "SCREENS");
@@ -103,26 +97,18 @@ public class MediaTests
         page.SaveCommand.Execute(null);
         Assert.False(File.Exists(screenJson));
         Assert.False(Directory.Exists(Path.Combine(item.MenusFolder, "title")));
-    }
+    });
 
     [Fact]
-    public Task A_gallery_photo_is_replaced_saved_and_reset() => Task.Run(async () =>
+    public void A_gallery_photo_is_replaced_saved_and_reset() => Ui(async () =>
     {
         var main = Window(out var root);
-        void Log(string t) => File.AppendAllText("/tmp/gal-log.txt", t + "\n");
-        try { await main.LoadGameAsync().WaitAsync(TimeSpan.FromSeconds(20)); Log("game ok"); } catch (Exception e) { Log("game " + e.GetType().Name); }
-        try { var t = await main.MenuGalleryThumbAsync(100, 0).WaitAsync(TimeSpan.FromSeconds(20)); Log("thumb ok " + (t is null)); } catch (Exception e) { Log("thumb " + e.GetType().Name); }
-        try { var t = await main.MenuGalleryPhotoAsync("x").WaitAsync(TimeSpan.FromSeconds(20)); Log("photo ok " + (t is null)); } catch (Exception e) { Log("photo " + e.GetType().Name); }
         main.OpenMenuTheme(MenuThemeLibrary.Create(main.Home, "GALLERY"));
         main.MenuTheme!.OpenScreen(MenuCatalogue.Screen("galleries")!);
         var page = main.MenuTheme.GalleriesPage!;
-        Log("page");
         await page.AskReplaceCommand.ExecuteAsync(null);
-        Log("asked");
         page.ChooseFile(Png(root));
-        Log("chosen");
         await page.UseThisCommand.ExecuteAsync(null);
-        Log("used");
         Assert.True(page.Dirty && page.AnyChanged);
         page.SaveCommand.Execute(null);
         Assert.False(page.Dirty);
@@ -134,7 +120,7 @@ public class MediaTests
     });
 
     [Fact]
-    public void Typed_words_are_one_undo_step_and_a_font_is_picked_for_the_theme()
+    public void Typed_words_are_one_undo_step_and_a_font_is_picked_for_the_theme() => Ui(() =>
     {
         var main = Window(out _);
         main.OpenMenuTheme(MenuThemeLibrary.Create(main.Home, "WORDS"));
@@ -155,10 +141,10 @@ public class MediaTests
         Assert.Equal("ORIGINAL MENU FONT", fonts.FontText);
         fonts.AddFont(Path.Combine(Path.GetTempPath(), "not-a-font.txt"));
         Assert.False(fonts.Dirty);
-    }
+    });
 
     [Fact]
-    public void A_video_theme_plays_a_file_of_video_files_and_its_checks_say_what_is_wrong()
+    public void A_video_theme_plays_a_file_of_video_files_and_its_checks_say_what_is_wrong() => Ui(() =>
     {
         var main = Window(out var root);
         var clip = Path.Combine(root, "intro.mp4");
@@ -183,10 +169,10 @@ public class MediaTests
         File.Delete(Path.Combine(main.Home.VideoFiles, "intro.mp4"));
         theme.RunChecks();
         Assert.Contains(theme.Problems, p => p.Contains("isn't in Video files any more"));
-    }
+    });
 
     [Fact]
-    public void Video_files_are_added_duplicated_renamed_and_deleted_under_the_name_rules()
+    public void Video_files_are_added_duplicated_renamed_and_deleted_under_the_name_rules() => Ui(() =>
     {
         var main = Window(out var root);
         var clip = Path.Combine(root, "clip.mp4");
@@ -208,10 +194,10 @@ public class MediaTests
         files.AskDeleteCommand.Execute(null);
         files.ConfirmDeleteCommand.Execute(null);
         Assert.Single(files.Rows);
-    }
+    });
 
     [Fact]
-    public void A_music_theme_plays_a_file_and_keeps_its_fight_and_song_box_choices()
+    public void A_music_theme_plays_a_file_and_keeps_its_fight_and_song_box_choices() => Ui(() =>
     {
         var main = Window(out var root);
         var song = Path.Combine(root, "anthem.mp3");
@@ -236,10 +222,10 @@ public class MediaTests
         Assert.Equal("game", saved.Fight);
         Assert.False(saved.SongBox);
         Assert.Contains("MY MUSIC", MusicFileLibrary.UsedBy(main.Home, "anthem.mp3"));
-    }
+    });
 
     [Fact]
-    public void Theme_names_are_needed_and_never_another_themes()
+    public void Theme_names_are_needed_and_never_another_themes() => Ui(() =>
     {
         var main = Window(out _);
         var home = main.Home;
@@ -252,5 +238,5 @@ public class MediaTests
         VideoThemeLibrary.Create(home, "ONE", null);
         Assert.NotNull(VideoThemeLibrary.CheckName(home, "One"));
         Assert.Null(MusicThemeLibrary.CheckName(home, "ONE"));
-    }
+    });
 }

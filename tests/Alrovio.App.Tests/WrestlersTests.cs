@@ -3,8 +3,6 @@ using System.Runtime.CompilerServices;
 using Alrovio.App.Services;
 using Alrovio.App.ViewModels;
 using Alrovio.StandIn;
-using Avalonia;
-using Avalonia.Headless;
 
 namespace Alrovio.App.Tests;
 
@@ -13,32 +11,18 @@ namespace Alrovio.App.Tests;
 [Collection("ToolHome")]
 public class WrestlersTests
 {
-    private static readonly object Making = new();
-
-    /// <summary>The pages draw bitmaps: Avalonia's headless platform with Skia, once for the run. The test's own
-    /// context stays, so an await goes on without the dispatcher's loop.</summary>
-    private static readonly Lazy<bool> Drawing = new(() =>
-    {
-        var context = SynchronizationContext.Current;
-        if (Application.Current is null)
-            AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
-                .SetupWithoutStarting();
-        SynchronizationContext.SetSynchronizationContext(context);
-        return true;
-    });
+    /// <summary>The UI thread the view models live on, as in the window.</summary>
+    private static void Ui(Func<Task> body) =>
+        Headless.Session.Dispatch(async () => { await body(); return true; }, CancellationToken.None).GetAwaiter().GetResult();
 
     /// <summary>The window's view models over a fresh stand-in recomp and a scratch tool home.</summary>
     private static MainViewModel Window(out string root)
     {
-        _ = Drawing.Value;
         root = Path.Combine(Path.GetTempPath(), "alrovio-wrestlers-" + Guid.NewGuid().ToString("N"));
         StandInGame.Write(Path.Combine(root, "recomp"));
-        lock (Making)
-        {
-            Environment.SetEnvironmentVariable("ALROVIO_RECOMP", Path.Combine(root, "recomp"));
-            Environment.SetEnvironmentVariable("ALROVIO_HOME", Path.Combine(root, "home"));
-            return new MainViewModel(ToolHome.Find());
-        }
+        Environment.SetEnvironmentVariable("ALROVIO_RECOMP", Path.Combine(root, "recomp"));
+        Environment.SetEnvironmentVariable("ALROVIO_HOME", Path.Combine(root, "home"));
+        return new MainViewModel(ToolHome.Find());
     }
 
     /// <summary>A profile made from a game record through the Profiles page's dialog; its editor is left open.</summary>
@@ -80,7 +64,7 @@ public class WrestlersTests
     // ---- profiles -------------------------------------------------------------------------------
 
     [Fact]
-    public async Task A_profile_is_made_from_a_game_record_and_opened()
+    public void A_profile_is_made_from_a_game_record_and_opened() => Ui(async () =>
     {
         var main = Window(out _);
         var item = await NewProfile(main);
@@ -88,10 +72,10 @@ public class WrestlersTests
         Assert.True(File.Exists(item.JsonPath));
         Assert.Equal(MainViewModel.WrestlerEditorPage, main.PageIndex);
         Assert.Equal(item.Folder, main.WrestlerEditor!.Item.Folder);
-    }
+    });
 
     [Fact]
-    public async Task A_profile_is_duplicated_renamed_and_deleted()
+    public void A_profile_is_duplicated_renamed_and_deleted() => Ui(async () =>
     {
         var main = Window(out _);
         await NewProfile(main);
@@ -106,10 +90,10 @@ public class WrestlersTests
         page.AskDeleteCommand.Execute(null);
         await page.ConfirmCommand.ExecuteAsync(null);
         Assert.Equal(["BRIGGS 1"], WrestlerLibrary.List(main.Home).Select(w => w.Name));
-    }
+    });
 
     [Fact]
-    public async Task A_profile_a_wrestler_uses_is_not_deleted()
+    public void A_profile_a_wrestler_uses_is_not_deleted() => Ui(async () =>
     {
         var main = Window(out _);
         var editor = await NewWrestler(main, "THE USER");
@@ -119,10 +103,10 @@ public class WrestlersTests
         Assert.Contains("THE USER", page.DeleteUsers);
         Assert.False(page.CanConfirm);
         Assert.Single(page.UsedBy);
-    }
+    });
 
     [Fact]
-    public async Task A_profile_is_exported_as_a_mod_zip()
+    public void A_profile_is_exported_as_a_mod_zip() => Ui(async () =>
     {
         var main = Window(out var root);
         await NewProfile(main);
@@ -133,10 +117,10 @@ public class WrestlersTests
         using var zip = ZipFile.OpenRead(Path.Combine(root, "briggs.zip"));
         Assert.Contains(zip.Entries, e => e.Name == "mod.json");
         Assert.Contains(zip.Entries, e => e.Name == "wrestler.json");
-    }
+    });
 
     [Fact]
-    public async Task A_profile_is_added_to_a_project()
+    public void A_profile_is_added_to_a_project() => Ui(async () =>
     {
         var main = Window(out _);
         await NewProfile(main);
@@ -146,12 +130,12 @@ public class WrestlersTests
         await main.Wrestlers.AddToProjectCommand.ExecuteAsync(null);
         Assert.True(main.Projects.InstallOpen);
         Assert.Equal("Add BRIGGS 1 to ONE", main.Projects.InstallTitle);
-    }
+    });
 
     // ---- the profile editor ---------------------------------------------------------------------
 
     [Fact]
-    public async Task The_editor_builds_each_tab()
+    public void The_editor_builds_each_tab() => Ui(async () =>
     {
         var main = Window(out _);
         await NewProfile(main);
@@ -166,10 +150,10 @@ public class WrestlersTests
         Assert.StartsWith("Stats,Attack,Defence,Movement,CPU Control", titles[1]);
         Assert.EndsWith("Running Grabs,Corner Attack", titles[2]);
         Assert.Equal("Combo 1,Combo 2,Combo 3,Combo 4,Combo 5", titles[3]);
-    }
+    });
 
     [Fact]
-    public async Task The_checks_name_the_empty_slots_the_game_plays_and_go_once_filled()
+    public void The_checks_name_the_empty_slots_the_game_plays_and_go_once_filled() => Ui(async () =>
     {
         var main = Window(out _);
         await NewProfile(main);
@@ -179,10 +163,10 @@ public class WrestlersTests
         editor.SetSlotForTest(85, "game move 5 STEP THROUGH THE ROPES");
         editor.SetSlotForTest(96, "game move 6 ARMS UP");
         Assert.True(editor.ChecksOk);
-    }
+    });
 
     [Fact]
-    public async Task A_move_that_does_not_fit_its_slot_is_a_problem()
+    public void A_move_that_does_not_fit_its_slot_is_a_problem() => Ui(async () =>
     {
         var main = Window(out _);
         await NewProfile(main);
@@ -191,10 +175,10 @@ public class WrestlersTests
         var said = editor.SetSlotForTest(9, "game move 6 ARMS UP");
         Assert.Contains("doesn't fit here", string.Join(" | ", editor.Problems));
         Assert.Contains("changed", said);
-    }
+    });
 
     [Fact]
-    public async Task A_slots_picker_offers_the_moves_that_fit_it_and_puts_the_one_clicked()
+    public void A_slots_picker_offers_the_moves_that_fit_it_and_puts_the_one_clicked() => Ui(async () =>
     {
         var main = Window(out _);
         var game = main.Link!.OpenGame();
@@ -210,10 +194,10 @@ public class WrestlersTests
         Row(46).Picker!.Items.Single(i => i.Name == WrestlerLibrary.MoveName(strike)).PickCommand.Execute(null);
         Assert.Equal("yours", Row(46).SourceKind);
         Assert.True(Row(46).Changed);
-    }
+    });
 
     [Fact]
-    public async Task Undo_redo_and_save()
+    public void Undo_redo_and_save() => Ui(async () =>
     {
         var main = Window(out _);
         var item = await NewProfile(main);
@@ -226,10 +210,10 @@ public class WrestlersTests
         editor.SaveCommand.Execute(null);
         Assert.False(editor.Dirty);
         Assert.Equal("THE NEW NAME", WrestlerLibrary.Load(item)["profile"]!["full name"]!.GetValue<string>());
-    }
+    });
 
     [Fact]
-    public async Task Slots_are_copied_from_another_wrestler_and_undone()
+    public void Slots_are_copied_from_another_wrestler_and_undone() => Ui(async () =>
     {
         var main = Window(out _);
         await NewProfile(main);
@@ -240,10 +224,10 @@ public class WrestlersTests
         Assert.Equal("game move 148 6 FEET UNDER", editor.Document["moveset"]!["9"]!.GetValue<string>());
         editor.UndoCommand.Execute(null);
         Assert.Equal("none", editor.Document["moveset"]!["9"]!.GetValue<string>());
-    }
+    });
 
     [Fact]
-    public async Task A_fight_style_picked_is_stored_as_its_number()
+    public void A_fight_style_picked_is_stored_as_its_number() => Ui(async () =>
     {
         var main = Window(out _);
         var item = await NewProfile(main);
@@ -254,10 +238,10 @@ public class WrestlersTests
         editor.SaveCommand.Execute(null);
         Assert.Equal(3, WrestlerLibrary.Load(item)["fight"]!["styles"]!["run"]!.GetValue<long>());
         Assert.True(editor.ChecksOk || editor.Problems.All(p => p.Contains("has no move")));
-    }
+    });
 
     [Fact]
-    public async Task A_combo_is_made_a_step_picked_and_the_one_step_check_shown()
+    public void A_combo_is_made_a_step_picked_and_the_one_step_check_shown() => Ui(async () =>
     {
         var main = Window(out _);
         await NewProfile(main);
@@ -276,10 +260,10 @@ public class WrestlersTests
         Assert.Contains("Combos: combo 1 has one step: add a step, or clear it", editor.Problems);
         editor.UndoCommand.Execute(null);
         Assert.DoesNotContain(editor.Problems, p => p.StartsWith("Combos"));
-    }
+    });
 
     [Fact]
-    public async Task The_preview_plays_the_slot_picked()
+    public void The_preview_plays_the_slot_picked() => Ui(async () =>
     {
         var main = Window(out _);
         await NewProfile(main);
@@ -289,12 +273,12 @@ public class WrestlersTests
         Assert.NotEmpty(editor.PreviewDrawn!);
         Assert.True(editor.PreviewLength > 1);
         Assert.Equal(3, editor.PreviewPicture);
-    }
+    });
 
     // ---- the roster -----------------------------------------------------------------------------
 
     [Fact]
-    public async Task A_wrestler_is_made_from_a_profile_listed_and_opened()
+    public void A_wrestler_is_made_from_a_profile_listed_and_opened() => Ui(async () =>
     {
         var main = Window(out _);
         var editor = await NewWrestler(main, "RING MAN");
@@ -304,10 +288,10 @@ public class WrestlersTests
         Assert.Equal("RING MAN", Assert.Single(main.Roster.Yours).Name);
         main.Roster.OpenCommand.Execute(null);
         Assert.Equal("RING MAN", main.RosterEditor!.Name);
-    }
+    });
 
     [Fact]
-    public async Task A_wrestler_is_duplicated_renamed_and_deleted()
+    public void A_wrestler_is_duplicated_renamed_and_deleted() => Ui(async () =>
     {
         var main = Window(out _);
         (await NewWrestler(main, "RING MAN")).BackCommand.Execute(null);
@@ -321,10 +305,10 @@ public class WrestlersTests
         roster.AskDeleteCommand.Execute(null);
         await roster.ConfirmCommand.ExecuteAsync(null);
         Assert.Equal(["RING MAN"], RosterLibrary.List(main.Home).Select(w => w.Name));
-    }
+    });
 
     [Fact]
-    public async Task A_wrestler_is_exported_and_added_to_a_project()
+    public void A_wrestler_is_exported_and_added_to_a_project() => Ui(async () =>
     {
         var main = Window(out var root);
         (await NewWrestler(main, "RING MAN")).BackCommand.Execute(null);
@@ -338,10 +322,10 @@ public class WrestlersTests
         await main.Projects.ConfirmNewProjectCommand.ExecuteAsync(null);
         await main.Roster.AddToProjectCommand.ExecuteAsync(null);
         Assert.Equal("Add RING MAN to ONE", main.Projects.InstallTitle);
-    }
+    });
 
     [Fact]
-    public async Task Its_folder_opens_with_the_desktop()
+    public void Its_folder_opens_with_the_desktop() => Ui(async () =>
     {
         var main = Window(out var root);
         (await NewWrestler(main, "RING MAN")).BackCommand.Execute(null);
@@ -361,10 +345,10 @@ public class WrestlersTests
             Environment.SetEnvironmentVariable("TMPDIR", tmp);
         }
         Assert.Contains(main.Roster.Selected!.Item.Folder, File.ReadAllText(log));
-    }
+    });
 
     [Fact]
-    public async Task The_turntable_turns_the_attires_model()
+    public void The_turntable_turns_the_attires_model() => Ui(async () =>
     {
         var main = Window(out var root);
         var model = ModelLibrary.Add(main.Home, ModelFile(root, main));
@@ -377,12 +361,12 @@ public class WrestlersTests
         turntable.Turn(50);
         Assert.NotEqual(angle, turntable.Angle);
         Assert.StartsWith(model.Name, turntable.Caption);
-    }
+    });
 
     // ---- the roster editor ----------------------------------------------------------------------
 
     [Fact]
-    public async Task Attires_are_added_and_removed()
+    public void Attires_are_added_and_removed() => Ui(async () =>
     {
         var main = Window(out _);
         var editor = await NewWrestler(main, "RING MAN");
@@ -392,10 +376,10 @@ public class WrestlersTests
         Assert.False(editor.CanAddAttire);
         editor.RemoveAttireCommand.Execute(editor.Cards[1]);
         Assert.Equal(2, RosterLibrary.Read(main.Home, editor.Item.Folder)!.Attires.Count);
-    }
+    });
 
     [Fact]
-    public async Task An_attires_model_and_profile_are_chosen()
+    public void An_attires_model_and_profile_are_chosen() => Ui(async () =>
     {
         var main = Window(out var root);
         var model = ModelLibrary.Add(main.Home, ModelFile(root, main));
@@ -408,10 +392,10 @@ public class WrestlersTests
         var attire = editor.Item.Attires[0];
         Assert.Equal(model.FolderName, attire.Model);
         Assert.Equal("SPIDER", RosterLibrary.Profile(main.Home, attire.Profile!)!.GameName);
-    }
+    });
 
     [Fact]
-    public async Task An_attires_render_icon_and_logo_are_chosen()
+    public void An_attires_render_icon_and_logo_are_chosen() => Ui(async () =>
     {
         var main = Window(out var root);
         var render = PictureLibrary.Add(main.Home, PictureKind.Render, PngFile(root, "MINE", PictureKind.Render));
@@ -430,10 +414,10 @@ public class WrestlersTests
         }
         Assert.Equal("game:SPIDER/1", editor.Item.Attires[0].Icon);
         Assert.Equal("game:SPIDER/1", editor.Item.Attires[0].Logo);
-    }
+    });
 
     [Fact]
-    public async Task The_chooser_opens_the_pictures_of_its_kind()
+    public void The_chooser_opens_the_pictures_of_its_kind() => Ui(async () =>
     {
         var main = Window(out _);
         var editor = await NewWrestler(main, "RING MAN");
@@ -442,12 +426,12 @@ public class WrestlersTests
         Assert.False(editor.ChooserOpen);
         Assert.Equal(MainViewModel.PicturesPage, main.PageIndex);
         Assert.Equal(PictureKind.Icon, main.Pictures.Kind);
-    }
+    });
 
     // ---- models ---------------------------------------------------------------------------------
 
     [Fact]
-    public async Task A_model_is_added_replaced_duplicated_renamed_and_deleted()
+    public void A_model_is_added_replaced_duplicated_renamed_and_deleted() => Ui(async () =>
     {
         var main = Window(out var root);
         var file = ModelFile(root, main);
@@ -465,11 +449,10 @@ public class WrestlersTests
         models.AskDeleteCommand.Execute(null);
         models.ConfirmDeleteCommand.Execute(null);
         Assert.Equal(["ring man.wrs"], ModelLibrary.List(main.Home).Select(m => m.Name));
-        await Task.CompletedTask;
-    }
+    });
 
     [Fact]
-    public async Task A_model_names_the_wrestlers_that_use_it()
+    public void A_model_names_the_wrestlers_that_use_it() => Ui(async () =>
     {
         var main = Window(out var root);
         var model = ModelLibrary.Add(main.Home, ModelFile(root, main));
@@ -479,12 +462,12 @@ public class WrestlersTests
         main.Models.AskDeleteCommand.Execute(null);
         Assert.StartsWith("RING MAN", main.Models.DeleteText);
         Assert.Contains("RING MAN", Assert.Single(main.Models.UsedBy).Names.Single());
-    }
+    });
 
     // ---- pictures -------------------------------------------------------------------------------
 
     [Fact]
-    public async Task Own_pictures_stand_beside_the_games()
+    public void Own_pictures_stand_beside_the_games() => Ui(async () =>
     {
         var main = Window(out var root);
         var pictures = main.Pictures;
@@ -493,14 +476,15 @@ public class WrestlersTests
         Assert.Equal("MINE.png", Assert.Single(pictures.Rows).Name);
         Assert.Contains(pictures.GameRows, r => r.Name == "BRIGGS");
         Assert.Equal("CUSTOM · 1", pictures.CustomHeading);
-    }
+    });
 
     [Fact]
-    public async Task A_picture_is_added_replaced_renamed_and_deleted()
+    public void A_picture_is_added_replaced_renamed_and_deleted() => Ui(async () =>
     {
         var main = Window(out var root);
         var pictures = main.Pictures;
         pictures.KindIndex = 1;
+        await Until(() => pictures.GameRows.Count > 0);
         pictures.AddFiles([PngFile(root, "MINE", PictureKind.Icon)]);
         pictures.ReplaceFile(PngFile(root, "OTHER", PictureKind.Icon));
         Assert.Equal("MINE.png is replaced by OTHER.png.", main.Message);
@@ -511,11 +495,10 @@ public class WrestlersTests
         pictures.AskDeleteCommand.Execute(null);
         pictures.ConfirmDeleteCommand.Execute(null);
         Assert.Empty(PictureLibrary.List(main.Home, PictureKind.Icon));
-        await Task.CompletedTask;
-    }
+    });
 
     [Fact]
-    public async Task A_game_picture_is_saved_as_png()
+    public void A_game_picture_is_saved_as_png() => Ui(async () =>
     {
         var main = Window(out var root);
         var pictures = main.Pictures;
@@ -526,16 +509,16 @@ public class WrestlersTests
         await pictures.SaveGameAsync(png);
         Assert.Equal(png, pictures.Saved);
         Assert.NotNull(PictureLibrary.Size(png));
-    }
+    });
 
     [Fact]
-    public async Task Stage_pictures_list_the_games_stages()
+    public void Stage_pictures_list_the_games_stages() => Ui(async () =>
     {
         var main = Window(out _);
         main.StagePictures.Reload();
         await Until(() => main.StagePictures.GameRows.Count > 0);
         Assert.Equal("Big pictures · 0", main.StagePictures.Tabs[0].Label);
-    }
+    });
 
     private static string Here([CallerFilePath] string file = "") => file;
 

@@ -396,7 +396,7 @@ public partial class RosterEditorView : UserControl
                                         Text = "Nothing found.",
                                         Classes = { "muted" },
                                         FontSize = 13,
-                                        [!IsVisibleProperty] = new Binding("ChooserIsEmpty"),
+                                        [!IsVisibleProperty] = new Binding("ChooserNothingFound"),
                                     },
                                     new ItemsControl
                                     {
