@@ -65,6 +65,7 @@ public static class StandInGame
         // DATA.BIN: 2048-byte sectors; 0 the model, 125 the cameras, 140 + 2v and 141 + 2v venue v (crowd chunks stay empty).
         var chunks = new SortedDictionary<int, byte[]> { [0] = wrs, [125] = Venues.CameraPak() };
         for (int v = 0; v < Venues.Count; v++) { chunks[140 + 2 * v] = Venues.Scene(v); chunks[141 + 2 * v] = Venues.Textures(v); }
+        Menus.Write(chunks, elf);
         using (var bin = File.Create(Path.Combine(data, "DATA.BIN")))
             foreach (var (index, bytes) in chunks)
             {

@@ -4,9 +4,6 @@ using Alrovio.App.Services;
 using Alrovio.App.ViewModels;
 using Alrovio.Core.Pose;
 using Alrovio.StandIn;
-using Avalonia;
-using Avalonia.Headless;
-using Avalonia.Threading;
 
 namespace Alrovio.App.Tests;
 
@@ -14,11 +11,12 @@ namespace Alrovio.App.Tests;
 [Collection("ToolHome")]
 public class EditorTests
 {
-    /// <summary>The UI thread the view models live on, as in the window.</summary>
-    private static readonly HeadlessUnitTestSession Session = Headless.Session;
+    /// <summary>The headless session takes the dispatcher before any test runs, whichever runs first.</summary>
+    [ModuleInitializer]
+    internal static void StartHeadless() => Headless.Session.Dispatch(() => { }, CancellationToken.None).GetAwaiter().GetResult();
 
     private static void Ui(Func<Task> body) =>
-        Session.Dispatch(async () => { await body(); return true; }, CancellationToken.None).GetAwaiter().GetResult();
+        Headless.Session.Dispatch(async () => { await body(); return true; }, CancellationToken.None).GetAwaiter().GetResult();
 
     private static string Stubs([CallerFilePath] string here = "") =>
         Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "stubs"));
@@ -270,7 +268,6 @@ public class EditorTests
         int one = ed.Chain!.Length;
         Assert.Single(ed.Chain.Scenarios);
         ed.Scenario = EditorViewModel.EveryEnding;
-        Dispatcher.UIThread.RunJobs();
         Assert.Equal(3, ed.Chain!.Scenarios.Count);
         Assert.True(ed.Chain.Length > one);
         ed.TabPoseCommand.Execute(null);

@@ -1,7 +1,13 @@
 using System.Text.Json.Nodes;
+using System.Windows.Input;
 using Alrovio.App.Services;
 using Alrovio.App.ViewModels;
+using Alrovio.App.Views;
+using Alrovio.Core.MoveFormat;
 using Alrovio.StandIn;
+using Avalonia.Logging;
+using Avalonia.Threading;
+using CommunityToolkit.Mvvm.Input;
 
 namespace Alrovio.App.Tests;
 
@@ -73,4 +79,51 @@ public class ShellTests
         Assert.True(main.IsLinked);
         Assert.Equal(Path.Combine(root, "recomp"), main.Home.RecompFolder);
     }
+
+    /// <summary>What Avalonia logs while the window is up (a missing resource, a binding that can't be made).</summary>
+    private sealed class Logged : ILogSink
+    {
+        public readonly List<string> Entries = [];
+        public bool IsEnabled(LogEventLevel level, string area) => level >= LogEventLevel.Warning;
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate) => Log(level, area, source, messageTemplate, []);
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] values)
+        {
+            // a binding path that meets a null on its way (an editor not open yet, nothing selected) is no fault
+            if (!values.Contains("Value is null.")) Entries.Add($"[{area}] {messageTemplate} {string.Join(" | ", values)} ({source})");
+        }
+    }
+
+    [Fact]
+    public void Every_page_opens_in_the_window_with_the_resources_its_views_ask_for() =>
+        Headless.Session.Dispatch(async () =>
+        {
+            var main = Window(true, out _);
+            var (home, game) = (main.Home, main.Link!.OpenGame());
+            WorkLibrary.CreateFromGame(home, game, new Catalog(game), Spec.Endings(game), 0, "MY MOVE");
+            RosterLibrary.Create(home, WrestlerLibrary.CreateFromGame(home, game, 0, "MY PROFILE", "test"), "test", "MY WRESTLER");
+            ArenaLibrary.CreateOnGame(home, 0, "MY ARENA");
+            MenuThemeLibrary.Create(home, "MY MENUS");
+            VideoThemeLibrary.Create(home, "MY VIDEOS", null);
+            MusicThemeLibrary.Create(home, "MY MUSIC", null);
+            var logged = new Logged();
+            Logger.Sink = logged;
+            try
+            {
+                var window = new MainWindow { DataContext = main };
+                window.Show();
+                foreach (var show in typeof(MainViewModel).GetProperties().Where(p => p.Name.StartsWith("Show") && p.Name.EndsWith("Command")))
+                {
+                    if (show.GetValue(main) is IAsyncRelayCommand run) await run.ExecuteAsync(null);
+                    else ((ICommand)show.GetValue(main)!).Execute(null);
+                    Dispatcher.UIThread.RunJobs();
+                    window.UpdateLayout();
+                }
+                Assert.Empty(logged.Entries);
+            }
+            finally
+            {
+                Logger.Sink = null;
+            }
+            return true;
+        }, CancellationToken.None).GetAwaiter().GetResult();
 }

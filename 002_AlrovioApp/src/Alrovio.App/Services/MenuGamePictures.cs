@@ -6,24 +6,32 @@ namespace Alrovio.App.Services;
 
 /// <summary>
 /// The menus' pictures and words as the linked game holds them: a picture is the GS uploads of a DATA.BIN chunk read
-/// through its TEX0, words are strings of the executable. Not thread-safe: callers lock on it.
+/// through its TEX0, words are strings of the executable; the galleries' thumbnails and photos are the uploads of the
+/// entries of the galleries' chunk, a PAK. Not thread-safe: callers lock on it.
 /// </summary>
 public sealed class MenuGamePictures(Game game)
 {
     /// <summary>The executable's addresses less its file offsets.</summary>
     private const int ElfDelta = 0x0FF000;
 
-    private readonly Dictionary<int, (GsMemory Memory, List<GsMemory.Upload> Uploads)> _chunks = [];
+    /// <summary>The galleries' PAK: entry c the thumbnails of gallery chunk c, entry 5 + 24c + w the photo of window w
+    /// (<see cref="MenuGalleries.Toc"/>).</summary>
+    private const int GalleriesChunk = 310;
 
-    private (GsMemory Memory, List<GsMemory.Upload> Uploads)? Chunk(int index)
+    private readonly Dictionary<(int, int), (GsMemory Memory, List<GsMemory.Upload> Uploads)?> _chunks = [];
+
+    /// <summary>A chunk's uploads, or those of one entry of a chunk that is a PAK; null where the game hasn't it.</summary>
+    private (GsMemory Memory, List<GsMemory.Upload> Uploads)? Chunk(int index, int entry = -1)
     {
-        if (_chunks.TryGetValue(index, out var held)) return held;
-        byte[] data;
+        if (_chunks.TryGetValue((index, entry), out var held)) return held;
+        byte[]? data;
         try { data = game.Chunk(index); }
-        catch (FormatError) { return null; }
+        catch (FormatError) { return _chunks[(index, entry)] = null; }
+        if (entry >= 0) data = Game.StandIn.Entry(data, .., entry);
+        if (data is not { Length: > 0 }) return _chunks[(index, entry)] = null;
         var memory = new GsMemory();
         memory.Write(data);
-        return _chunks[index] = (memory, GsMemory.Scan(data));
+        return _chunks[(index, entry)] = (memory, GsMemory.Scan(data));
     }
 
     /// <summary>A piece's picture, read with the TEX0 it's drawn with: (width, height, ARGB pixels); null where the game
@@ -37,10 +45,10 @@ public sealed class MenuGamePictures(Game game)
         return w <= 0 || h <= 0 ? null : (w, h, chunk.Memory.Read(t, u, v, w, h));
     }
 
-    /// <summary>A 32-bit upload of a chunk as a picture of its own: (width, height, ARGB pixels).</summary>
-    private (int w, int h, int[] pixels)? Upload(int chunk, int slot)
+    /// <summary>A 32-bit upload of a galleries' entry as a picture of its own: (width, height, ARGB pixels).</summary>
+    private (int w, int h, int[] pixels)? Upload(int entry, int slot)
     {
-        if (Chunk(chunk) is not { } c) return null;
+        if (Chunk(GalleriesChunk, entry) is not { } c) return null;
         var pictures = c.Uploads.Where(u => u.Psm == GsMemory.PsmCt32 && !u.IsClut).ToList();
         if (slot < 0 || slot >= pictures.Count) return null;
         var u = pictures[slot];
@@ -48,12 +56,22 @@ public sealed class MenuGamePictures(Game game)
         return (u.Width, u.Height, c.Memory.Read(tex0, u.X, u.Y, u.Width, u.Height));
     }
 
-    /// <summary>A gallery photograph by its key, "chunk:picture".</summary>
+    /// <summary>A gallery photograph by its key: its entry (<see cref="MenuGalleries.Toc"/>), and ":turned" for a
+    /// landscape one the game keeps stood up, turned back a quarter to the left.</summary>
     public (int w, int h, int[] pixels)? Photo(string key)
-        => key.Split(':') is [var c, var s] && int.TryParse(c, out var chunk) && int.TryParse(s, out var slot)
-            ? Upload(chunk, slot) : null;
+    {
+        var parts = key.Split(':');
+        if (!int.TryParse(parts[0], out var entry) || Upload(entry, 0) is not var (w, h, pixels)) return null;
+        if (parts is not [_, "turned"]) return (w, h, pixels);
+        var turned = new int[w * h];
+        for (var y = 0; y < w; y++)
+            for (var x = 0; x < h; x++)
+                turned[y * h + x] = pixels[x * w + w - 1 - y];
+        return (h, w, turned);
+    }
 
-    /// <summary>One picture of a gallery's thumbnail grid.</summary>
+    /// <summary>One picture of a gallery's thumbnail grid: gallery chunk <paramref name="chunk"/>'s thumbnail
+    /// <paramref name="slot"/>.</summary>
     public (int[] pixels, int w, int h)? GalleryThumb(int chunk, int slot)
         => Upload(chunk, slot) is var (w, h, pixels) ? (pixels, w, h) : null;
 

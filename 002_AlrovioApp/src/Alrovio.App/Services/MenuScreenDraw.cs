@@ -31,29 +31,130 @@ public static class MenuScreenDraw
 
     public static bool IsWide(MenuLook look) => SeeWide && (look.Pictures.Values.Any(c => c.Wide) || StandardBackdrop?.Wide == true);
 
-    /// <summary>The view drawn: each place's picture (the theme's where it changes it) scaled into its corners, and a
-    /// box for each place. Null when the view has no places.</summary>
+    /// <summary>The game's own colours of words: normal, highlighted and combo lines.</summary>
+    private static readonly (int R, int G, int B) GameNormal = (255, 255, 255), GameHighlight = (255, 204, 0), GameCombo = (128, 200, 255);
+
+    /// <summary>The view drawn: each place's picture (the theme's where it changes it, fitted as it says) in its
+    /// corners, each place's words in the game's letters or the theme's font and colours, and a box for each place.
+    /// A wide view keeps the places' size, in its middle, and draws across it what is across the whole screen; a
+    /// match's view is drawn over the match picture. Null when the view has no places.</summary>
     public static MenuDrawn? Draw(MenuGamePictures pictures, string screen, MenuLook? look, bool wide, bool help)
     {
         var places = Places(screen, look?.SongBox ?? false).Where(p => help || !p.Piece.StartsWith("help.", StringComparison.Ordinal)).ToList();
+        // A piece picked where the view doesn't draw it is drawn in the place given, or in the place of the one it stands for.
+        if (look?.PickedPlace is var (instead, picked))
+            places = instead is null ? [.. places, picked] : [.. places.Select(p => p == instead ? picked : p)];
+        if (look?.OnlySongBox == true) places = [.. places.Where(p => p.Piece.StartsWith("song-box.", StringComparison.Ordinal))];
         if (places.Count == 0) return null;
-        int w = wide ? Width * 4 / 3 : Width;  // 16:9 is 4:3 made a third wider
-        double across = w / (double)Width;
+        int w = wide ? MatchPicture.FullW : Width;
+        double shift = (w - Width) / 2.0;
         var canvas = new int[w * Height];
         Array.Fill(canvas, unchecked((int)0xFF000000));
+        if (MenuCatalogue.IsMatchView(screen)) MatchPicture.CopyTo(canvas, w, Height);
         var boxes = new List<MenuDrawnBox>();
         foreach (var place in places)
         {
-            double x0 = place.X0 * across, x1 = place.X1 * across;
+            if (place.IsWord)
+            {
+                boxes.Add(Words(canvas, w, pictures, place, look, shift));
+                continue;
+            }
+            bool across = place.X0 <= 0 && place.X1 >= Width;
+            double x0 = across ? 0 : place.X0 + shift, x1 = across ? w : place.X1 + shift;
             boxes.Add(new MenuDrawnBox(place, x0, place.Y0, x1, place.Y1));
-            if (place.IsWord || MenuCatalogue.Piece(place.Piece) is not { IsPicture: true } piece) continue;
-            (int[] Pixels, int W, int H)? picture = look?.Pictures.GetValueOrDefault(piece.Name) is { } change
-                ? (change.Texels, change.W, change.H)
-                : pictures.Picture(piece, place.Tex0) is var (pw, ph, px) ? (px, pw, ph) : null;
+            int bw = (int)Math.Round(x1 - x0), bh = (int)Math.Round(place.Y1 - place.Y0);
+            var change = look?.Pictures.GetValueOrDefault(place.Piece)
+                ?? (wide && place.Piece == "backdrop.background" ? StandardBackdrop : null);
+            (int[] Pixels, int W, int H)? picture = null;
+            if (change is not null && bw > 0 && bh > 0)
+                picture = (Alone(change.Texels, change.W, change.H, bw, bh, change.Fit, change.Part?.Share ?? (0, 0, 1, 1),
+                    change.FileW, change.FileH, 0), bw, bh);
+            else if (place.Photo is { } photo)
+                picture = PhotoOf(pictures, photo, look);
+            else if (MenuCatalogue.Piece(place.Piece) is { IsPicture: true } piece && pictures.Picture(piece, place.Tex0) is var (pw, ph, px))
+                picture = (px, pw, ph);
             if (picture is var (pixels, sw, sh))
                 Blit(canvas, w, Height, pixels, sw, sh, x0, place.Y0, x1, place.Y1);
         }
         return new MenuDrawn(canvas, w, boxes);
+    }
+
+    /// <summary>A gallery's picture in a place: a thumbnail ("thumb:chunk:slot", the theme's own where it has one) or
+    /// the photo (the theme's, or the game's by the key the look or the place gives).</summary>
+    private static (int[] Pixels, int W, int H)? PhotoOf(MenuGamePictures pictures, string photo, MenuLook? look)
+    {
+        if (photo.Split(':') is ["thumb", var c, var s] && int.TryParse(c, out var chunk) && int.TryParse(s, out var slot))
+            return look?.GalleryThumbs.TryGetValue(slot, out var own) == true ? own
+                : pictures.GalleryThumb(chunk, slot) is var (tp, tw, th) ? (tp, tw, th) : null;
+        if (look?.PhotoPicture is { } picture) return picture;
+        return pictures.Photo(look?.PhotoKey ?? photo) is var (pw, ph, px) ? (px, pw, ph) : null;
+    }
+
+    /// <summary>A place's words drawn: the theme's words, the game's, or the sample the game writes there; in the
+    /// colour of the kind of line it is (the theme's, or the game's), with its shadow where it has one; in the game's
+    /// letters, or the theme's font made to their size. The box is where they went.</summary>
+    private static MenuDrawnBox Words(int[] canvas, int w, MenuGamePictures pictures, MenuPlace place, MenuLook? look, double shift)
+    {
+        var piece = MenuCatalogue.Piece(place.Piece);
+        var change = look?.Words.GetValueOrDefault(place.Piece);
+        var text = change?.Text ?? (piece?.Source == "text" ? pictures.Text(piece.A) : null) ?? place.SampleText ?? "";
+        (int R, int G, int B) own = place.Colours is [var (r, g, b, _), ..] ? ((int)r, (int)g, (int)b) : GameNormal;
+        bool highlighted = look?.WordsShown switch
+        {
+            1 => false,
+            2 => CanHighlight(place.Piece) || own == GameHighlight,
+            _ => own == GameHighlight,
+        };
+        bool combo = !highlighted && own == GameCombo && look?.WordsShown != 1;
+        bool normal = !highlighted && !combo && (own == GameNormal || look?.WordsShown == 1);
+        (int R, int G, int B) colour = highlighted ? change?.Highlighted ?? look?.Highlight ?? GameHighlight
+            : combo ? look?.Combo ?? GameCombo
+            : change?.NormalIsHighlight == true ? look?.Highlight ?? GameHighlight
+            : change?.Normal ?? (normal ? look?.Normal ?? GameNormal : own);
+        bool shadow = HasShadow(place.Piece) && (highlighted ? change?.ShadowHigh ?? change?.Shadow ?? look?.ShadowHigh ?? true
+            : combo ? look?.ShadowCombo ?? true : change?.Shadow ?? look?.ShadowNormal ?? true);
+        var font = piece?.IsBanner == true ? look?.BannerFont : piece?.Group == "header" ? look?.HeaderFont : look?.MenuFont;
+        var letters = font is null ? null : MenuFontLetters.For(font, place.FontChunk, pictures);
+
+        // Each character: its coverage (0-255) in a cell, and how far it moves on.
+        var glyphs = new List<(byte[]? Cover, int Side, double Advance)>();
+        foreach (var c in text)
+        {
+            if (c == ' ') glyphs.Add((null, 0, place.Space * place.ScaleX));
+            else if (letters?.GetValueOrDefault(c) is { } glyph)
+                glyphs.Add((glyph.Coverage, glyph.Side, (glyph.Width + 1 + place.Gap) * place.ScaleX));
+            else if (pictures.Letter(place.FontChunk, c) is var (limit, bitmap))
+                glyphs.Add(([.. bitmap.Select(on => on != 0 ? (byte)255 : (byte)0)], 24, (limit + 1 + place.Gap) * place.ScaleX));
+        }
+        double width = glyphs.Sum(g => g.Advance);
+        double x = (place.CentreOn > 0 ? place.CentreOn - width / 2 : place.RightOn > 0 ? place.RightOn - width : place.X0) + shift;
+        double top = place.Y0, left = x;
+        int rgb = unchecked((int)0xFF000000) | colour.R << 16 | colour.G << 8 | colour.B;
+        foreach (var (cover, side, advance) in glyphs)
+        {
+            if (cover is not null)
+            {
+                if (shadow) Letter(canvas, w, cover, side, x + 2, top + 2, place.ScaleX, place.ScaleY, unchecked((int)0xFF000000));
+                Letter(canvas, w, cover, side, x, top, place.ScaleX, place.ScaleY, rgb);
+            }
+            x += advance;
+        }
+        return new MenuDrawnBox(place, left, top, Math.Max(left + width, left + 1), top + 24 * place.ScaleY);
+    }
+
+    // One letter's coverage laid over the canvas in a colour, each of its dots scaled.
+    private static void Letter(int[] canvas, int w, byte[] cover, int side, double x, double y, double sx, double sy, int colour)
+    {
+        int h = canvas.Length / w;
+        for (var gy = 0; gy < side; gy++)
+            for (var gx = 0; gx < side; gx++)
+            {
+                if (cover[gy * side + gx] is var a && a == 0) continue;
+                int tint = (a << 24) | (colour & 0xFFFFFF);
+                for (var py = (int)(y + gy * sy); py < (int)(y + (gy + 1) * sy); py++)
+                    for (var px = (int)(x + gx * sx); px < (int)(x + (gx + 1) * sx); px++)
+                        if (px >= 0 && px < w && py >= 0 && py < h) canvas[py * w + px] = Over(tint, canvas[py * w + px]);
+            }
     }
 
     /// <summary>The view as the game shows it, without a theme: Width × Height pixels, or null.</summary>

@@ -1,4 +1,3 @@
-using System.Collections.ObjectModel;
 using Alrovio.App.Services;
 using Alrovio.App.Views;
 using Alrovio.Core.Pose;
@@ -71,16 +70,12 @@ public sealed record StripBlock(int From, int Pictures, string Label, bool Edite
 public sealed record NowLine(string Color, string Text);
 
 /// <summary>One part of a move document (the move, its hold ...) in the part picker.</summary>
-public sealed record PartChoice(int Index, string Name)
-{
-    public override string ToString() => Name;
-}
+public sealed record PartChoice(int Index, string Name);
 
 /// <summary>A speed of the play bar.</summary>
 public sealed record PlaySpeed(string Name, double Factor)
 {
     public static PlaySpeed Half { get; } = new("0.5×", 0.5);
-    public override string ToString() => Name;
 }
 
 /// <summary>An original animation whose sounds can be copied: its group, its row, its files.</summary>
@@ -88,7 +83,6 @@ public sealed record SoundSource(string Group, int Row, string Bin, string Json,
 {
     /// <summary>The clip the game keeps the sounds under; null when there is no clip file.</summary>
     public string? Clip => Bin.Length == 0 ? null : Path.GetFileNameWithoutExtension(Bin);
-    public override string ToString() => Label;
 }
 
 /// <summary>The whole chain around the edited move: each wrestler's parts and how they play, the strip, the joins.</summary>

@@ -96,7 +96,7 @@ public partial class MainViewModel : ObservableObject
             Wrestlers.Reload(null);
             Wrestlers.LoadFactsAsync();
         }
-        if (value == 2)
+        if (value == LinkedPage || value == SettingsPage)
         {
             LoadAttireListAsync();
         }
