@@ -194,6 +194,7 @@ public static class StandInGame
                 "V102" => Clip(sk, 30, Still(30, With(ArmsDown, (1, 1.57, 0, 0)), 1.5).Item2),
                 "K401" => Clip(sk, 30, Still(30, With(ArmsDown, (1, 1.2, 0, 0), (25, -1.5, 0, 0), (35, -1.5, 0, 0)), 5).Item2),
                 "K301" => Clip(sk, 30, Still(30, With(ArmsDown, (25, -1.5, 0, 0), (35, -1.5, 0, 0)), 2.5).Item2),
+                "D201" or "D202" => Clip(sk, 30, Still(30, Guard).Item2),   // the front lock-up: where a front grapple starts
                 _ when i <= 10 => Clip(sk, 60, [P(0, With(Guard, (3, 0.05 * (i % 5), 0, 0))), P(30, With(Guard, (3, 0.05 * (i % 5) + 0.08, 0, 0)), HipsHeight - 0.3), P(60, With(Guard, (3, 0.05 * (i % 5), 0, 0)))]),
                 _ => Clip(sk, 30, Still(30, ArmsDown).Item2),
             });

@@ -120,6 +120,101 @@ public class MediaTests
     });
 
     [Fact]
+    public void The_menu_screens_are_drawn_to_png_with_the_games_pictures_and_words() => Ui(() =>
+    {
+        var main = Window(out var root);
+        var folder = Path.Combine(root, "screens");
+        Assert.Equal(0, MenuScreenTest.Run(folder, []));
+        Assert.All(MenuLayout.Places.Select(p => p.Screen).Distinct(), view => Assert.True(File.Exists(Path.Combine(folder, view + ".png")), view));
+
+        // The main menu: the backdrop's picture out of chunk 300, BATTLE in the game's letters and its highlight.
+        var drawn = MenuScreenDraw.Draw(new MenuGamePictures(main.Link!.OpenGame()), "main-menu", null, false, false)!;
+        Assert.Equal(unchecked((int)0xFF101848), drawn.Pixels[5 * drawn.W + 100]);
+        Assert.Contains(Inside(drawn, "main-menu.battle"), p => p == unchecked((int)0xFFFFCC00));
+    });
+
+    [Fact]
+    public void The_theme_page_draws_a_tile_for_every_screen_the_game_lays_out() => Ui(async () =>
+    {
+        var main = Window(out _);
+        main.OpenMenuTheme(MenuThemeLibrary.Create(main.Home, "TILES"));
+        var theme = main.MenuTheme!;
+        for (var i = 0; i < 800 && !theme.Drawings.IsDone; i++) await Task.Delay(25);
+        var drawable = theme.Groups.SelectMany(g => g.Tiles).Where(t => MenuScreenDraw.Has(MenuThemeDrawings.TileView(t.Screen.Key))).ToList();
+        Assert.All(drawable, t => Assert.NotNull(t.Picture));
+        Assert.All(MenuCatalogue.Groups, group => Assert.Contains(drawable, t => t.Screen.Group == group));
+    });
+
+    [Fact]
+    public void A_pictures_drawn_whole_from_its_halves_is_saved_as_png() => Ui(async () =>
+    {
+        var main = Window(out var root);
+        main.OpenMenuTheme(MenuThemeLibrary.Create(main.Home, "PNG"));
+        main.MenuTheme!.OpenScreen(MenuCatalogue.Screen("select")!);
+        var page = main.MenuTheme.ScreenPage!;
+        page.PickRow(page.ThisOnly.First(r => r.Name == "FIGHTER FRAME"));
+        var path = Path.Combine(root, "frame.png");
+        await page.SaveGamePictureAsync(path);
+        using var saved = SKBitmap.Decode(path);
+        Assert.Equal((128, 64), (saved.Width, saved.Height));
+    });
+
+    [Fact]
+    public void A_looks_words_colours_and_fit_are_drawn_in_their_places() => Ui(() =>
+    {
+        var main = Window(out _);
+        var pictures = new MenuGamePictures(main.Link!.OpenGame());
+        var look = new MenuLook { Highlight = (0, 255, 0) };
+        look.Words["main-menu.story"] = new MenuWordsChange("A LONGER STORY", Normal: (255, 0, 0));
+        var drawn = MenuScreenDraw.Draw(pictures, "main-menu", look, false, false)!;
+        Assert.Contains(Inside(drawn, "main-menu.battle"), p => p == unchecked((int)0xFF00FF00));
+        Assert.Contains(Inside(drawn, "main-menu.story"), p => p == unchecked((int)0xFFFF0000));
+        var story = drawn.Boxes.Single(b => b.Place.Piece == "main-menu.story");
+        Assert.True(story.X1 - story.X0 > 200, "the box is the longer words'");
+
+        // A 2:1 picture in the logo's 256 × 120: fitted, the backdrop shows at its sides; stretched, it covers them.
+        int Edge(string fit)
+        {
+            var blue = new MenuLook();
+            blue.Pictures["title.logo"] = new MenuChange([unchecked((int)0xFF0000FF), unchecked((int)0xFF0000FF)], 2, 1, 200, 100, fit, false, false);
+            var title = MenuScreenDraw.Draw(pictures, "title", blue, false, false)!;
+            return title.Pixels[180 * title.W + 194];
+        }
+        Assert.NotEqual(unchecked((int)0xFF0000FF), Edge("fit"));
+        Assert.Equal(unchecked((int)0xFF0000FF), Edge("stretch"));
+    });
+
+    [Fact]
+    public void A_gallery_shows_the_games_thumbnails_and_a_landscape_photo_turned_back() => Ui(async () =>
+    {
+        var main = Window(out _);
+        main.OpenMenuTheme(MenuThemeLibrary.Create(main.Home, "PHOTOS"));
+        main.MenuTheme!.OpenScreen(MenuCatalogue.Screen("galleries")!);
+        var page = main.MenuTheme.GalleriesPage!;
+        for (var i = 0; i < 400 && page.Slots.Any(s => s.Picture == null); i++) await Task.Delay(25);
+        Assert.All(page.Slots, s => Assert.NotNull(s.Picture));
+        var upright = (await main.MenuGalleryPhotoAsync($"{MenuGalleries.Toc(0, 0)}"))!.Value;
+        var across = (await main.MenuGalleryPhotoAsync($"{MenuGalleries.Toc(0, 1)}:turned"))!.Value;
+        Assert.True(upright.h > upright.w && across.w > across.h);
+    });
+
+    [Fact]
+    public void A_theme_made_with_a_wide_backdrop_passes_the_menus_self_test() => Ui(() =>
+    {
+        var main = Window(out var root);
+        var item = MenuThemeLibrary.Create(main.Home, "WIDE");
+        main.OpenMenuTheme(item);
+        main.MenuTheme!.OpenScreen(MenuCatalogue.Screen("backdrop")!);
+        var page = main.MenuTheme.ScreenPage!;
+        page.PickRow(page.ThisOnly.First(r => r.Pieces.Any(p => p.Name == "backdrop.background")));
+        page.AskReplaceCommand.Execute(null);
+        page.ChooseFile(Png(root));
+        page.UseThisCommand.Execute(null);
+        page.SaveCommand.Execute(null);
+        Assert.Equal(0, MenuThemeTest.Run(item.Folder));
+    });
+
+    [Fact]
     public void Typed_words_are_one_undo_step_and_a_font_is_picked_for_the_theme() => Ui(() =>
     {
         var main = Window(out _);
@@ -239,4 +334,13 @@ public class MediaTests
         Assert.NotNull(VideoThemeLibrary.CheckName(home, "One"));
         Assert.Null(MusicThemeLibrary.CheckName(home, "ONE"));
     });
+
+    /// <summary>The pixels of a drawn place's box.</summary>
+    private static IEnumerable<int> Inside(MenuDrawn drawn, string piece)
+    {
+        var box = drawn.Boxes.First(b => b.Place.Piece == piece);
+        for (var y = (int)box.Y0; y < (int)box.Y1; y++)
+            for (var x = (int)box.X0; x < (int)box.X1; x++)
+                yield return drawn.Pixels[y * drawn.W + x];
+    }
 }

@@ -130,7 +130,7 @@ public static partial class EditTest
             var pick = ending.Items.First(i => i.IsItem);
             ending.Selected = pick;
             Expect(Ints(role)["ending"]?.ToString() == pick.Value, $"the ending picked by its words: {pick.Value} (picture: {(pick.HasPose ? "yes" : "no")})");
-            Expect(ending.Items.Any(i => i.Text == "standing, turned"), "\"standing, turned\" is said as what it is");
+            Expect(ending.Items.Any(i => i.Value == "standing, turned" && i.Text.Contains("stands up turning", StringComparison.Ordinal)), "\"standing, turned\" is said as what it is");
         }
         ed.SeekFrame(20);
         var windowCount = (Ints(role)["windows"] as JsonArray)?.Count ?? 0;
@@ -165,7 +165,7 @@ public static partial class EditTest
         Expect(added.Slots.Count == 2 && added.Slots[0].Selected?.Value == 16417 && added.Slots[1].Selected?.Value == 0L,
             $"another sound brings its own named values ({added.Slots.Count}: {string.Join(" / ", added.Slots.Select(s => s.Label))})");
         added.Sound = "Stomp";
-        Expect(added.Slots.Count == 0 && (Ints(role)["sounds"] as JsonArray)!.OfType<JsonObject>().Any(o => o.ContainsKey("unk16") || o.ContainsKey("unk1")),
+        Expect(added.Slots.Count == 0 && (Ints(role)["sounds"] as JsonArray)!.OfType<JsonObject>().Any(o => o["frame"]?.ToString() == "10" && o["sound"]?.ToString() == "Stomp" && !o.ContainsKey("value") && !o.ContainsKey("values")),
             "a sound that takes no value writes none");
         added.Sound = "Controller vibration";
         added.Slots[0].Selected = added.Slots[0].Choices.First(c => c.Value > 1);
@@ -413,6 +413,7 @@ public static partial class EditTest
             var swung = PoseNow(0);
             var swungTurn = swung.Point(20) - swung.Point(19);
             Expect((swung.Point(19) - ringed.Point(19) - new Vec3d(0, 1, 0)).Length < .01 && (swungTurn - handTurn).Length < .01, $"the right arm moved by its hand: the hand kept its turn ({(swungTurn - handTurn).Length:0.0000} off)");
+            ed.FeetStayPut = true;
             ed.PoseForTest(1, new Vec3d(0, -1.5, 0), 0, PoseHandle.Lift);  // the hips lowered by their handle
             var lowered = PoseNow(0);
             Expect(Math.Abs(lowered.Point(1).Y - swung.Point(1).Y + 1.5) < .01 && FeetApart(lowered, swung) < .01, $"the hips lowered 1.5 by their handle ({lowered.Point(1).Y - swung.Point(1).Y:0.000}), the feet kept ({FeetApart(lowered, swung):0.0000} off)");
@@ -463,6 +464,7 @@ public static partial class EditTest
             // ghost poses, then a ready-made pose put in, mirrored, undone, and my own saved pose.
             Console.WriteLine("posing, part 3:");
             ed.RoleIndex = 0;
+            ed.ShowGhostPoses = true;
             ed.SeekFrame(t);
             var keysNow = Clip.Read(ed.Doc.Parts[0].Roles[0].Bin, ed.Skeleton).KeyFrames();
             var (ghostBefore, ghostAfter) = ed.GhostKeys();
@@ -608,7 +610,7 @@ public static partial class EditTest
                 "saved and read again: the snapped frame, and the tool's notes (first locked, last matching) in animation.json");
         }
         // A standing strike made from the game: nothing locked, and "Put the original start" is its stance.
-        var strikeType = catalog.Types.Where(p => p.Value == "strike").Select(p => p.Key).Order().First();
+        var strikeType = catalog.Types.Where(p => p.Value == "standing strike").Select(p => p.Key).Order().First();
         var strike = WorkLibrary.CreateFromGame(home, game, catalog, moveNames, strikeType, WorkLibrary.FreeName(home, "FRAME RULES STRIKE"));
         var opening = vm.OpenEditorAsync(strike);
         while (!opening.IsCompleted) { Dispatcher.UIThread.RunJobs(); System.Threading.Thread.Sleep(10); }

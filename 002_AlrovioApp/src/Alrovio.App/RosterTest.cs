@@ -59,7 +59,7 @@ internal static class RosterTest
 
         // Making one: named after the profile, with one attire.
         RosterWrestler w = RosterLibrary.Create(home, profiles[0], "self-test");
-        Check(w.GameName == profiles[0].Name && w.Name.StartsWith(profiles[0].Name) && w.Attires.Count == 1,
+        Check(w.GameName == profiles[0].GameName && w.Name.StartsWith(profiles[0].Name) && w.Attires.Count == 1,
             $"made {w.Name} (in the game {w.GameName}) with one attire");
 
         var parts = w.Attires.ToList();

@@ -96,7 +96,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
         _pending = null;
         OnPropertyChanged(nameof(HasPendingShot));
         _pickedCamera = CameraFrame;
-        Change(() => ChangeKeyHere(k => new PathKey(k.Frame, _viewEye, _viewTarget, 0, 50)));
+        Change(() => ChangeKeyHere(k => new PathKey(k.Frame, _viewEye, _viewTarget, 0, 40)));
         _main.Message = $"The camera key at frame {CameraFrame} now looks from here.";
     }
 

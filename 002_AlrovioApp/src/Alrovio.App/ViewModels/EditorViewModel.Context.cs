@@ -138,6 +138,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
             foreach (var c in list) CompareMoves.Add(c);
             CompareNote = list.Count == 0 ? $"The game has no {Kind} to compare with." : "";
             CompareMove ??= CompareMoves.FirstOrDefault()!;
+            if (_compareLoad is { } load) await load;
         }
         catch (Exception e)
         {

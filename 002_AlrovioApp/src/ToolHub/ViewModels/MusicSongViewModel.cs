@@ -94,6 +94,8 @@ public partial class MusicSongViewModel : ObservableObject
 	async System.Threading.Tasks.Task LoadAsync()
 	{
 		var file = Item.File;
+		// Without the game's FFmpeg nothing can be decoded: no waveform then.
+		if (!VideoFfmpeg.Ready(_main.Link)) return;
 		var pcm = await System.Threading.Tasks.Task.Run(() => MusicPcm.Load(file));
 		if (pcm == null) return;
 		var wasEnding = LoopTo >= Total - 0.0005;
