@@ -56,7 +56,7 @@ static class Body
         for (int i = 0; i < Count; i++)
         {
             int o = 4 + 32 * i;
-            Put(template, o, i == 0 ? 0 : i == 1 ? 3 : 1);
+            Put(template, o, i is 0 or 2 ? 0 : i == 1 ? 3 : 1);                   // the root and the pelvis hold still
             PutF(template, o + 16, 1);                                  // quaternion xyzw: no turn
             PutF(template, o + 20, Bones[i].X); PutF(template, o + 24, Bones[i].Y); PutF(template, o + 28, Bones[i].Z);
         }

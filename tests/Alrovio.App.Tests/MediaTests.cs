@@ -127,8 +127,12 @@ public class MediaTests
         Assert.Equal(0, MenuScreenTest.Run(folder, []));
         Assert.All(MenuLayout.Places.Select(p => p.Screen).Distinct(), view => Assert.True(File.Exists(Path.Combine(folder, view + ".png")), view));
 
-        // The main menu: the backdrop's picture out of chunk 300, BATTLE in the game's letters and its highlight.
-        var drawn = MenuScreenDraw.Draw(new MenuGamePictures(main.Link!.OpenGame()), "main-menu", null, false, false)!;
+        // Every picture the layout places is in the game where its TEX0 says; the main menu: the backdrop out of
+        // chunk 300, BATTLE in the game's letters and its highlight.
+        var pictures = new MenuGamePictures(main.Link!.OpenGame());
+        Assert.All(MenuLayout.Places.Where(p => !p.IsWord && p.Photo is null),
+            p => Assert.Contains(pictures.Picture(MenuCatalogue.Piece(p.Piece)!, p.Tex0)!.Value.pixels, px => px != 0));
+        var drawn = MenuScreenDraw.Draw(pictures, "main-menu", null, false, false)!;
         Assert.Equal(unchecked((int)0xFF101848), drawn.Pixels[5 * drawn.W + 100]);
         Assert.Contains(Inside(drawn, "main-menu.battle"), p => p == unchecked((int)0xFFFFCC00));
     });

@@ -464,7 +464,6 @@ public static partial class EditTest
             // ghost poses, then a ready-made pose put in, mirrored, undone, and my own saved pose.
             Console.WriteLine("posing, part 3:");
             ed.RoleIndex = 0;
-            ed.ShowGhostPoses = true;
             ed.SeekFrame(t);
             var keysNow = Clip.Read(ed.Doc.Parts[0].Roles[0].Bin, ed.Skeleton).KeyFrames();
             var (ghostBefore, ghostAfter) = ed.GhostKeys();
@@ -513,7 +512,7 @@ public static partial class EditTest
                     var mySaved = saved.LastOrDefault();
                     var keysThere = PoseKeys.Take(Clip.Read(ed.Doc.Parts[0].Roles[0].Bin, ed.Skeleton), ed.Skeleton, away);
                     Expect(saved.Count == savedBefore + 1 && mySaved is not null
-                        && mySaved.Pose.Rotations.SequenceEqual(keysThere.Rotations)
+                        && mySaved.Pose.Rotations.SequenceEqual(keysThere.Rotations.Select(k => k is { } x ? x with { Frame = 0 } : k))
                         && ed.ReadyPoseGroups.First(g => g.Title == MoveLabels.SavedPoses).Tiles.Count == saved.Count,
                         $"\"Save this pose\": \"{mySaved?.Name}\" in the tool's folder, read again the same numbers ({saved.Count} saved)");
                     if (mySaved is not null)

@@ -1,8 +1,8 @@
 namespace Alrovio.App.Services;
 
 /// <summary>
-/// Draws a menu screen's view the way the game lays it out (<see cref="MenuLayout"/>), with the game's pictures or a
-/// theme's in their places; a view with no places isn't drawn. Also the small picture sums the pages share.
+/// Draws a menu screen's view the way the game lays it out (<see cref="MenuLayout"/>), with the game's pictures and
+/// words or a theme's in their places; a view with no places isn't drawn. Also the small picture sums the pages share.
 /// </summary>
 public static class MenuScreenDraw
 {

@@ -244,6 +244,7 @@ public partial class ProjectsViewModel : ObservableObject
         NewProjectOpen = false;
         _picked = "";
         await ReloadAsync(name);
+        _main.RefreshProjects();
     }
 
     public async Task ReloadAsync(string? open = null)

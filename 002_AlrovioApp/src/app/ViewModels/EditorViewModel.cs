@@ -423,7 +423,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
     private string? _deleteToText = "";
 
     [ObservableProperty]
-    private bool _framesBoth;
+    private bool _framesBoth = true;
     [ObservableProperty]
     private string? _framesHeader;
     [ObservableProperty]
@@ -466,7 +466,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
     [ObservableProperty]
     private string? _pushNote = "";
     [ObservableProperty]
-    private bool _showGhostPoses;
+    private bool _showGhostPoses = true;
     [ObservableProperty]
     private IReadOnlyList<DrawnWrestler>? _poseGhosts;
     private const string GhostBefore = "#ff8ad0";
