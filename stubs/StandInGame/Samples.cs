@@ -74,7 +74,7 @@ static class Samples
     }
 
     /// <summary>A DJARENA1 model: the venue at 0x0C, the scene's offset and size at 0x10, the textures' at 0x18 (no crowd).</summary>
-    static byte[] Arena(int venue, (byte[] Scene, byte[] Textures) parts)
+    internal static byte[] Arena(int venue, (byte[] Scene, byte[] Textures) parts)
     {
         var (scene, textures) = parts;
         int tex = 64 + (scene.Length + 15 & ~15);
@@ -87,7 +87,7 @@ static class Samples
     }
 
     /// <summary>A PNG: 8-bit RGB, one zlib stream, no filter.</summary>
-    static byte[] Png(int w, int h, Func<int, int, int> rgb)
+    internal static byte[] Png(int w, int h, Func<int, int, int> rgb)
     {
         var raw = new byte[h * (1 + 3 * w)];
         for (int y = 0; y < h; y++)

@@ -1,8 +1,10 @@
 // The stand-in game: writes a stand-in recomp folder. The game itself (the recompiled disc's files) can't be had, so
 // this writes small files in its place: files/game/SLUS_206.39 (zeros and the tables Core reads), DATA/DATA.BIN
 // (chunks by the executable's chunk table), DATA/BANK.PAK (the move bank, roster and select screen in the project's
-// own layout, Game.StandIn; not the disc's), AUDIO/, and files/projects, files/mods, files/settings.toml; beside
-// files/, samples/ (Samples: stand-ins for files a user brings to the self-tests).
+// own layout, Game.StandIn; not the disc's), AUDIO/, standard/ (Standard: what the recomp adds), and files/projects,
+// files/mods, files/settings.toml, the game program (stubs/game-exe/ps2EntryRunner as
+// files/PS2Recomp/out/fast/ps2xRuntime/ps2EntryRunner.exe, which the tool's Test in game starts); beside files/,
+// samples/ (Samples: stand-ins for files a user brings to the self-tests).
 using Alrovio.Core.MoveFormat;
 using Alrovio.Core.Pose;
 using Alrovio.Core.Wrestlers;
@@ -57,6 +59,11 @@ public static class StandInGame
         string settings = Path.Combine(files, "settings.toml");
         if (!File.Exists(settings))
             File.WriteAllText(settings, "# The stand-in game's settings (the tool and the launcher edit this file).\n\n[graphics]\nrenderer = \"gpu\"\n\n[play]\nproject = \"\"\n");
+        // The game program as the recomp's build leaves it, under the name the tool starts for Test in game.
+        string runner = Path.Combine(files, "PS2Recomp", "out", "fast", "ps2xRuntime", "ps2EntryRunner.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(runner)!);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "ps2EntryRunner"), runner, true);
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(runner, (UnixFileMode)0b111_101_101);
 
         var elf = new byte[ElfSize];
         byte[] wrs = Model();
@@ -98,6 +105,7 @@ public static class StandInGame
         File.WriteAllBytes(Path.Combine(data, Game.StandIn.File), Bank(skeleton));
         Sounds.Write(Path.Combine(game, "AUDIO"));
         Samples.Write(Path.Combine(folder, "samples"), wrs, v => (Venues.Scene(v), Venues.Textures(v)));
+        Standard.Write(game, wrs, v => (Venues.Scene(v), Venues.Textures(v)));
         return game;
     }
 

@@ -42,6 +42,7 @@ public static class VideoThemeTest
         var main = new MainViewModel(ToolHome.Find());
         var recomp = main.Link;
         if (recomp == null) { Console.WriteLine("FAIL  not linked to the recomp"); return 1; }
+        if (!VideoFfmpeg.Ready(recomp)) { Console.WriteLine("FFmpeg: " + VideoFfmpeg.Problem); return 1; }
 
         // A test writes to nothing real: a release build runs only with a scratch tool home.
         var home = main.Home;

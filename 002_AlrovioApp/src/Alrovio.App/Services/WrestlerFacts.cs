@@ -64,16 +64,23 @@ public sealed class WrestlerFacts
                     voices[p.Name] = (v.Row, sounds.Line(v.Row, true), sounds.Line(v.Row, false), v.GruntSet, v.Male,
                         Math.Clamp(sounds.SpecialOf(p.Number), 0, 6), v.VoiceType);
                 }
+                foreach (var s in StandardWrestlers.All())
+                    if (StandardWrestlers.VoiceOf(sounds, s.Number) is { } v)
+                        voices[s.Name] = (v.Row, StandardWrestlers.LineFile(s, true), StandardWrestlers.LineFile(s, false), v.GruntSet, v.Male,
+                            Math.Max(0, Array.IndexOf(WrestlerFile.SpecialSounds, v.SpecialBank)), v.VoiceType);
             }
             catch (Exception e) when (e is FormatError or IOException or ArgumentException or IndexOutOfRangeException)
             { /* A game without its sound: no voices to offer. */ }
 
+            // The recomp's own wrestlers count among the game's, under their own numbers (StandardWrestlers).
+            var wrestlers = places.Select(p => new Wrestler(p.Name, p.Full, p.Number, p.Attires)).ToList();
+            places.AddRange(StandardWrestlers.All().Select(s => (s.Name, s.Full, s.Number, 1)));
             var first = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             foreach (var p in places) { first.TryAdd(p.Name, p.Number); first.TryAdd(p.Full, p.Number); }
             return new WrestlerFacts
             {
                 Game = game,
-                Wrestlers = places.Select(p => new Wrestler(p.Name, p.Full, p.Number, p.Attires)).ToList(),
+                Wrestlers = wrestlers,
                 Places = [.. places],
                 Names = places.SelectMany(p => new[] { p.Name, p.Full }).Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
                 ShortNames = places.Select(p => p.Name).ToList(),

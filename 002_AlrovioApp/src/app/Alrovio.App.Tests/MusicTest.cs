@@ -39,6 +39,7 @@ public static class MusicTest
         var main = new MainViewModel(ToolHome.Find());
         var link = main.Link;
         if (link == null) { Console.WriteLine("FAIL  not linked to the recomp"); return 1; }
+        if (!VideoFfmpeg.Ready(link)) { Console.WriteLine("FFmpeg: " + VideoFfmpeg.Problem); return 1; }
         var home = main.Home;
 
         // A project of ours to put the theme's files into.

@@ -366,6 +366,8 @@ public partial class MainViewModel : ObservableObject
                     ProjectNames.Add(name);
                 }
             }
+            // The picker is told again: a project picked before the list had it (just made, renamed) shows now.
+            Project = null;
             Project = names.FirstOrDefault(n => n.Equals(keep, StringComparison.OrdinalIgnoreCase)) ?? names.FirstOrDefault();
         }
         finally
