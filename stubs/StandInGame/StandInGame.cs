@@ -19,7 +19,7 @@ public static class StandInGame
     /// <summary>Roster records: full name, attire number, stance style, speech row.</summary>
     static readonly (string Name, int Attire, int Stance, int Voice)[] Roster =
     [
-        ("BRIGGS", 1, 0, 0), ("PROOF", 1, 1, 1), ("SPIDER", 1, 2, 2), ("TANK", 1, 3, 3), ("TANK", 2, 3, 3),
+        ("BRIGGS", 1, 0, 0), ("BRIGGS", 2, 0, 0), ("BRIGGS", 3, 0, 0), ("PROOF", 1, 1, 1), ("SPIDER", 1, 2, 2), ("TANK", 1, 3, 3), ("TANK", 2, 3, 3),
         ("REDMAN", 1, 4, 4), ("CAPONE", 1, 5, 5), ("GHOSTFACE KILLAH", 1, 6, 6), ("METHOD MAN", 1, 7, 7), ("DMX", 1, 8, 8),
     ];
 
@@ -210,10 +210,17 @@ public static class StandInGame
         var sharedPlays = SharedNames.Select((_, i) => Play(loop: i <= 10)).ToList();
         var sharedMoves = Enumerable.Range(0, 132).Select(_ => { var r = new int[Game.StandIn.MoveFields]; r[0] = 40; return r; }).ToList();
 
-        // The roster: every record plays the same moves; its fight record through FightRecord.
+        // The roster: every record plays the same moves, bar a grapple slot of CAPONE's and GHOSTFACE KILLAH's own (11, 10);
+        // its fight record through FightRecord.
         var roster = new List<byte>();
         var moveset = Enumerable.Repeat(0xFFFF, Game.StandIn.MovesetSlots).ToArray();
         foreach (var m in moves.Where(m => m.Slot >= 0)) moveset[m.Slot] = m.Record;
+        int[] Moveset(int r)
+        {
+            var own = (int[])moveset.Clone();
+            if (Roster[r].Name is "CAPONE" or "GHOSTFACE KILLAH") own[Roster[r].Name == "CAPONE" ? 11 : 10] = 148;
+            return own;
+        }
         for (int r = 0; r < Roster.Length; r++)
         {
             var row = new byte[Game.StandIn.RosterSize];
@@ -241,7 +248,7 @@ public static class StandInGame
         entries[Game.StandIn.MoveNames] = Strings(names);
         entries[Game.StandIn.Moves] = Rows(rows);
         entries[Game.StandIn.SharedMoves] = Rows(sharedMoves);
-        entries[Game.StandIn.Movesets] = [.. Int(Roster.Length), .. Enumerable.Repeat(moveset, Roster.Length).SelectMany(s => s.SelectMany(e => BitConverter.GetBytes((ushort)e)))];
+        entries[Game.StandIn.Movesets] = [.. Int(Roster.Length), .. Enumerable.Range(0, Roster.Length).SelectMany(r => Moveset(r).SelectMany(e => BitConverter.GetBytes((ushort)e)))];
         entries[Game.StandIn.Plays] = Rows(plays);
         entries[Game.StandIn.SharedPlays] = Rows(sharedPlays);
         entries[Game.StandIn.ClipNames] = Strings(clipNames);

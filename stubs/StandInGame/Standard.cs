@@ -1,7 +1,7 @@
 // The stand-in for what the recomp adds to the game of its own (files/game/standard/, which the tool lists as "the
 // recomp's own"): mod.json naming two wrestlers, S-WORD and DABO (profile, moveset, model, render, icon, logo and two
 // voice lines each), and their 18 moves (each a stand-in game move exported and renamed); the arena THE FACE CLUB SIX
-// SIDES (a six-sided ring on THE FACE CLUB); the two songs' song.json (no music: menu.mus is the recomp's FFmpeg job).
+// SIDES (a six-sided ring on THE FACE CLUB). No music (standard/music): the recomp's songs are heard through FFmpeg.
 // The names past those the self-tests use are the stand-in's own.
 using System.Text;
 using System.Text.Json.Nodes;
@@ -12,13 +12,14 @@ namespace Alrovio.StandIn;
 
 static class Standard
 {
-    /// <summary>Each wrestler's moves: the name, the stand-in move it is made from, and its slot (-1: in no slot).</summary>
-    static readonly (string Wrestler, string Full, string Height, string Grunts, string Special, double Win, (string Name, int From, int Slot)[] Moves)[] Wrestlers =
+    /// <summary>Each wrestler: names, voice, the slot his moveset shares with one game wrestler only (GHOSTFACE KILLAH's,
+    /// CAPONE's), and his moves: the name, the stand-in move it is made from, and its slot.</summary>
+    static readonly (string Wrestler, string Full, string Height, string Grunts, string Special, double Win, int Own, (string Name, int From, int Slot)[] Moves)[] Wrestlers =
     [
-        ("S-WORD", "S-WORD", "5'8\"", "Asian Male", "SPECIAL1", 2.0,
+        ("S-WORD", "S-WORD", "5'8\"", "Asian Male", "SPECIAL1", 2.0, 10,
             [("S-WORD INTRO", 5, 84), ("S-WORD ENTRANCE", 5, 85), ("S-WORD TAUNT", 4, 86), ("S-WORD VICTORY", 6, 95), ("S-WORD CELEBRATION", 6, 96),
              ("DEVIL MAY KRY", 0, 47), ("SWORD SWING", 2, 50), ("S-WORD DIVE", 3, 73), ("KROSS' OVA ZAN", 148, 17)]),
-        ("DABO", "DABO", "6'1\"", "Black Male", "SPECIAL2", 3.07,
+        ("DABO", "DABO", "6'1\"", "Black Male", "SPECIAL2", 3.07, 11,
             [("DABO INTRO", 5, 84), ("DABO ENTRANCE", 5, 85), ("DABO TAUNT", 4, 86), ("DABO VICTORY", 6, 95), ("DABO CELEBRATION", 6, 96),
              ("DABO JAB", 0, 47), ("BIG HOMER", 2, 50), ("DABO DIVE", 3, 73), ("BIG BANG", 148, 21)]),
     ];
@@ -34,7 +35,8 @@ static class Standard
         foreach (var w in Wrestlers)
         {
             string dir = Path.Combine(root, "wrestlers", w.Wrestler);
-            var moveset = new JsonObject { ["0"] = $"game move 0 {game.MoveNames[0].Trim()}", ["9"] = $"game move 148 {game.MoveNames[148].Trim()}" };
+            string grapple = $"game move 148 {game.MoveNames[148].Trim()}";
+            var moveset = new JsonObject { ["0"] = $"game move 0 {game.MoveNames[0].Trim()}", ["9"] = grapple, [w.Own.ToString()] = grapple };
             foreach (var (name, from, slot) in w.Moves)
             {
                 string folder = Path.Combine(root, "moves", name);
@@ -42,6 +44,7 @@ static class Standard
                 var move = JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "move.json")))!.AsObject();
                 move["name"] = name;
                 if (name == "BIG BANG") move["type"] = "Blazin' from behind";
+                if (name == "DEVIL MAY KRY") ThirdHit(folder, move);
                 File.WriteAllText(Path.Combine(folder, "move.json"), move.ToJsonString(new() { WriteIndented = true }) + "\n");
                 moves.Add("moves/" + name);
                 if (slot >= 0) moveset[slot.ToString()] = name;
@@ -78,10 +81,16 @@ static class Standard
         Put(Path.Combine(arena, "model.arena"), Samples.Arena(7, venue(7)));
         Put(Path.Combine(arena, "textures", "@0000.png"), Samples.Png(8, 8, (x, y) => (x + y) % 2 == 0 ? 0x8B0000 : 0x450000));
         Put(Path.Combine(arena, "arena.json"), Encoding.UTF8.GetBytes("{\n  \"format\": 1,\n  \"name\": \"THE FACE CLUB SIX SIDES\",\n  \"ring\": { \"sides\": 6 }\n}\n"));
+    }
 
-        foreach (var (key, song, artist) in new[] { ("its-my-turn-fight", "It's My Turn (Fight)", "DABO"), ("kross-ova-zan", "Kross Ova (ZAN)", "S-WORD") })
-            Put(Path.Combine(root, "music", key, "song.json"), Encoding.UTF8.GetBytes(
-                $"{{\n  \"key\": \"{key}\",\n  \"song\": \"{song}\",\n  \"artist\": \"{artist}\"\n}}\n"));
+    /// <summary>A string of three hits: the next hit's folder again inside itself, the next hit's next.</summary>
+    static void ThirdHit(string folder, JsonObject move)
+    {
+        string next = Path.Combine(folder, move["next hit"]!.ToString());
+        foreach (var file in Directory.GetFiles(next)) Put(Path.Combine(next, "Next hit", Path.GetFileName(file)), File.ReadAllBytes(file));
+        var second = JsonNode.Parse(File.ReadAllText(Path.Combine(next, "move.json")))!.AsObject();
+        second["next hit"] = "Next hit";
+        File.WriteAllText(Path.Combine(next, "move.json"), second.ToJsonString(new() { WriteIndented = true }) + "\n");
     }
 
     /// <summary>A mono 16-bit 22050 Hz WAV of a falling tone, the given seconds long.</summary>

@@ -11,6 +11,10 @@ public class ProjectsTests
 {
     private static readonly object Making = new();
 
+    /// <summary>The UI thread the view models live on, as in the window (a project's stage pictures come back to it).</summary>
+    private static void Ui(Func<Task> body) =>
+        Headless.Session.Dispatch(async () => { await body(); return true; }, CancellationToken.None).GetAwaiter().GetResult();
+
     /// <summary>The window's view models over a fresh stand-in recomp and a scratch tool home.</summary>
     private static MainViewModel Window(out string root)
     {
@@ -47,7 +51,7 @@ public class ProjectsTests
     }
 
     [Fact]
-    public async Task A_project_is_made_copied_renamed_and_deleted()
+    public void A_project_is_made_copied_renamed_and_deleted() => Ui(async () =>
     {
         var main = Window(out _);
         var vm = await NewProject(main, "ONE");
@@ -71,24 +75,24 @@ public class ProjectsTests
         Assert.Null(ProjectSaver.Find(main.Link!, "TWO"));
         Assert.True(vm.IsListShown);
         Assert.Contains(vm.Projects, p => p.Name == "ONE");
-    }
+    });
 
     [Theory]
     [InlineData("")]
     [InlineData("original")]
     [InlineData("ONE")]
     [InlineData("a/b")]
-    public async Task A_project_name_that_cant_be_a_folder_or_is_taken_is_refused(string name)
+    public void A_project_name_that_cant_be_a_folder_or_is_taken_is_refused(string name) => Ui(async () =>
     {
         var main = Window(out _);
         var vm = await NewProject(main, "ONE");
         await NewProject(main, name);
         Assert.True(vm.NewProjectOpen);
         Assert.NotEqual("", vm.NewProjectError);
-    }
+    });
 
     [Fact]
-    public async Task A_mod_zip_goes_into_a_new_slot_and_comes_out_again()
+    public void A_mod_zip_goes_into_a_new_slot_and_comes_out_again() => Ui(async () =>
     {
         var main = Window(out var root);
         var vm = await NewProject(main, "ONE");
@@ -107,10 +111,10 @@ public class ProjectsTests
         vm.ConfirmRemoveCommand.Execute(null);
         Assert.Empty(ProjectList.Read(project).NewSlots);
         Assert.DoesNotContain(ProjectSaver.Copies(project), c => c.Id == "test.zip-ronin");
-    }
+    });
 
     [Fact]
-    public async Task A_zip_that_is_no_mod_is_refused()
+    public void A_zip_that_is_no_mod_is_refused() => Ui(async () =>
     {
         var main = Window(out var root);
         var vm = await NewProject(main, "ONE");
@@ -120,10 +124,10 @@ public class ProjectsTests
         vm.OpenInstall(bad);
         Assert.True(vm.NotAModOpen);
         Assert.False(vm.InstallOpen);
-    }
+    });
 
     [Fact]
-    public async Task An_arena_exported_as_a_mod_zip_is_imported_back_beside_or_over_itself()
+    public void An_arena_exported_as_a_mod_zip_is_imported_back_beside_or_over_itself() => Ui(async () =>
     {
         var main = Window(out var root);
         var arena = ArenaLibrary.CreateOnGame(main.Home, 0, "HOME RING");
@@ -143,5 +147,5 @@ public class ProjectsTests
         main.Share.OpenImport(zip);
         main.Share.ImportNow(true);
         Assert.Single(DownloadLibrary.List(main.Home), m => m.Id == first.Id);
-    }
+    });
 }

@@ -200,7 +200,7 @@ static class Program
                 .WithInterFont()
                 .SetupWithoutStarting();
             // Its steps wait on the page's tasks on this thread: their continuations go to the thread pool.
-            SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+            SynchronizationContext.SetSynchronizationContext(new PoolContext());
             Environment.ExitCode = ProjectsTest.Run();
             return;
         }
@@ -599,6 +599,18 @@ static class Program
 
         Console.WriteLine($"wrote {outWav}: {all.Count / 2.0 / rate:0.0} s, Briggs's grunts {voice.GruntBank}, specials {voice.SpecialBank}, banks {string.Join(", ", banks.Select(b => b.Name))}");
         return 0;
+    }
+
+    /// <summary>The thread pool as a context that stays current in what it runs, so a continuation there can schedule
+    /// the next on it (TaskScheduler.FromCurrentSynchronizationContext).</summary>
+    sealed class PoolContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => ThreadPool.QueueUserWorkItem(_ =>
+        {
+            SetSynchronizationContext(this);
+            try { d(state); } finally { SetSynchronizationContext(null); }
+        });
+        public override SynchronizationContext CreateCopy() => this;
     }
 
     public static bool Silent(string[] args) =>

@@ -439,8 +439,8 @@ public partial class ProjectsViewModel : ObservableObject
                 {
                     Text = theme.name.ToUpperInvariant(),
                     Id = theme.id,
-                    IsHere = theme.id.Equals(now, StringComparison.OrdinalIgnoreCase),
-                    Right = theme.id.Equals(now, StringComparison.OrdinalIgnoreCase) ? "here now" : "",
+                    IsHere = string.Equals(theme.id, now, StringComparison.OrdinalIgnoreCase),
+                    Right = string.Equals(theme.id, now, StringComparison.OrdinalIgnoreCase) ? "here now" : "",
                     // The library's own entry, so choosing it installs that
                     // one and nothing else of the same name.
                     Library = theme.item,
