@@ -65,7 +65,7 @@ public class EditorTests
         await Create(page, "standing strike", "MY STRIKE");
         Assert.Equal(["MY GRAPPLE", "MY STRIKE"], page.Rows.Select(r => r.Name).Order());
         Assert.Equal("MY STRIKE", page.Selected!.Name);
-        Assert.StartsWith("From the recomp, based on", page.Selected.Item.Source);
+        Assert.StartsWith("From the recomp, based on", page.Rows.First(r => r.Name == "MY GRAPPLE").Item.Source);
 
         page.Search = "grap";
         Assert.Equal(["MY GRAPPLE"], page.Rows.Select(r => r.Name));
@@ -246,7 +246,7 @@ public class EditorTests
         var main = Window(out var root);
         var runner = Path.Combine(root, "recomp", "files", "PS2Recomp", "out", "fast", "ps2xRuntime", "ps2EntryRunner.exe");
         Directory.CreateDirectory(Path.GetDirectoryName(runner)!);
-        File.Copy(Path.Combine(Stubs(), "game-exe", "ps2EntryRunner"), runner);
+        File.Copy(Path.Combine(Stubs(), "game-exe", "ps2EntryRunner"), runner, true);
         File.SetUnixFileMode(runner, (UnixFileMode)0b111_101_101);
         Environment.SetEnvironmentVariable("STUB_GAME_SECONDS", "0");
         var ed = await Open(main, "front grapple");
