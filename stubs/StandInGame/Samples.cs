@@ -1,7 +1,8 @@
 // The stand-in game's sample inputs (samples/ beside files/): plain stand-ins for files a user brings to the tool's
 // self-tests, made from the stand-in game's own content. arena/defjam.arena with "defjam textures" (a DJARENA1 model,
 // as the Blender plugin exports one, of venue 10 with its lights), wrestler/briggs.wrs with "briggs textures" and
-// wrestler/render.png (a model and a render), and mods/ (the eight test mods --selftest-projectlist names).
+// wrestler/render.png (a model and a render), mods/ (the eight test mods --selftest-projectlist names), and
+// menu-theme/ (a menu theme's menus folder, for --selftest-menus).
 using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Text;
@@ -30,7 +31,9 @@ static class Samples
             for (int n = 1; n <= attires; n++)
             {
                 string at = Path.Combine(mods, mod, "wrestlers", name, "attires", n.ToString());
-                Put(Path.Combine(at, "wrestler.json"), Encoding.UTF8.GetBytes($"{{\n  \"format\": 1,\n  \"profile\": {{ \"name\": \"{name}\", \"full name\": \"{name}\" }}\n}}\n"));
+                // An attire after the first is named as its own (KATANA II), as the test mods' attires are.
+                string shown = n == 1 ? name : name + " " + new string('I', n);
+                Put(Path.Combine(at, "wrestler.json"), Encoding.UTF8.GetBytes($"{{\n  \"format\": 1,\n  \"profile\": {{ \"name\": \"{shown}\", \"full name\": \"{shown}\" }}\n}}\n"));
                 Put(Path.Combine(at, "model.wrs"), wrs);
                 Put(Path.Combine(at, "textures", "skin.png"), skin);
                 Put(Path.Combine(at, "render.png"), render);
@@ -61,10 +64,15 @@ static class Samples
         foreach (var (mod, id) in new[] { ("Song Theme", "song-theme"), ("Song Theme Two", "song-theme-two") })
         {
             Mod(mod, id, "Music", "\"music\": { \"format\": 1, \"list\": \"music/music.json\" }");
-            Put(Path.Combine(mods, mod, "music", "music.json"), Encoding.UTF8.GetBytes("{\n  \"format\": 1,\n  \"songs\": {},\n  \"3-on-1\": null,\n  \"song box\": true\n}\n"));
+            // Each replaces one song (Party Up) with a file of its own: an MP3 frame header, heard through FFmpeg only.
+            Put(Path.Combine(mods, mod, "music", "music.json"), Encoding.UTF8.GetBytes("{\n  \"format\": 1,\n  \"songs\": { \"party-up\": { \"file\": \"party-up.mp3\" } },\n  \"3-on-1\": null,\n  \"song box\": true\n}\n"));
+            Put(Path.Combine(mods, mod, "music", "party-up.mp3"), [0xff, 0xfb, 0x90, 0x00]);
         }
         Mod("Song Box Test", "song-box-test", "Menus", "\"menus\": { \"format\": 1, \"shared\": \"menus/shared.json\" }");
         Put(Path.Combine(mods, "Song Box Test", "menus", "shared.json"), Encoding.UTF8.GetBytes("{\n  \"format\": 1\n}\n"));
+        // A menu theme someone made (the menus folder of a .alrovio, for --selftest-menus): a 16:9 backdrop.
+        Put(Path.Combine(folder, "menu-theme", "menus", "shared.json"), Encoding.UTF8.GetBytes(
+            "{\n  \"format\": 1,\n  \"pieces\": { \"backdrop.background\": { \"shape\": \"16:9\" } }\n}\n"));
     }
 
     static void Put(string path, byte[] bytes)

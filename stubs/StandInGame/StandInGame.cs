@@ -254,7 +254,9 @@ public static class StandInGame
         entries[Game.StandIn.ClipNames] = Strings(clipNames);
         entries[Game.StandIn.SharedClipNames] = Strings(SharedNames);
         entries[Game.StandIn.Roster] = [.. Int(Roster.Length), .. roster];
-        entries[Game.StandIn.SelectGrid] = [.. Int(Roster.Length), .. Roster.SelectMany((r, i) => Int(i).Concat(Int(r.Attire)))];
+        // The select screen: one square per wrestler, his first roster record and how many attires he has.
+        var squares = Roster.Select((r, i) => (r.Name, i)).GroupBy(r => r.Name).Select(g => (First: g.First().i, Count: g.Count())).ToList();
+        entries[Game.StandIn.SelectGrid] = [.. Int(squares.Count), .. squares.SelectMany(q => Int(q.First).Concat(Int(q.Count)))];
         entries[Game.StandIn.SoundEvents] = [.. Int(sounds.Count), .. sounds.SelectMany(s => Latin1(s.Clip).Concat(Int(s.Events.Length))
             .Concat(s.Events.SelectMany(e => Int(e.Frame).Concat(Int((int)e.Id)).Concat(Int(e.Values.Length)).Concat(e.Values.SelectMany(Int))))) ];
         entries[Game.StandIn.Clips] = Game.StandIn.Pak(clips);

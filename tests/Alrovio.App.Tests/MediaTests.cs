@@ -225,6 +225,7 @@ public class MediaTests
         main.OpenMenuTheme(MenuThemeLibrary.Create(main.Home, "WORDS"));
         main.MenuTheme!.OpenScreen(MenuCatalogue.Screen("main-menu")!);
         var page = main.MenuTheme.ScreenPage!;
+        Assert.Equal(["backdrop", "header", "help", "buttons"], page.FromGeneral.Select(l => l.Screen.Key));
         page.PickRow(page.ThisOnly.First(r => r.Pieces.Any(p => p.Name == "main-menu.story")));
         page.PickTile(page.Tiles.First(t => t.Piece.Name == "main-menu.story"));
         page.WordsText = "NEW";

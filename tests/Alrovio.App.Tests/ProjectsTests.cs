@@ -147,5 +147,8 @@ public class ProjectsTests
         main.Share.OpenImport(zip);
         main.Share.ImportNow(true);
         Assert.Single(DownloadLibrary.List(main.Home), m => m.Id == first.Id);
+
+        main.Share.OpenExport(arena);
+        Assert.DoesNotContain("can't be read", main.Share.Contents.First(c => c.Key == "Model").Value);
     });
 }

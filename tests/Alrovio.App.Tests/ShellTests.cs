@@ -105,6 +105,8 @@ public class ShellTests
             MenuThemeLibrary.Create(home, "MY MENUS");
             VideoThemeLibrary.Create(home, "MY VIDEOS", null);
             MusicThemeLibrary.Create(home, "MY MUSIC", null);
+            FlyInLibrary.Create(home, "MY FLY-IN", FlyInPath.Empty(), "");
+            SoundSetLibrary.Create(home, "MY SOUNDS", GameSoundSets.Pieces(10), GameArenas.Name(10));
             var logged = new Logged();
             Logger.Sink = logged;
             try
@@ -117,6 +119,20 @@ public class ShellTests
                     else ((ICommand)show.GetValue(main)!).Execute(null);
                     Dispatcher.UIThread.RunJobs();
                     window.UpdateLayout();
+                }
+                // and each editor, opened from its list
+                foreach (var (show, list) in new (ICommand, dynamic)[] { (main.ShowAnimationsCommand, main.Animations), (main.ShowWrestlersCommand, main.Wrestlers),
+                    (main.ShowRosterCommand, main.Roster), (main.ShowArenasCommand, main.Arenas), (main.ShowFlyInsCommand, main.FlyIns),
+                    (main.ShowSoundSetsCommand, main.Sounds), (main.ShowMenusCommand, main.Menus), (main.ShowVideosCommand, main.Videos), (main.ShowMusicCommand, main.Music) })
+                {
+                    show.Execute(null);
+                    list.Selected = list.Rows[0];
+                    var open = (ICommand)(list is AnimationsViewModel ? list.OpenEditorCommand : list.OpenCommand);
+                    var page = main.PageIndex;
+                    if (open is IAsyncRelayCommand run) await run.ExecuteAsync(null); else open.Execute(null);
+                    Dispatcher.UIThread.RunJobs();
+                    window.UpdateLayout();
+                    Assert.NotEqual(page, main.PageIndex);
                 }
                 Assert.Empty(logged.Entries);
             }

@@ -73,7 +73,7 @@ public static class VideoThemeTest
         Check(shown.Count == files.Count && shown.All(f => f.Info != null),
             $"Video files: {shown.Count} added and read ({string.Join(", ", shown.Select(f => f.Name + " " + f.Line))})");
         Check(main.VideoFiles.Added.Contains("neither 4:3 nor 16:9"), "the odd shape said once as it is added: \"" + main.VideoFiles.Added.Replace('\n', ' ') + "\"");
-        main.PageIndex = MainViewModel.VideoThemePage;
+        main.PageIndex = MainViewModel.VideosPage;
 
         // ───────────────────────── the builder ─────────────────────────
         main.Videos.CreateNewCommand.Execute(null);
@@ -197,7 +197,7 @@ public static class VideoThemeTest
             "Rename in Video files: WCW's TUTORIAL 1 follows (" + kept.Entries.GetValueOrDefault("tutorial/t01") + ") " + main.VideoFiles.DialogError);
         var used = main.VideoFiles.UsedBy.FirstOrDefault();
         Check(used?.Names.FirstOrDefault() == "WCW · HEALTH & PINNING", "its Used by: WCW · HEALTH & PINNING");
-        main.PageIndex = MainViewModel.VideoThemePage;
+        main.PageIndex = MainViewModel.VideosPage;
 
         // ───────────────────────── Export as zip: the transfer's archive ─────────────────────────
         var zip = Path.Combine(home.Root, "WCW videos 1.0.zip");

@@ -66,13 +66,13 @@ public sealed class GamePick
 
     public static GamePick Of(GameAttire attire) => new(attire.Name, attire.Attire);
 
-    /// <summary>A pick as a mod's attire.json gives it: { "game": "BRIGGS", "attire": 1 }.</summary>
+    /// <summary>A pick as a mod's attire.json gives it: { "game wrestler": "BRIGGS", "attire": 1 }.</summary>
     public static GamePick? FromJson(JsonNode? node)
-        => node?["game"] is JsonValue g && g.TryGetValue<string>(out var name) && name.Length > 0
+        => node?["game wrestler"] is JsonValue g && g.TryGetValue<string>(out var name) && name.Length > 0
             ? new GamePick(name, node["attire"] is JsonValue a && a.TryGetValue<int>(out var n) && n >= 1 ? n : 1)
             : null;
 
-    public JsonNode ToJson() => new JsonObject { ["game"] = Wrestler, ["attire"] = Attire };
+    public JsonNode ToJson() => new JsonObject { ["game wrestler"] = Wrestler, ["attire"] = Attire };
 
     /// <summary>The game's attire it names, or null (also without the game's list).</summary>
     public GameAttire? Find(IReadOnlyList<GameAttire>? attires)

@@ -108,6 +108,8 @@ public static class WorkLibrary
         foreach (var other in List(home))
             if (other.Folder != renaming?.Folder && other.Name.Trim().Equals(name, StringComparison.OrdinalIgnoreCase))
                 return $"Another animation in the tool is called {name}: type another name.";
+        if (StandardMoves.Find(name) is not null)
+            return $"The recomp has a move called {name}: type another name.";
         return null;
     }
 

@@ -105,6 +105,8 @@ public sealed class WrestlerFacts
                              && v.TryGetValue<int>(out var n) && n == value)
                  .Select(p => p.Name).ToList();
 
-    /// <summary>A line bank's recording, or null where the game has none.</summary>
-    public static SoundSample? LineSample(SoundLibrary sounds, string bank) => sounds.LineSample(bank);
+    /// <summary>A line bank's recording (or the recomp's own wrestler's line file), or null where the game has none.</summary>
+    public static SoundSample? LineSample(SoundLibrary sounds, string bank) => File.Exists(bank)
+        ? new SoundSample([.. RecordingReader.ReadMono48k(bank).Select(v => (short)Math.Clamp(Math.Round(v * 32767f), -32768, 32767))], 48000)
+        : sounds.LineSample(bank);
 }

@@ -260,11 +260,19 @@ public partial class ProjectsViewModel
             PickedStage!.Arena = StagePlace.Of(ModPreview.StagePlace(fine, ArenaMod.IdFor(bundled, _main.Author)), "arenas/" + ModExport.SafeName(bundled.Name));
             ApplyStages();
         }
-        else if (row.OriginalVenue >= 0)
+        else if (row.IsGame)
         {
             SavePartsOver(PickedStage!.Arena);
             Tried("Turning the stage back", () => RestoreArena(_project!.Folder, PickedStage!.Venue));
             PickedStage.Arena = null;
+            ApplyStages();
+        }
+        else if (row.OriginalVenue >= 0)
+        {
+            SavePartsOver(PickedStage!.Arena);
+            var (error, original) = await OriginalArenaAsync(_project!, row.OriginalVenue);
+            if (error != null) { Error = error; return; }
+            PickedStage!.Arena = original;
             ApplyStages();
         }
         else if (row.Place is { } found)

@@ -91,7 +91,7 @@ public partial class ProjectsViewModel
         var rows = new List<AttirePickRow>();
         foreach (var w in items.OrderBy(w => w.Name, StringComparer.CurrentCultureIgnoreCase))
         {
-            var group = new AttirePickRow { IsWrestler = true, Text = w.Name.ToUpperInvariant(),
+            var group = new AttirePickRow { IsWrestler = true, Library = w, Text = w.Name.ToUpperInvariant(),
                 Line = w.Attires.Count == 1 ? "1 attire" : $"{w.Attires.Count} attires" };
             rows.Add(group);
             string? id = RosterMod.IdOf(w);

@@ -452,7 +452,7 @@ public partial class ProjectsViewModel : ObservableObject
         // This project's own themes that no library offers — what is already
         // in the folder answers without the download screen.
         var known = (from t in library where t.id != null select t.id).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var here = ProjectSaver.Copies(_project).Where(c => !known.Contains(c.Id)).ToList();
+        var here = ProjectSaver.Copies(_project).Where(c => !known.Contains(c.Id) && ProjectConvert.ThemeKinds(c).Contains(card.Kind)).ToList();
         if (here.Count > 0)
         {
             ThemePickRows.Add(new ThemePickRow { IsHeading = true, Text = "IN THIS PROJECT" });

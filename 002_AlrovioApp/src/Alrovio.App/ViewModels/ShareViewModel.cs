@@ -270,8 +270,8 @@ public partial class ShareViewModel : ObservableObject
         var parts = item.Parts;
         Contents.Add(new DetailLine("Model",
             item.HasModel
-                ? item.StandardModel is { } name && ArenaLibrary.ReadLights(item).Lights is null
-                    ? name + "'s, from the game · made from " + item.MadeFrom
+                ? item.IsGameModel || item.StandardModel is not null && ArenaLibrary.ReadLights(item).Lights is null
+                    ? (item.StandardModel ?? item.MadeFrom) + "'s, from the game · made from " + item.MadeFrom
                     : item.Model is {} facts
                         ? item.ModelFile + " · " + facts.Size + " · made from " + item.MadeFrom
                         : item.ModelFile + " · can't be read"

@@ -272,7 +272,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsSide), nameof(IsFront), nameof(IsTop),
         nameof(IsFree), nameof(IsFight))]
-    private string? _view;
+    private string? _view = "Side";
 
     public const int EyesLane = -1;
     public const double EyeRestY = 12.9;

@@ -232,7 +232,7 @@ public partial class ProjectsViewModel : ObservableObject
         StageNewHeading = $"NEW STAGES · {_stages.Count(s => s.IsNew)}";
         StageUnchangedHeading = $"ORIGINAL, UNCHANGED · {real.Count(s => s.Arena == null)}";
         StagesCount = $"{real.Count(s => s.Arena != null)} changed · {_stages.Count(s => s.IsNew)} new";
-        ShowStage(_stages.FirstOrDefault(s => s.Key == StageTitle)
+        ShowStage(_stages.FirstOrDefault(s => s.Key == _stagePicked)
                   ?? _stages.FirstOrDefault(s => s.Arena != null) ?? _stages.FirstOrDefault());
     }
 

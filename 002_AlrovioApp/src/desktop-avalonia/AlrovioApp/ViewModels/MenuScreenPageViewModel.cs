@@ -115,7 +115,7 @@ public partial class MenuScreenPageViewModel : ObservableObject
     {
         ThisOnly.Clear();
         OnOthers.Clear();
-        var keys = Views.Select(m => m.Name).ToList();
+        var keys = Views.Select(m => m.Key).ToList();
         // A paused match still needs every prompt - and every box for the
         // pauser-draggable camera / wordsearch photo (mastermind has no
         // paused-both-cameras screen of its own, so those have to be added
@@ -129,7 +129,7 @@ public partial class MenuScreenPageViewModel : ObservableObject
         FromGeneral.Clear();
         if (!general)
             foreach (MenuScreen screen in MenuCatalogue.Screens.Where(s => s.Group == "GENERAL"))
-                if (keys.Any(k => MenuScreenDraw.Places(k).Any(p => p.Screen == screen.Key)))
+                if (keys.Any(k => MenuScreenDraw.Places(k).Any(p => MenuCatalogue.Piece(p.Piece)?.Group == screen.Key)))
                     FromGeneral.Add(new MenuGeneralLink { Screen = screen, Page = this });
 
         foreach (var row in pieces.GroupBy(RowKey)
