@@ -41,6 +41,7 @@ public static class ThemeImportTest
             $"{DownloadLibrary.Tag(menus.FirstOrDefault()?.From, menus.FirstOrDefault()?.Author)}, {menus.FirstOrDefault()?.ScreensChanged} screens changed");
 
         // then the video theme
+        if (!VideoFfmpeg.Ready(main.Link)) { Console.WriteLine("FFmpeg: " + VideoFfmpeg.Problem); return 1; }
         main.Share.Dialog = ShareViewModel.Kind.None;
         main.Share.OpenImport(videosZip);
         foreach (var c in main.Share.Contents) Console.WriteLine("        " + c.Key + ": " + c.Value.Replace('\n', ' '));
