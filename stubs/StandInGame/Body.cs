@@ -7,10 +7,11 @@ namespace Alrovio.StandIn;
 
 static class Body
 {
-    /// <summary>Per bone: its parent and its place in the parent's frame (the rest pose has no turns).</summary>
+    /// <summary>Per bone: its parent and its place from it, along the hips' axes. The pelvis rests turned a quarter
+    /// round Z (its X along the spine, as the disc's), and the back and the limbs hang from it unturned.</summary>
     static readonly (int Parent, float X, float Y, float Z)[] Bones =
     [
-        (-1, 0, 0, 0), (0, 0, 10, 0), (1, 0, 0, 0), (1, 0, 1, 0), (3, 0, 1.5f, 0), (4, 0, 1.5f, 0),   // 0 root, 1 hips, 2 pelvis, 3-5 back
+        (-1, 0, 0, 0), (0, 0, 10, 0), (1, 0, 0, 0), (2, 0, 1, 0), (3, 0, 1.5f, 0), (4, 0, 1.5f, 0),   // 0 root, 1 hips, 2 pelvis, 3-5 back
         (5, 0, 2, 0), (6, 0, 1, 0), (7, 0, 1.5f, 0), (5, 0.5f, 1.5f, 0),                              // 6 neck, 7 head, 8 top
         (9, 0, 0, 0), (10, 1.2f, 0, 0), (11, 2.5f, 0, 0), (12, 2.5f, 0, 0), (13, 1, 0, 0),              // 9-14 left arm
         (5, -0.5f, 1.5f, 0), (15, 0, 0, 0), (16, -1.2f, 0, 0), (17, -2.5f, 0, 0), (18, -2.5f, 0, 0), (19, -1, 0, 0), // 15-20 right arm
@@ -23,6 +24,10 @@ static class Body
 
     public const int Count = 42;
     public const float HipsHeight = 10;
+
+    /// <summary>The bones in the pelvis' turned frame: a place along the hips' axes (x, y, z) is (y, -x, z) there.</summary>
+    static bool Turned(int i) => i is >= 3 and <= 40;
+    static (float X, float Y, float Z) Local(int i) => Turned(i) ? (Bones[i].Y, -Bones[i].X, Bones[i].Z) : (Bones[i].X, Bones[i].Y, Bones[i].Z);
 
     static float[] World(int i)
     {
@@ -46,8 +51,10 @@ static class Body
             int sibling = Array.FindIndex(Bones, i + 1, b => b.Parent == Bones[i].Parent && Bones[i].Parent >= 0);
             Put(body, o, child); Put(body, o + 4, sibling); Put(body, o + 8, i);
             var w = World(i);
-            Matrix(body, o + 16, -w[0], -w[1], -w[2]);                  // inverse bind: the rest world undone
-            Matrix(body, o + 80, Bones[i].X, Bones[i].Y, Bones[i].Z);   // rest local
+            if (Turned(i) || i == 2) Matrix(body, o + 16, -w[1], w[0], -w[2], -1);   // inverse bind: the rest world undone
+            else Matrix(body, o + 16, -w[0], -w[1], -w[2]);
+            var l = Local(i);
+            Matrix(body, o + 80, l.X, l.Y, l.Z, i == 2 ? 1 : 0);          // rest local
         }
         vif.CopyTo(body, headerSize);
 
@@ -57,8 +64,10 @@ static class Body
         {
             int o = 4 + 32 * i;
             Put(template, o, i is 0 or 2 ? 0 : i == 1 ? 3 : 1);                   // the root and the pelvis hold still
-            PutF(template, o + 16, 1);                                  // quaternion xyzw: no turn
-            PutF(template, o + 20, Bones[i].X); PutF(template, o + 24, Bones[i].Y); PutF(template, o + 28, Bones[i].Z);
+            if (i == 2) { PutF(template, o + 12, MathF.Sqrt(.5f)); PutF(template, o + 16, MathF.Sqrt(.5f)); }   // quaternion xyzw
+            else PutF(template, o + 16, 1);
+            var l = Local(i);
+            PutF(template, o + 20, l.X); PutF(template, o + 24, l.Y); PutF(template, o + 28, l.Z);
         }
         byte[] texture = Pictures.Indexed(16, 16, (x, y) => (x / 4 + y / 4) % 2 == 0 ? 1 : 2, [0x000000, 0xB07850, 0x8A5A3A]);
 
@@ -113,9 +122,10 @@ static class Body
     static float[] Norm(float[] v) { float l = MathF.Sqrt(v[0] * v[0] + v[1] * v[1] + v[2] * v[2]); return [v[0] / l, v[1] / l, v[2] / l]; }
     static float[] Cross(float[] a, float[] b) => [a[1] * b[2] - a[2] * b[1], a[2] * b[0] - a[0] * b[2], a[0] * b[1] - a[1] * b[0]];
 
-    static void Matrix(byte[] d, int o, float x, float y, float z)
+    /// <summary>A row-vector matrix: turned a quarter round Z (sin 1: local X to Y, -1: back), then moved.</summary>
+    static void Matrix(byte[] d, int o, float x, float y, float z, int sin = 0)
     {
-        for (int k = 0; k < 16; k++) PutF(d, o + 4 * k, k % 5 == 0 ? 1 : 0);
+        for (int k = 0; k < 16; k++) PutF(d, o + 4 * k, k % 5 == 0 ? (k < 10 && sin != 0 ? 0 : 1) : k == 1 ? sin : k == 4 ? -sin : 0);
         PutF(d, o + 48, x); PutF(d, o + 52, y); PutF(d, o + 56, z);
     }
 
@@ -138,7 +148,7 @@ static class Body
         {
             if (turned.Contains(i))
                 rotations[i] = [.. keys.Select(k => k.Turns.TryGetValue(i, out var t)
-                    ? new Key(k.At, S(t.X), S(t.Y), S(t.Z)) : new Key(k.At, 0, 0, 0))];
+                    ? Turn(i, k.At, t) : new Key(k.At, 0, 0, 0))];
             else if (sk.Template[i].HasRot) rotations[i] = [];
             if (sk.Template[i].HasPos)
                 positions[i] = [.. keys.Select(k => ClipWriter.PosKey(k.At, k.Hips is { } h ? new Vec3d(h.X, h.Y, h.Z) : sk.Template[i].RestPosition))];
@@ -146,6 +156,15 @@ static class Body
         return ClipWriter.Write(new Clip { LastFrame = last, PoseWords = words ?? [], Rotations = rotations, Positions = positions }, sk);
 
         static short S(double radians) => (short)Math.Round(radians * 4096);
+        // A turn given along the hips' axes, as a key in the bone's own frame (for a bone in the pelvis' turned frame, R·T·R⁻¹).
+        static Key Turn(int i, int at, (double X, double Y, double Z) t)
+        {
+            if (!Turned(i)) return new Key(at, S(t.X), S(t.Y), S(t.Z));
+            var m = Mat4.FromQuat(Quat.FromEuler(t.X, t.Y, t.Z), default);
+            var r = new Mat4([0, 1, 0, 0, -1, 0, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1]);
+            var back = new Mat4([0, -1, 0, 0, 1, 0, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1]);
+            return GameAngles.ToKey(at, Mat4.ToQuat(r * m * back), null);
+        }
     }
 
     // Turns the clips are made of, in radians.
