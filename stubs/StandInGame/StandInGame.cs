@@ -129,6 +129,8 @@ public static class StandInGame
             foreach (var (f, v) in more) c[f] = v;
             return c;
         }
+        // The grapple's attacker at 40: knees bent, his feet where they stood and his hands still on the receiver going down.
+        var Crouch = With(ArmsUp, (3, 0.2, 0, 0), (25, 0.6, 0, 0), (26, -1.2, 0, 0), (29, 0.6, 0, 0), (35, 0.6, 0, 0), (36, -1.2, 0, 0), (39, 0.6, 0, 0));
         (int, Pose[]) Hold(double lean) => (30, [P(0, With(Guard, (3, lean, 0, 0))), P(15, With(Guard, (3, lean * 2, 0, 0))), P(30, With(Guard, (3, lean, 0, 0)))]);
         return
         [
@@ -145,7 +147,7 @@ public static class StandInGame
             new(7, "HEADLOCK", -1, new() { [0] = 8, [3] = 2, [5] = 1, [6] = 0, [21] = 1, [26] = 3 },
                 [Hold(0.3), Hold(-0.3), Hold(0.1), Hold(-0.1), Hold(0.5), Hold(-0.5), Hold(0.2), Hold(-0.2)]),
             new(148, "6 FEET UNDER", 9, new() { [0] = 30, [1] = 8, [3] = 6, [5] = 1, [6] = 1, [12] = 1, [21] = 3, [22] = 1, [24] = 1, [26] = 10, [29] = 7 },
-                [(50, [P(0, Guard), P(20, With(ArmsUp, (3, 0.4, 0, 0))), P(30, With(ArmsUp, (3, 0.2, 0, 0))), P(40, With(Guard, (3, 0.1, 0, 0))), P(50, Guard)]),
+                [(50, [P(0, Guard), P(20, With(ArmsUp, (3, 0.4, 0, 0))), P(30, With(ArmsUp, (3, 0.2, 0, 0))), P(40, Crouch, 8.52, -0.28), P(50, Guard)]),
                  (50, [P(0, Guard), P(20, With(ArmsDown, (1, -1.5, 0, 0)), 16), P(50, With(ArmsDown, (1, -1.57, 0, 0)), 1.5)])]),
         ];
     }

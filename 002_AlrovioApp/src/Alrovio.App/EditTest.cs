@@ -763,10 +763,10 @@ public static partial class EditTest
             .FirstOrDefault(g => FilledClip(0).KeyFrames().Any(f => f > g.from && f < g.to && ed.KeyFilled(0, f)));
         if (gap.to > 0)
         {
-            ed.GapChoices(0, gap.from + 1).First(c => c.Label == "Don't fill in").Pick();
+            ed.GapChoices(0, gap.from + 1).First(c => c.Label.StartsWith("Don't fill in")).Pick();
             var held = FilledClip(0).KeyFrames().Count(f => f > gap.from && f < gap.to && ed.KeyFilled(0, f));
             Expect(held == 0 && ed.GapsSet(0).Contains(gap.from), $"frames {gap.from} to {gap.to} set to \"Don't fill in\": {held} filled keys left there, the timeline marks it");
-            ed.GapChoices(0, gap.from + 1).First(c => c.Label == "Automatic").Pick();
+            ed.GapChoices(0, gap.from + 1).First(c => c.Label.StartsWith("Like the rest")).Pick();
         }
         // a filled key posed by hand becomes one of the user's
         var filledKey = FilledClip(0).KeyFrames().FirstOrDefault(f => ed.KeyFilled(0, f));
