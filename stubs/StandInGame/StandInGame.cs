@@ -148,7 +148,7 @@ public static class StandInGame
                 [Hold(0.3), Hold(-0.3), Hold(0.1), Hold(-0.1), Hold(0.5), Hold(-0.5), Hold(0.2), Hold(-0.2)]),
             new(148, "6 FEET UNDER", 9, new() { [0] = 30, [1] = 8, [3] = 6, [5] = 1, [6] = 1, [12] = 1, [21] = 3, [22] = 1, [24] = 1, [26] = 10, [29] = 7 },
                 [(50, [P(0, Guard), P(20, With(ArmsUp, (3, 0.4, 0, 0))), P(30, With(ArmsUp, (3, 0.2, 0, 0))), P(40, Crouch, 8.52, -0.28), P(50, Guard)]),
-                 (50, [P(0, Guard), P(20, With(ArmsDown, (1, -1.5, 0, 0)), 16), P(50, With(ArmsDown, (1, -1.57, 0, 0)), 1.5)])]),
+                 (50, [P(0, With(Guard, (1, 0, Math.PI, 0)), HipsHeight, 8.5), P(20, With(ArmsDown, (1, 1.5, Math.PI, 0)), 16, 8.5), P(50, With(ArmsDown, (1, 1.57, Math.PI, 0)), 1.5, 8.5)])]),
         ];
     }
 

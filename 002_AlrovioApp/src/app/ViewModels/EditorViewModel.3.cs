@@ -378,7 +378,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
         var filled = Frames(FillNotesIfAny(Part, doc), "filled").ToHashSet();
         var kf = (Animation.Roles.FirstOrDefault(r => r.Index == PosedIndex)?.KeyFrames
             ?? Array.Empty<int>())
-            .Where(k => k != 0).ToList();
+            .Where(k => k != 0 && !filled.Contains(k)).ToList();
         int? k0 = kf.Where(k => k <= frame).Select(k => (int?)k).LastOrDefault();
         int? k1 = kf.Where(k => k > frame).Select(k => (int?)k).FirstOrDefault();
         if (k0 == null || k1 == null || k1.Value - k0.Value < 2)
