@@ -301,4 +301,19 @@ public class EditorTests
         Assert.False(ed.CanSnapLast);
         Assert.Contains("It matches", ed.LastFrameText);
     });
+
+    [Fact]
+    public void A_stretch_set_to_not_fill_in_keeps_no_filled_keys() => Ui(async () =>
+    {
+        var ed = await Open(Window(out _), "front grapple");
+        ed.TabPoseCommand.Execute(null);
+        ed.FillOn = true;
+        var frames = Clip.Read(ed.Doc.Parts[0].Roles[0].Bin, ed.Skeleton).KeyFrames();
+        var filled = frames.First(f => ed.KeyFilled(0, f));
+        int from = frames.Last(f => f < filled && !ed.KeyFilled(0, f)), to = frames.First(f => f > filled && !ed.KeyFilled(0, f));
+        ed.GapChoices(0, filled).First(c => c.Label.StartsWith("Don't fill in")).Pick();
+        Assert.Contains(from, ed.GapsSet(0));
+        Assert.DoesNotContain(Clip.Read(ed.Doc.Parts[0].Roles[0].Bin, ed.Skeleton).KeyFrames(),
+            f => f > from && f < to && ed.KeyFilled(0, f));
+    });
 }
