@@ -120,31 +120,13 @@ static class ArenaSounds
         return d;
     }
 
-    /// <summary>A BNKl of <paramref name="count"/> samples: a pointer each to its PT header (rate, frames, where its data
-    /// is, EA-XA for the long one), all but the long one playing the same short PS-ADPCM sound.</summary>
+    /// <summary>A BNKl of <paramref name="count"/> samples (<see cref="Sounds.Bnkl"/>), all but the long one playing the
+    /// same short PS-ADPCM sound.</summary>
     static byte[] Bnkl(int count, (int Sample, int Frames)? eaXa = null)
     {
         byte[] shortSound = new byte[16 * 40];
         for (int k = 0; k < 40; k++) { shortSound[16 * k] = 0x02; for (int i = 2; i < 16; i++) shortSound[16 * k + i] = (byte)(k * 37 + i * 11); }
-        byte[] longSound = eaXa is { } l ? Noise(5, 2)(l.Frames) : [];
-        int pt = 20 + 4 * count, data = pt + 24 * count;
-        var b = new byte[data + shortSound.Length + longSound.Length];
-        "BNKl"u8.CopyTo(b);
-        BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(6), (ushort)count);
-        shortSound.CopyTo(b, data);
-        longSound.CopyTo(b, data + shortSound.Length);
-        for (int n = 0; n < count; n++)
-        {
-            int p = pt + 24 * n;
-            bool isLong = eaXa?.Sample == n;
-            Body.Put(b, 20 + 4 * n, p - (20 + 4 * n));
-            "PT"u8.CopyTo(b.AsSpan(p));
-            byte[] tags = [0x84, 2, Rate >> 8, Rate & 0xFF, 0x85, 4, 0, 0, 0, 0, 0x88, 4, 0, 0, 0, 0, 0xA0, 1, (byte)(isLong ? 10 : 5), 0xFF];
-            BinaryPrimitives.WriteInt32BigEndian(tags.AsSpan(6), isLong ? eaXa!.Value.Frames : 40 * 28);
-            BinaryPrimitives.WriteInt32BigEndian(tags.AsSpan(12), isLong ? data + shortSound.Length : data);
-            tags.CopyTo(b, p + 4);
-        }
-        return b;
+        return Sounds.Bnkl(count, shortSound, eaXa is { } l ? (l.Sample, l.Frames, Noise(5, 2)(l.Frames)) : null);
     }
 
     /// <summary>EA-XA noise: 15-byte packets (no prediction, the given loudness), random nibbles from a fixed seed (each

@@ -86,7 +86,7 @@ static class Sounds
         var (index, takes) = ArenaSounds.Flex();
         File.WriteAllBytes(Path.Combine(audio, "FLEX.VIV"), Big([(@"audio\q1.hdr", index), (@"audio\q1.dat", takes)]));
         File.WriteAllBytes(Path.Combine(audio, "SPEECH.VIV"), Big([.. Voices.SelectMany(v => new[] { "INT", "EXT" }
-            .Select(end => ($@"audio\speech\{v.Line}{end}.bnk", Bnkl(Beep()))))]));
+            .Select(end => ($@"audio\speech\{v.Line}{end}.bnk", Bnkl(1, Beep()))))]));
         File.WriteAllText(Path.Combine(audio, "VOLUMES.TXT"),
             "; Stand-in game: no #VOLUME overrides (the engine's own values).\r\n", Encoding.Latin1);
     }
@@ -155,23 +155,32 @@ static class Sounds
             Body.Put(b, pairs + 4 * k, inputs[k] << 16 | 3);
         }
         Body.Put(b, list, list + 8); Body.Put(b, list + 4, 1); Body.Put(b, list + 8, 0x4000);
-        return [.. b, .. Bnkl(Beep())];
+        return [.. b, .. Bnkl(1, Beep())];
     }
 
-    /// <summary>A BNKl holding one PS-ADPCM sample: the pointer at 20 to its PT header (22050 Hz, its frames, where
-    /// its data starts), then the data.</summary>
-    static byte[] Bnkl(byte[] adpcm)
+    /// <summary>A BNKl of <paramref name="count"/> samples: a pointer each (from 20) to its PT header (22050 Hz, its
+    /// frames, where its data starts, its codec), all playing the one PS-ADPCM sound bar the EA-XA sample
+    /// <paramref name="eaXa"/> names.</summary>
+    public static byte[] Bnkl(int count, byte[] adpcm, (int Sample, int Frames, byte[] Data)? eaXa = null)
     {
-        int frames = adpcm.Length / 16 * 28, pt = 24, data = 48;
-        var b = new byte[data + adpcm.Length];
+        byte[] longSound = eaXa?.Data ?? [];
+        int pt = 20 + 4 * count, data = pt + 24 * count;
+        var b = new byte[data + adpcm.Length + longSound.Length];
         "BNKl"u8.CopyTo(b);
-        BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(6), 1);
-        Body.Put(b, 20, pt - 20);
-        "PT"u8.CopyTo(b.AsSpan(pt));
-        byte[] tags = [0x84, 2, 0x56, 0x22, 0x85, 4, 0, 0, 0, 0, 0x88, 4, 0, 0, 0, (byte)data, 0xFF];
-        BinaryPrimitives.WriteInt32BigEndian(tags.AsSpan(6), frames);
-        tags.CopyTo(b, pt + 4);
+        BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(6), (ushort)count);
         adpcm.CopyTo(b, data);
+        longSound.CopyTo(b, data + adpcm.Length);
+        for (int n = 0; n < count; n++)
+        {
+            int p = pt + 24 * n;
+            bool isLong = eaXa?.Sample == n;
+            Body.Put(b, 20 + 4 * n, p - (20 + 4 * n));
+            "PT"u8.CopyTo(b.AsSpan(p));
+            byte[] tags = [0x84, 2, 0x56, 0x22, 0x85, 4, 0, 0, 0, 0, 0x88, 4, 0, 0, 0, 0, 0xA0, 1, (byte)(isLong ? 10 : 5), 0xFF];
+            BinaryPrimitives.WriteInt32BigEndian(tags.AsSpan(6), isLong ? eaXa!.Value.Frames : adpcm.Length / 16 * 28);
+            BinaryPrimitives.WriteInt32BigEndian(tags.AsSpan(12), isLong ? data + adpcm.Length : data);
+            tags.CopyTo(b, p + 4);
+        }
         return b;
     }
 
