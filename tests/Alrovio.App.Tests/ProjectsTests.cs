@@ -92,6 +92,20 @@ public class ProjectsTests
     });
 
     [Fact]
+    public void A_copy_is_refused_a_name_taken_in_another_case_and_a_character_a_windows_folder_cant_have() => Ui(async () =>
+    {
+        var main = Window(out _);
+        var vm = await NewProject(main, "one");
+        vm.AskCopyProjectCommand.Execute(null);
+        vm.ManageName = "one";
+        Assert.False(vm.CanManageName);
+        vm.ManageName = "ONE:TWO";
+        Assert.False(vm.CanManageName);
+        vm.ManageName = "TWO";
+        Assert.True(vm.CanManageName);
+    });
+
+    [Fact]
     public void A_mod_zip_goes_into_a_new_slot_and_comes_out_again() => Ui(async () =>
     {
         var main = Window(out var root);

@@ -24,13 +24,14 @@ public static class ProjectManage
         if (name.Length == 0) return "Give it a name.";
         if (name != name.Trim() || name.EndsWith('.')) return "A name can't start or end with a space, or end with a dot.";
         if (name.Length > MaxNameLength) return $"At most {MaxNameLength} letters.";
-        if (name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) return "A name can't hold any of \\ / : * ? \" < > |";
+        if (name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || name.IndexOfAny(['\\', '/', ':', '*', '?', '"', '<', '>', '|']) >= 0) return "A name can't hold any of \\ / : * ? \" < > |";
         string[] reserved = ["CON", "PRN", "AUX", "NUL", "COM1", "COM2", "COM3", "COM4", "LPT1", "LPT2", "LPT3"];
         if (reserved.Contains(name.Split('.')[0].ToUpperInvariant())) return "Windows keeps that name for itself.";
         if (name.Equals("Original game", StringComparison.OrdinalIgnoreCase)) return "That is the original game's name.";
         // a folder's name doesn't carry upper and lower case, but a two-step rename from "notes" to "Notes" does
         if (renaming is null || !renaming.Equals(name, StringComparison.OrdinalIgnoreCase))
-            if (Directory.Exists(Path.Combine(ProjectSaver.RootOf(link), name))) return "A project has that name already.";
+            if (Directory.Exists(ProjectSaver.RootOf(link)) && Directory.GetDirectories(ProjectSaver.RootOf(link))
+                    .Any(d => Path.GetFileName(d).Equals(name, StringComparison.OrdinalIgnoreCase))) return "A project has that name already.";
         return null;
     }
 
