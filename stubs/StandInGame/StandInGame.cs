@@ -16,11 +16,13 @@ public static class StandInGame
 {
     const int ElfSize = 0x166440, ChunkTable = 0x157F40, Endings = 0x137AA8, RopePlaces = 0x1595D0, Shared = 10000;
 
-    /// <summary>Roster records: full name, attire number, stance style, speech row.</summary>
+    /// <summary>Roster records: full name, attire number, stance style, speech row. With the recomp's two own, 46
+    /// wrestlers, as in the game; the 35 after DMX stand in for the rest of the game's.</summary>
     static readonly (string Name, int Attire, int Stance, int Voice)[] Roster =
     [
         ("BRIGGS", 1, 0, 0), ("BRIGGS", 2, 0, 0), ("BRIGGS", 3, 0, 0), ("PROOF", 1, 1, 1), ("SPIDER", 1, 2, 2), ("TANK", 1, 3, 3), ("TANK", 2, 3, 3),
-        ("REDMAN", 1, 4, 4), ("CAPONE", 1, 5, 5), ("GHOSTFACE KILLAH", 1, 6, 6), ("METHOD MAN", 1, 7, 7), ("DMX", 1, 8, 8),
+        ("TANK", 3, 3, 3), ("REDMAN", 1, 4, 4), ("CAPONE", 1, 5, 5), ("GHOSTFACE KILLAH", 1, 6, 6), ("METHOD MAN", 1, 7, 7), ("DMX", 1, 8, 8),
+        .. Enumerable.Range(11, 35).Select(n => ($"FIGHTER {n}", 1, n % 10, n % 9)),
     ];
 
     /// <summary>Shared clips 10000-10799: ten stances, the apron stance, the clips the tool plays by name, then "S" + number;
@@ -256,8 +258,11 @@ public static class StandInGame
         entries[Game.StandIn.ClipNames] = Strings(clipNames);
         entries[Game.StandIn.SharedClipNames] = Strings(SharedNames);
         entries[Game.StandIn.Roster] = [.. Int(Roster.Length), .. roster];
-        // The select screen: one square per wrestler, his first roster record and how many attires he has.
-        var squares = Roster.Select((r, i) => (r.Name, i)).GroupBy(r => r.Name).Select(g => (First: g.First().i, Count: g.Count())).ToList();
+        // The select screen: one square per wrestler, his first roster record and how many attires he has; as in the
+        // game, the four starters on squares 7 to 10.
+        var squares = Roster.Select((r, i) => (r.Name, i)).GroupBy(r => r.Name).Select(g => (g.Key, First: g.First().i, Count: g.Count())).ToList();
+        string[] front = ["FIGHTER 11", "FIGHTER 12", "FIGHTER 13", "FIGHTER 14", "FIGHTER 15", "FIGHTER 16", "BRIGGS", "SPIDER", "TANK", "PROOF"];
+        squares = [.. front.Select(n => squares.First(q => q.Key == n)), .. squares.Where(q => !front.Contains(q.Key))];
         entries[Game.StandIn.SelectGrid] = [.. Int(squares.Count), .. squares.SelectMany(q => Int(q.First).Concat(Int(q.Count)))];
         entries[Game.StandIn.SoundEvents] = [.. Int(sounds.Count), .. sounds.SelectMany(s => Latin1(s.Clip).Concat(Int(s.Events.Length))
             .Concat(s.Events.SelectMany(e => Int(e.Frame).Concat(Int((int)e.Id)).Concat(Int(e.Values.Length)).Concat(e.Values.SelectMany(Int))))) ];

@@ -106,6 +106,28 @@ public class ProjectsTests
     });
 
     [Fact]
+    public void A_changed_fighter_order_and_starters_are_written_and_reset_takes_both_away() => Ui(async () =>
+    {
+        var main = Window(out _);
+        var vm = await NewProject(main, "ONE");
+        vm.ShowOrderCommand.Execute(null);
+        Assert.Equal(46, vm.FighterOrderTiles.Count);
+        Assert.Equal(("BRIGGS", 1), (vm.FighterOrderTiles[6].Name, vm.FighterOrderTiles[6].Starter));
+        System.Text.Json.Nodes.JsonNode Written() =>
+            System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(ProjectList.FileOf(ProjectSaver.Find(main.Link!, "ONE")!)))!;
+
+        vm.MoveFighter(6, 0);
+        vm.SetStarter(1, "TANK");
+        Assert.Equal("BRIGGS", Written()["fighter order"]![0]!.ToString());
+        Assert.Equal(["TANK", "SPIDER", "BRIGGS", "PROOF"], Written()["fighter starts"]!.AsArray().Select(n => n!.ToString()));
+
+        vm.ResetFighterOrderCommand.Execute(null);
+        Assert.Null(Written()["fighter order"]);
+        Assert.Null(Written()["fighter starts"]);
+        Assert.Equal("BRIGGS", vm.FighterOrderTiles[6].Name);
+    });
+
+    [Fact]
     public void A_mod_zip_goes_into_a_new_slot_and_comes_out_again() => Ui(async () =>
     {
         var main = Window(out var root);
