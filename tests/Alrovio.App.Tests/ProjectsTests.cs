@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Text.Json.Nodes;
 using Alrovio.App.Services;
 using Alrovio.App.ViewModels;
 using Alrovio.StandIn;
@@ -113,8 +114,8 @@ public class ProjectsTests
         vm.ShowOrderCommand.Execute(null);
         Assert.Equal(46, vm.FighterOrderTiles.Count);
         Assert.Equal(("BRIGGS", 1), (vm.FighterOrderTiles[6].Name, vm.FighterOrderTiles[6].Starter));
-        System.Text.Json.Nodes.JsonNode Written() =>
-            System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(ProjectList.FileOf(ProjectSaver.Find(main.Link!, "ONE")!)))!;
+        JsonNode Written() =>
+            JsonNode.Parse(File.ReadAllText(ProjectList.FileOf(ProjectSaver.Find(main.Link!, "ONE")!)))!;
 
         vm.MoveFighter(6, 0);
         vm.SetStarter(1, "TANK");
