@@ -62,15 +62,18 @@ static class ArenaSounds
             modules.AddRange([(54, [moves]), (16, [reactions]), (17, [cheers]), (18, [boos]), (63, [pin])]);
             samples = Math.Max(samples, c.Loops.Max() + 1);
 
-            // The streams, 128 bytes apart: the excited bed, the calm bed in two parts (a minute and more in the big
-            // crowd's), one shout every shout entry plays.
+            // The streams, 128 bytes apart: the excited bed, the calm bed in two parts, a shout for each shout entry.
+            // The big crowd's are the disc's 70 streams of 41452244 samples (ArenaSoundTest): beds of over four
+            // minutes, one-second shouts, and seven more streams that no list of the stand-in's plays.
             var ast = new List<byte>();
             int Stream(byte[] s) { int at = ast.Count; ast.AddRange(s); ast.AddRange(new byte[(128 - s.Length % 128) % 128]); return at; }
-            int half = name == "CRBIG" ? 31 * Rate : 2 * Rate;
-            int excited = Stream(Schl(2, 2 * Rate, Noise(1, 2))), calmA = Stream(Schl(2, half, Noise(2, 3))),
-                calmB = Stream(Schl(2, half, Noise(3, 3))), shout = Stream(Schl(1, Rate / 2, Noise(4, 1)));
+            bool big = name == "CRBIG";
+            int bed = big ? 6_000_000 : 2 * Rate, shoutLength = big ? Rate : Rate / 2;
+            int excited = Stream(Schl(2, bed, Noise(1, 2))), calmA = Stream(Schl(2, bed, Noise(2, 3))), calmB = Stream(Schl(2, bed, Noise(3, 3)));
+            var shout = Noise(4, 1);
             var streams = new List<(bool, int, int)> { (false, excited, 0), (true, calmA, calmB) };
-            streams.AddRange(shouts.Select(_ => (false, shout, 0)));
+            streams.AddRange(shouts.Select(_ => (false, Stream(Schl(1, shoutLength, shout)), 0)));
+            for (int extra = 0; big && extra < 7; extra++) Stream(Schl(1, 589_892, shout));
             // The big crowd's sample 3 (a sound some moves start) is nearly ten seconds of EA-XA.
             byte[] bnkl = Bnkl(samples, name == "CRBIG" ? (3, 213333) : null);
             return (Abk(id, modules, streams, bnkl), [.. ast]);
