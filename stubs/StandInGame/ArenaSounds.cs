@@ -75,7 +75,7 @@ static class ArenaSounds
             streams.AddRange(shouts.Select(_ => (false, Stream(Schl(1, shoutLength, shout)), 0)));
             for (int extra = 0; big && extra < 7; extra++) Stream(Schl(1, 589_892, shout));
             // The big crowd's sample 3 (a sound some moves start) is nearly ten seconds of EA-XA.
-            byte[] bnkl = Bnkl(samples, name == "CRBIG" ? (3, 213333) : null);
+            byte[] bnkl = Bnkl(samples, big ? (3, 213333) : null);
             return (Abk(id, modules, streams, bnkl), [.. ast]);
         }
         if (Effects.TryGetValue(name, out var e))
