@@ -70,6 +70,7 @@ public class WrestlersTests
         var item = await NewProfile(main);
         Assert.Equal("BRIGGS 1", item.Name);
         Assert.True(File.Exists(item.JsonPath));
+        Assert.Equal("6'0\"", (string?)WrestlerLibrary.Load(item)["profile"]!["height"]);
         Assert.Equal(MainViewModel.WrestlerEditorPage, main.PageIndex);
         Assert.Equal(item.Folder, main.WrestlerEditor!.Item.Folder);
     });

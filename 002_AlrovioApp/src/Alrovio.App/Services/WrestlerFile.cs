@@ -74,12 +74,15 @@ public static class WrestlerFile
                 var move = e & 0xFFF;
                 moveset[slot.ToString()] = $"game move {move} {(move < game.MoveNames.Count ? game.MoveNames[move].Trim() : "")}".Trim();
             }
+        // The game keeps no height or weight: the ones the wrestler editor shows for a profile without them.
+        var (feet, inches) = ViewModels.HeightRow.Parse("");
         return new JsonObject
         {
             ["format"] = 1,
             ["profile"] = new JsonObject
             {
                 ["name"] = name, ["full name"] = name, ["based on"] = full, ["sounds like"] = full,
+                ["height"] = $"{feet}'{inches}\"", ["weight"] = $"{ViewModels.WeightRow.Parse("")}lbs",
             },
             ["fight"] = FightRecord.Unpack(fight),
             ["moveset"] = moveset,
