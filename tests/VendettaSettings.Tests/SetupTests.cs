@@ -38,7 +38,7 @@ public class SetupTests
     });
 
     [Fact]
-    public void Cancel_stops_the_setup_and_goes_back_to_the_disc() => Stand.OnUi(() =>
+    public void Cancel_stops_the_setup_goes_back_to_the_disc_and_Next_at_once_builds_the_game() => Stand.OnUi(() =>
     {
         var folder = Stand.Folder(built: false);
         var setup = new SetupViewModel(folder, () => { }) { MakeShortcuts = false };
@@ -51,6 +51,12 @@ public class SetupTests
         Assert.True(setup.IsDiscPage);
         Assert.False(setup.HasError);
         Assert.True(folder.NeedsSetup);
+
+        setup.BuildCommand.Execute(null);   // Next at once: the cancelled setup's exit comes during this run
+        Stand.Pump(() => setup.Done || setup.HasError);
+        Assert.Equal("", setup.Error);
+        Assert.False(folder.NeedsSetup);
+        Assert.Contains("[step] 8 Finishing", File.ReadAllText(setup.LogPath));
     });
 
     [Fact]

@@ -181,7 +181,13 @@ public partial class SetupViewModel : ObservableObject
         {
             await process.WaitForExitAsync();
             await Task.Delay(300);   // the last lines can trail the exit
-            Avalonia.Threading.Dispatcher.UIThread.Post(() => OnExit(process.ExitCode));
+            Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            {
+                if (process == _process)   // else cancelled, and a new run may have started since
+                {
+                    OnExit(process.ExitCode);
+                }
+            });
         });
     }
 
