@@ -386,6 +386,7 @@ public partial class UpdateViewModel : ObservableObject
         _afterCopy = false;
         _release = release;
         _toVersion = release.Version.ToString(3);
+        FillNotes(release.Notes);
         foreach (var step in Steps)
         {
             step.State = "next";
