@@ -1,11 +1,12 @@
 // The stand-in game's wrestler: one WRS model (the 42-bone body, a mesh of crossed quads, a texture page) and
 // the animation clips, written through Core's ClipWriter. Layouts as the readers in Core take them (map App. B).
+// The model's face and hands, rigged with their poses, are in Rigs.cs.
 using System.Buffers.Binary;
 using Alrovio.Core.Pose;
 
 namespace Alrovio.StandIn;
 
-static class Body
+static partial class Body
 {
     /// <summary>Per bone: its parent and its place from it, along the hips' axes. The pelvis rests turned a quarter
     /// round Z (its X along the spine, as the disc's), and the back and the limbs hang from it unturned.</summary>
@@ -37,7 +38,7 @@ static class Body
     }
 
     /// <summary>The WRS: header with 32 slot pointers, slot 1 the body (bones, then its VIF geometry), slot 8 the
-    /// template, slot 18 the texture page.</summary>
+    /// template, slot 18 the texture page; the face and the hands in theirs (Rigs).</summary>
     public static byte[] Model()
     {
         byte[] vif = Geometry();
@@ -69,9 +70,11 @@ static class Body
             var l = Local(i);
             PutF(template, o + 20, l.X); PutF(template, o + 24, l.Y); PutF(template, o + 28, l.Z);
         }
-        byte[] texture = Pictures.Indexed(16, 16, (x, y) => (x / 4 + y / 4) % 2 == 0 ? 1 : 2, [0x000000, 0xB07850, 0x8A5A3A]);
+        // The skin's checks above, the face's colours below (colour c in columns 3c to 3c + 2).
+        byte[] texture = Pictures.Indexed(16, 32, (x, y) => y >= 16 ? x / 3 : (x / 4 + y / 4) % 2 == 0 ? 1 : 2,
+            [0x000000, 0xB07850, 0x8A5A3A, 0xF0F0F0, 0x803030]);
 
-        var parts = new (int Slot, byte[] Data)[] { (1, body), (8, template), (18, texture) };
+        (int Slot, byte[] Data)[] parts = [(1, body), (8, template), (18, texture), .. Rigs()];
         int at = 144;
         var starts = new int[parts.Length];
         for (int p = 0; p < parts.Length; p++) { starts[p] = at; at = (at + parts[p].Data.Length + 15) & ~15; }
@@ -87,19 +90,24 @@ static class Body
         return wrs;
     }
 
-    /// <summary>Two crossed quads along each drawn bone, one VIF batch (UNPACK V4-32 to row 0) per quad: a header
+    /// <summary>The body's geometry: its drawn bones' quads.</summary>
+    static byte[] Geometry() =>
+        Quads(BodyParts.All.Select(p => (p.Bone, World(p.Bone), World(p.To), p.Bone is 1 or 3 or 4 or 5 or 7 ? 1.4f : 0.6f, -1)));
+
+    /// <summary>Two crossed quads along each part (its bone, ends, half width, and colour: -1 the skin's checks),
+    /// one VIF batch (UNPACK V4-32 to row 0) per quad: a header
     /// row, three rows per vertex (uv and bone address, normal, position), then one four-vertex strip.</summary>
-    static byte[] Geometry()
+    static byte[] Quads(IEnumerable<(int Bone, float[] A, float[] B, float Width, int Colour)> parts)
     {
         using var s = new MemoryStream();
         using var w = new BinaryWriter(s);
-        foreach (var part in BodyParts.All)
+        foreach (var part in parts)
         {
-            float[] a = World(part.Bone), b = World(part.To);
+            float[] a = part.A, b = part.B;
             var dir = Norm([b[0] - a[0], b[1] - a[1], b[2] - a[2]]);
             var side = Norm(Cross(dir, Math.Abs(dir[1]) > 0.9f ? [1, 0, 0] : [0, 1, 0]));
             var front = Cross(dir, side);
-            float width = part.Bone is 1 or 3 or 4 or 5 or 7 ? 1.4f : 0.6f;
+            float width = part.Width;
             foreach (var (across, normal) in new[] { (side, front), (front, side) })
             {
                 w.Write((ushort)0); w.Write((byte)15); w.Write((byte)0x6C);
@@ -107,7 +115,8 @@ static class Body
                 foreach (var end in new[] { a, b })
                     foreach (float sign in new[] { -1f, 1f })
                     {
-                        w.Write(sign < 0 ? 0f : 1f); w.Write(end == a ? 0f : 1f); w.Write(0f); w.Write(0x40 + 8 * part.Bone);
+                        w.Write(part.Colour >= 0 ? (3 * part.Colour + 1.5f) / 16 : sign < 0 ? 0f : 1f);
+                        w.Write(part.Colour >= 0 ? .75f : end == a ? 0f : .5f); w.Write(0f); w.Write(0x40 + 8 * part.Bone);
                         w.Write(normal[0]); w.Write(normal[1]); w.Write(normal[2]); w.Write(0f);
                         w.Write(end[0] + sign * width * across[0]); w.Write(end[1] + sign * width * across[1]);
                         w.Write(end[2] + sign * width * across[2]); w.Write(1f);

@@ -15,7 +15,8 @@ static class Samples
     {
         byte[] arena = Arena(10, venue(10));
         byte[] render = Png(128, 256, (x, y) => y < 40 ? 0x303030 : Math.Abs(x - 64) < 20 + y / 12 ? 0xB07850 : 0x202040);
-        byte[] skin = Png(16, 16, (x, y) => (x / 4 + y / 4) % 2 == 0 ? 0xB07850 : 0x8A5A3A);
+        byte[] skin = Png(16, 32, (x, y) => y >= 16 ? new[] { 0, 0xB07850, 0x8A5A3A, 0xF0F0F0, 0x803030, 0 }[x / 3]   // as the model's page
+            : (x / 4 + y / 4) % 2 == 0 ? 0xB07850 : 0x8A5A3A);
         byte[] floor = Png(8, 8, (x, y) => (x + y) % 2 == 0 ? 0x8B8B00 : 0x454500);
         Put(Path.Combine(folder, "arena", "defjam.arena"), arena);
         Put(Path.Combine(folder, "arena", "defjam textures", "@0000.png"), floor);

@@ -19,7 +19,12 @@ public static class SelfCheck
         }
         var game = Game.Open(gameDir);
         Check("skeleton", () => $"{Skeleton.Load(game).Count} bones");
-        Check("model", () => $"{WrsModel.Read(game.Chunk(0)).TriangleCount} triangles");
+        Check("model", () =>
+        {
+            var model = WrsModel.Read(game.Chunk(0));
+            return $"{model.TriangleCount} triangles; poses: face {model.Rigs[3].Poses?.LastFrame}, lips 0-{model.Rigs[3].LipPoses?.LastFrame}, "
+                + $"hands {model.Rigs[4].Poses?.LastFrame} and {model.Rigs[5].Poses?.LastFrame}";
+        });
         for (int v = 0; v < 12; v++)
         {
             int venue = v;
