@@ -275,6 +275,16 @@ public class EditorTests
     });
 
     [Fact]
+    public void A_move_in_the_middle_of_the_ring_stands_on_the_mat_and_is_not_pushed() => Ui(async () =>
+    {
+        var ed = await Open(Window(out _), "standing strike");
+        Assert.True(ed.IsArena);
+        Assert.Equal(10.5, ed.Floor);
+        Assert.Equal("", ed.PushNote);
+        Assert.All(ed.Drawn!, w => Assert.True(Math.Abs(w.Points[1].X) < 35 && Math.Abs(w.Points[1].Z) < 35));
+    });
+
+    [Fact]
     public void Frames_hold_or_loop_past_the_clips_end()
     {
         Assert.Equal(2, Timing.FrameAt(4, 50, false, 10, false));

@@ -20,8 +20,8 @@ public static class Placement
             or "strike at a runner" or "running attack";
         for (int i = 0; i < starts.Length; i++)
             starts[i] = strike && i % 2 == 1
-                ? new Start(new Vec3d(0, 0, 8.5), 180)
-                : new Start(new Vec3d(0, 0, 0), 0);
+                ? new Start(new Vec3d(0, 10.5, 8.5), 180)
+                : new Start(new Vec3d(0, 10.5, 0), 0);
         return (starts, strike && wrestlers > 1
             ? "The game doesn't place the opponent of a strike: shown in front, facing the wrestler."
             : null);
