@@ -151,6 +151,29 @@ public class ProjectsTests
     });
 
     [Fact]
+    public void A_wrestler_and_an_arena_added_to_a_project_with_its_own_lists_go_into_the_lists() => Ui(async () =>
+    {
+        var main = Window(out _);
+        var vm = await NewProject(main, "ONE");
+        vm.ResetFighterOrderCommand.Execute(null);   // a change on the page: ONE keeps its own lists from now on
+        await main.Wrestlers.CreateNewCommand.ExecuteAsync(null);
+        main.Wrestlers.PickStartFor("BRIGGS · Attire 1");
+        await main.Wrestlers.ConfirmCommand.ExecuteAsync(null);
+        await main.Roster.CreateNewCommand.ExecuteAsync(null);
+        main.Roster.PickProfile(main.Roster.ProfilePicker.Items.First(c => c.Value is WrestlerItem));
+        main.Roster.DialogName = "RING MAN";
+        await main.Roster.ConfirmCommand.ExecuteAsync(null);
+
+        Assert.Contains("as a new slot", await main.AddToProject.AddNowAsync(Assert.Single(main.Roster.Yours).Item, "ONE", null, true));
+        Assert.Contains("as a new place", await main.AddArena.AddNowAsync(ArenaLibrary.CreateOnGame(main.Home, 0, "HOME RING"), "ONE", null, true));
+        await vm.ReloadAsync("ONE");
+        Assert.Equal("wrestlers/RING MAN", Assert.Single(Assert.Single(ProjectList.Read(ProjectSaver.Find(main.Link!, "ONE")!).NewSlots)).Wrestler);
+        Assert.Single(vm.NewSlots);
+        Assert.Equal("HOME RING", Assert.Single(vm.StageNew).Name);
+        Assert.Equal("Ready to play", vm.StatusText);
+    });
+
+    [Fact]
     public void A_zip_that_is_no_mod_is_refused() => Ui(async () =>
     {
         var main = Window(out var root);

@@ -72,11 +72,7 @@ public partial class ProjectsViewModel : ObservableObject
                 {
                     var venue = ArenaMod.PlaceOf(row.Choice["In place of ".Length..]);
                     var stage = _stages.FirstOrDefault(s => s.Venue == venue);
-                    if (stage is not null)
-                    {
-                        _list.Stages.RemoveAll(s => ArenaMod.PlaceOf(s.Item1) == stage.Venue);
-                        _list.Stages.Add((ArenaMod.PlaceName(stage.Venue), place));
-                    }
+                    if (stage is not null) _list.SetStage(stage.Venue, place);
                 }
                 continue;
             }

@@ -95,6 +95,13 @@ public sealed class ProjectList
     public List<(string Name, StagePlace Place)> Stages { get; } = [];
     public List<StagePlace> NewPlaces { get; } = [];
 
+    /// <summary>Puts an arena in one of the game's places, in place of what the list had there.</summary>
+    public void SetStage(int venue, StagePlace place)
+    {
+        Stages.RemoveAll(s => ArenaMod.PlaceOf(s.Name) == venue);
+        Stages.Add((ArenaMod.PlaceName(venue), place));
+    }
+
     /// <summary>The order the project sets its character select's list in, with the new characters' place in it; null lists the game's way.</summary>
     public List<OrderEntry>? FighterOrder { get; set; }
     /// <summary>The project's list of starting characters; null keeps the game's.</summary>

@@ -341,6 +341,17 @@ public partial class AddArenaViewModel : ObservableObject
         }
         catch (Exception ex) { Error = ex.Message; return; }
 
+        // A project with its own stage list plays from it, not from the mods: the arena goes in
+        // the list too, as the Projects page's install puts it there.
+        if (ProjectList.Read(project) is { HasStages: true } list)
+        {
+            var place = StagePlace.Of(id, "arenas/" + ModExport.SafeName(item.Name));
+            if (replaces is null) list.NewPlaces.Add(place);
+            else list.SetStage(Picked, place);
+            try { list.Save(project); }
+            catch (Exception ex) { Error = $"Couldn't save {project.Name}: {ex.Message}"; return; }
+        }
+
         _main.Project = project.Name;
         IsOpen = false;
         _main.Arenas.ShowPlaces();

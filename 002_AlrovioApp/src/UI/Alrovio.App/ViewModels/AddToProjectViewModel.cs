@@ -450,6 +450,20 @@ public partial class AddToProjectViewModel : ObservableObject
                 brought.Add(need.Title);
             }
 
+        // A project with its own roster list plays from it, not from the
+        // mods: the wrestler goes in the list too, as the Projects page's
+        // install puts him there.
+        if (ProjectList.Read(project) is { HasRoster: true } list)
+        {
+            var places = Enumerable.Range(1, Math.Min(item.Attires.Count, ProjectList.MaxAttires))
+                .Select(a => SlotPlace.Of(inProject, "wrestlers/" + ModExport.SafeName(item.Name), a)).ToList();
+            if (replaced == null) list.NewSlots.Add(places);
+            else if (Game(replaced) is { } game)
+                SlotRules.Set(list, replaced, SlotRules.PutWhole(SlotRules.Of(list, replaced, game.Attires), places), game.Attires);
+            try { list.Save(project); }
+            catch (Exception e) { Error = $"Couldn't save {project.Name}: {e.Message}"; return; }
+        }
+
         _main.Project = project.Name;
         IsOpen = false;
         _main.Roster.ShowPlaces();
