@@ -167,6 +167,16 @@ public class WrestlersTests
     });
 
     [Fact]
+    public void Looks_like_a_name_the_game_does_not_know_is_a_problem() => Ui(async () =>
+    {
+        var main = Window(out _);
+        await NewProfile(main);
+        var editor = main.WrestlerEditor!;
+        editor.SetForTest("profile", "based on", "NOBODY");
+        Assert.Contains("It looks like NOBODY, who isn't in the game.", editor.Problems);
+    });
+
+    [Fact]
     public void A_move_that_does_not_fit_its_slot_is_a_problem() => Ui(async () =>
     {
         var main = Window(out _);

@@ -45,6 +45,9 @@ public static class WrestlerFile
         var sounds = Text(profile, "sounds like");
         if (profile["voice"] is null && sounds.Length > 0 && !names.Contains(sounds, StringComparer.OrdinalIgnoreCase))
             problems.Add($"It sounds like {sounds}, who isn't in the game.");
+        var looks = Text(profile, "based on");
+        if (looks.Length > 0 && !names.Contains(looks, StringComparer.OrdinalIgnoreCase))
+            problems.Add($"It looks like {looks}, who isn't in the game.");
         if (wrestler["fight"] is JsonObject fight)
             problems.AddRange(FightRecord.Problems(fight).Select(p => "Fight: " + p));
         else problems.Add("It has no \"fight\".");
