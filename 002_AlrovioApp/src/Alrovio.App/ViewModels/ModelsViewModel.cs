@@ -138,7 +138,7 @@ public partial class ModelsViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(Naming), nameof(NameTitle), nameof(NameConfirm))]
     [ObservableProperty] public partial bool Duplicating { get; set; }
 
-    [NotifyPropertyChangedFor(nameof(Naming), nameof(NameTitle), nameof(NameConfirm))]
+    [NotifyPropertyChangedFor(nameof(Naming), nameof(NameTitle), nameof(NameConfirm), nameof(NameProblem), nameof(HasNameProblem), nameof(CanName))]
     [ObservableProperty] public partial bool Renaming { get; set; }
 
     [RelayCommand]

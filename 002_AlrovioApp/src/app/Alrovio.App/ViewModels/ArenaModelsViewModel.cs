@@ -162,7 +162,8 @@ public partial class ArenaModelsViewModel : ObservableObject
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Naming), nameof(NameTitle), nameof(NameConfirm))]
     private bool _duplicating;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(Naming), nameof(NameTitle), nameof(NameConfirm))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(Naming), nameof(NameTitle), nameof(NameConfirm),
+        nameof(NameProblem), nameof(HasNameProblem), nameof(CanName))]
     private bool _renaming;
 
     public bool Naming => Duplicating || Renaming;
