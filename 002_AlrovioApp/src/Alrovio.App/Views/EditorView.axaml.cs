@@ -116,7 +116,14 @@ public partial class EditorView : UserControl
             + 4;
     }
 
-    private static double Width(Control c) => Avalonia.Layout.LayoutHelper.MeasureChild(c, Avalonia.Size.Infinity, default).Width;
+    // Measured on its own, unbounded; its parent is then asked to measure it again in the bar, or a
+    // later change (a longer frame total) is measured but never laid out, and the bar clips it.
+    private static double Width(Control c)
+    {
+        double width = Avalonia.Layout.LayoutHelper.MeasureChild(c, Avalonia.Size.Infinity, default).Width;
+        (c.Parent as Control)?.InvalidateMeasure();
+        return width;
+    }
 
     // Speed picker: fastest on top, the current one checked.
     private void OnSpeedClick(object? sender, RoutedEventArgs e)
