@@ -26,7 +26,7 @@ public class MediaTests
         return new MainViewModel(ToolHome.Find());
     }
 
-    private static string Png(string root)
+    internal static string Png(string root)
     {
         var path = Path.Combine(root, "blue.png");
         using var bitmap = new SKBitmap(64, 32);

@@ -1,8 +1,10 @@
+using System.Diagnostics;
 using System.IO.Compression;
 using System.Text.Json.Nodes;
 using Alrovio.App.Services;
 using Alrovio.App.ViewModels;
 using Alrovio.StandIn;
+using SkiaSharp;
 
 namespace Alrovio.App.Tests;
 
@@ -171,6 +173,38 @@ public class ProjectsTests
         Assert.Single(vm.NewSlots);
         Assert.Equal("HOME RING", Assert.Single(vm.StageNew).Name);
         Assert.Equal("Ready to play", vm.StatusText);
+    });
+
+    [Fact]
+    public void A_chosen_menu_theme_is_drawn_on_the_themes_tab_in_its_own_look() => Ui(async () =>
+    {
+        var main = Window(out var root);
+        main.AuthorDraft = "Ann";
+        main.ConfirmAuthorCommand.Execute(null);
+        var theme = MenuThemeLibrary.Create(main.Home, "GOLD MENUS");
+        Directory.CreateDirectory(Path.Combine(theme.MenusFolder, "main-menu"));
+        File.Copy(MediaTests.Png(root), Path.Combine(theme.MenusFolder, "header.png"));
+        File.WriteAllText(Path.Combine(theme.MenusFolder, "shared.json"),
+            """{ "pieces": { "header.header-bar": { "picture": "header.png" } } }""");
+        File.WriteAllText(Path.Combine(theme.MenusFolder, "main-menu", "screen.json"),
+            """{ "pieces": { "main-menu.battle": { "text": "FIGHT", "highlighted": [40, 200, 80] } } }""");
+        var vm = await NewProject(main, "ONE");
+        vm.ChangeThemeCommand.Execute(vm.Themes.First(t => t.Kind == "menus"));
+        vm.PickThemeCommand.Execute(vm.ThemePickRows.First(r => r.Library != null));
+
+        // The window on the project's THEMES tab, drawn by the tool's --shot (the tests' headless platform keeps no
+        // pixels); MediaTests.Png is (40, 80, 200).
+        var shot = Path.Combine(root, "themes.png");
+        var start = new ProcessStartInfo("dotnet")
+        {
+            ArgumentList = { Path.Combine(AppContext.BaseDirectory, "Alrovio.App.dll"), "--shot", "projects", shot, "1400", "900" },
+            Environment = { ["ALROVIO_SHOT_PROJECT"] = "ONE", ["ALROVIO_SHOT_TAB"] = "themes" },
+        };
+        using (var run = Process.Start(start)!) await run.WaitForExitAsync();
+        using var picture = SKBitmap.Decode(shot);
+        int Near(int r, int g, int b) => picture.Pixels.Count(p => Math.Abs(p.Red - r) + Math.Abs(p.Green - g) + Math.Abs(p.Blue - b) < 40);
+        Assert.True(Near(40, 80, 200) > 5000, "the header bar in the theme's picture");
+        Assert.True(Near(40, 200, 80) > 20, "BATTLE as the theme's FIGHT, in its colour");
     });
 
     [Fact]

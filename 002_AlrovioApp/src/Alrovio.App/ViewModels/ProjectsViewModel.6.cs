@@ -77,10 +77,10 @@ public partial class ProjectsViewModel
         return at >= 0 ? at : atRead.Count == now.Count ? i : -1;
     };
 
-    /// <summary>A menus entry of a theme's mod.json as an object for its look.</summary>
-    private static JsonObject Picking(string? json)
+    /// <summary>A menus entry of a theme's mod.json as an object for its look: the file it names, in the copy's folder.</summary>
+    private static JsonObject Picking(string folder, string? file)
     {
-        try { return json is null ? new JsonObject() : JsonNode.Parse(json) as JsonObject ?? new JsonObject(); }
+        try { return file is null ? new JsonObject() : JsonNode.Parse(File.ReadAllText(Path.Combine(folder, file.Replace('/', Path.DirectorySeparatorChar)))) as JsonObject ?? new JsonObject(); }
         catch (JsonException) { return new JsonObject(); }
     }
 

@@ -341,11 +341,11 @@ public partial class ProjectsViewModel : ObservableObject
         {
             var modText = File.ReadAllText(Path.Combine(copy.Folder, "mod.json"));
             if (JsonNode.Parse(modText)?["menus"] is not JsonObject menus) return null;
-            var shared = Picking(menus["shared"]?.ToString());
+            var shared = Picking(copy.Folder, menus["shared"]?.ToString());
             var screens = new List<(string, JsonObject)>();
             if (menus["screens"] is JsonObject list)
                 foreach (var (screen, node) in list)
-                    screens.Add((screen, Picking(node?.ToString())));
+                    screens.Add((screen, Picking(copy.Folder, node?.ToString())));
             var folder = Path.Combine(copy.Folder, "menus");
             return MenuThemePictures.Look(shared, screens,
                 inMenus => Path.Combine(folder, inMenus.Replace('/', Path.DirectorySeparatorChar)));
