@@ -28,6 +28,7 @@ public partial class MenuScreenPageViewModel : ObservableObject
         // A choice may need its row's own list again.
         UpdateRows();
         ShowDetails();
+        ShowColourRow();
         OnPropertyChanged(nameof(Dirty));
         OnPropertyChanged(nameof(SavedText));
         UndoCommand.NotifyCanExecuteChanged();
