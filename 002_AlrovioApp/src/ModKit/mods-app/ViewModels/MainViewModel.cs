@@ -305,6 +305,10 @@ public partial class MainViewModel : ObservableObject
         Linked.Refresh();
         RefreshProjects();
         TellRecompWhereIAm();
+        if (IsLinkedGames)
+        {
+            LoadAttireListAsync();
+        }
     }
 
     /// <summary>Writes the kit's own path into the recomp's data folder, unless a home is
