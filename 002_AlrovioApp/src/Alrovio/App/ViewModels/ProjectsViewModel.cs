@@ -304,7 +304,7 @@ public partial class ProjectsViewModel : ObservableObject
         get
         {
             RecompLink? game = _main.Link;
-            if (game == null || ManageName.Length == 0) return "";
+            if (game == null || !ManageNaming || ManageName.Length == 0) return "";
             return ProjectManage.CheckName(game, ManageName, RenamingProject ? ProjectName : null) ?? "";
         }
     }
