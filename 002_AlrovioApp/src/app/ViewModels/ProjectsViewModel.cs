@@ -18,6 +18,8 @@ public partial class ProjectsViewModel : ObservableObject
         if (_project is null) return;
         _project = ProjectSaver.Find(_main.Link, _project.Name) ?? _project;
         var project = _project;
+        var all = ProjectSaver.List(_main.Link);
+        FillCards(all, all.FirstOrDefault(p => p.Name == project.Name));
         _copies = ProjectSaver.Copies(project)
             .GroupBy(c => c.Id, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
