@@ -12,6 +12,84 @@ using Avalonia.Media;
 
 namespace Alrovio.App.Views;
 
+/// <summary>Grid of theme thumbnail tiles.</summary>
+public partial class VideoThemeView : UserControl
+{
+    /// <summary>Items panel: tiles wrap across the available width.</summary>
+    internal static readonly FuncTemplate<Panel?> TilesPanel = new(() => new WrapPanel());
+
+    /// <summary>One tile per theme: preview, name, detail line and an "in use" marker.</summary>
+    internal static readonly FuncDataTemplate<object> TileTemplate = new((_, _) => BuildTile());
+
+    private static Control BuildTile()
+    {
+        var tile = new Button();
+        tile.Classes.Add("tile");
+        tile.BindClass("picked", new Binding("IsPicked"), null!);
+        tile.Bind(Button.CommandProperty, new Binding("PickCommand"));
+
+        var stack = new StackPanel { Spacing = 4 };
+        tile.Content = stack;
+
+        var preview = new Border
+        {
+            Height = 98,
+            Background = new SolidColorBrush(Color.Parse("#141416")),
+            CornerRadius = new CornerRadius(4),
+            ClipToBounds = true,
+        };
+        var overlay = new Panel();
+        preview.Child = overlay;
+
+        var image = new Image
+        {
+            Stretch = Stretch.Uniform,
+            Margin = new Thickness(4),
+        };
+        image.Bind(Image.SourceProperty, new Binding("Thumbnail"));
+        overlay.Children.Add(image);
+
+        overlay.Children.Add(new TextBlock
+        {
+            Text = "▶",
+            FontSize = 20,
+            Foreground = new SolidColorBrush(Color.Parse("#E6FFFFFF")),
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
+        });
+        stack.Children.Add(preview);
+
+        var title = new TextBlock
+        {
+            FontSize = 13,
+            FontWeight = FontWeight.SemiBold,
+            TextTrimming = TextTrimming.CharacterEllipsis,
+        };
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        stack.Children.Add(title);
+
+        var detail = new TextBlock
+        {
+            FontSize = 12,
+            TextTrimming = TextTrimming.CharacterEllipsis,
+        };
+        detail.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        detail.Classes.Add("muted");
+        stack.Children.Add(detail);
+
+        var inUse = new TextBlock
+        {
+            Text = "in use",
+            FontSize = 12,
+        };
+        inUse.Classes.Add("good");
+        inUse.Bind(Visual.IsVisibleProperty, new Binding("InUse"));
+        stack.Children.Add(inUse);
+
+        return tile;
+    }
+}
+
 /// <summary>Minimal playhead-scrubber: renders peaks, seeks on pointer.</summary>
 public sealed class Waveform : Control
 {
