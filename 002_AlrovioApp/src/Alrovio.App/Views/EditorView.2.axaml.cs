@@ -12,11 +12,6 @@ namespace Alrovio.App.Views
 {
     public partial class EditorView : UserControl
     {
-        void InitializeComponent()
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-
         static readonly IDataTemplate ToggleChipTemplate =
             new FuncDataTemplate<object>((_, _) => CreateToggleChip());
 
