@@ -94,6 +94,14 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
 
     private static readonly object VoiceTag = new();
 
+    /// <summary>Moves the key here: to the view's eye and target, with the default lens and no roll.</summary>
+    private void ViewHereHooked() => ChangeKeyHere(k => k with
+    {
+        Eye = _viewEye,
+        At = _viewTarget,
+        Fov = 40,
+        Roll = 0,
+    });
 
     /// <summary>“2 keys”, pluralised, or “none yet”.</summary>
     internal static string Keys(int n) => n <= 0 ? "none yet" : $"{n} key{(n == 1 ? "" : "s")}";
