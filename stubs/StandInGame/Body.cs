@@ -1,6 +1,6 @@
 // The stand-in game's wrestler: one WRS model (the 42-bone body, a mesh of crossed quads, a texture page) and
-// the animation clips, written through Core's ClipWriter. Layouts as the readers in Core take them (map App. B).
-// The model's face and hands, rigged with their poses, are in Rigs.cs.
+// the animation clips, written through Core's ClipWriter. Layouts as Core's readers take them: Skeleton.Load and
+// WrsModel.Read the model, Clip.Read the clips. The model's face and hands, rigged with their poses, are in Rigs.cs.
 using System.Buffers.Binary;
 using Alrovio.Core.Pose;
 

@@ -1,4 +1,4 @@
-// The stand-in game's self-check: the folder just written, read through Core's own readers (map §6).
+// The stand-in game's self-check: the folder just written, read through Core's own readers, as the tool reads a game.
 using Alrovio.Core.Model;
 using Alrovio.Core.MoveFormat;
 using Alrovio.Core.Pose;

@@ -1,6 +1,7 @@
 // The stand-in game's pictures, venues and cameras: GS uploads (as SkinTexture and ArenaRing find them), the twelve
 // venues' scene and texture chunks (a floor and the lights' slots), and the camera PAK (chunk 125: twelve fly-ins,
-// then the moves' cameras). Layouts as the readers in Core and the App take them (map App. B).
+// then the moves' cameras). Layouts as the readers in Core and the App take them: ArenaRing.ReadGameWhole the scenes,
+// the App's ArenaLightsFile the light sets, Game.Camera the camera PAK.
 using System.Buffers.Binary;
 using Alrovio.Core.MoveFormat;
 
