@@ -406,6 +406,8 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
     private StartRule? _startRule;
     private EndRule? _endRule;
     private bool _rulesWaiting;
+    private enum StartChoice { FromFile, GameStart, FromAnother, Unlocked }
+    private enum EndChoice { OwnFile, FromAnother, Locked }
     private readonly Dictionary<string, string?> _seenEndings = [];
     private bool _restoring;
 
