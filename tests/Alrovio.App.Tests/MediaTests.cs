@@ -244,7 +244,7 @@ public class MediaTests
     });
 
     [Fact]
-    public void A_video_theme_plays_a_file_of_video_files_and_its_checks_say_what_is_wrong() => Ui(() =>
+    public void A_video_theme_takes_a_file_of_video_files_is_undone_and_saved_and_its_checks_say_what_is_wrong() => Ui(() =>
     {
         var main = Window(out var root);
         var clip = Path.Combine(root, "intro.mp4");
@@ -297,7 +297,7 @@ public class MediaTests
     });
 
     [Fact]
-    public void A_music_theme_plays_a_file_and_keeps_its_fight_and_song_box_choices() => Ui(() =>
+    public void A_music_theme_takes_a_file_of_music_files_and_keeps_its_fight_and_song_box_choices() => Ui(() =>
     {
         var main = Window(out var root);
         var song = Path.Combine(root, "anthem.mp3");

@@ -529,6 +529,9 @@ public class WrestlersTests
         main.StagePictures.Reload();
         await Until(() => main.StagePictures.GameRows.Count > 0);
         Assert.Equal("Big pictures · 0", main.StagePictures.Tabs[0].Label);
+        var stages = main.StagePictures.GameRows.Where(r => r.Stage >= 0).ToList();
+        Assert.Equal(Enumerable.Range(0, 12), stages.Select(r => r.Stage).Order());
+        Assert.Equal(["THE FACE CLUB", "SANCTUARY", "DA BRIDGE"], stages.Take(3).Select(r => r.Name));
     });
 
     private static string Here([CallerFilePath] string file = "") => file;
@@ -537,5 +540,6 @@ public class WrestlersTests
     {
         for (var i = 0; i < 200 && !done(); i++)
             await Task.Delay(50);
+        Assert.True(done(), "still waiting after 10 s");
     }
 }

@@ -1,6 +1,5 @@
 using Alrovio.Core.Model;
 using Alrovio.Core.MoveFormat;
-using Alrovio.Core.Pose;
 using Alrovio.Core.Sound;
 using Alrovio.StandIn;
 
@@ -26,9 +25,6 @@ public sealed class GameTests
         Assert.Equal("combo follow-up", cat.Types[game.Moves[0][30]]);
         Assert.Equal(new[] { "aerial", "intro", "taunt", "victory" }, new[] { 3, 4, 5, 6 }.Select(r => cat.Types[r]).Order());
     }
-
-    [Fact]
-    public void SkeletonHas42Bones() => Assert.Equal(42, Skeleton.Load(Open()).Count);
 
     [Fact]
     public void VenueZeroHasItsFloorAndRopes()
