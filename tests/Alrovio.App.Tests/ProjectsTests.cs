@@ -208,6 +208,17 @@ public class ProjectsTests
     });
 
     [Fact]
+    public void The_theme_picker_marks_only_the_original_here_while_a_library_theme_was_never_used() => Ui(async () =>
+    {
+        var main = Window(out _);
+        MenuThemeLibrary.Create(main.Home, "GOLD MENUS");
+        var vm = await NewProject(main, "ONE");
+        vm.ChangeThemeCommand.Execute(vm.Themes.First(t => t.Kind == "menus"));
+        Assert.Equal("ORIGINAL MENUS", Assert.Single(vm.ThemePickRows, r => r.IsHere).Text);
+        Assert.Contains(vm.ThemePickRows, r => r.Text == "GOLD MENUS" && r.Right == "");
+    });
+
+    [Fact]
     public void A_zip_that_is_no_mod_is_refused() => Ui(async () =>
     {
         var main = Window(out var root);

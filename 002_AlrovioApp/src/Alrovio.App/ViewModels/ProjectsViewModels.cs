@@ -439,8 +439,8 @@ public partial class ProjectsViewModel : ObservableObject
                 {
                     Text = theme.name.ToUpperInvariant(),
                     Id = theme.id,
-                    IsHere = string.Equals(theme.id, now, StringComparison.OrdinalIgnoreCase),
-                    Right = string.Equals(theme.id, now, StringComparison.OrdinalIgnoreCase) ? "here now" : "",
+                    IsHere = now != null && string.Equals(theme.id, now, StringComparison.OrdinalIgnoreCase),
+                    Right = now != null && string.Equals(theme.id, now, StringComparison.OrdinalIgnoreCase) ? "here now" : "",
                     // The library's own entry, so choosing it installs that
                     // one and nothing else of the same name.
                     Library = theme.item,
