@@ -77,11 +77,11 @@ public sealed class GsMemory
 
     static int Bits(int psm) => psm switch
     {
-        PsmCt32 or PsmT8H or PsmT4HL or PsmT4HH => 32,
+        PsmCt32 => 32,
         PsmCt24 => 24,
         PsmCt16 or PsmCt16S => 16,
-        PsmT8 => 8,
-        PsmT4 => 4,
+        PsmT8 or PsmT8H => 8,
+        PsmT4 or PsmT4HL or PsmT4HH => 4,
         _ => 0,
     };
 
@@ -295,8 +295,8 @@ public sealed class GsMemory
             palette = new int[n];
             for (var i = 0; i < n; i++)
             {
-                var cx = n == 256 ? (i & 7) | ((i & 0x10) >> 1) : i & 7;
-                var cy = n == 256 ? ((i & 0xE0) >> 4) | ((i & 8) >> 3) : i >> 3;
+                var cx = n == 256 ? (i & 7) | ((i & 0x10) >> 1) : (i & 7) | ((t.Csa & 1) << 3);
+                var cy = n == 256 ? ((i & 0xE0) >> 4) | ((i & 8) >> 3) : (i >> 3) + (t.Csa >> 1) * 2;
                 palette[i] = t.Cpsm is PsmCt16 or PsmCt16S
                     ? Colour16(Get(t.Cbp, 1, t.Cpsm, cx, cy), true)
                     : Colour32(Get(t.Cbp, 1, PsmCt32, cx, cy), true);
