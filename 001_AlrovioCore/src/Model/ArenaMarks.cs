@@ -25,7 +25,7 @@ public sealed class ArenaMarks {
             scene, at + 8, size).TrimEnd('\0');
         try {
             return Parse(text);
-        } catch (JsonException) {
+        } catch (Exception e) when (e is JsonException or InvalidOperationException) {
             return new ArenaMarks { Pieces = Array.Empty<Piece>() };
         }
     }
