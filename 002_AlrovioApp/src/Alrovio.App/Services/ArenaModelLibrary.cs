@@ -185,6 +185,9 @@ public static class ArenaModelLibrary
         if (Directory.Exists(scratch)) Directory.Delete(scratch, true);
         Directory.CreateDirectory(scratch);
         CopyIn(source, scratch);
+        string copied = Path.Combine(scratch, Path.GetFileName(source));
+        string named = Path.Combine(scratch, folder + Path.GetExtension(source));
+        if (name.Length > 0 && !copied.Equals(named, StringComparison.Ordinal)) File.Move(copied, named);
         Directory.Move(scratch, dir);
         return Read(dir) ?? throw new InvalidOperationException("The model couldn't be read back.");
     }
