@@ -526,7 +526,7 @@ public sealed class ContextBuilder
                 var at = start.ToWorld(BodyPoints.Of(PoseEngine.Pose(_sk, diver, hitFrame), contact < 0 ? 1 : contact));
                 var opp = OpponentAt(new Vec3d(Math.Max(at.X, 41.5), 0, at.Z), 270, 0);
                 return new AerialSetup(lead, start, null, opp,
-                    _game.SharedClipNames[Math.Clamp(receiverStyle, 0, 9)], false, "R101", hitFrame,
+                    _game.SharedClipNames[Math.Clamp(receiverStyle, 0, 9)], false, rest, hitFrame,
                     overTop
                         ? "Over the top rope to the floor: the wrestler stands in the ring at the ropes, the clip "
                           + "climbs onto the top rope and jumps; the opponent on the floor where the clip's contact "
