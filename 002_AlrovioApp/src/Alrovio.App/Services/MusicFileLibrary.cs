@@ -153,6 +153,16 @@ public static class MusicFileLibrary
         catch { return []; }
     }
 
+    // Read without swallowing a failure to read, so a file that can't be read now is never written back empty;
+    // one that reads but doesn't parse holds nothing to keep.
+    private static JsonObject ReadStrict(ToolHome home, string file)
+    {
+        var path = Path.Combine(home.MusicFiles, file);
+        var text = System.IO.File.Exists(path) ? System.IO.File.ReadAllText(path) : "";
+        try { return text.Length > 0 ? JsonNode.Parse(text)?.AsObject() ?? [] : []; }
+        catch { return []; }
+    }
+
     private static void WriteJson(ToolHome home, string file, JsonObject json)
     {
         Directory.CreateDirectory(home.MusicFiles);
@@ -166,7 +176,7 @@ public static class MusicFileLibrary
     {
         lock (Gate)
         {
-            var songs = ReadJson(home, SongsFile);
+            var songs = ReadStrict(home, SongsFile);
             if (songs[name] is not JsonObject kept) songs[name] = kept = [];
             change(songs, kept);
             if (kept.Count == 0) songs.Remove(name);
