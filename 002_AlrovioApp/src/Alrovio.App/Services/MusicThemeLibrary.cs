@@ -159,6 +159,7 @@ public static class MusicThemeLibrary
         if (DownloadLibrary.ModJson(mod)["music"]?["list"] is not JsonValue lv || !lv.TryGetValue<string>(out var list))
             return null;
         var root = Path.GetFullPath(mod.Folder);
+        root = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
         var view = Path.GetFullPath(Path.Combine(mod.Folder, list));
         if (!view.StartsWith(root, StringComparison.OrdinalIgnoreCase) || !File.Exists(view)) return null;
         var music = JsonNode.Parse(File.ReadAllText(view));
