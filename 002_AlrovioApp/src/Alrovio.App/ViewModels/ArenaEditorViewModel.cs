@@ -774,7 +774,7 @@ public partial class ArenaEditorViewModel : ObservableObject
     /// <summary>Shows the arena's fly-in held at one frame.</summary>
     public async Task FlyInAtAsync(double frame)
     {
-        await PlayFlyIn();          // starts the fly-in playing (which keeps the wrestlers out)
+        if (!PlayingFlyIn) await PlayFlyIn();   // starts the fly-in playing (which keeps the wrestlers out)
         _flyTimer?.Stop();          // ..but the preview holds the frame
         if (_flyPath is { } path) View.Shot = FlyInView.ShotAt(path, frame);
     }
