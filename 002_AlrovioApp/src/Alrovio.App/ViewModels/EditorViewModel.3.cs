@@ -103,9 +103,9 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
                 ? $"{which} · constant"
                 : $"{which} · {(keys.Any(k => k.Frame == n) ? "change the key here" : $"held until {keys.Select(k => k.Frame).FirstOrDefault(f => f > n)}")}";
 
-        FaceTitle = KeyTitle("FACE", face, faceNo);
-        LeftHandTitle = KeyTitle("LEFT HAND", left, leftNo);
-        RightHandTitle = KeyTitle("RIGHT HAND", right, rightNo);
+        FaceTitle = KeyTitle("FACE", face, frame);
+        LeftHandTitle = KeyTitle("LEFT HAND", left, frame);
+        RightHandTitle = KeyTitle("RIGHT HAND", right, frame);
         AddKeyText = $"+ Add a key at {frame}";
         CanDeleteFaceKey = face.Any(k => k.Frame == frame);
         CanDeleteLeftHandKey = left.Any(k => k.Frame == frame);
