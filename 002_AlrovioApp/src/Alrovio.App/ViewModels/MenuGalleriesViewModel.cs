@@ -687,7 +687,7 @@ public sealed partial class MenuGalleriesViewModel : ObservableObject
             _ => MenuGalleries.Girls[girl].View
         };
         var item = Item;
-        var slots = _slots;
+        var slots = new Dictionary<(int Girl, int Slot), MenuGallerySlot>(_slots);
         var look = await Task.Run(() =>
         {
             // The theme's look, read in the background
