@@ -386,7 +386,7 @@ public partial class MenuScreenPageViewModel : ObservableObject
         }
         if (ReplacingBackdrop)
         {
-            values["shape"] = "16:9";
+            values["shape"] = ShapeWide ? "16:9" : "4:3";
             values["fit"] = "fill";
             if (ColourNone) values["colour"] = "white"; else values.Remove("colour");
         }
