@@ -84,8 +84,12 @@ public partial class MenusViewModel : ObservableObject
     {
         Preview = null;
         if (row is null) return;
-        Bitmap? p = await _main.PrepareMenuTheme(row.Item, false).TileAsync("main-menu");
-        if (ReferenceEquals(Selected, row)) Preview = p;   // only the card still on screen is shown
+        try
+        {
+            Bitmap? p = await _main.PrepareMenuTheme(row.Item, false).TileAsync("main-menu");
+            if (ReferenceEquals(Selected, row)) Preview = p;   // only the card still on screen is shown
+        }
+        catch { /* the preview stays empty */ }
     }
 
     /// What this menu theme is in: the projects using it (else a message that there are none).
