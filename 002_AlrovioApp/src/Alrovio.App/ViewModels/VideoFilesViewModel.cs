@@ -178,7 +178,8 @@ public partial class VideoFilesViewModel : ObservableObject
     // there to see, none to type.
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(Naming), nameof(NameTitle), nameof(NameConfirm))]
     private bool _duplicating;
-    [ObservableProperty] [NotifyPropertyChangedFor(nameof(Naming), nameof(NameTitle), nameof(NameConfirm))]
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(Naming), nameof(NameTitle), nameof(NameConfirm),
+        nameof(NameProblem), nameof(HasNameProblem), nameof(CanName))]
     private bool _renaming;
     public bool Naming => Duplicating || Renaming;
     public string NameTitle => Duplicating ? $"Duplicate {Selected?.Name}"
