@@ -163,9 +163,9 @@ public partial class WrestlerEditorView : UserControl
     {
         PickItem? item = (sender as Button)?.DataContext as PickItem;
         CloseWrestlerPicker();
-        if (item != null && DataContext is WrestlerEditorVm vm)
+        if (DataContext is WrestlerEditorVm vm)
         {
-            vm.SelectedStyle.Set(item.IsEmpty ? "" : item.Name);
+            vm.SelectedStyle.Set(item == null || item.IsEmpty ? "" : item.Name);
         }
     }
 }
