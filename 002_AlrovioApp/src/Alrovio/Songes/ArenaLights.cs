@@ -45,7 +45,7 @@ public sealed record ArenaLights(IReadOnlyList<ArenaLightSet> Sets)
                 var kind = (LightKind)BinaryPrimitives.ReadUInt32LittleEndian(lit.AsSpan(o));
                 if (kind is not (LightKind.Directional or LightKind.Point or LightKind.Camera or LightKind.Ambient)) return null;
                 int k2 = (int)BinaryPrimitives.ReadUInt32LittleEndian(lit.AsSpan(o + 16)), size = KeySize(kind);
-                if (k2 < 0 || o + 20 + size * k2 > end) return null;
+                if (k2 < 0 || o + 20 + (long)size * k2 > end) return null;
                 var keys = new List<LightKey>(k2);
                 for (int i = 0; i < k2; i++)
                 {
