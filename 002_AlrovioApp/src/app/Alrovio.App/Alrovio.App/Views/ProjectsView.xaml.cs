@@ -67,5 +67,5 @@ public partial class ProjectsView : UserControl
         return card;
     }
 
-    private static Panel BuildSlotItemsPanel() => new WrapPanel();
+    private static Panel BuildSlotItemsPanel() => new StackPanel { Orientation = Orientation.Vertical };
 }
