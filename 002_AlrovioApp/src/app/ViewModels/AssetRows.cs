@@ -130,7 +130,12 @@ public sealed partial class VoicePartRow : FieldRow
         try
         {
             if (CountOf is not null && Tracks == 0)
-                Tracks = await CountOf(Value!);
+            {
+                var count = await CountOf(Value!);
+                if (token != _loading)
+                    return false;
+                Tracks = count;
+            }
             sound = await Load!(Value!, Track);
         }
         catch
