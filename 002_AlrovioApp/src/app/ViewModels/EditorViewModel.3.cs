@@ -391,7 +391,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
         {
             new GapChoice($"THIS STRETCH (FRAMES {k0} TO {k1})", false, () => { }),
             new GapChoice("Straight (as the game)", own?.Movement == Movement.Straight,
-                () => SetGapRule(role, k0.Value, own == null ? Setting.RuleRemove : Setting.RuleStraight)),
+                () => SetGapRule(role, k0.Value, own == null && settings.Movement == Movement.Straight ? Setting.RuleRemove : Setting.RuleStraight)),
             new GapChoice("Eased", own?.Movement == Movement.Eased,
                 () => SetGapRule(role, k0.Value, Setting.RuleEased)),
             new GapChoice("Smooth", own?.Movement == Movement.Smooth,
