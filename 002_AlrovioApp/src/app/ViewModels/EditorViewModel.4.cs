@@ -66,7 +66,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
                         record = i;
                     }
                 }
-                int[] nothing = intro ? new[] { PictureSize, 85 } : new[] { 95, 96 };
+                int[] nothing = intro ? new[] { 84, 85 } : new[] { 95, 96 };
                 _voiceOwner = null;
                 for (int row = 0; row < game.Movesets.Count && record >= 0 && byEntrant == null; row++)
                 {
@@ -133,7 +133,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
         var result = new List<VoiceLineChoice>();
         string key = intro ? "intro line" : "win line";
         string moveName = Part.Move["name"]?.ToString() ?? Item.Name;
-        int[] nothing = intro ? new[] { PictureSize, 85 } : new[] { 95, 96 };
+        int[] nothing = intro ? new[] { 84, 85 } : new[] { 95, 96 };
         foreach (WrestlerItem item in WrestlerLibrary.List(_main.Home))
         {
             try
