@@ -224,7 +224,8 @@ public static class MenuThemeLibrary
         {
             if (relative is not { Length: > 0 }) return null;
             var full = Path.GetFullPath(Path.Combine(mod.Folder, relative));
-            return full.StartsWith(Path.GetFullPath(mod.Folder), StringComparison.OrdinalIgnoreCase)
+            return full.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(mod.Folder))
+                + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
                 && File.Exists(full) ? full : null;
         }
         var name = FreeName(home, mod.Name.ToUpperInvariant());
