@@ -114,7 +114,17 @@ public sealed class FieldBuilder
                 foreach (var other in part.Roles.Where(x => x.Settings.ContainsKey(key)))
                     other.Settings[key] = v.DeepClone();
             }),
-            ToPlayhead = new RelayCommand(() => _change(() => o[key] = _playhead())),
+            ToPlayhead = new RelayCommand(() => _change(() =>
+            {
+                int now = _playhead();
+                if (!shared)
+                {
+                    o[key] = now;
+                    return;
+                }
+                foreach (var other in part.Roles.Where(x => x.Settings.ContainsKey(key)))
+                    other.Settings[key] = now;
+            })),
             GoTo = new RelayCommand(() =>
             {
                 string text = Str(o[key]);
