@@ -74,8 +74,8 @@ public sealed partial class DigitsBox : ObservableObject
             digits = Max.ToString(CultureInfo.InvariantCulture);
         if (digits.Length > 1) digits = digits.TrimStart('0') is { Length: > 0 } rest ? rest : "0";
         if (digits != value)
-            Dispatcher.UIThread.Post(() => { _cleaning = true; Text = digits; _cleaning = false; });
-        if (digits.Length > 0) Changed();
+            Dispatcher.UIThread.Post(() => { _cleaning = true; Text = digits; _cleaning = false; if (digits.Length > 0) Changed(); });
+        else if (digits.Length > 0) Changed();
     }
 
     [RelayCommand]
