@@ -568,7 +568,7 @@ public static class Updater
             if (line.Length == 0 || line[0] == '#') continue;
             var parts = line.Split(' ', 3);
             if (parts.Length == 3 && long.TryParse(parts[1], out var size)
-                && !parts[2].Contains(".."))  // no paths outside the folder, ever
+                && !parts[2].Contains("..") && !Path.IsPathRooted(parts[2]))  // no paths outside the folder, ever
                 result[parts[2]] = (parts[0], size);
         }
         return result;
