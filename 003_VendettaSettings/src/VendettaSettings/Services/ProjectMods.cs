@@ -282,10 +282,13 @@ public static class ProjectMods
         var name = package.Replaces?.FolderName ?? package.Mod.FolderName;
         var dest = Path.Combine(modsRoot, name);
         var staged = Path.Combine(modsRoot, ".installing");
+        var backup = Path.Combine(modsRoot, ".replaced");
+        string? movedFrom = null;
         try
         {
             Directory.CreateDirectory(modsRoot);
             TryDelete(staged);
+            TryDelete(backup);
             CopyDir(package.Staged, staged);
             if (!File.Exists(Path.Combine(staged, "mod.json")))
                 throw new InvalidOperationException("no mod.json after copying");
@@ -299,9 +302,14 @@ public static class ProjectMods
             });
 
             if (package.Replaces is { } old && Directory.Exists(old.Folder))
-                Directory.Delete(old.Folder, true);
+            {
+                Directory.Move(old.Folder, backup);
+                movedFrom = old.Folder;
+            }
             if (Directory.Exists(dest)) Directory.Delete(dest, true);
             Directory.Move(staged, dest);
+            movedFrom = null;
+            TryDelete(backup);
 
             // Remembered in the project's list of mods, unless it's already there
             var order = Projects.List(folder).FirstOrDefault(p => p.Name == project)?.Mods.ToList() ?? [];
@@ -314,6 +322,7 @@ public static class ProjectMods
         catch (Exception ex)
         {
             TryDelete(staged);
+            try { if (movedFrom != null && !Directory.Exists(movedFrom)) Directory.Move(backup, movedFrom); } catch { }
             return (null, $"Couldn't install it: {ex.Message}");
         }
     }
