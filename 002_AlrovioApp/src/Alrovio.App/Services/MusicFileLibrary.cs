@@ -388,6 +388,7 @@ public static class MusicFileLibrary
         if (DownloadLibrary.ModJson(mod)["music song"] is not JsonObject song
             || song["file"] is not JsonValue fv || !fv.TryGetValue<string>(out var rel)) return null;
         var root = Path.GetFullPath(mod.Folder);
+        root = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
         var source = Path.GetFullPath(Path.Combine(mod.Folder, rel));
         return source.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? Bring(home, mod, source, song) : null;
     }

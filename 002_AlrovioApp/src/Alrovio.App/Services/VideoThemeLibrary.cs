@@ -178,6 +178,7 @@ public static class VideoThemeLibrary
             || !vl.TryGetValue<string>(out var list))
             return null;
         var root = Path.GetFullPath(mod.Folder);
+        root = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
         var view = Path.GetFullPath(Path.Combine(mod.Folder, list));
         if (!view.StartsWith(root, StringComparison.OrdinalIgnoreCase) || !File.Exists(view)) return null;
         var entries = new Dictionary<string, string>();

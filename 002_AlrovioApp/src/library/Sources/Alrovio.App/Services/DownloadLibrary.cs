@@ -725,9 +725,8 @@ public static class DownloadLibrary
             string share = ModJson(mod)["videos"]?["list"]?.ToString();
             if (share == null || share.Length == 0)
                 return new List<string>();
-            string root = Path.GetFullPath(Path.Combine(mod.Folder, share));
-            if (!root.StartsWith(Path.GetFullPath(mod.Folder), StringComparison.OrdinalIgnoreCase)
-                || !File.Exists(root))
+            string root = Inside(mod, share);
+            if (root == null || !File.Exists(root))
                 return new List<string>();
             return JsonNode.Parse(File.ReadAllText(root))?["videos"] is JsonObject videos
                 ? videos.Select(v => VideoCatalogue.Find(v.Key)?.FullName ?? v.Key).ToList()
@@ -745,9 +744,8 @@ public static class DownloadLibrary
             string share = ModJson(mod)["music"]?["list"]?.ToString();
             if (share == null || share.Length == 0)
                 return "";
-            string root = Path.GetFullPath(Path.Combine(mod.Folder, share));
-            if (!root.StartsWith(Path.GetFullPath(mod.Folder), StringComparison.OrdinalIgnoreCase)
-                || !File.Exists(root))
+            string root = Inside(mod, share);
+            if (root == null || !File.Exists(root))
                 return "";
             JsonNode json = JsonNode.Parse(File.ReadAllText(root));
             int songs = (json?["songs"] as JsonObject)?.Count ?? 0;
