@@ -42,7 +42,8 @@ public partial class MusicFilesViewModel : ObservableObject
     // which says which thing it is doing, one name box, and where a problem shows out.
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Naming), nameof(NameTitle), nameof(NameConfirm))]
     private bool _duplicating;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(Naming), nameof(NameTitle), nameof(NameConfirm))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(Naming), nameof(NameTitle), nameof(NameConfirm),
+        nameof(NameProblem), nameof(HasNameProblem), nameof(CanName))]
     private bool _renaming;
     [ObservableProperty] private string _dialogError = "";
     // The name that is asked for, the problem that it has as it is typed, and whether

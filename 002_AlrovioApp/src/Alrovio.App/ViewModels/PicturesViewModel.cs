@@ -573,7 +573,8 @@ public partial class PicturesViewModel : ObservableObject
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(Naming), nameof(NameTitle), nameof(NameConfirm))]
     private bool _duplicating;
 
-    [ObservableProperty] [NotifyPropertyChangedFor(nameof(Naming), nameof(NameTitle), nameof(NameConfirm))]
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(Naming), nameof(NameTitle), nameof(NameConfirm),
+        nameof(NameProblem), nameof(HasNameProblem), nameof(CanName))]
     private bool _renaming;
 
     [ObservableProperty] private bool _deleteAsked;
