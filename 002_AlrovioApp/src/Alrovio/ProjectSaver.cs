@@ -183,10 +183,12 @@ public static class ProjectSaver
         string dir = plan.Project.ModsFolder;
         string staging = Path.Combine(dir, ".saving");
         string target = Path.Combine(dir, plan.FolderName);
+        string backup = Path.Combine(dir, ".replaced");
         try
         {
             Directory.CreateDirectory(dir);
             if (Directory.Exists(staging)) Directory.Delete(staging, true);
+            if (Directory.Exists(backup)) Directory.Delete(backup, true);
             Directory.CreateDirectory(staging);
             File.WriteAllText(Path.Combine(staging, "mod.json"), ModExport.ModJsonText(modJson));
             foreach (var (rel, source) in files)
@@ -195,8 +197,9 @@ public static class ProjectSaver
                 Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                 File.Copy(source, dest, true);
             }
-            if (Directory.Exists(target)) Directory.Delete(target, true);
+            if (Directory.Exists(target)) Directory.Move(target, backup);
             Directory.Move(staging, target);
+            if (Directory.Exists(backup)) Directory.Delete(backup, true);
             // Replacing another copy: its old folder is deleted, and its entry in
             // the project's list moves to the new folder.
             var old = plan.Replaces;
@@ -211,6 +214,7 @@ public static class ProjectSaver
         catch (Exception e)
         {
             try { if (Directory.Exists(staging)) Directory.Delete(staging, true); } catch { }
+            try { if (Directory.Exists(backup) && !Directory.Exists(target)) Directory.Move(backup, target); } catch { }
             return "Couldn't save it to " + plan.Project.Name + ": " + e.Message;
         }
     }
