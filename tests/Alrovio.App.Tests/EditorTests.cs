@@ -173,6 +173,8 @@ public class EditorTests
         Assert.True(ed.CanDeleteFaceKey);
         ed.DeleteFaceKeyCommand.Execute(null);
         Assert.DoesNotContain(ed.PoseKeysOf(0)[20], k => k.Frame == 10);
+        ed.SeekFrame(ed.PoseKeysOf(0)[20][0].Frame);
+        Assert.EndsWith("change the key here", ed.FaceTitle);
     });
 
     [Fact]
@@ -325,5 +327,11 @@ public class EditorTests
         Assert.Contains(from, ed.GapsSet(0));
         Assert.DoesNotContain(Clip.Read(ed.Doc.Parts[0].Roles[0].Bin, ed.Skeleton).KeyFrames(),
             f => f > from && f < to && ed.KeyFilled(0, f));
+
+        // Straight on one stretch of an eased role is a rule of the stretch's own.
+        ed.GapChoices(0, filled).First(c => c.Label.StartsWith("Like the rest")).Pick();
+        ed.FillMovement = "Eased";
+        ed.GapChoices(0, filled).First(c => c.Label.StartsWith("Straight")).Pick();
+        Assert.True(ed.GapChoices(0, filled).First(c => c.Label.StartsWith("Straight")).On);
     });
 }

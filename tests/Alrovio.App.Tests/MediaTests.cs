@@ -216,6 +216,13 @@ public class MediaTests
         page.UseThisCommand.Execute(null);
         page.SaveCommand.Execute(null);
         Assert.Equal(0, MenuThemeTest.Run(item.Folder));
+
+        page.AskReplaceCommand.Execute(null);
+        page.ChooseFile(Png(root));
+        page.ShapeWide = false;
+        page.UseThisCommand.Execute(null);
+        page.SaveCommand.Execute(null);
+        Assert.False(MenuThemeLibrary.Read(item.Folder)!.WideBackdrop);
     });
 
     [Fact]
@@ -282,7 +289,11 @@ public class MediaTests
         Assert.Equal(["clip 2.mp4", "clip.mp4"], files.Rows.Select(r => r.Name).Order());
 
         files.Selected = files.Rows.First(r => r.Name == "clip.mp4");
+        var told = new List<string?>();
+        files.PropertyChanged += (_, e) => told.Add(e.PropertyName);
         files.AskRenameCommand.Execute(null);
+        // The Rename button is told again once renaming, so the file's own name doesn't stay taken.
+        Assert.True(told.LastIndexOf(nameof(files.CanName)) > told.IndexOf(nameof(files.Renaming)));
         files.DialogName = "clip 2";
         Assert.True(files.HasNameProblem);
         files.DialogName = "a/b";

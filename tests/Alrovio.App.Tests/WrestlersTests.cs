@@ -221,6 +221,12 @@ public class WrestlersTests
         editor.SaveCommand.Execute(null);
         Assert.False(editor.Dirty);
         Assert.Equal("THE NEW NAME", WrestlerLibrary.Load(item)["profile"]!["full name"]!.GetValue<string>());
+
+        // A letter typed into the feet is taken out, and the height kept is the digits'.
+        var height = editor.Sections.SelectMany(s => s.Rows).OfType<HeightRow>().Single();
+        height.Feet.Text = "5x";
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Equal("5'0\"", editor.Document["profile"]!["height"]!.GetValue<string>());
     });
 
     [Fact]
