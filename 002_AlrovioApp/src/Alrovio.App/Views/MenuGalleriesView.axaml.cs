@@ -1,117 +1,91 @@
-using System;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Shapes;
-using Avalonia.Data;
-using Avalonia.Data.Core;
-using Avalonia.Layout;
-using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
-using Avalonia.Media;
-using Avalonia.Media.Immutable;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Alrovio.App.ViewModels;
 
 namespace Alrovio.App.Views;
 
-public partial class MenuGalleriesView : UserControl
-{
-    private partial class XamlClosure_13
-    {
-        public static object Build_9(IServiceProvider serviceProvider)
-        {
-            var slot = new Button();
-            slot.Classes.Add("slot");
-            slot.BindClass("on", CreateBinding(CompiledAvaloniaXaml.XamlIlHelpers.vrm()), null);
-            slot.BindClass("missing", CreateBinding(CompiledAvaloniaXaml.XamlIlHelpers.vrp()), null);
-            slot.Bind(Button.CommandProperty, CreateBinding(CompiledAvaloniaXaml.XamlIlHelpers.vrr()));
+public partial class MenuGalleriesView : UserControl {
+	private static readonly FilePickerFileType Pictures = new("A picture (.png, .jpg)")
+	{
+		Patterns = new[] {"*.png", "*.jpg", "*.jpeg"}
+	};
 
-            var thumbnail = new Image
-            {
-                Stretch = Stretch.Fill
-            };
-            thumbnail.Bind(Image.SourceProperty, CreateBinding(CompiledAvaloniaXaml.XamlIlHelpers.vru()));
+	private static readonly FilePickerFileType Png = new("A picture (.png)") { Patterns = new[] { "*.png" } };
 
-            var marker = new Ellipse
-            {
-                Width = 8d,
-                Height = 8d,
-                Stroke = new ImmutableSolidColorBrush(0xFF101012u),
-                StrokeThickness = 1d,
-                HorizontalAlignment = HorizontalAlignment.Right,
-                VerticalAlignment = VerticalAlignment.Top,
-                Margin = new Thickness(0d, 2d, 2d, 0d)
-            };
-            marker.Bind(Shape.FillProperty, marker.GetResourceObservable("VAccent"));
-            marker.Bind(Visual.IsVisibleProperty, CreateBinding(CompiledAvaloniaXaml.XamlIlHelpers.vrx()));
+	public MenuGalleriesView() {
+		InitializeComponent();
+	}
 
-            var content = new Panel();
-            content.Children.Add(thumbnail);
-            content.Children.Add(marker);
-            slot.Content = content;
+	//Selecting with a dialog window is asynchronous: we start it and wait for the selection to happen, without stopping the user or the application.
+	private async Task<IReadOnlyList<string>> PickAsync(string title, bool many) {
+		IStorageProvider? storage = TopLevel.GetTopLevel(this)?.StorageProvider;
+		//no window to show the dialog in
+		if (storage is null) return Array.Empty<string>();
+		IReadOnlyList<IStorageFile> files = await storage.OpenFilePickerAsync(new FilePickerOpenOptions {
+			Title = title, AllowMultiple = many, FileTypeFilter = new[] { Pictures }
+		});
+		//only the ones on the disk, not on the network or in the cloud. the ViewModel handles it from there
+		return files.Select(f => f.TryGetLocalPath()).OfType<string>().ToList();
+	}
 
-            return slot;
-        }
+	private async void OnSavePng(object? sender, RoutedEventArgs e) {
+		if (TopLevel.GetTopLevel(this)?.StorageProvider is not { } storage) return;
+		if (DataContext is not MenuGalleriesViewModel model) return;
+		IStorageFile? file = await storage.SaveFilePickerAsync(new FilePickerSaveOptions {
+			Title = "Save the photo",
+			SuggestedFileName = model.SavePngName,
+			DefaultExtension = "png",
+			FileTypeChoices = new[] { Png },
+			ShowOverwritePrompt = true
+		});
+		string? path = file?.TryGetLocalPath();
+		if (path != null) await model.SaveGamePhotoAsync(path);
+	}
 
-        public static object Build_10(IServiceProvider serviceProvider)
-        {
-            var row = new Grid
-            {
-                ColumnDefinitions = new ColumnDefinitions
-                {
-                    new ColumnDefinition(new GridLength(34d, GridUnitType.Pixel)),
-                    new ColumnDefinition(new GridLength(24d, GridUnitType.Pixel)),
-                    new ColumnDefinition(new GridLength(1d, GridUnitType.Star)),
-                    new ColumnDefinition(new GridLength(80d, GridUnitType.Pixel))
-                },
-                ColumnSpacing = 10d,
-                Margin = new Thickness(6d, 3d, 6d, 3d)
-            };
+	private async void OnChooseFile(object? sender, RoutedEventArgs e) {
+		if (DataContext is not MenuGalleriesViewModel model) return;
+		if ((await PickAsync("Choose a picture", false)).FirstOrDefault() is { } path)
+			model.ChooseFile(path);
+	}
 
-            var thumbnail = new Image
-            {
-                Width = 26d,
-                Height = 36d,
-                Stretch = Stretch.Uniform
-            };
-            thumbnail.Bind(Image.SourceProperty, CreateBinding(CompiledAvaloniaXaml.XamlIlHelpers.vxs()));
-            row.Children.Add(thumbnail);
+	private async void OnChooseOwn(object? sender, RoutedEventArgs e) {
+		if (DataContext is not MenuGalleriesViewModel model) return;
+		if ((await PickAsync("Choose a picture", false)).FirstOrDefault() is { } path)
+			model.ChooseOwn(path);
+	}
 
-            var number = new TextBlock
-            {
-                FontSize = 13d,
-                Foreground = new ImmutableSolidColorBrush(0xFFC8C8CEu),
-                VerticalAlignment = VerticalAlignment.Center
-            };
-            Grid.SetColumn(number, 1);
-            number.Bind(TextBlock.TextProperty, CreateBinding(CompiledAvaloniaXaml.XamlIlHelpers.vxv()));
-            row.Children.Add(number);
+	private async void OnChooseAdd(object? sender, RoutedEventArgs e) {
+		if (DataContext is not MenuGalleriesViewModel model) return;
+		IReadOnlyList<string> paths = await PickAsync("Choose the pictures", true);
+		if (paths is { Count: > 0 }) model.ChooseAdd(paths);
+	}
 
-            var title = new TextBlock
-            {
-                FontSize = 13d,
-                VerticalAlignment = VerticalAlignment.Center,
-                TextTrimming = TextTrimming.CharacterEllipsis
-            };
-            Grid.SetColumn(title, 2);
-            title.Bind(TextBlock.TextProperty, CreateBinding(CompiledAvaloniaXaml.XamlIlHelpers.vxy()));
-            row.Children.Add(title);
+	//Moving the table: we remember where we grabbed it and pass along the difference as the pointer moves.
+	private Point? _dragFrom;
 
-            var detail = new TextBlock
-            {
-                FontSize = 12.5d,
-                Foreground = new ImmutableSolidColorBrush(0xFFC8C8CEu),
-                VerticalAlignment = VerticalAlignment.Center
-            };
-            Grid.SetColumn(detail, 3);
-            detail.Bind(TextBlock.TextProperty, CreateBinding(CompiledAvaloniaXaml.XamlIlHelpers.vyb()));
-            row.Children.Add(detail);
+	private void OnBoxPressed(object? sender, PointerPressedEventArgs e) {
+		if (sender is not Control box || box.Parent is not Visual stage) return;
+		_dragFrom = e.GetPosition(stage);
+		e.Pointer.Capture(sender as IInputElement);
+	}
 
-            return row;
-        }
+	private void OnBoxMoved(object? sender, PointerEventArgs e) {
+		if (_dragFrom is not { } from || sender is not Control box || box.Parent is not Visual stage) return;
+		if (DataContext is not MenuGalleriesViewModel model) return;
+		Point now = e.GetPosition(stage);
+		model.MoveBox(now.X - from.X, now.Y - from.Y);
+		_dragFrom = now;
+	}
 
-        private static CompiledBinding CreateBinding(IPropertyInfo property)
-        {
-            return new CompiledBinding(new CompiledBindingPathBuilder()
-                .Property(property, PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
-                .Build());
-        }
-    }
+	private void OnBoxReleased(object? sender, PointerReleasedEventArgs e) {
+		_dragFrom = null;
+		e.Pointer.Capture(null);
+	}
 }
