@@ -6,8 +6,7 @@ using Alrovio.Core.Pose;
 namespace Alrovio.App;
 
 /// <summary>
-/// The expressions-onward step 4's check, and the whole-game measurement behind its
-/// decision: how far the bones jump when the game's own moves are played with their
+/// A whole-game measurement: how far the bones jump when the game's own moves are played with their
 /// context attached — every game move (with its associates) read, built, and run through
 /// the chain player, through the context builder the preview uses with its default
 /// choices (20 % lock-up, a fresh opponent with the moveset's own opener, the attacker

@@ -19,7 +19,7 @@ public static class BlenderPlugin
         return read.ReadToEnd();
     }
 
-    /// A single "key = "value"" line, the way the manifest and only the manifest is written; pulling in a TOML library for two of its key names is more machinery than the task asks for.
+    /// A single "key = "value"" line, the way the manifest and only the manifest is written; pulling in a TOML library for two of its key names is more machinery than two keys need.
     static string Manifest(string key) =>
         Regex.Match(Text(Prefix + "blender_manifest.toml"), "^" + key + "\\s*=\\s*\"([^\"]+)\"", RegexOptions.Multiline) is { Success: true } m ? m.Groups[1].Value : "";
 

@@ -58,7 +58,7 @@ public sealed record SoundGroup(
 /// say where it belongs.
 ///
 /// The shouts are separate downstream of this because they are the bed's shouts and
-/// the director picks among <i>whichever are live</i> (§12's dice), not among one
+/// the director picks among <i>whichever are live</i>, not among one
 /// phase's — the split is only here so the scene knows which pile to point its
 /// shout stream at, and phase 3 is where that pays off against a single one.
 /// </summary>
@@ -71,7 +71,7 @@ public sealed record BedRecordings(
     /// <summary>Each of them once, however many phases use it — one play-head apiece is
     /// all the director is willing to hold, and giving Ill Winds Burn its own would be
     /// paying three times for one file. Where a run is can only move as far as one phase
-    /// from here (§13's one-tenth limit), so "which phase this is in" and "which of these
+    /// from here, so "which phase this is in" and "which of these
     /// you're hearing" stop meaning anything separate.</summary>
     public HashSet<ArenaRecording> At(CrowdMoment m)
     {
@@ -101,13 +101,13 @@ public sealed record BedRecordings(
     }
 
     /// <summary>Each of A/B's own sample loops and where it restarts, in the order they
-    /// go. They pass each other at §13's one-seventh rate (~143s apart) at the top of
+    /// go. They pass each other at a one-seventh rate (~143s apart) at the top of
     /// the box, and 3200ms is what keeps each of them audibly restarting there — the
     /// same number picked with A/B in hand, not tuned after. 7500ms is Tension's
     /// because that is the whole size of what it plays: 100–600s, well outside the
     /// top-of-box clash A/B's restarts are paid to avoid, and the box can reach it at
-    /// all only from the promoted sample the director is allowed to hold (late
-    /// decision 4) — the protocol step's requested 900, which the director's own
+    /// all only from the promoted sample the director is allowed to hold — the
+    /// requested 900, which the director's own
     /// rates cannot bring it under.</summary>
     public IEnumerable<(ArenaRecording Rec, int ReloadMs)> SampleLoops(CrowdMoment m)
     {

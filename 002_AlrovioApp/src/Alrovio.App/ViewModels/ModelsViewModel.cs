@@ -6,7 +6,7 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace Alrovio.App.ViewModels;
 
-/// <summary>The models page (plan §8.6).</summary>
+/// <summary>The models page.</summary>
 public partial class ModelsViewModel : ObservableObject
 {
     private readonly MainViewModel _main;
@@ -65,7 +65,7 @@ public partial class ModelsViewModel : ObservableObject
 
     /// <summary>
     /// Pop-out: the selected file is replaced, and every wrestler using it gets the new file.
-    /// Duplicate if the original is needed somewhere else (plan §8.6).
+    /// Duplicate if the original is needed somewhere else.
     /// </summary>
     public void ReplaceFile(string path)
     {
@@ -92,7 +92,7 @@ public partial class ModelsViewModel : ObservableObject
 
     // --- Duplicate and rename ---------------------------------------------------
 
-    /// <summary>The name box — Duplicate and Rename both use it (plan §8.6).</summary>
+    /// <summary>The name box — Duplicate and Rename both use it.</summary>
     public bool Naming => Duplicating || Renaming;
     public string NameTitle => Duplicating ? "Duplicate " + Selected?.Name
                              : Renaming ? "Rename " + Selected?.Name : "";
@@ -180,7 +180,7 @@ public partial class ModelsViewModel : ObservableObject
 
     [ObservableProperty] public partial bool DeleteAsked { get; set; }
 
-    /// <summary>Spelled on the confirm: deleting is what touches the roster (plan §8.6).</summary>
+    /// <summary>Spelled on the confirm: deleting is what touches the roster.</summary>
     public string DeleteText
     {
         get
@@ -282,7 +282,7 @@ public partial class ModelsViewModel : ObservableObject
         PickYours = value;
         Turntable.ShowAsync(value?.Item, "");
         UsedBy.Clear();
-        // The wrestlers the file goes with (plan §8.6).
+        // The wrestlers the file goes with.
         if (value != null)
         {
             UsedBy.Show(new UsedByGroup
