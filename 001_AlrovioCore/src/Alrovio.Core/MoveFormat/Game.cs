@@ -40,7 +40,7 @@ public sealed class Game
         [8, 6, 6, 8, 1, 3, 3, 5, 5, 5, 5, 5, 4, 4, 4, 4, 4, 4, 8, 7, 4, 4, 4, 6, 32, 7, 7, 7, 16, 12, 12];
 
     readonly Roster[] _roster = [];
-    readonly (int Record, int Costume)[] _grid = [];
+    readonly (int Record, int Attires)[] _grid = [];
     readonly Dictionary<string, SoundEvent[]> _sounds = new();
     readonly byte[] _bank = [];
     readonly Range _clips, _sharedClips, _eyes, _pictures;
@@ -169,8 +169,8 @@ public sealed class Game
         number is >= 0 and < 256 && StandIn.Entry(_bank, _pictures, (int)kind * 256 + number) is { } b
             ? SkinTexture.Read(b) : null;
 
-    /// <summary>The select screen's squares: (roster record, costume).</summary>
-    public IReadOnlyList<(int X, int Y)> SelectGrid() => _grid;
+    /// <summary>The select screen's squares: (first roster record, how many attires).</summary>
+    public IReadOnlyList<(int Record, int Attires)> SelectGrid() => _grid;
 
     /// <summary>The wrestler each intro and victory scene belongs to, by move record.</summary>
     public Dictionary<int, string> SceneOwners()
@@ -213,7 +213,7 @@ public sealed class Game
     /// 1 moves, 2 shared moves, 4 plays, 5 shared plays (i32 n, i32 fields, n × fields i32);
     /// 3 movesets (i32 records, records × 128 u16); 8 roster (i32 n, n × 280 bytes: char[32]
     /// full name, i32 attire number, model chunk, render, icon, logo (-1 none), stance, 224-byte
-    /// fight record); 9 select grid (i32 n, n × (record, costume)); 10 sound events (i32 clips;
+    /// fight record); 9 select grid (i32 n, n × (first record, attire count)); 10 sound events (i32 clips;
     /// per clip its name, i32 count, per event i32 frame, u32 id, i32 k, k × i32); 11 clips,
     /// 12 shared clips (entry i = clip 10000 + i), 13 eye tracks, 14 select pictures (entry
     /// kind × 256 + number, GS uploads): PAKs of the same layout.

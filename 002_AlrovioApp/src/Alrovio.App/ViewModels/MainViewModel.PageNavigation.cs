@@ -21,7 +21,7 @@ namespace Alrovio.App.ViewModels
         public bool IsWide => !IsNarrow;
         public bool ShowImportButton => IsBuildSide && !IsNarrow;
         /// <summary>Pick-grid squares; null when the game isn't available.</summary>
-        public async Task<IReadOnlyList<(int X, int Y)>?> SelectGridAsync()
+        public async Task<IReadOnlyList<(int Record, int Attires)>?> SelectGridAsync()
         {
             try
             {

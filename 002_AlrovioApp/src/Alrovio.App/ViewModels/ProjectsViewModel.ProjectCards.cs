@@ -308,9 +308,9 @@ public partial class ProjectsViewModel : ObservableObject
 
     /// <summary>
     /// Everything the game's slots accept: the roster the game holds,
-    /// the standard wrestlers, and the default costume each one wears.
+    /// the standard wrestlers, and how many attires each one has.
     /// </summary>
-    private List<(string Name, string Full, int Record, int Costume, bool Standard)> _game = new();
+    private List<(string Name, string Full, int Record, int Attires, bool Standard)> _game = new();
 
     /// <summary>
     /// Every costume the game can show on anyone.
@@ -327,21 +327,21 @@ public partial class ProjectsViewModel : ObservableObject
 
         // Every wrestler the grid names, so a slot can show who wears
         // a costume.
-        foreach (var (record, costume) in grid)
+        foreach (var (record, attires) in grid)
         {
             var w = facts.Places.FirstOrDefault(w => w.Number == record);
-            if (w.Name is { Length: > 0 }) _game.Add((w.Name, w.Full, record, costume, false));
+            if (w.Name is { Length: > 0 }) _game.Add((w.Name, w.Full, record, attires, false));
         }
         foreach (var s in StandardWrestlers.All())
             _game.Add((s.Name, s.Full, s.Number, 1, true));
     }
 
-    private (string Short, int Record)? GameWrestler(string name)
+    private (string Short, int Attires)? GameWrestler(string name)
     {
         foreach (var w in _game)
             if (w.Name.Equals(name, StringComparison.OrdinalIgnoreCase)
              || w.Full.Equals(name, StringComparison.OrdinalIgnoreCase))
-                return (w.Name, w.Costume);
+                return (w.Name, w.Attires);
         return null;
     }
 }

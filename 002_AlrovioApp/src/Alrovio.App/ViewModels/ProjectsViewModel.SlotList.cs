@@ -47,7 +47,7 @@ public partial class ProjectsViewModel : ObservableObject
         _slots.Clear();
         for (var i = 0; i < _game.Count; i++)
         {
-            var (name, full, attires, count, isOwn) = _game[i];
+            var (name, full, record, count, isOwn) = _game[i];
             _slots.Add(new Slot
             {
                 Key = name, Short = name, Count = count, Number = i + 1, IsOwn = isOwn,
