@@ -157,7 +157,7 @@ public sealed class Game
         StandIn.Entry(_bank, _eyes, index) ?? throw new FormatError($"The game has no eye track {index}.");
 
     /// <summary>Every attire: its roster record, the wrestler's full name, its model chunk.</summary>
-    public IReadOnlyList<(int Number, string Full, int Clothes)> Attires() =>
+    public IReadOnlyList<(int Number, string Full, int ModelChunk)> Attires() =>
         [.. _roster.Select((r, i) => (i, r.Full, r.ModelChunk))];
 
     /// <summary>Every attire with its select pictures (-1 none).</summary>

@@ -118,10 +118,10 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
             ? $"{name}'s model has no face {faceNo} (its faces go up to {_pictureFaces}). The game doesn't stop at the last face, so in a match this face can look wrong on {name}."
             : "";
 
-        var eyeKeys = lines[5];
+        var lipKeys = lines[PoseWords.Lips];
         var details = (Part.Type is "intro" or "victory") ||
                       (Part.Type == "taunt" && Part.Move["kind"]?.ToString() == "Blazin'") ||
-                      eyeKeys.Count > 0 || EyesOf(role) is not null;
+                      lipKeys.Count > 0 || EyesOf(role) is not null;
         ShowEyesAndLips = details;
 
         var faces = Math.Max(_pictureFaces, faceNo);

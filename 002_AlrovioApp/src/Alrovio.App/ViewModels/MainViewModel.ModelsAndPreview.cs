@@ -48,14 +48,14 @@ public partial class MainViewModel
         async () =>
         {
             Game game = (await LoadGameAsync()).Item1;
-            IReadOnlyList<(int Number, string Full, int Clothes)> wrestlers;
+            IReadOnlyList<(int Number, string Full, int ModelChunk)> wrestlers;
             lock (game) wrestlers = game.Attires();
             var count = wrestlers.GroupBy(r => r.Full).ToDictionary(g => g.Key, g => g.Count());
             var seen = new Dictionary<string, int>();
             var list = wrestlers.Select(r =>
             {
                 seen[r.Full] = seen.GetValueOrDefault(r.Full) + 1;
-                return new AttireChoice(r.Number, r.Full, seen[r.Full], count[r.Full], r.Clothes);
+                return new AttireChoice(r.Number, r.Full, seen[r.Full], count[r.Full], r.ModelChunk);
             }).ToList();
             lock (game) StandardWrestlers.FindStandIns(game);
             list.AddRange(StandardWrestlers.All().Where(w => w.Model != null).Select(
