@@ -28,15 +28,15 @@ public static class ArenaModelsTest
             }
         }
 
-        ArenaItem installined = ArenaLibrary.List(main.Home).FirstOrDefault(a => a.Name == "RING");
-        if (installined is null || installined.ModelItem is null)
+        ArenaItem ring = ArenaLibrary.List(main.Home).FirstOrDefault(a => a.Name == "RING");
+        if (ring is null || ring.ModelItem is null)
         {
             Console.WriteLine("FAIL  the scratch folder needs RING on a model");
             return;
         }
 
-        ArenaModelItem ringModel = installined.ModelItem;
-        ArenaItem arena = ArenaLibrary.Duplicate(main.Home, installined, ArenaLibrary.FreeName(main.Home, "MODEL TEST"));
+        ArenaModelItem ringModel = ring.ModelItem;
+        ArenaItem arena = ArenaLibrary.Duplicate(main.Home, ring, ArenaLibrary.FreeName(main.Home, "MODEL TEST"));
         ArenaModelItem other = ArenaModelLibrary.Duplicate(main.Home, ringModel, "Model test");
         ArenaItem extra = null;
         try

@@ -265,9 +265,9 @@ internal static class FlyInTest
 
         // Started again from a stage's fly-in (the start-from picker); Undo puts the edited one back.
         FlyInPath edited = ed.Camera;
-        GameFlyIn? thirdland = main.GameFlyInsNow?.FirstOrDefault(g => g.Venue == 1);   // THE JUNKYARD
+        GameFlyIn? junkyard = main.GameFlyInsNow?.FirstOrDefault(g => g.Venue == 1);   // THE JUNKYARD
         ed.StartFromPicker.Choose(new PickChoice { Name = "THE JUNKYARD", Value = 1 });
-        ok(thirdland is not null && ed.Camera.Same(thirdland.Camera) && ed.Frame == 0,
+        ok(junkyard is not null && ed.Camera.Same(junkyard.Camera) && ed.Frame == 0,
             $"started again from THE JUNKYARD's: {ed.Heading}");
         ed.UndoCommand.Execute(null);
         ok(ed.Camera.Same(edited), "Undo puts the edited one back");

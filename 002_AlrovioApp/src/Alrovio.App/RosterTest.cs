@@ -156,9 +156,9 @@ internal static class RosterTest
             $"and back: {render.Key}");
 
         var (pw, ph) = PictureLibrary.Size(render.File) ?? (0, 0);
-        var pproblem = PictureLibrary.Problem(render);
-        Check(pw * 256 == ph * 128 && pw >= 128 ? pproblem == null : pproblem != null,
-            $"the picture's warning ({pw} × {ph}): {pproblem ?? "none"}");
+        var problem = PictureLibrary.Problem(render);
+        Check(pw * 256 == ph * 128 && pw >= 128 ? problem == null : problem != null,
+            $"the picture's warning ({pw} × {ph}): {problem ?? "none"}");
 
         // The model goes through the same loader the viewport uses.
         try

@@ -111,15 +111,15 @@ public static class ArenaModelLibrary
     /// <summary>The same, from a given folder of models.</summary>
     public static List<ArenaModelItem> List(string folder)
     {
-        List<ArenaModelItem> itms = new();
-        if (!Directory.Exists(folder)) return itms;
+        List<ArenaModelItem> items = new();
+        if (!Directory.Exists(folder)) return items;
         foreach (string dir in Directory.GetDirectories(folder))
         {
             ArenaModelItem? p = Read(dir);
-            if (p is not null) itms.Add(p);
+            if (p is not null) items.Add(p);
         }
-        itms.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.CurrentCultureIgnoreCase));
-        return itms;
+        items.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.CurrentCultureIgnoreCase));
+        return items;
     }
 
     /// <summary>The one that goes with this name, or null when there isn't one.</summary>

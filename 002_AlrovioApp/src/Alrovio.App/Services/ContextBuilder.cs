@@ -749,11 +749,11 @@ public sealed class ContextBuilder
             // The receiver stands facing the attacker at the reach of the contact point at
             // the hit; the attacker holds at the hit for a short hit-stop.
             var ownRole = anim.Roles[0];
-            var awatStart = anim.Starts[0];
+            var attackerStart = anim.Starts[0];
             moveStart = 20;
-            var intro = new List<Segment> { Stance(attackerStyle, moveStart, SegmentStart.Fresh, awatStart, false) };
-            var w1 = part.Roles[ownRole.Index].Settings["hit window"] as System.Text.Json.Nodes.JsonObject;
-            var at = w1 is not null && PyJson.TryInt(w1["from"], out var ft) ? (int)ft : ownRole.LastFrame / 2;
+            var intro = new List<Segment> { Stance(attackerStyle, moveStart, SegmentStart.Fresh, attackerStart, false) };
+            var hitWindow = part.Roles[ownRole.Index].Settings["hit window"] as System.Text.Json.Nodes.JsonObject;
+            var at = hitWindow is not null && PyJson.TryInt(hitWindow["from"], out var ft) ? (int)ft : ownRole.LastFrame / 2;
             var gap = 8.5;
             if (move["contact points"] is System.Text.Json.Nodes.JsonArray cpsJ && cpsJ.Count > 0)
             {
@@ -765,10 +765,10 @@ public sealed class ContextBuilder
                     gap = Math.Max(razor, p.Z + 1.5);
                 }
             }
-            var want = awatStart.ToWorld(new Vec3d(0, 0, gap));
-            var opening = new Start(new Vec3d(want.X, awatStart.Anchor.Y, want.Z), awatStart.Facing + 180);
+            var want = attackerStart.ToWorld(new Vec3d(0, 0, gap));
+            var opening = new Start(new Vec3d(want.X, attackerStart.Anchor.Y, want.Z), attackerStart.Facing + 180);
             var hitHold = Math.Max(1, (int)Math.Ceiling(at * 100.0 / ownRole.Speed));
-            var own = Part(ownRole, awatStart);
+            var own = Part(ownRole, attackerStart);
             intro.Add(own with { Pictures = hitHold });
             var stop = Math.Max(1, ownRole.Speed / 4);
             intro.Add(own with { Label = $"{ownRole.Role} (the hit-stop)", Speed = stop, Pictures = 3, Blend = false,
@@ -796,7 +796,7 @@ public sealed class ContextBuilder
                 };
             var (ending, endingNote) = After(Ending(Label(part.Roles[ownRole.Index]), _endings), true, attackerStyle, 0, ch);
             intro.AddRange(ending);
-            tracks.Add(new ContextTrack("attacker", 0, intro, awatStart, endingNote));
+            tracks.Add(new ContextTrack("attacker", 0, intro, attackerStart, endingNote));
             var receiver = new List<Segment> { Stance(receiverStyle, receiverWaits, SegmentStart.Fresh, opening, false) };
             var react = Play(reaction, note: $"the reaction ({ch.Reaction})");
             if (react is not null)

@@ -275,15 +275,15 @@ public static class MenuGalleries
     public static byte[] ThumbFromPhoto((int[] Texels, int W, int H) photo, double boxX, double boxY, double boxW, (int[] Texels, int W, int H)? mask)
     {
         var (x, y, w, h) = BoxOn(boxX, boxY, boxW, photo.W, photo.H);
-        var percel = new int[ThumbW * ThumbH];
+        var texels = new int[ThumbW * ThumbH];
         for (var row = 0; row < ThumbH; row++)
             for (var col = 0; col < ThumbW; col++)
             {
                 var sx = Math.Clamp((int)((x + w * (col + 0.5) / ThumbW) * photo.W), 0, photo.W - 1);
                 var sy = Math.Clamp((int)((y + h * (row + 0.5) / ThumbH) * photo.H), 0, photo.H - 1);
-                percel[row * ThumbW + col] = photo.Texels[sy * photo.W + sx] | unchecked((int)0xFF000000);
+                texels[row * ThumbW + col] = photo.Texels[sy * photo.W + sx] | unchecked((int)0xFF000000);
             }
-        return Png(Masked(percel, ThumbW, ThumbH, mask), ThumbW, ThumbH);
+        return Png(Masked(texels, ThumbW, ThumbH, mask), ThumbW, ThumbH);
     }
 
     private static int[] Masked(int[] texels, int w, int h, (int[] Texels, int W, int H)? mask)

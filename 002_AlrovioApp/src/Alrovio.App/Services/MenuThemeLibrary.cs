@@ -162,9 +162,9 @@ public static class MenuThemeLibrary
         // A name that already ends in a number goes up from it: Edge SD 2 is followed by Edge SD 3,
         // not Edge SD 2 2.
         var at = name.LastIndexOf(' ');
-        int start2 = 2;
-        if (at > 0 && int.TryParse(name[(at + 1)..], out int n) && n > 0) { start2 = n + 1; name = name[..at]; }
-        for (int i = start2; i < start2 + 1000; i++)
+        int firstNumber = 2;
+        if (at > 0 && int.TryParse(name[(at + 1)..], out int n) && n > 0) { firstNumber = n + 1; name = name[..at]; }
+        for (int i = firstNumber; i < firstNumber + 1000; i++)
             if (CheckName(home, $"{name} {i}") is null) return $"{name} {i}";
         return name;
     }

@@ -312,13 +312,13 @@ public static class RosterLibrary
             {
                 var aboutPath = Path.Combine(item.Folder, "about.json");
                 var old = JsonNode.Parse(File.ReadAllText(aboutPath))?.AsObject();
-                var fig = old?["id"]?.ToString();
-                var item2 = Create(home, item, item.Source);
-                if (!string.IsNullOrEmpty(fig) && old is not null)
+                var id = old?["id"]?.ToString();
+                var wrestler = Create(home, item, item.Source);
+                if (!string.IsNullOrEmpty(id) && old is not null)
                 {
-                    var path = Path.Combine(item2.Folder, "about.json");
+                    var path = Path.Combine(wrestler.Folder, "about.json");
                     var about = JsonNode.Parse(File.ReadAllText(path))!.AsObject();
-                    about["id"] = fig;
+                    about["id"] = id;
                     File.WriteAllText(path, about.ToJsonString(Indented) + "\n");
                     old.Remove("id");
                     old.Remove("exported");

@@ -300,11 +300,11 @@ public partial class EditorViewModel
                                        (frame: after, colour: GhostAfter) })
         {
             if (ghost.frame is not { } at) continue;
-            var posedg = PoseEngine.Pose(_skeleton, ClipFor(role), at);
+            var ghostPose = PoseEngine.Pose(_skeleton, ClipFor(role), at);
             var start = Animation.StartAt(posed, at);
             start.Anchor += PushAt(posed, at * 100.0 / role.Speed);
             var bones = new Vec3d[_skeleton.Count];
-            for (int i = 0; i < bones.Length; i++) bones[i] = start.ToWorld(posedg.Point(i));
+            for (int i = 0; i < bones.Length; i++) bones[i] = start.ToWorld(ghostPose.Point(i));
             list.Add(new DrawnWrestler(bones, _skeleton.Parent, ghost.colour));
         }
         var filled = BeforeFillGhost();

@@ -894,11 +894,11 @@ public sealed class FieldBuilder
         list.Add(new ChoiceItem(I(last), $"the last frame ({last})"));
         foreach (var other in part.Roles.Where(r => r != role))
         {
-            var moms = MomentsOf(other).ToList();
-            if (moms.Count == 0)
+            var otherMoments = MomentsOf(other).ToList();
+            if (otherMoments.Count == 0)
                 continue;
             list.Add(H("THE " + other.Role.ToUpperInvariant() + "'S"));
-            list.AddRange(moms.Select(m => new ChoiceItem(I(m.Frame), $"the {other.Role}'s {m.What} ({m.Frame})")));
+            list.AddRange(otherMoments.Select(m => new ChoiceItem(I(m.Frame), $"the {other.Role}'s {m.What} ({m.Frame})")));
         }
         list.Add(H("NOW"));
         int now = Math.Clamp(_playhead(), 0, Math.Max(0, last));

@@ -35,8 +35,8 @@ public partial class ProjectsViewModel : ObservableObject
             string? failed;
             switch (_adding)
             {
-                case RosterWrestler wres:
-                    (failed, slotId, var folder) = ProjectInstall.Wrestler(_main.Home, project, wres, _main.Author);
+                case RosterWrestler wrestler:
+                    (failed, slotId, var folder) = ProjectInstall.Wrestler(_main.Home, project, wrestler, _main.Author);
                     folders[WhereRows[0]] = folder;
                     break;
                 case ArenaItem arena:

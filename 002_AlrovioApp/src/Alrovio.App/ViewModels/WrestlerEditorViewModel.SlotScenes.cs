@@ -35,8 +35,8 @@ public partial class WrestlerEditorViewModel : ObservableObject
       ?? ProjectMoves().FirstOrDefault(m => m.Name.Equals(text, StringComparison.OrdinalIgnoreCase));
     if (project is not null)
     {
-      var moda = project.Line[(project.Line.LastIndexOf("the mod ", StringComparison.Ordinal) + 8)..];
-      return (project.Name, moda, "mod", project.Folder);
+      var modName = project.Line[(project.Line.LastIndexOf("the mod ", StringComparison.Ordinal) + 8)..];
+      return (project.Name, modName, "mod", project.Folder);
     }
     if (StandardFor(text) is { } common)
       return (common.Name, "game", "game", common.Folder);
