@@ -684,8 +684,7 @@ static class Program
                     + $"tried {ed.HasPendingShot}, key 0 eye {ed.Camera.Keys[0].Eye}, line \"{ed.CameraLine}\"");
                 Avalonia.Point Point(Avalonia.Visual v, double x, double y)
                 {
-                    var p = v.TranslatePoint(new Avalonia.Point(x, y), win);
-                    return p ?? new Avalonia.Point(x, y);
+                    return v.TranslatePoint(new Avalonia.Point(x, y), win) ?? new Avalonia.Point(x, y);
                 }
 
                 void Drag(Avalonia.Visual v, Avalonia.Point from, Avalonia.Point to)
@@ -729,8 +728,7 @@ static class Program
                 }
                 Avalonia.Point Point(Avalonia.Visual v, double x, double y)
                 {
-                    var p = v.TranslatePoint(new Avalonia.Point(x, y), win);
-                    return p ?? new Avalonia.Point(x, y);
+                    return v.TranslatePoint(new Avalonia.Point(x, y), win) ?? new Avalonia.Point(x, y);
                 }
 
                 void Drag(Avalonia.Point from, Avalonia.Point to)

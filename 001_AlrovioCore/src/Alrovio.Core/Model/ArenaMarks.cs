@@ -191,7 +191,7 @@ public sealed class ArenaMarks {
         uint codes = bits switch {
             4 => 20, 8 => 19, 16 => 2, 24 => 1, _ => 0,
         };
-        var lo = (uint)picture
+        var lo = picture
             | ((uint)((width + 63) >>> 6) << 14)
             | (codes << 20)
             | (Log2(width) << 26)

@@ -211,7 +211,7 @@ public sealed class ArenaSoundFiles
                 var frames = Uo(s + 8) & 0x7FFFFFFF;
                 var offsets = new int[channels];
                 for (var i = 0; i < channels; i++)
-                    offsets[i] = s + 12 + 4 * channels + (int)Uo(s + 12 + 4 * i);
+                    offsets[i] = s + 12 + 4 * channels + Uo(s + 12 + 4 * i);
                 segments.Add((frames, offsets, s + size));
                 pcmTotal += frames;
             }

@@ -113,8 +113,7 @@ public static class GameSoundSets
     /// <summary>A venue's own sound set in one line.</summary>
     public static string SetLine(int venue)
     {
-        var v = Pieces(venue);
-        return CrowdWords(v.Crowd) + " · " + ArenaSoundsLine(venue) + (FlexTakes(venue) == 0 ? " · Flex silent" : "");
+        return CrowdWords(Pieces(venue).Crowd) + " · " + ArenaSoundsLine(venue) + (FlexTakes(venue) == 0 ? " · Flex silent" : "");
     }
 
     /// <summary>A sound set in one short line, naming the arena whose sounds it uses.</summary>

@@ -101,8 +101,7 @@ public sealed class ToolHome
 	{
 		try
 		{
-			var node = JsonNode.Parse(File.ReadAllText(SettingsPath))?.AsObject();
-			return node ?? new JsonObject();
+			return JsonNode.Parse(File.ReadAllText(SettingsPath))?.AsObject() ?? new JsonObject();
 		}
 		catch
 		{

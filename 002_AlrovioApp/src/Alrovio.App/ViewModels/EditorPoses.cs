@@ -81,8 +81,7 @@ public partial class EditorViewModel
     public Vec3d PosedPoint(int bone)
     {
         var role = Animation.Roles.FirstOrDefault(x => x.Index == RoleIndex) ?? Animation.Roles[0];
-        var posed = PoseEngine.Pose(_skeleton, role.Clip, KeyFrame);
-        return posed.Point(bone);
+        return PoseEngine.Pose(_skeleton, role.Clip, KeyFrame).Point(bone);
     }
 
     /// <summary>Apply "keep feet" to a freshly solved IK pose — but only when it's on and the

@@ -500,11 +500,7 @@ public sealed partial class MenuGalleriesViewModel : ObservableObject
     {
         ClearAdd();
         // Only the girl's empty places: what is already there is never replaced in a batch
-        var empty = Enumerable.Range(0, 24).Where(s =>
-        {
-            var x = Slot0(s);
-            return x is not { HasPicture: true };
-        }).ToList();
+        var empty = Enumerable.Range(0, 24).Where(s => Slot0(s) is not { HasPicture: true }).ToList();
 
         var next = 0; // the next empty place
         var skipped = 0; // can't be read
