@@ -55,7 +55,7 @@ public static class MusicTest
         var source = Path.Combine(home.Root, "_test");
         Directory.CreateDirectory(source);
 
-        main.PageIndex = 27;
+        main.PageIndex = MainViewModel.MusicFilesPage;
         var bogus = Path.Combine(source, "not audio.mp3");
         File.WriteAllText(bogus, "this is not audio");
         var notSong = Path.Combine(source, "notes.txt");
@@ -109,7 +109,7 @@ public static class MusicTest
         var saved = MusicFileLibrary.Find(home, link, wav.Name);
         Check(saved.LoopFrom == 4 && saved.LoopTo == 14 && saved.Song == "WORLD TOUR", $"saved: {saved.Parts}, {saved.Song}");
         song.BackCommand.Execute(null);
-        Check(main.PageIndex == 27 && main.MusicSong == null, "Back to Music files");
+        Check(main.PageIndex == MainViewModel.MusicFilesPage && main.MusicSong == null, "Back to Music files");
 
         // ---- the rewrite itself, hearing the join on the way out --------------
         var file = MusicMedia.Decode(saved.File, out _);
@@ -147,7 +147,7 @@ public static class MusicTest
             $"original 3-on-1 song heard: {(third != null ? third.Length / 2 / 48000d : 0):0.0} s");
 
         // ---- make a list, on the Music page -----------------------------------
-        main.PageIndex = 25;
+        main.PageIndex = MainViewModel.MusicPage;
         main.Music.CreateNewCommand.Execute(null);
         main.Music.DialogName = "wcw";
         Check(main.Music.DialogName == "WCW", "the name in capitals");
@@ -249,7 +249,7 @@ public static class MusicTest
         Environment.SetEnvironmentVariable("ALROVIO_HOME", home.Root);
 
         // ---- add the theme to a project, remove a file, look again ------------
-        main.PageIndex = 25;
+        main.PageIndex = MainViewModel.MusicPage;
         main.Music.Reload(item.Folder);
         main.Music.AddToProjectCommand.Execute(null);
         main.AddMenuTheme.Project = ProjectName;

@@ -268,7 +268,7 @@ internal static class SoundSetTest
 
         ((ICommand)ed.BackCommand).Execute(null);
         SoundSetLibrary.Delete(main.Home, back!);
-        Check(main.PageIndex == 16 && main.SoundSetEditor is null, "back to Sounds, the copy deleted");
+        Check(main.PageIndex == MainViewModel.SoundsPage && main.SoundSetEditor is null, "back to Sounds, the copy deleted");
 
         Console.WriteLine(_fails == 0 ? "editor: all ok" : $"editor: {_fails} failed");
     }

@@ -45,7 +45,7 @@ public static class ThemePlayTest {
         File.WriteAllText(Path.Combine(folder, "project.json"), File.ReadAllText(Path.Combine(folder, "project.json")).Replace($"\"name\": \"{projectName}\"", $"\"name\": \"{name}\""));
 
         try {
-            vm.PageIndex = 29; // the project list
+            vm.PageIndex = MainViewModel.ProjectPage; // the project list
             var vmLoading = vm.Projects;
             var open = vmLoading.ReloadAsync(name);
             Wait(60000, () => open.IsCompleted);

@@ -280,7 +280,7 @@ public partial class ArenasViewModel : ObservableObject
     [RelayCommand]
     private void CreateNew()
     {
-        if (_main.PageIndex != 11) _main.PageIndex = 11;    // switch to the arenas page
+        if (_main.PageIndex != MainViewModel.ArenasPage) _main.PageIndex = MainViewModel.ArenasPage;    // switch to the arenas page
         _autoName = "";
         DialogName = "";           // the name pre-fills once a model is picked
         PickedModel = null;

@@ -205,7 +205,7 @@ public partial class FlyInsViewModel : ObservableObject
     [RelayCommand]
     private async Task CreateNew()
     {
-        if (_main.PageIndex != 14) _main.PageIndex = 14;  // "Make a new one" from another page
+        if (_main.PageIndex != MainViewModel.FlyInsPage) _main.PageIndex = MainViewModel.FlyInsPage;  // "Make a new one" from another page
         _autoName = "";
         DialogName = "";
         DialogError = "";

@@ -77,8 +77,8 @@ public partial class MainViewModel : ObservableObject
         Share = new ShareViewModel(this);
         LinkTheGameBeside();
         RefreshLink();
-        PageIndex = Link == null ? 1 : 7;
-        if (PageIndex == 7)
+        PageIndex = Link == null ? LinkedPage : RosterPage;
+        if (PageIndex == RosterPage)
         {
             Roster.Reload(null);
         }
@@ -332,11 +332,11 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    private int _buildPage = 7;
+    private int _buildPage = RosterPage;
 
     public bool HasProjects => ProjectNames.Count > 0;
 
-    private int _profileBack = 5;
+    private int _profileBack = WrestlersPage;
 
     public ObservableCollection<string> ProjectNames { get; } = [];
 
@@ -383,7 +383,7 @@ public partial class MainViewModel : ObservableObject
 
     public bool IsProjectsSide => PageIndex == ProjectPage;
 
-    public bool IsHeaderPage => PageIndex is 1 or 2 or BlenderPluginPage;
+    public bool IsHeaderPage => PageIndex is LinkedPage or SettingsPage or BlenderPluginPage;
 
     public bool IsBuildSide => PageIndex != ProjectPage && !IsHeaderPage;
 
@@ -403,7 +403,7 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    public bool IsWrestlersKind => PageIndex == 0 || (PageIndex >= 4 && PageIndex <= 10);
+    public bool IsWrestlersKind => PageIndex == AnimationsPage || (PageIndex >= EditorPage && PageIndex <= PicturesPage);
 
     public bool IsArenasKind => PageIndex >= ArenasPage && PageIndex <= ArenaModelsPage;
 
@@ -413,7 +413,7 @@ public partial class MainViewModel : ObservableObject
 
     public bool IsMusicKind => PageIndex >= MusicPage && PageIndex <= MusicSongPage;
 
-    public bool IsBuildList => PageIndex is 0 or 5 or 7 or 9 or 10 or ArenasPage or StagePicturesPage or FlyInsPage
+    public bool IsBuildList => PageIndex is AnimationsPage or WrestlersPage or RosterPage or ModelsPage or PicturesPage or ArenasPage or StagePicturesPage or FlyInsPage
         or SoundsPage or ArenaModelsPage or MenusPage or VideosPage or VideoFilesPage or MusicPage or MusicFilesPage;
 
     public bool IsWrestlersParts => IsBuildList && IsWrestlersKind;

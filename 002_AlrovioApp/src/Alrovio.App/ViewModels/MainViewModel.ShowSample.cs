@@ -21,28 +21,28 @@ public partial class MainViewModel : ObservableObject
         switch (page)
         {
             case "create":
-                PageIndex = 0;
+                PageIndex = AnimationsPage;
                 await Animations.ShowCreateSampleAsync();
                 break;
             case "linked":
-                PageIndex = 1;
+                PageIndex = LinkedPage;
                 break;
             case "settings":
-                PageIndex = 2;
+                PageIndex = SettingsPage;
                 break;
             case "blenderplugin":
                 PageIndex = BlenderPluginPage;
                 break;
             case "export":
-                PageIndex = 0;
+                PageIndex = AnimationsPage;
                 Animations.ShowExportSample();
                 break;
             case "savetoproject":
-                PageIndex = 0;
+                PageIndex = AnimationsPage;
                 Animations.ShowSaveToProjectSample();
                 break;
             case "editor":
-                PageIndex = 0;
+                PageIndex = AnimationsPage;
                 var itemName = Environment.GetEnvironmentVariable("ALROVIO_SHOT_ITEM");
                 if (itemName != null && itemName.Length > 0)
                 {
@@ -163,7 +163,7 @@ public partial class MainViewModel : ObservableObject
                 }
                 break;
             case "animations":
-                PageIndex = 0;
+                PageIndex = AnimationsPage;
                 var pickName = Environment.GetEnvironmentVariable("ALROVIO_SHOT_ITEM");
                 if (pickName != null && pickName.Length > 0)
                 {
@@ -191,19 +191,19 @@ public partial class MainViewModel : ObservableObject
                 }
                 break;
             case "delete":
-                PageIndex = 0;
+                PageIndex = AnimationsPage;
                 Animations.AskDeleteCommand.Execute(null);
                 break;
             case "deleteprofile":
-                PageIndex = 5;
+                PageIndex = WrestlersPage;
                 Wrestlers.AskDeleteCommand.Execute(null);
                 break;
             case "rename":
-                PageIndex = 0;
+                PageIndex = AnimationsPage;
                 Animations.AskRenameCommand.Execute(null);
                 break;
             case "roster":
-                PageIndex = 7;
+                PageIndex = RosterPage;
                 break;
             case "projects":
                 PageIndex = ProjectPage;
@@ -384,11 +384,11 @@ public partial class MainViewModel : ObservableObject
                 await Task.Delay(400);
                 break;
             case "duplicatewrestler":
-                PageIndex = 7;
+                PageIndex = RosterPage;
                 Roster.AskDuplicateCommand.Execute(null);
                 break;
             case "createroster":
-                PageIndex = 7;
+                PageIndex = RosterPage;
                 await Roster.CreateNewCommand.ExecuteAsync(null);
                 var profileShot = Environment.GetEnvironmentVariable("ALROVIO_SHOT_PROFILE");
                 if (profileShot != null && profileShot.Length > 0)
@@ -401,7 +401,7 @@ public partial class MainViewModel : ObservableObject
                 }
                 break;
             case "models":
-                PageIndex = 9;
+                PageIndex = ModelsPage;
                 break;
             case "flyin":
             case "flyins":
@@ -611,7 +611,7 @@ public partial class MainViewModel : ObservableObject
             case "pictures":
                 Pictures.ShotPick = Environment.GetEnvironmentVariable("ALROVIO_SHOT_GAME");
                 Pictures.ShotSave = Environment.GetEnvironmentVariable("ALROVIO_SHOT_SAVE");
-                PageIndex = 10;
+                PageIndex = PicturesPage;
                 if (int.TryParse(Environment.GetEnvironmentVariable("ALROVIO_SHOT_TAB"), out var pictureKind))
                 {
                     Pictures.KindIndex = pictureKind;
@@ -631,7 +631,7 @@ public partial class MainViewModel : ObservableObject
                 Pictures.GameOpen = !(pictureClosed is "game" or "both");
                 break;
             case "exportwrestler2":
-                PageIndex = 7;
+                PageIndex = RosterPage;
                 var exportWrestler = Roster.Selected;
                 if (exportWrestler != null)
                 {
@@ -639,7 +639,7 @@ public partial class MainViewModel : ObservableObject
                 }
                 break;
             case "import":
-                PageIndex = 7;
+                PageIndex = RosterPage;
                 var importZip = Environment.GetEnvironmentVariable("ALROVIO_SHOT_ZIP");
                 if (importZip != null && importZip.Length > 0)
                 {
@@ -647,7 +647,7 @@ public partial class MainViewModel : ObservableObject
                 }
                 break;
             case "addtoproject":
-                PageIndex = 7;
+                PageIndex = RosterPage;
                 var addWrestler = Roster.Selected;
                 if (addWrestler != null)
                 {
@@ -656,7 +656,7 @@ public partial class MainViewModel : ObservableObject
                 }
                 break;
             case "rosterwrestler":
-                PageIndex = 7;
+                PageIndex = RosterPage;
                 var openRow = Roster.Selected;
                 if (openRow == null)
                 {
@@ -695,11 +695,11 @@ public partial class MainViewModel : ObservableObject
                 }
                 break;
             case "wrestlers":
-                PageIndex = 5;
+                PageIndex = WrestlersPage;
                 await Wrestlers.LoadFactsAsync();
                 break;
             case "createwrestler":
-                PageIndex = 5;
+                PageIndex = WrestlersPage;
                 await Wrestlers.ShowCreateSampleAsync();
                 var startProfile = Environment.GetEnvironmentVariable("ALROVIO_SHOT_PROFILE");
                 if (startProfile != null && startProfile.Length > 0)
@@ -708,18 +708,18 @@ public partial class MainViewModel : ObservableObject
                 }
                 break;
             case "savewrestler":
-                PageIndex = 5;
+                PageIndex = WrestlersPage;
                 await Wrestlers.LoadFactsAsync();
                 await Wrestlers.ShowAddToProjectSampleAsync();
                 PickForShot();
                 break;
             case "exportwrestler":
-                PageIndex = 5;
+                PageIndex = WrestlersPage;
                 await Wrestlers.LoadFactsAsync();
                 Wrestlers.ShowExportSample();
                 break;
             case "wrestler":
-                PageIndex = 5;
+                PageIndex = WrestlersPage;
                 var wrestler = Wrestlers.Selected;
                 if (wrestler == null)
                 {
@@ -1487,7 +1487,7 @@ public partial class MainViewModel : ObservableObject
                 }
                 break;
             default:
-                PageIndex = 0;
+                PageIndex = AnimationsPage;
                 break;
         }
     }

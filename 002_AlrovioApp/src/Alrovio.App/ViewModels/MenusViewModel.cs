@@ -168,7 +168,7 @@ public partial class MenusViewModel : ObservableObject
     [RelayCommand]
     private void CreateNew()
     {
-        if (_main.PageIndex != 20) _main.PageIndex = 20;
+        if (_main.PageIndex != MainViewModel.MenusPage) _main.PageIndex = MainViewModel.MenusPage;
         DialogError = "";
         StartChoices.Clear();
         StartChoices.Add(new MenuStartChoice("ORIGINAL MENUS", null));

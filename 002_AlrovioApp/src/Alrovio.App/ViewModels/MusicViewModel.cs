@@ -158,7 +158,7 @@ public partial class MusicViewModel : ObservableObject
     [RelayCommand]
     private void CreateNew()
     {
-        if (_main.PageIndex != 25) _main.PageIndex = 25;
+        if (_main.PageIndex != MainViewModel.MusicPage) _main.PageIndex = MainViewModel.MusicPage;
         DialogError = "";
         StartChoices.Clear();
         StartChoices.Add(new MusicStartChoice("ORIGINAL MUSIC", null));

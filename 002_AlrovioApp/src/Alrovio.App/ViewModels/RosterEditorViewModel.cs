@@ -509,7 +509,7 @@ public partial class RosterEditorViewModel : ObservableObject
     [RelayCommand] private void ShowLinkedGames()
     {
         Chooser = ChooserKind.None;
-        _main.PageIndex = 1;
+        _main.PageIndex = MainViewModel.LinkedPage;
     }
     /// <summary>What the chosen image stands behind, named as such.</summary>
     public string ChooserTitle => Chooser switch

@@ -186,7 +186,7 @@ public partial class RosterViewModel : ObservableObject
     [RelayCommand]
     private async Task CreateNew()
     {
-        if (_main.PageIndex != 7) _main.PageIndex = 7;
+        if (_main.PageIndex != MainViewModel.RosterPage) _main.PageIndex = MainViewModel.RosterPage;
         // A name still set by the last dialog's own suggestion is replaced
         _autoName = ""; DialogName = "";
         Picked = null; DialogError = "";

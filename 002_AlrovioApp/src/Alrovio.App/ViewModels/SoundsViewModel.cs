@@ -162,7 +162,7 @@ public partial class SoundsViewModel : ObservableObject
     [RelayCommand]
     private void CreateNew()
     {
-        if (_main.PageIndex != 16) _main.PageIndex = 16;
+        if (_main.PageIndex != MainViewModel.SoundsPage) _main.PageIndex = MainViewModel.SoundsPage;
         _autoName = "";
         DialogName = "";
         DialogError = "";

@@ -170,7 +170,7 @@ public partial class VideosViewModel : ObservableObject
     [RelayCommand]
     private void CreateNew()
     {
-        if (_main.PageIndex != 22) _main.PageIndex = 22;
+        if (_main.PageIndex != MainViewModel.VideosPage) _main.PageIndex = MainViewModel.VideosPage;
         DialogError = "";
         StartChoices.Clear();
         StartChoices.Add(new VideoStartChoice("ORIGINAL VIDEOS", null));
