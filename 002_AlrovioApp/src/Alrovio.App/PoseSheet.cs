@@ -25,11 +25,11 @@ internal static class PoseSheet
         bool eyes = part == "eyes", lips = part == "lips";
         if (eyes || lips)
             return Details(model, stance, attire.Item2, row, part, outDir);
-        int shift = part == "face" ? 20 : part == "left hand" ? 15 : 10;
+        int shift = part == "face" ? PoseWords.Face : part == "left hand" ? PoseWords.LeftHand : PoseWords.RightHand;
 
         var pose = model.Pieces.FirstOrDefault(p => p.Rig?.Shift == shift)
             ?.Rig?.Poses?.LastFrame;
-        int frames = pose ?? (shift == 20 ? 10 : 21);
+        int frames = pose ?? (shift == PoseWords.Face ? 10 : 21);
 
         Directory.CreateDirectory(outDir);
         var rows = new List<object>();

@@ -82,9 +82,9 @@ public sealed class WrsModel
         // clip, the bone it mounts on and its shift.
         var rigs = new Dictionary<int, ModelRig>();
         (int slot, int parent, int own, int mount, int shift, int least)[] followed =
-            [(SlotFace, 9, 14, Head, 20, FaceBones),
-             (SlotLHand, 12, 16, LeftWrist, 15, HandBones),
-             (SlotRHand, 13, 17, RightWrist, 10, HandBones)];
+            [(SlotFace, 9, 14, Head, PoseWords.Face, FaceBones),
+             (SlotLHand, 12, 16, LeftWrist, PoseWords.LeftHand, HandBones),
+             (SlotRHand, 13, 17, RightWrist, PoseWords.RightHand, HandBones)];
         foreach (var f in followed)
         {
             if (!starts.TryGetValue(f.slot, out var part) || !starts.TryGetValue(f.parent, out var host))

@@ -262,7 +262,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
         });
     }
 
-    private void SetFace(int number) => PickPose(20, number);
+    private void SetFace(int number) => PickPose(PoseWords.Face, number);
 
     /// <summary>A hand's pose (shift 15 the left, 10 the right) at a role's frame.</summary>
     private void SetLine(int role, int frame, int shift, int number)

@@ -42,12 +42,12 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
                     _stanceClip = Clip.Read(g.ClipBytes(10000 + g.SharedClipNames.ToList().IndexOf("A101")), _skeleton);
             }
             var stance = _stanceClip;
-            var faces = model.Pieces.FirstOrDefault(p => p.Rig?.Shift == 20)?.Rig?.Poses?.LastFrame ?? 10;
+            var faces = model.Pieces.FirstOrDefault(p => p.Rig?.Shift == PoseWords.Face)?.Rig?.Poses?.LastFrame ?? 10;
 
             // Every face and every hand, not just the keyed ones.
             var needed = new List<(int Col, int N)>();
-            for (var n = 1; n <= Math.Max(faces, 12); n++) needed.Add((20, Math.Min(n, faces)));
-            for (var n = 1; n <= 21; n++) { needed.Add((15, n)); needed.Add((10, n)); }
+            for (var n = 1; n <= Math.Max(faces, 12); n++) needed.Add((PoseWords.Face, Math.Min(n, faces)));
+            for (var n = 1; n <= 21; n++) { needed.Add((PoseWords.LeftHand, n)); needed.Add((PoseWords.RightHand, n)); }
 
             var intro = Part.Type is "intro" or "victory" || IsBlazinTaunt || ShowEyesAndLips;
             var details = new List<(int Col, int N)>();
@@ -90,9 +90,9 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
         var role = FaceRole;
         var frame = KeyFrame;
         var lines = PoseKeysOf(role);
-        var face = lines[20];
-        var left = lines[15];
-        var right = lines[10];
+        var face = lines[PoseWords.Face];
+        var left = lines[PoseWords.LeftHand];
+        var right = lines[PoseWords.RightHand];
 
         var faceNo = PoseWords.PoseAt(face, frame);
         var leftNo = PoseWords.PoseAt(left, frame);
@@ -137,12 +137,12 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
                     Label = $"{n} · {(n < FaceNames.Length ? FaceNames[n] : "")}",
                     Missing = n > _pictureFaces,
                     Pick = new RelayCommand(() => SetFace(n)),
-                    Image = _pictureModel is not null && _posePictures.TryGetValue((_pictureModel, 20, Math.Min(n, _pictureFaces)), out var bmp) ? bmp : null,
+                    Image = _pictureModel is not null && _posePictures.TryGetValue((_pictureModel, PoseWords.Face, Math.Min(n, _pictureFaces)), out var bmp) ? bmp : null,
                 });
             }
 
             foreach (var (into, shift) in new (ObservableCollection<PosePicture> Into, int Shift)[]
-                     { (LeftHandPictures, 15), (RightHandPictures, 10) })
+                     { (LeftHandPictures, PoseWords.LeftHand), (RightHandPictures, PoseWords.RightHand) })
             {
                 into.Clear();
                 foreach (var n in Enumerable.Range(1, 21))

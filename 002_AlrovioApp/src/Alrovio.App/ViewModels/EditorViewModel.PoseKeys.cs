@@ -137,7 +137,7 @@ public partial class EditorViewModel
             Change(() =>
             {
                 Dictionary<int, List<PoseKey>> all = PoseKeysOf(role);
-                List<PoseKey> lips = all[5];
+                List<PoseKey> lips = all[PoseWords.Lips];
                 StartTalking(role, lips);
                 lips.RemoveAll(k => k.Frame == frame);
                 lips.Add(new PoseKey(frame, shape));
@@ -165,8 +165,8 @@ public partial class EditorViewModel
     {
         int role = FaceRole, frame = KeyFrame;
         Dictionary<int, List<PoseKey>> all = PoseKeysOf(role);
-        if (all[5].Any(k => k.Frame == frame)) return;
-        int current = PoseWords.PoseAt(all[5], frame);
+        if (all[PoseWords.Lips].Any(k => k.Frame == frame)) return;
+        int current = PoseWords.PoseAt(all[PoseWords.Lips], frame);
         PickLip(current is >= 1 and <= 11 ? current : 1);
     }
 
@@ -180,7 +180,7 @@ public partial class EditorViewModel
         Change(() =>
         {
             Dictionary<int, List<PoseKey>> all = PoseKeysOf(role);
-            all[5].Clear();
+            all[PoseWords.Lips].Clear();
             SetPoseKeys(role, all);
         });
     }
@@ -200,7 +200,7 @@ public partial class EditorViewModel
             eyesHere ? $"EYES · THE KEY AT FRAME {frame}: {eyesNow}" :
             $"EYES · FRAME {frame} SHOWS {eyesNow}";
         CanDeleteEyeKey = eyesHere;
-        List<PoseKey> keysList = keys[5];
+        List<PoseKey> keysList = keys[PoseWords.Lips];
         HasLips = keysList.Count > 0;
         int now = PoseWords.PoseAt(keysList, frame);
         bool lipsHere = keysList.Any(k => k.Frame == frame);
@@ -276,14 +276,14 @@ public partial class EditorViewModel
         Dictionary<int, List<PoseKey>> keys = PoseKeysOf(role);
         List<(int Shift, string Name, List<(int Frame, string Label)> Keys)> lanes = new()
         {
-            (20, "face", Lane(20)),
-            (15, "left hand", Lane(15)),
-            (10, "right hand", Lane(10))
+            (PoseWords.Face, "face", Lane(PoseWords.Face)),
+            (PoseWords.LeftHand, "left hand", Lane(PoseWords.LeftHand)),
+            (PoseWords.RightHand, "right hand", Lane(PoseWords.RightHand))
         };
         if (ShowEyesAndLips)
         {
             lanes.Add((-1, "eyes", EyeKeysOf(role).Select(k => (k.Frame, EyeArrow(k))).ToList()));
-            lanes.Add((5, "lips", Lane(5)));
+            lanes.Add((PoseWords.Lips, "lips", Lane(PoseWords.Lips)));
         }
         return lanes;
 
@@ -387,13 +387,13 @@ public partial class EditorViewModel
     }
 
     [RelayCommand]
-    private void AddFaceKey() => AddPoseKey(20);
+    private void AddFaceKey() => AddPoseKey(PoseWords.Face);
 
     [RelayCommand]
-    private void AddLeftHandKey() => AddPoseKey(15);
+    private void AddLeftHandKey() => AddPoseKey(PoseWords.LeftHand);
 
     [RelayCommand]
-    private void AddRightHandKey() => AddPoseKey(10);
+    private void AddRightHandKey() => AddPoseKey(PoseWords.RightHand);
 
     private void DeletePoseKey(int shift)
     {
@@ -451,7 +451,7 @@ public partial class EditorViewModel
             if (all[shift].Any(k => k.Frame == frame)) return;
             int held = PoseWords.PoseAt(all[shift], frame);
             //a lips key opens a talking, the other lanes hold their pose to the end
-            if (shift == 5)
+            if (shift == PoseWords.Lips)
                 StartTalking(role, all[shift]);
             else
                 HoldToEnd(role, all[shift], frame, held == 0 ? 1 : held);

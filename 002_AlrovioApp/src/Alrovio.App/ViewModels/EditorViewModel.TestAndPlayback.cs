@@ -165,7 +165,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
                     TabFace();
                     await LoadPosePicturesAsync();
                     if (what.StartsWith("face:", StringComparison.Ordinal) &&
-                        int.TryParse(what[5..], out int fp)) PickPose(20, fp);
+                        int.TryParse(what[5..], out int fp)) PickPose(PoseWords.Face, fp);
                     if (what.StartsWith("eyes:", StringComparison.Ordinal) &&
                         int.TryParse(what[5..].Replace("far", ""), out int ei))
                         PickEyes(ei, what.EndsWith("far", StringComparison.Ordinal));

@@ -18,14 +18,14 @@ public static class PosePictures
     /// any other shift aims at point 20 from the -X side.</summary>
     public static (Vec3d, Vec3d) Shot(Posed body, int shift)
     {
-        int point = shift switch { 15 => 14, 20 => 8, _ => 20 };
+        int point = shift switch { PoseWords.LeftHand => 14, PoseWords.Face => 8, _ => 20 };
         var at = body.Point(point);
-        if (shift == 20)
+        if (shift == PoseWords.Face)
         {
             at += new Vec3d(0, -1.2, 0.6);
             return (at + new Vec3d(0, -1.8, 8.5), at);
         }
-        return (at + new Vec3d(shift == 15 ? 3.4 : -3.4, 1, 3.4), at);
+        return (at + new Vec3d(shift == PoseWords.LeftHand ? 3.4 : -3.4, 1, 3.4), at);
     }
 
     /// <summary>The face close-up: the held stance with the given lip
@@ -81,7 +81,7 @@ public static class PosePictures
         WrsModel model, BonePose?[] bodyPose, Clip clip, bool eyes)
     {
         var head = model.Pieces.FirstOrDefault(
-            p => p.Rig?.Shift == 20 && !p.Translucent);
+            p => p.Rig?.Shift == PoseWords.Face && !p.Translucent);
         var sk = eyes ? head?.Rig?.EyeSkeleton : head?.Rig?.LipSkeleton;
         if (head is null || sk is null) return null;
         var bones = Enumerable.Range(0, sk.Template.Length)
@@ -127,7 +127,7 @@ public static class PosePictures
         };
         Start standing = new(new Vec3d(0, 0, 0), 0);
         int[] pixels = new int[size * size];
-        if (shift == 20)
+        if (shift == PoseWords.Face)
         {
             // The whole posed model through the shift's own camera.
             var posed = ModelPose.Pose(model, held, 0, standing);
@@ -167,7 +167,7 @@ public static class PosePictures
         // point 13 to point 14.
         var direction = new Vec3d(0.85, 0, 0.5);
         direction = Norm(direction - horizontal * Dot(direction, horizontal));
-        if (shift == 10)
+        if (shift == PoseWords.RightHand)
         {
             var rest = PoseEngine.Build(model.Body, new BonePose?[model.Body.Count]);
             horizontal = Norm(Mirror(horizontal));
