@@ -72,7 +72,7 @@ public sealed class WrsModel
         int ByteLen(int slot) => ends.FirstOrDefault(e => e > starts[slot], total) - starts[slot];
 
         var body = Skeleton.FromWrs(d);
-        if (!starts.TryGetValue(SlotBody, out var bodyPart) || U32(d, bodyPart + 8) < 42)
+        if (!starts.TryGetValue(SlotBody, out var bodyPart) || U32(d, bodyPart + 8) < Skeleton.GameBones)
             throw new FormatError("The wrestler model has no High Poly body.");
 
         var bodyBones = Bones(d, bodyPart);
@@ -562,7 +562,7 @@ public sealed class WrsModel
         var triangles = U32(d, off + 8);
         if (bones is 0 or > 255 || verts is 0 or > 4096 || triangles is 0 or > 8192
             || U32(d, off + 12) != 0) return null;
-        var vPos = off + 32 + bones * 400;
+        var vPos = off + 32 + bones * BoneSize;
         var tPos = vPos + verts * 72;
         var end = tPos + triangles * 12;
         if (end > off + size || end > d.Length) return null;       // the card runs past its part
@@ -597,7 +597,7 @@ public sealed class WrsModel
     private static List<BoneRecord>? AlphaBones(byte[] d, int off)
     {
         var n = (int)U32(d, off);
-        if (n <= 0 || off + 32 + n * 400L > d.Length) return null;
+        if (n <= 0 || off + 32 + n * (long)BoneSize > d.Length) return null;
         var bones = new List<BoneRecord>(n);
         for (var i = 0; i < n; i++)
         {

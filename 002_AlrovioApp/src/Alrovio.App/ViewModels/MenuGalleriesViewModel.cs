@@ -101,7 +101,7 @@ public sealed partial class MenuGalleriesViewModel : ObservableObject
                 Page = this,
                 IsOn = g == 0
             });
-        for (var s = 0; s < 24; s++)
+        for (var s = 0; s < MenuGalleries.Photos; s++)
             Slots.Add(new MenuGallerySlotTile { Index = s, Page = this, IsOn = s == 0 });
         string[] shown = ["THE PHOTO", "ZOOMED IN", "ON CHOOSE PHOTO"];
         for (var i = 0; i < shown.Length; i++)
@@ -500,7 +500,7 @@ public sealed partial class MenuGalleriesViewModel : ObservableObject
     {
         ClearAdd();
         // Only the girl's empty places: what is already there is never replaced in a batch
-        var empty = Enumerable.Range(0, 24).Where(s => Slot0(s) is not { HasPicture: true }).ToList();
+        var empty = Enumerable.Range(0, MenuGalleries.Photos).Where(s => Slot0(s) is not { HasPicture: true }).ToList();
 
         var next = 0; // the next empty place
         var skipped = 0; // can't be read
@@ -521,8 +521,8 @@ public sealed partial class MenuGalleriesViewModel : ObservableObject
         AddWarning = skipped > 0
             ? $"{skipped} can't be read"
             : over > 0
-                ? empty.Count == 24
-                    ? $"{over} picture{(over == 1 ? "" : "s")} don't fit: {Girl.Name} has {24} photos"
+                ? empty.Count == MenuGalleries.Photos
+                    ? $"{over} picture{(over == 1 ? "" : "s")} don't fit: {Girl.Name} has {MenuGalleries.Photos} photos"
                     : $"{over} picture{(over == 1 ? "" : "s")} don't fit: {empty.Count} photos are still original"
                 : "";
         OnPropertyChanged(nameof(CanUseAdd));
@@ -626,7 +626,7 @@ public sealed partial class MenuGalleriesViewModel : ObservableObject
     private async Task LoadTilesAsync()
     {
         var girl = _girl;
-        for (var s = 0; s < 24; s++)
+        for (var s = 0; s < MenuGalleries.Photos; s++)
         {
             var picture = await TileBitmapAsync(girl, s);
             if (girl != _girl) return; // chose another girl meanwhile
@@ -794,7 +794,7 @@ public sealed partial class MenuGalleriesViewModel : ObservableObject
     // Changed anywhere in this girl
     public bool AnyChanged => _slots.Keys.Any(k => k.Girl == _girl);
 
-    public string StepText => $"{_slot + 1} of {24}";
+    public string StepText => $"{_slot + 1} of {MenuGalleries.Photos}";
     public string SlotTitle => $"PHOTO {_slot + 1}";
     public string PictureText => Slot is not { HasPicture: true } ? "original" : Slot.W > 0 ? $"{Slot.From} · {Slot.W} × {Slot.H}" : Slot.From;
     public string ShownText => ShownAcross(_girl, _slot) ? "Across, 640 × 416" : "Upright, 320 × 480";
@@ -898,8 +898,8 @@ public sealed partial class MenuGalleriesViewModel : ObservableObject
         Redraw();
     }
 
-    [RelayCommand] private void StepBack() => PickSlot((_slot + 24 - 1) % 24);
-    [RelayCommand] private void StepNext() => PickSlot((_slot + 1) % 24);
+    [RelayCommand] private void StepBack() => PickSlot((_slot + MenuGalleries.Photos - 1) % MenuGalleries.Photos);
+    [RelayCommand] private void StepNext() => PickSlot((_slot + 1) % MenuGalleries.Photos);
 
     private void Refresh()
     {
