@@ -56,7 +56,7 @@ public partial class EditorViewModel : ObservableObject, ICameraEditor, IPoser
             if (intro)
             {
                 for (var i = 0; i < 9; i++) { details.Add((-1, i)); details.Add((-1, i + 100)); }
-                for (var i = 1; i <= 11; i++) details.Add((5, i));
+                for (var i = 1; i <= 11; i++) details.Add((PoseWords.Lips, i));
             }
 
             var missing = needed.Distinct().Where(k => !_posePictures.ContainsKey((model, k.Col, k.N))).ToList();
